@@ -25,6 +25,6 @@ internal readonly struct ArkTranscriptResult
     public static ArkTranscriptResult Ok(string text) =>
         new(text, MeetingArkTranscriptError.None, null);
 
-    public static ArkTranscriptResult Fail(MeetingArkTranscriptError error, string detail) =>
+    public static ArkTranscriptResult Fail(MeetingArkTranscriptError error, string? detail = null) =>
         new(null, error, detail);
 }

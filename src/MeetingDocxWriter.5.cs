@@ -14,7 +14,7 @@ using WpPresetGeom = DocumentFormat.OpenXml.Drawing.PresetGeometry;
 using WpShapeStyle = DocumentFormat.OpenXml.Drawing.ShapeStyle;
 using WpShapeTypeVal = DocumentFormat.OpenXml.Drawing.ShapeTypeValues;
 using WpSolidFill = DocumentFormat.OpenXml.Drawing.SolidFill;
-using WpStyleMatrix = DocumentFormat.OpenXml.Drawing.StyleMatrixReference;
+using WpStyleMatrix = DocumentFormat.OpenXml.Drawing.StyleMatrixReferenceType;
 using W14 = DocumentFormat.OpenXml.Office2010.Word;
 namespace CalmeFen;
 

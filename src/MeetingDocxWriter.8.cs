@@ -213,4 +213,39 @@ internal static partial class MeetingDocxWriter
         height = (png[20] << 24) | (png[21] << 16) | (png[22] << 8) | png[23];
         return width > 0 && height > 0;
     }
+    /// <summary>An inline picture of the image part relationshipId at cx by cy EMU.</summary>
+    private static Drawing ImageDrawing(string relationshipId, uint drawingId, long cx, long cy, string name)
+    {
+        var picName = name + drawingId;
+        var picture = new DocumentFormat.OpenXml.Drawing.Pictures.Picture(
+            new DocumentFormat.OpenXml.Drawing.Pictures.NonVisualPictureProperties(
+                new DocumentFormat.OpenXml.Drawing.Pictures.NonVisualDrawingProperties { Id = 0U, Name = picName + ".png" },
+                new DocumentFormat.OpenXml.Drawing.Pictures.NonVisualPictureDrawingProperties()),
+            new DocumentFormat.OpenXml.Drawing.Pictures.BlipFill(
+                new DocumentFormat.OpenXml.Drawing.Blip { Embed = relationshipId },
+                new DocumentFormat.OpenXml.Drawing.Stretch(new DocumentFormat.OpenXml.Drawing.FillRectangle())),
+            new DocumentFormat.OpenXml.Drawing.Pictures.ShapeProperties(
+                new DocumentFormat.OpenXml.Drawing.Transform2D(
+                    new DocumentFormat.OpenXml.Drawing.Offset { X = 0L, Y = 0L },
+                    new DocumentFormat.OpenXml.Drawing.Extents { Cx = cx, Cy = cy }),
+                new DocumentFormat.OpenXml.Drawing.PresetGeometry(new DocumentFormat.OpenXml.Drawing.AdjustValueList())
+                { Preset = DocumentFormat.OpenXml.Drawing.ShapeTypeValues.Rectangle }));
+
+        var inline = new DocumentFormat.OpenXml.Drawing.Wordprocessing.Inline(
+            new DocumentFormat.OpenXml.Drawing.Wordprocessing.Extent { Cx = cx, Cy = cy },
+            new DocumentFormat.OpenXml.Drawing.Wordprocessing.EffectExtent { LeftEdge = 0L, TopEdge = 0L, RightEdge = 0L, BottomEdge = 0L },
+            new DocumentFormat.OpenXml.Drawing.Wordprocessing.DocProperties { Id = drawingId, Name = picName },
+            new DocumentFormat.OpenXml.Drawing.Wordprocessing.NonVisualGraphicFrameDrawingProperties(
+                new DocumentFormat.OpenXml.Drawing.GraphicFrameLocks { NoChangeAspect = true }),
+            new DocumentFormat.OpenXml.Drawing.Graphic(
+                new DocumentFormat.OpenXml.Drawing.GraphicData(picture)
+                { Uri = "http://schemas.openxmlformats.org/drawingml/2006/picture" }))
+        {
+            DistanceFromTop = 0U,
+            DistanceFromBottom = 0U,
+            DistanceFromLeft = 0U,
+            DistanceFromRight = 0U,
+        };
+        return new Drawing(inline);
+    }
 }

@@ -99,9 +99,19 @@ internal static class MeetingTranscriptJson
         }
         catch (JsonException ex)
         {
-            MeetingWindow.TranscriptDebug("[transcript] json: " + ex.Message);
+            TranscriptDebug("[transcript] json: " + ex.Message);
             return false;
         }
+    }
+
+    // Moved here from MeetingWindow (MeetingWindow.2.xaml.cs), so that the reader and the .docx
+    // writer load without the WPF window type.
+    /// <summary>Transcript diagnostics are off.</summary>
+    private const bool TranscriptDebugLog = false;
+
+    internal static void TranscriptDebug(string message)
+    {
+        _ = TranscriptDebugLog;
     }
 
     private static bool HasTypeProperty(JsonElement obj)

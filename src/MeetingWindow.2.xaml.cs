@@ -1003,9 +1003,4 @@ public partial class MeetingWindow : Window
         return false;
     }
 
-    internal static void TranscriptDebug(string message)
-    {
-        _ = TranscriptDebugLog;
-    }
-
 }
