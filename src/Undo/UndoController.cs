@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Windows.Ink;
-using CalmeFen.Page;
 
 namespace CalmeFen.Undo;
 
