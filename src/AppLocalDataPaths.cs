@@ -15,7 +15,7 @@ internal static class AppLocalDataPaths
     public static string GetRootDirectory(bool ensureExists = true)
     {
         var baseDir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        var root = Path.Combine(baseDir, RootFolderName);
+        var root = AppSettings.IsolatedHome ?? Path.Combine(baseDir, RootFolderName);
         // By default every call creates the root. Subfolders are never created here.
         if (ensureExists && !Directory.Exists(root))
             Directory.CreateDirectory(root);
