@@ -22,8 +22,14 @@ public static class UiFlow
     /// <summary>Applies the current direction to the open windows after a language change.</summary>
     public static void RefreshOpenWindows()
     {
-        if (!_registered)
-            return;
+        // Before Register no window follows the language, and Application is left untouched.
+        if (_registered)
+            RefreshWindowsOf();
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static void RefreshWindowsOf()
+    {
         var app = Application.Current;
         if (app == null)
             return;
