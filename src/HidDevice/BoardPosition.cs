@@ -6,6 +6,8 @@ namespace CalmeFen.HidDevice;
 public enum BoardPosition
 {
     None,
+    /// <summary>The whole canvas: the same as no position.</summary>
+    Center = None,
     Left,
     Right,
     Top,

@@ -8,4 +8,7 @@ public enum UsbLinkKind : byte
     Unspecified,
     Wired,
     Wireless,
+    /// <summary>The two USB paths of one board (same serial): the one that answers first, and the other.</summary>
+    Upstream,
+    Downstream,
 }
