@@ -169,12 +169,12 @@ public partial class BottomToolbarControl : UserControl
         if (animate)
         {
             FadeClassicToolbarBars(0, EasingMode.EaseIn);
-            _bloomOverlay.Show(animatePetals: true);
+            _bloomOverlay.Show(animate: true);
         }
         else
         {
             SetClassicToolbarBarsHiddenImmediate();
-            _bloomOverlay.Show(animatePetals: false);
+            _bloomOverlay.Show(animate: false);
         }
 
         // Listeners are told only after z-order, chrome, input and animations are in place.

@@ -10,7 +10,7 @@ internal static class IntentClassifier
 {
     /// <summary>
     /// 純分類，組合既有的 <see cref="ToolbarInputHitResolver"/> 命中結果。
-    /// Bloom 浮層可覆蓋畫布；落在 <see cref="ToolbarInputSurface.Ink"/> 時浮層核心／花瓣優先。
+    /// Bloom 浮層可覆蓋畫布；落在 <see cref="ToolbarInputSurface.InkCanvas"/> 時浮層核心／花瓣優先。
     /// </summary>
     /// <remarks>
     /// <para>分類優先序：</para>
@@ -37,7 +37,7 @@ internal static class IntentClassifier
         // 第二優先：依 surface 分類。
         var surface = resolver.Resolve(posInWindow);
 
-        if (surface == ToolbarInputSurface.Ink)
+        if (surface == ToolbarInputSurface.InkCanvas)
         {
             // The bloom check runs before ink, so overlay buttons drawn over the canvas take
             // priority over writing.

@@ -14,4 +14,5 @@ public enum PointerIntent
     Flyout,
     RulerChrome,
     IconEllipseGesture,
+    Chrome,
 }

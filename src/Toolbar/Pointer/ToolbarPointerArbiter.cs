@@ -1343,7 +1343,7 @@ namespace CalmeFen.Toolbar.Pointer
             if (ClickGuard.ShouldSuppressFloatingPetalRealMouseClick(session.Window, e, posInWindow))
                 return false;
 
-            var hit = session.Resolver.HitBloomButtonForPetalDispatch(posInWindow, preferPetalChrome: true);
+            var hit = session.Resolver.HitBloomButtonForPetalDispatch(posInWindow, allowLayoutBoundsFallback: true);
             // Core toolbar buttons are left to the core path; only petal buttons are clicked here.
             if (hit is null || session.Bloom.IsCoreToolbarButton(hit))
                 return false;
