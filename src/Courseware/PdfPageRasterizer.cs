@@ -254,7 +254,7 @@ namespace CalmeFen.Courseware
             }
             if (offset == bytes.Length) return bytes;
             var trimmed = new byte[offset];
-            Buffer.BlockCopy(bytes, 0, trimmed, 0, offset);
+            System.Buffer.BlockCopy(bytes, 0, trimmed, 0, offset);
             return trimmed;
         }
 
