@@ -1,5 +1,3 @@
-using DalnoTix.Services;
-
 namespace CalmeFen;
 
 /// <summary>
