@@ -1050,6 +1050,22 @@ public sealed partial class FloatingLineVisualHost : FrameworkElement
         _presenterCanvas = null;
     }
 
+    /// <summary>
+    /// Ink thread: gives each host visual its <see cref="VisualTarget"/> with an empty root
+    /// container, once. Session roots are later added under these containers.
+    /// </summary>
+    private void EnsureVisualTargetsOnInkThread()
+    {
+        for (var i = 0; i < MaxConcurrentWetStrokeSlots; i++)
+        {
+            if (_visualTargets[i] is not null || Volatile.Read(ref _hostVisuals[i]) is not { } host)
+                continue;
+            var root = new ContainerVisual();
+            _visualTargets[i] = new VisualTarget(host) { RootVisual = root };
+            _rootContainers[i] = root;
+        }
+    }
+
     private void ReleaseVisualTargetsOnInkThread()
     {
         TryReleaseOne(ref _visualTargets[0], ref _rootContainers[0]);

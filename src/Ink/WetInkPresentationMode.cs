@@ -7,4 +7,7 @@ public enum WetInkPresentationMode
 {
     None,
     PenStroke,
+
+    /// <summary>Touch drives an overlay tool; new wet strokes are not started.</summary>
+    TouchOverlay,
 }

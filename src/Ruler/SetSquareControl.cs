@@ -791,7 +791,7 @@ public sealed class SetSquareControl : Canvas
 
     private static double GetDipPerUnit(RulerUnit unit, double scale)
     {
-        var perCm = unit == RulerUnit.Centimeter ? 37.7952755906 : 3.77952755906;
+        var perCm = unit == RulerUnit.Cm ? 37.7952755906 : 3.77952755906;
         return perCm * scale;
     }
 
@@ -848,11 +848,11 @@ public sealed class SetSquareControl : Canvas
     }
 
     private static string GetUnitButtonText(RulerUnit unit) =>
-        unit == RulerUnit.Centimeter ? "cm" : "mm";
+        unit == RulerUnit.Cm ? "cm" : "mm";
 
     private void OnUnitButtonClick(object sender, System.Windows.RoutedEventArgs e)
     {
-        _model.Unit = _model.Unit == RulerUnit.Centimeter ? RulerUnit.Millimeter : RulerUnit.Centimeter;
+        _model.Unit = _model.Unit == RulerUnit.Cm ? RulerUnit.Mm : RulerUnit.Cm;
         if (_hasMeasureLength)
         {
             UpdateMeasureLabelText();

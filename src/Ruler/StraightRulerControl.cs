@@ -735,11 +735,13 @@ namespace CalmeFen.Ruler
             switch (_dragMode)
             {
                 case DragMode.Move:
+                {
                     var delta = inkPoint - _dragStartInk;
                     // Position is computed from the start centre plus the total offset, not step
                     // by step, so rounding does not accumulate.
                     _model.CenterInk = new Point(_dragStartCenter.X + delta.X, _dragStartCenter.Y + delta.Y);
                     break;
+                }
                 case DragMode.Rotate:
                 {
                     var start = _dragStartInk - _dragPivotInk;

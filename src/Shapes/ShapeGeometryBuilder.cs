@@ -613,10 +613,10 @@ internal static class ShapeGeometryBuilder
         => PathGeometryFromSampledPoints(SampleCrescent(r));
 
     internal static Geometry BuildCloudIconGeometry(Rect r)
-        => ShapeSvgTemplate.MapToRect(BuildCloudRefGeometry(), r, fit: true);
+        => ShapeSvgTemplate.MapToRect(BuildCloudRefGeometry(), r, preserveAspectRatio: true);
 
     internal static Geometry BuildFlameIconGeometry(Rect r)
-        => ShapeSvgTemplate.MapGeometriesToRect(BuildFlameRefGeometries(), r, fit: true);
+        => ShapeSvgTemplate.MapGeometriesToRect(BuildFlameRefGeometries(), r, preserveAspectRatio: true);
 
     private static Geometry PathGeometryFromSampledPoints(IReadOnlyList<Point> pts)
     {
