@@ -9,4 +9,7 @@ internal enum CoursewareImportFail
     NoPowerPoint,
     Failed,
     Empty,
+    /// <summary>The same value as NoPowerPoint: neither PowerPoint nor WPS could be started.</summary>
+    PowerPointNotInstalled = NoPowerPoint,
+    PowerPointFailed,
 }
