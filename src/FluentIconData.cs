@@ -49,6 +49,7 @@ internal static class FluentIconData
         ["bluetooth"] = "M9,1.5 L15,7 11,10 15,13 9,18.5 V11.8 L5.5,14.5 4.5,13.3 8.6,10 4.5,6.7 5.5,5.5 9,8.2 Z M10.5,4.9 V8.5 L12.6,7 Z M10.5,11.5 V15.1 L12.6,13 Z",
         ["play"] = "M6,3 L17,10 6,17 Z",
         ["pause"] = "M5,3 H8.5 V17 H5 Z M11.5,3 H15 V17 H11.5 Z",
+        ["crop"] = "F1 M5,1 H7 V13 H19 V15 H5 Z M1,5 H15 V19 H13 V7 H1 Z",
         ["pagePreview"] = "M2,3 H9 V9 H2 Z M11,3 H18 V9 H11 Z M2,11 H9 V17 H2 Z M11,11 H18 V17 H11 Z",
         ["wifi_1"] = WifiDot,
         ["wifi_2"] = WifiDot + WifiArc1,
