@@ -298,7 +298,7 @@ public sealed class BleDeviceManager : IDisposable
                 // during the await.
                 var wasCurrent = _bleTouchClient is not null && _bleTouchClient.BluetoothAddress == bluetoothAddress;
                 var result = await BleXsGattPairing.UnpairByAddressAsync(bluetoothAddress, timeoutMs).ConfigureAwait(true);
-                if (result.Ok)
+                if (result.ok)
                 {
                     // The discovery cache is cleared on every successful unpair, not only for the
                     // current board.

@@ -413,7 +413,7 @@ public static class BleXsGattDeviceScanner
 
             // 设备已断开/关机或扫描不到时直接放弃
             var fail = BleXsGattClient.LastConnectFailure;
-            if (fail is BleXsGattConnectFailure.DeviceOfflineOrOff or BleXsGattConnectFailure.NotFoundInDiscovery)
+            if (fail is BleXsGattConnectFailure.Unreachable)
                 return null;
         }
 

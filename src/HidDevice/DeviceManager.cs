@@ -483,7 +483,7 @@ public sealed class DeviceManager : IDisposable, IDeviceManagerContext
         {
             // The session watch here runs only while the device-info window is closed.
             if (!uiOpen && _wifi.IsConnected)
-                _wifi.TickSessionWatch(refreshFdStatus: true);
+                _wifi.TickSessionWatch(includeSignal: true);
             if (hasUsb)
             {
                 _hid.PulsePassthroughLamp();
@@ -1049,9 +1049,9 @@ public sealed class DeviceManager : IDisposable, IDeviceManagerContext
         if (viaWifi)
         {
             if (!string.IsNullOrEmpty(wifiDevicePath))
-                _wifi.ApplyDisplayAlias(wifiDevicePath!, alias, isDeviceWriteback: true);
+                _wifi.ApplyDisplayAlias(wifiDevicePath!, alias, notify: true);
             else
-                _wifi.ApplyDisplayAlias(alias, isDeviceWriteback: true);
+                _wifi.ApplyDisplayAlias(alias, notify: true);
 
             // After a Wi-Fi write, the alias is also recorded for the USB side by the session's
             // checksum and IP.
@@ -1076,7 +1076,7 @@ public sealed class DeviceManager : IDisposable, IDeviceManagerContext
             if (checksum != 0)
             {
                 _hid.RememberWifiAliasForBoard(alias, checksum, null);
-                _wifi.TryApplyMatchingAlias(checksum, null, alias, aliasKnown: true, preferAsciiName: true);
+                _wifi.TryApplyMatchingAlias(checksum, null, alias, aliasKnown: true, notify: true);
             }
         }
         return (true, string.Empty);
@@ -1119,7 +1119,7 @@ public sealed class DeviceManager : IDisposable, IDeviceManagerContext
     public void TryRefreshWifiSsid() => _wifi.TryRefreshWifiSsid();
 
     /// <summary>投影页每 ~2s：按需从 USB 对齐 Alias、探测 Wi-Fi 判活掉线。</summary>
-    public void MaintainWifiTouchSession() => _wifi.TickSessionWatch(refreshFdStatus: false);
+    public void MaintainWifiTouchSession() => _wifi.TickSessionWatch(includeSignal: false);
 
     public void SetDeviceInfoWindowOpen(bool open)
     {
@@ -1225,7 +1225,7 @@ public sealed class DeviceManager : IDisposable, IDeviceManagerContext
                         cmd,
                         800,
                         resp => IsWifiCommandAck(cmd, resp),
-                        wirelessChannel: XsWirelessKind.C3);
+                        onlyKind: XsWirelessKind.C3);
                 }
                 catch (Exception ex)
                 {

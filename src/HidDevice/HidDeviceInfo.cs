@@ -62,9 +62,6 @@ public sealed class HidDeviceInfo
     /// same board (same touch checksum) is also live over Wi-Fi in <paramref name="all"/>, Ready
     /// when the module reported ready, else NotReady.
     /// </summary>
-    // WifiDeviceManager.DevicePathPrefix
-    private const string WifiPathPrefix = "WIFI:";
-
     public UsbWifiCardStatus GetUsbWifiCardStatus(IReadOnlyList<HidDeviceInfo>? all)
     {
         if (CollaborativeInfo?.WirelessKind != XsWirelessKind.C3)
@@ -74,7 +71,7 @@ public sealed class HidDeviceInfo
             foreach (var other in all)
             {
                 if (other.IsConnected && other.Checksum == Checksum
-                    && other.DevicePath.StartsWith(WifiPathPrefix, StringComparison.OrdinalIgnoreCase))
+                    && WifiDeviceManager.IsWifiDevicePath(other.DevicePath))
                     return UsbWifiCardStatus.Connected;
             }
         }

@@ -11,4 +11,14 @@ public sealed class HidEraserHullFrame
     public bool Pressed { get; init; }
 
     public HidTouchPoint[] Vertices { get; init; } = Array.Empty<HidTouchPoint>();
+
+    /// <summary>The same hull under another contact id (vertices carry the id too).</summary>
+    public HidEraserHullFrame WithContactId(int contactId)
+        => new()
+        {
+            ContactId = contactId,
+            Pressed = Pressed,
+            Vertices = Array.ConvertAll(Vertices, v => new HidTouchPoint(contactId, v.IsPressed,
+                v.NormalizedX, v.NormalizedY, v.Width, v.Height, v.Pressure)),
+        };
 }

@@ -31,6 +31,7 @@ public static class HidFdCommandProtocol
     public const byte SubSetLamp = 0x03;
     public const byte SubSetPenLed = 0x04;
     public const byte SubPulseShortcutLed = 0x05;
+    public const byte SubObjectShape = 0x06;
     public const byte SubWireless = 0x0A;
     public const byte SubTouch = 0x20;
     public const byte SubEraserHull = 0x21;
@@ -92,6 +93,34 @@ public static class HidFdCommandProtocol
     public static byte[] BuildWifiSetSsid(string ssid) => WirelessText(WopSetSsid, ssid, MaxSsidBytes, false);
     public static byte[] BuildWifiSetPassword(string password) => WirelessText(WopSetPassword, password, MaxPasswordBytes, true);
     public static byte[] BuildWifiSetAlias(string alias) => WirelessText(WopSetAlias, alias, MaxAliasBytes, false);
+
+    /// <summary>Object-shape recognition switch: byte 3 is 1 to write, byte 4 the value; the reply's data is the value in force.</summary>
+    public static byte[] BuildObjectShapeEn(bool write, bool enabled)
+    {
+        var cmd = NewCommand(OpBoard, SubObjectShape);
+        cmd[3] = (byte)(write ? 1 : 0);
+        cmd[4] = (byte)(enabled ? 1 : 0);
+        return cmd;
+    }
+
+    public static bool TryParseObjectShapeEn(byte[] cmd, byte[] resp, out bool enabled)
+    {
+        enabled = false;
+        if (!TryData(cmd, resp, out var at))
+            return false;
+        enabled = resp[at] != 0;
+        return true;
+    }
+
+    /// <summary>C3 query reply data: ready flag, then the alias block.</summary>
+    public static bool TryParseC3Ready(byte[] cmd, byte[] resp, out bool ready)
+    {
+        ready = false;
+        if (!TryData(cmd, resp, out var at))
+            return false;
+        ready = resp[at] != 0;
+        return true;
+    }
 
     public static byte[] BuildSetBoardPosition(BoardPosition position)
     {
@@ -253,7 +282,7 @@ public static class HidFdCommandProtocol
     /// </summary>
     public static bool TryParseWifiStatusResponse(byte[] query, byte[] response, out WifiBoardStatus status)
     {
-        status = default;
+        status = new WifiBoardStatus();
         if (!TryData(query, response, out var at) || at + 6 >= response.Length)
             return false;
         if (!TryReadText(response, at + 6, out var ssid))

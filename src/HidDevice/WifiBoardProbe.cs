@@ -5,7 +5,6 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
-using CalmeFen.Localization;
 
 namespace CalmeFen.HidDevice;
 
@@ -336,7 +335,7 @@ public static class WifiBoardProbe
             var opened = false;
             try
             {
-                opened = _deviceManager.StartBlePairingScan();
+                opened = _deviceManager.StartBlePairingScan(static () => { });
                 if (!opened || IsCancelled())
                     return boards;
 
@@ -430,7 +429,7 @@ public static class WifiBoardProbe
 
                     try
                     {
-                        var (ok, status) = _deviceManager.QueryWifiBoardStatus(simpleMode: false);
+                        var (ok, status) = _deviceManager.QueryWifiBoardStatus(preferUsb: false);
                         // The advertised BLE name beats the name found for the reported IP.
                         var name = PreferName(item.Name, NameForIp(status.IpAddress));
                         if (ok)

@@ -4,7 +4,7 @@ namespace CalmeFen.HidDevice;
 /// A board's Wi-Fi station state from the A9 0A status query. ApplySettled is false while the
 /// board is still joining after new credentials were applied.
 /// </summary>
-public struct WifiBoardStatus
+public sealed class WifiBoardStatus
 {
     public bool Connected { get; set; }
 
