@@ -530,6 +530,7 @@ namespace CalmeFen.HidDevice
                         return;
 
                     _ctx.PublishFrameReceived(devIdx, TouchFrameRemap.RemapContactIds(frame, contactOffset));
+                    CalmeFen.Test.HidRawLanFrameSideChannel.Publish(pathCapture, frame);
                 };
                 dev.EraserHullReceived += hull =>
                 {
