@@ -1,6 +1,6 @@
 using CalmeFen.Timing;
 
-namespace CalmeFen.Tests;
+namespace CalmeFen.Tests.Tools;
 
 public class TimerSessionTests
 {
