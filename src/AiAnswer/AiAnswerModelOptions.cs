@@ -52,6 +52,9 @@ public static class AiAnswerModelOptions
     public static string GetUrl(string? key) =>
         NormalizeKey(key) == ChatGpt ? ChatGptWebUrl : DoubaoWebUrl;
 
+    /// <summary>The custom web AI entries (see <see cref="AiCustomModelStore"/>), for model pickers.</summary>
+    internal static IReadOnlyList<AiCustomModelStore.Entry> LoadEntries() => AiCustomModelStore.Load();
+
     public static string GetToolbarModelLocalizationKey(string? key) =>
         NormalizeKey(key) switch
         {

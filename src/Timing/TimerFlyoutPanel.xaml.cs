@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using FluentIcon = XSBoard.FluentIcons.FluentIcon;
 
 namespace CalmeFen.Timing
 {
@@ -609,7 +608,7 @@ namespace CalmeFen.Timing
             // The template is applied so the icon can be found even before the button has
             // rendered.
             PlayPauseButton.ApplyTemplate();
-            if (PlayPauseButton.Template.FindName("PlayPauseIcon", PlayPauseButton) is XSBoard.FluentIcons.FluentIcon icon)
+            if (PlayPauseButton.Template.FindName("PlayPauseIcon", PlayPauseButton) is FluentIcon icon)
                 icon.Icon = isPlaying ? "pause" : "play";
         }
 

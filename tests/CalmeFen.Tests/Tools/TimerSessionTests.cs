@@ -26,5 +26,73 @@ public class TimerSessionTests
         session.TogglePlayPause();
         Assert.True(finished.Wait(TimeSpan.FromSeconds(5)));
         Assert.Equal(TimeSpan.Zero, session.DisplayTime);
+
+        // A finished countdown stays paused (fullscreen still allowed) and ignores play/pause;
+        // Start runs it again from the full duration.
+        Assert.Equal(TimerRunState.Paused, session.RunState);
+        Assert.True(session.CanEnterFullscreen);
+        session.TogglePlayPause();
+        Assert.Equal(TimerRunState.Paused, session.RunState);
+        session.Start();
+        Assert.Equal(TimerRunState.Running, session.RunState);
+        Assert.False(session.IsCountdownFinished);
+        Assert.Equal(TimeSpan.FromSeconds(1), session.DisplayTime);
+        session.Reset();
+        Assert.Equal(TimerRunState.Idle, session.RunState);
+    }
+
+    [Fact]
+    public void AdjustersCarryClampAndAreLockedWhileRunning()
+    {
+        var session = new TimerSession();
+        session.AdjustSeconds(-(int)session.DisplayTime.TotalSeconds + 119);
+        Assert.Equal(new TimeSpan(0, 1, 59), session.DisplayTime);
+
+        // Minutes and seconds carry across fields; digit steps clamp each field instead.
+        session.AdjustMinutes(1);
+        Assert.Equal(new TimeSpan(0, 2, 59), session.DisplayTime);
+        session.AdjustSeconds(1);
+        Assert.Equal(new TimeSpan(0, 3, 0), session.DisplayTime);
+        session.AdjustMinuteTens(6);
+        Assert.Equal(new TimeSpan(0, 59, 0), session.DisplayTime);
+        session.AdjustSeconds(-100000);
+        Assert.Equal(TimeSpan.Zero, session.DisplayTime);
+        session.AdjustHours(200);
+        Assert.Equal(TimeSpan.FromHours(99), session.DisplayTime);
+        session.AdjustSeconds(100000000);
+        Assert.Equal(new TimeSpan(99, 59, 59), session.SetDuration);
+
+        session.Start();
+        session.AdjustHours(-5);
+        Assert.Equal(new TimeSpan(99, 59, 59), session.SetDuration);
+        session.Reset();
+        Assert.Equal(new TimeSpan(99, 59, 59), session.DisplayTime);
+    }
+
+    [Fact]
+    public void StopwatchCountsUpAcrossPauseAndStopAndClearKeepsTheDuration()
+    {
+        var session = new TimerSession();
+        session.AdjustSeconds(-(int)session.DisplayTime.TotalSeconds + 42);
+        session.SetMode(TimerMode.Stopwatch);
+        Assert.Equal(TimeSpan.Zero, session.DisplayTime);
+        Assert.False(session.CanAdjust);
+
+        var oneSecond = new ManualResetEventSlim();
+        session.TimeChanged += () => { if (session.DisplayTime >= TimeSpan.FromSeconds(1)) oneSecond.Set(); };
+        session.Start();
+        Thread.Sleep(600);
+        session.Pause();
+        var banked = session.GetElapsed();
+        Assert.True(banked >= TimeSpan.FromMilliseconds(500));
+        session.Start();
+        Assert.True(oneSecond.Wait(TimeSpan.FromSeconds(5)));
+        Assert.True(session.GetElapsed() > banked);
+        Assert.False(session.IsCountdownFinished);
+
+        session.StopAndClear();
+        Assert.Equal(TimerMode.Countdown, session.Mode);
+        Assert.Equal(TimerRunState.Idle, session.RunState);
+        Assert.Equal(TimeSpan.FromSeconds(42), new TimerSession().DisplayTime);
     }
 }

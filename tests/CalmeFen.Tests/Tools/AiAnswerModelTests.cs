@@ -1,0 +1,88 @@
+using System.IO;
+using CalmeFen.AiAnswer;
+
+namespace CalmeFen.Tests.Tools;
+
+public class AiAnswerModelOptionsTests
+{
+    [Fact]
+    public void BuiltInKeysNormaliseAndMapToTheirSites()
+    {
+        Assert.Equal(AiAnswerModelOptions.Doubao, AiAnswerModelOptions.NormalizeKey("  "));
+        Assert.Equal(AiAnswerModelOptions.ChatGpt, AiAnswerModelOptions.NormalizeKey("ChatGPT"));
+        Assert.Equal("MyCustomId", AiAnswerModelOptions.NormalizeKey(" MyCustomId "));
+
+        Assert.True(AiAnswerModelOptions.IsBuiltInKey("DOUBAO_APP"));
+        Assert.False(AiAnswerModelOptions.IsBuiltInKey("0123456789abcdef0123456789abcdef"));
+        Assert.True(AiAnswerModelOptions.IsDoubaoAppKey("Doubao_App"));
+        Assert.False(AiAnswerModelOptions.IsDoubaoAppKey(AiAnswerModelOptions.Doubao));
+
+        Assert.Equal(AiAnswerModelOptions.ChatGptWebUrl, AiAnswerModelOptions.GetUrl("chatgpt"));
+        Assert.Equal(AiAnswerModelOptions.DoubaoWebUrl, AiAnswerModelOptions.GetUrl("custom"));
+        Assert.Equal("toolbar.ai_model_doubao_app", AiAnswerModelOptions.GetToolbarModelLocalizationKey("doubao_app"));
+        Assert.Equal("toolbar.ai_model_doubao", AiAnswerModelOptions.GetToolbarModelLocalizationKey(null));
+    }
+}
+
+/// <summary>The store lives under LocalApplicationData, pointed at a temporary folder for these tests.</summary>
+[Collection("LocalAppData")]
+public class AiCustomModelStoreTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("calmefen-ai-").FullName;
+    private readonly string? _oldXdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+
+    public AiCustomModelStoreTests() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir);
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _oldXdg);
+        Directory.Delete(_dir, recursive: true);
+    }
+
+    [Fact]
+    public void EntriesAreWrittenReadBackUpdatedAndRemoved()
+    {
+        var added = AiCustomModelStore.Add("  My Assistant Site  ", " https://ai.example.org/chat ");
+        Assert.Equal(32, added.Id.Length);
+        Assert.Equal("My Assista", added.Name);
+
+        var loaded = Assert.Single(AiCustomModelStore.Load());
+        Assert.Equal(added, loaded);
+        Assert.Equal("https://ai.example.org/chat", loaded.Url);
+        Assert.True(AiCustomModelStore.TryGet(added.Id.ToUpperInvariant(), out var got));
+        Assert.Equal(added, got);
+
+        Assert.True(AiCustomModelStore.Update(added.Id, "Other", "other.example.org"));
+        Assert.False(AiCustomModelStore.Update("nope", "x", "https://x.example"));
+        // The file keeps the URL as typed; reading normalises it.
+        Assert.Equal("https://other.example.org", Assert.Single(AiCustomModelStore.Load()).Url);
+
+        Assert.True(AiCustomModelStore.Remove(added.Id));
+        Assert.False(AiCustomModelStore.Remove(added.Id));
+        Assert.Empty(AiCustomModelStore.Load());
+    }
+
+    [Fact]
+    public void BadEntriesAndDamagedFilesAreRejected()
+    {
+        string file = AppLocalDataPaths.Combine("ai-models.json");
+        File.WriteAllText(file, """
+            {"items":[
+              {"id":"doubao","name":"Shadow","url":"https://evil.example"},
+              {"id":"a1","name":" ","url":"https://a.example"},
+              {"id":"a2","name":"Ftp","url":"ftp://files.example"},
+              {"id":"a3","name":"NoUrl"},
+              {"id":" a4 ","name":" Good ","url":"good.example/x"}
+            ]}
+            """);
+        var entry = Assert.Single(AiCustomModelStore.Load());
+        Assert.Equal(new AiCustomModelStore.Entry("a4", "Good", "https://good.example/x"), entry);
+        Assert.False(AiCustomModelStore.TryGet("doubao", out _));
+
+        Assert.False(AiCustomModelStore.TryNormalizeUrl("javascript://alert(1)", out _));
+        Assert.False(AiCustomModelStore.TryNormalizeUrl("https://", out _));
+
+        File.WriteAllText(file, "{ not json");
+        Assert.Empty(AiCustomModelStore.Load());
+    }
+}
