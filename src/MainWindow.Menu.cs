@@ -8,11 +8,20 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
 using CalmeFen.AiAnswer;
+using CalmeFen.Courseware;
+using CalmeFen.Ink;
 
 namespace CalmeFen;
 
 public partial class MainWindow
 {
+    private SolidColorBrush? _menuPickHoverBrush;
+    /// <summary>MinHeight lock of the settings block while a side panel is switched; 0 when unlocked.</summary>
+    private double _menuSettingsRightBlockLockedMinHeight;
+    private MenuSidePickerKind _menuSidePickerKind = MenuSidePickerKind.None;
+    /// <summary>The one hover delegate hooked on every AI pick button, so a rebuild can unhook it.</summary>
+    private EventHandler? _aiMenuHoverHandler;
+
     private void RefreshUiLanguage()
     {
         try
@@ -258,6 +267,72 @@ public partial class MainWindow
         CloseMenuPickersAndLayoutLocks();
         SetMenuFlyoutOpen(true);
     }
+
+    /// <summary>Opens a board document (.xsboard) in place of the current board, or imports courseware.</summary>
+    private async void MenuPopupOpen_Click(object sender, RoutedEventArgs e)
+    {
+        CloseMenuPopup();
+        var dlg = new Microsoft.Win32.OpenFileDialog
+        {
+            Title = Localizer.GetString("menu.open"),
+            Filter = Localizer.GetString("menu.open") + "|"
+                + BoardDocumentFormats.OpenDialogFilterPattern + ";*.pdf;*.ppt;*.pptx",
+        };
+        if (dlg.ShowDialog(this) != true)
+            return;
+        string path = dlg.FileName;
+        if (CoursewareFile.IsCourseware(path))
+        {
+            await ImportCoursewareFromPathAsync(path);
+            return;
+        }
+        if (!BoardDocumentFormats.IsBoardDocumentPath(path))
+            return;
+
+        // The open board is replaced, so unsaved ink is offered for saving first, as the
+        // courseware import does.
+        if (DocumentHasAnyStrokeContent())
+        {
+            UnsavedPromptResult r = ShowUnsavedPrompt(
+                Localizer.GetString("menu.open"),
+                Localizer.GetString("dialog.unsaved_prompt"));
+            if (r == UnsavedPromptResult.Cancel) return;
+            if (r == UnsavedPromptResult.Save && !await SaveCurrentDocumentAsync())
+                return;
+        }
+
+        DocumentDto doc;
+        try
+        {
+            doc = XsboardStrokeSerializer.ReadDocument(path);
+        }
+        catch (Exception ex)
+        {
+            CrashLogger.LogException("MenuPopupOpen_Click", ex);
+            return;
+        }
+        ApplyOpenDocument(doc, path);
+    }
+
+    private async void MenuPopupSave_Click(object sender, RoutedEventArgs e)
+    {
+        CloseMenuPopup();
+        await SaveCurrentDocumentAsync();
+    }
+
+    private async void MenuPopupExit_Click(object sender, RoutedEventArgs e)
+    {
+        CloseMenuPopup();
+        await RequestExitAsync();
+    }
+
+    // The selection menu and its colour panel are placed from their measured sizes, so a size
+    // change places them again.
+    private void SelectionActionMenu_SizeChanged(object sender, SizeChangedEventArgs e) =>
+        UpdateSelectionActionMenu();
+
+    private void SelectionColorPanel_SizeChanged(object sender, SizeChangedEventArgs e) =>
+        UpdateSelectionActionMenu();
 
     private void CloseMenuPopup()
     {

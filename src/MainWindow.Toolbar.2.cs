@@ -7,16 +7,34 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
-using CalmeFen.Bloom;
 using CalmeFen.BoardInBoard;
-using CalmeFen.Classroom;
 using CalmeFen.Ink;
-using CalmeFen.Toolbar.Input;
 
 namespace CalmeFen;
 
 public partial class MainWindow
 {
+    /// <summary>Blur of the toolbar and flyout glow, and the padding that glow takes around a flyout.</summary>
+    private const double PopupGlowPaddingDip = 12;
+    /// <summary>Tag of a selected toolbar toggle; ClickGuard, ToolbarMouseOnlyHover and the bloom overlay read the same value.</summary>
+    private const string ToolbarToggleSelectedTag = "ToolbarSelected";
+
+    private bool _toolbarMirrored;
+    private bool _bloomChromeHiddenForSnip;
+    private bool _bloomTogglesHiddenForBoardInBoard;
+
+    // Pen flyout: pin, the position the user dragged it to, and the button it opens from when not PenButton.
+    private bool _penFlyoutPinned;
+    private bool _penFlyoutHasUserPosition;
+    private double _penFlyoutUserLeft;
+    private double _penFlyoutUserTop;
+    private Button? _penFlyoutAnchorOverride;
+    /// <summary>Left column of the pen flyout: 0 and 1 are the dual-pen slots, 2 the finger tool.</summary>
+    private int _penFlyoutLeftPick;
+    private Button? _eraserFlyoutAnchorOverride;
+    private bool _shapePickerFlyoutPinned;
+    private bool _rulerPickerFlyoutPinned;
+
     private void InitializeBottomToolbar()
     {
         BottomToolbarHost.InitializeInput(
@@ -32,13 +50,13 @@ public partial class MainWindow
                 BloomToolbarShadowChrome,
                 BloomModeButton,
                 BloomChevronPrimary,
-                isRightToggle: false),
+                isRightSide: false),
             new BloomToolbarToggleChrome(
                 BloomToolbarToggleHostRight,
                 BloomToolbarShadowChromeRight,
                 BloomModeButtonRight,
                 BloomChevronPrimaryRight,
-                isRightToggle: true),
+                isRightSide: true),
             UpdatePagePreviewPanelMaxHeight);
         ToolbarBloomOverlayHost.TryDismissPenOrEraserFlyoutOnCoreClick =
             TryDismissPenOrEraserFlyoutOnBloomCoreClick;
@@ -333,8 +351,8 @@ public partial class MainWindow
         if (!string.Equals(_bloomStartupState, "bloom", StringComparison.OrdinalIgnoreCase))
             return;
 
-        // The stored state is already "bloom", so no config write is needed.
-        BottomToolbarHost.TryEnterBloomMode(saveConfig: false);
+        // The stored state is already "bloom"; BloomModeChanged writes the same value back.
+        BottomToolbarHost.TryEnterBloomMode();
     }
 
     /// <summary>与初始化时 BOB 跳过延迟 Loaded 槽首帧隐藏逻辑对齐；板内会话期间保持花瓣触发钮不可见，结束后再恢复。</summary>

@@ -230,7 +230,7 @@ namespace CalmeFen
             if (!anyOpen) return false;
 
             // A tap anywhere over the toolbar leaves the flyouts alone.
-            if (_toolbarInputHit.Resolve(positionInWindow) != ToolbarWindowHitContext.None) return false;
+            if (_toolbarInputHit.Resolve(positionInWindow) != ToolbarInputSurface.InkCanvas) return false;
             // Only taps on the main or board ink canvas dismiss here. Other surfaces go to the
             // outside-click handlers.
             if (!IsMainInkCanvasSource(originalSource) && !IsBoardInkCanvasSource(originalSource)) return false;
@@ -453,7 +453,7 @@ namespace CalmeFen
         /// </summary>
         private void PushStrokeToUndoWithCap(Stroke stroke)
         {
-            var target = MainInkCanvas;
+            InkCanvas target = MainInkCanvas;
             if (HidBackgroundInkCanvas != null && HidBackgroundInkCanvas.Strokes.Contains(stroke))
                 target = HidBackgroundInkCanvas;
             if (target == null) return;
@@ -665,10 +665,10 @@ namespace CalmeFen
                     ReplaceCanvasSnapshot(cvs.UndoSnapshot, cvs.Kind);
                     break;
                 case PageImagesSnapshotUndoStep pims:
-                    ApplyPageImagesUndoStep(pims, isUndo: true);
+                    ApplyPageImagesUndoStep(pims, useUndoSnapshot: true);
                     break;
                 case PageTextsSnapshotUndoStep pts:
-                    ApplyPageTextsUndoStep(pts, isUndo: true);
+                    ApplyPageTextsUndoStep(pts, useUndoSnapshot: true);
                     break;
                 case StrokesBringToFrontUndoStep sbf:
                     ApplyStrokesBringToFrontStep(sbf, isUndo: true);
@@ -692,10 +692,10 @@ namespace CalmeFen
                     ReplaceCanvasSnapshot(cvs.RedoSnapshot, cvs.Kind);
                     break;
                 case PageImagesSnapshotUndoStep pims:
-                    ApplyPageImagesUndoStep(pims, isUndo: false);
+                    ApplyPageImagesUndoStep(pims, useUndoSnapshot: false);
                     break;
                 case PageTextsSnapshotUndoStep pts:
-                    ApplyPageTextsUndoStep(pts, isUndo: false);
+                    ApplyPageTextsUndoStep(pts, useUndoSnapshot: false);
                     break;
                 case StrokesBringToFrontUndoStep sbf:
                     ApplyStrokesBringToFrontStep(sbf, isUndo: false);

@@ -282,7 +282,7 @@ namespace CalmeFen
                     {
                         _hidContacts.Add(contactId);
                         if (!meetingSink)
-                            TryHidePagePreviewPanelForMainScreenInput();
+                            TryHidePagePreviewPanelForMainScreenInput(null);
                         // Single-point writing keeps only the newest contact and abandons the
                         // others.
                         if (IsHidSinglePointWriting() && _hidContacts.Count > 1)
@@ -403,7 +403,7 @@ namespace CalmeFen
                                 if (meetingSink)
                                     HidLiftedStrokePoints.Note(HidWetHardwareId(deviceIndex, contactId), XsWetInkStylusPlugIn.ExternalPhase.Move, mainPos.X, mainPos.Y, pt.Pressure);
                                 adapter.ProcessDryInkSample(deviceIndex, contactId,
-                                    mainPos.X, mainPos.Y, false);
+                                    mainPos.X, mainPos.Y, false, null);
                             }
                             else
                             {
@@ -740,8 +740,7 @@ namespace CalmeFen
 
                 case HidShortcutAction.AiAnswer:
                     if (!(_isInDesktopMode && WindowState == WindowState.Minimized))
-                        RunAiAnswerSnippingFlow(errorNoPictureWhenAnyTextMissing: false, requireDoubaoInstalled: true,
-                            requireDownloadedModel: false, panDoubaoToForeground: true);
+                        RunAiAnswerSnippingFlow();
                     break;
 
                 case HidShortcutAction.AiWake:
@@ -793,6 +792,11 @@ namespace CalmeFen
             else
                 HidZoomToDeviceRegion(deviceIndex);
         }
+
+        /// <summary>Canvas size the main ink was last scaled to; below 1 until the first baseline.</summary>
+        private double _mainInkStrokeScaleLastCanvasW;
+        private double _mainInkStrokeScaleLastCanvasH;
+        private bool _touchStylusHideCursorHookRegistered;
 
         /// <summary>
         /// Scales ink by the ratio of the new canvas size to the old one. For example, a width
@@ -851,7 +855,7 @@ namespace CalmeFen
             PersistMainPageToStore();
             PersistHidBackgroundToStore();
             QueueDisplayedThumbnailRefresh();
-            QueueRemainingThumbnailFill();
+            QueueRemainingThumbnailFill(preferIndex: -1);
             _mainInkStrokeScaleLastCanvasW = w;
             _mainInkStrokeScaleLastCanvasH = h;
         }
