@@ -97,7 +97,7 @@ public class BoardDocumentTests : IDisposable
     public void ACorruptSnapshotLoadsAsNothing()
     {
         ClassroomSessionSnapshotStore.Save(new ClassroomSessionSnapshotStore.SnapshotDto { Document = SampleDocument() });
-        var path = Path.Combine(_dir, AppLocalDataPaths.RootFolderName, "classroom-session.json");
+        var path = AppLocalDataPaths.Combine("classroom-session.json");
         Assert.True(File.Exists(path));
         File.WriteAllText(path, "{\"Document\": {\"Pages\": [{\"Strokes\": 7");
 

@@ -3,30 +3,24 @@ using CalmeFen.Ink;
 
 namespace CalmeFen.Tests.Meeting;
 
-/// <summary>Points the program's local data folder (LocalApplicationData) at a temporary folder on Linux.</summary>
-internal static class MeetingDataHome
+/// <summary>The stores live under LocalApplicationData, pointed at a temporary folder for these tests.</summary>
+[Collection("LocalAppDataCollection")]
+public class MeetingStoreTests : IDisposable
 {
-    private static readonly Lazy<string> Home = new(() =>
+    private readonly string _dir = Directory.CreateTempSubdirectory("calmefen-meeting-").FullName;
+    private readonly string? _xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+
+    public MeetingStoreTests() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir);
+
+    public void Dispose()
     {
-        if (OperatingSystem.IsLinux())
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME",
-                Path.Combine(Path.GetTempPath(), "calmefen-meeting-" + Guid.NewGuid().ToString("N")));
-        return AppLocalDataPaths.GetRootDirectory();
-    });
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _xdg);
+        Directory.Delete(_dir, true);
+    }
 
-    public static string Ensure() => Home.Value;
-}
-
-[CollectionDefinition("MeetingData")]
-public class MeetingDataCollection { }
-
-[Collection("MeetingData")]
-public class MeetingStoreTests
-{
     [Fact]
     public void SessionSnapshotIsSavedReadBackAndDeleted()
     {
-        var home = MeetingDataHome.Ensure();
         var stroke = new StrokeDto
         {
             ColorArgb = 0xFF102030,
@@ -42,7 +36,7 @@ public class MeetingStoreTests
                 new() { Strokes = new List<StrokeDto> { stroke }, ProjectionWidthDip = 1280, ProjectionHeightDip = 720 },
             },
         });
-        Assert.True(File.Exists(Path.Combine(home, "meeting-session.json")));
+        Assert.True(File.Exists(AppLocalDataPaths.Combine("meeting-session.json")));
 
         var back = MeetingSessionSnapshotStore.TryLoad();
         Assert.NotNull(back);
@@ -70,10 +64,8 @@ public class MeetingStoreTests
     [Fact]
     public void DamagedSessionSnapshotReadsAsNone()
     {
-        var home = MeetingDataHome.Ensure();
-        File.WriteAllText(Path.Combine(home, "meeting-session.json"), "{\"Pages\":[{\"Strokes\":[");
+        File.WriteAllText(AppLocalDataPaths.Combine("meeting-session.json"), "{\"Pages\":[{\"Strokes\":[");
         Assert.Null(MeetingSessionSnapshotStore.TryLoad());
         Assert.False(MeetingSessionSnapshotStore.HasInk());
-        MeetingSessionSnapshotStore.Delete();
     }
 }
