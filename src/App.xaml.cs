@@ -1,5 +1,4 @@
 using CalmeFen;
-using CalmeFen.Audio;
 using System.Windows;
 using System.Windows.Ink;
 

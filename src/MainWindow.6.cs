@@ -1,7 +1,5 @@
 using CalmeFen.BoardInBoard;
 using ProjectionOverlaySlideDirection = CalmeFen.BoardInBoard.ProjectionOverlaySlideDirection;
-using CalmeFen.BoardInBoard.Import;
-using CalmeFen.UI.Tokens;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Net.Http;
@@ -22,26 +20,16 @@ using WindowSize = System.Drawing.Size;
 using Color = System.Windows.Media.Color;
 using Cursors = System.Windows.Input.Cursors;
 using MessageBox = System.Windows.MessageBox;
-using CalmeFen.Board;
-using CalmeFen.Board.BoardCanvas;
 using CalmeFen.Curtain;
-using CalmeFen.Docs;
-using CalmeFen.Docs.Importing;
 using CalmeFen.Ink;
 using CalmeFen.Ruler;
 using CalmeFen.Timing;
-using CalmeFen.UI;
-using CalmeFen.UI.Assets;
 using Forms = System.Windows.Forms;
-using WorkerW_Wallpaper;
 using WorkerWWallpaperDrawingSurfaceKind = WorkerW_Wallpaper.DrawingSurfaceKind;
 using System.Windows.Media.Animation;
-using CalmeFen.UI.Icons;
 using MediaImage = System.Windows.Controls.Image;
 using Path = System.IO.Path;
 using Rectangle = System.Windows.Shapes.Rectangle;
-using CalmeFen.Hid;
-using CalmeFen.Logging;
 
 namespace CalmeFen;
 

@@ -3,8 +3,6 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using CalmeFen.BoardInBoard;
-using CalmeFen.CanvasManager;
-using CalmeFen.Input;
 using CalmeFen.PageImages;
 using CalmeFen.Pages;
 using CalmeFen.PageTexts;
