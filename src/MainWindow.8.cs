@@ -260,6 +260,53 @@ namespace CalmeFen
 
         private enum MenuSidePickerKind { None, Ai, BoardDualPen }
 
+        /// <summary>
+        /// The clean exit (menu, tray, update): asks to save a board with content, finishes a
+        /// running screen recording, closes the helper windows, then closes the main window, which
+        /// ends the app. Cancel or a cancelled save keeps the app running.
+        /// </summary>
+        internal async Task RequestExitAsync()
+        {
+            if (_isExiting)
+                return;
+            try
+            {
+                if (IsMeetingSessionActive())
+                {
+                    ExitFromMeetingWithoutSavePrompt();
+                    return;
+                }
+                if (DocumentHasAnyStrokeContent())
+                {
+                    var choice = ShowUnsavedPrompt(
+                        Localizer.GetString("app.name"),
+                        Localizer.GetString("dialog.unsaved_prompt"));
+                    if (choice == UnsavedPromptResult.Cancel)
+                        return;
+                    if (choice == UnsavedPromptResult.Save && !await SaveCurrentDocumentAsync())
+                        return;
+                }
+                if (IsScreenRecordingSessionActive())
+                    await StopAndFinalizeRecordingForExitAsync();
+                CloseAuxiliaryWindows();
+                _isExiting = true;
+                Close();
+            }
+            catch (Exception ex)
+            {
+                CrashLogger.LogException("UI: RequestExitAsync", ex);
+            }
+        }
+
+        /// <summary>Save / don't save / cancel, with the AI answer window set aside while it shows.</summary>
+        private UnsavedPromptResult ShowUnsavedPrompt(string title, string message) =>
+            ShowAppPromptSaveDontSaveCancelCooperatingWithAiAnswer(title, message) switch
+            {
+                Prompt.PromptSaveResult.Save => UnsavedPromptResult.Save,
+                Prompt.PromptSaveResult.DontSave => UnsavedPromptResult.DontSave,
+                _ => UnsavedPromptResult.Cancel,
+            };
+
         private enum UnsavedPromptResult
         {
             Cancel,

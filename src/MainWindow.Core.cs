@@ -124,6 +124,20 @@ namespace CalmeFen
         private readonly Dictionary<Guid, ProtractorControl> _protractorControls = new();
         private ShapeKind _selectedShapeKind = ShapeKind.Rectangle;
 
+        // Start, settings and exit (shell).
+        /// <summary>The settings file chosen at load; saves go to the same file.</summary>
+        private static string? _configPathResolved;
+        private readonly bool _startWithDesktopMode;
+        private bool _runAtStartup;
+        private bool _startInMeeting;
+        /// <summary>The meeting flag as the settings file had it; the board itself always starts as a board.</summary>
+        private bool _startInMeetingFromFile;
+        private string? _cloudShareBaseUrl;
+        private FloatingIconWindow? _floatingIconWindow;
+        private TrayIcon? _trayIcon;
+        /// <summary>Set once the window is closing for good; repeated exit requests return early.</summary>
+        private bool _isExiting;
+
         public MainWindow(bool startWithDesktopMode = false)
         {
             _startWithDesktopMode = startWithDesktopMode;
