@@ -11,7 +11,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using DalnoTix.Cast;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
@@ -85,13 +84,5 @@ public partial class AiAnswerToolWindow : Window
                 if (match.Groups["heading"].Success || match.Groups["ruler"].Success || match.Groups["quote"].Success) return "";
                 return match.Value;
             });
-        }
-
-        private async void OnLoadedFirstNavigate(object sender, RoutedEventArgs e)
-        {
-            // Unsubscribing first makes the first navigation run only once, even if Loaded fires
-            // again.
-            Loaded -= OnLoadedFirstNavigate;
-            await EnsureWebViewInitializedAsync(false);
         }
 }

@@ -1,6 +1,4 @@
 using Microsoft.Web.WebView2.Core;
-using CalmeFen.Board;
-using CalmeFen.Meet;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -427,12 +425,12 @@ public partial class AiAnswerToolWindow : Window
         {
             // The unconfirmed warning is shown only for a board reply still on the same draft.
             if (!meetingExplain && IsCurrentDraft())
-                ShowPasteStatus(Localizer.GetString("ai_answer.chatgpt_send_unconfirmed"), warning: true);
+                ShowPasteStatus(Localizer.GetString("ai_answer.chatgpt_send_unconfirmed"), true);
             return false;
         }
         // This is reached after a timeout or an unexpected answer.
         if (IsCurrentDraft() && !meetingExplain)
-            ShowPasteStatus(Localizer.GetString("ai_answer.chatgpt_send_not_ready"), warning: true);
+            ShowPasteStatus(Localizer.GetString("ai_answer.chatgpt_send_not_ready"), true);
         return false;
     }
 

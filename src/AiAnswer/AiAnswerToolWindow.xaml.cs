@@ -13,8 +13,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using CalmeFen.Platform;
-using CalmeFen.Toast;
 
 namespace CalmeFen.AiAnswer;
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
@@ -65,5 +66,31 @@ internal static class SnippingScreenCapture
             if (excluded)
                 SetWindowDisplayAffinity(hwnd, WdaNone);
         }
+    }
+
+    /// <summary>
+    /// Greys out everything outside the lasso in a capture taken at pixel (sx, sy); the lasso points
+    /// are in the overlay's coordinates. Paints the given bitmap and returns it, or null without
+    /// a polygon.
+    /// </summary>
+    public static DrawingBitmap? MaskOutsidePolygon(DrawingBitmap bmp, IReadOnlyList<Point> lasso, Window overlay, int sx, int sy)
+    {
+        if (lasso.Count < 3)
+            return null;
+        var polygon = new System.Drawing.PointF[lasso.Count];
+        for (int i = 0; i < lasso.Count; i++)
+        {
+            Point p = overlay.PointToScreen(lasso[i]);
+            polygon[i] = new System.Drawing.PointF((float)(p.X - sx), (float)(p.Y - sy));
+        }
+
+        using var path = new System.Drawing.Drawing2D.GraphicsPath();
+        path.AddPolygon(polygon);
+        using var outside = new System.Drawing.Region(new System.Drawing.Rectangle(0, 0, bmp.Width, bmp.Height));
+        outside.Exclude(path);
+        using var g = System.Drawing.Graphics.FromImage(bmp);
+        using var grey = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(255, 128, 128, 128));
+        g.FillRegion(grey, outside);
+        return bmp;
     }
 }
