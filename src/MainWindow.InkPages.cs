@@ -329,7 +329,7 @@ public partial class MainWindow
 
     private void PersistAllDisplayedPagesToStore()
     {
-        CommitInlinePageTextEdit(updatePreview: true);
+        CommitInlinePageTextEdit(accept: true);
         PersistMainPageToStore();
         PersistHidBackgroundToStore();
     }

@@ -710,7 +710,7 @@ namespace CalmeFen.Selection
     {
         // Commits any inline edit and resets every gesture and selection field, so callers always
         // start from an empty, idle selection.
-        _chrome.CommitInlinePageTextEdit(discardEmpty: true);
+        _chrome.CommitInlinePageTextEdit(accept: true);
         _fingerFlyoutTransientSelectSession = false;
         _fingerFlyoutTransientSelectStylusId = null;
         _chrome.ExitShapeToolMode();
@@ -965,7 +965,7 @@ namespace CalmeFen.Selection
             return;
         }
 
-        _chrome.CommitInlinePageTextEdit(discardEmpty: true);
+        _chrome.CommitInlinePageTextEdit(accept: true);
         _fingerFlyoutTransientSelectSession = false;
         _fingerFlyoutTransientSelectStylusId = null;
         _selectToolActive = false;
@@ -2604,7 +2604,7 @@ namespace CalmeFen.Selection
         // and starts a new lasso from this point.
         if (_chrome.IsInlinePageTextEditActive)
         {
-            _chrome.CommitInlinePageTextEdit(discardEmpty: true);
+            _chrome.CommitInlinePageTextEdit(accept: true);
         }
 
         _selectedStrokes.Clear();
@@ -4495,8 +4495,8 @@ namespace CalmeFen.Selection
         }
 
         Shapes.ShapeStrokeMetadata.RetagClonedShapeGroups(originals, newStrokes, _chrome.InkCanvas.Strokes);
-        List<Stroke> after = _chrome.CloneAllStrokesSnapshot();
-        _chrome.OnStrokesUndoCommitted(before2, after);
+        List<Stroke> after2 = _chrome.CloneAllStrokesSnapshot();
+        _chrome.OnStrokesUndoCommitted(before2, after2);
 
         _selectedStrokes.Clear();
         _selectedStrokes.AddRange(newStrokes);
