@@ -55,11 +55,15 @@ public class SettingsAndLanguageTests
         var keys = JsonSerializer.Deserialize<Dictionary<string, string>>(
             typeof(Localizer).Assembly.GetManifestResourceStream(
                 typeof(Localizer).Assembly.GetManifestResourceNames().Single(n => n.EndsWith("Strings.zh.json")))!)!.Keys;
+        // A translation whose {n} differs from the source text would make string.Format throw.
+        static string Holes(string s) => string.Join(",", System.Text.RegularExpressions.Regex.Matches(s, @"\{\d+\}").Select(m => m.Value).Order());
+        var holes = keys.ToDictionary(k => k, k => Holes(Localizer.GetString(k)));
         foreach (var code in Localizer.SupportedLanguages)
         {
             Localizer.Load(code);
             Assert.Equal(code, Localizer.CurrentLanguage);
             Assert.All(keys, k => Assert.NotEqual(k, Localizer.GetString(k)));
+            Assert.All(keys, k => Assert.Equal(holes[k], Holes(Localizer.GetString(k))));
         }
         Localizer.Load("zh");
     }
