@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.Win32;
 using CalmeFen.BoardInBoard;
-using CalmeFen.CanvasManager;
 using CalmeFen.Ink;
 using CalmeFen.Timing;
 using CalmeFen.Undo;
@@ -13,6 +12,12 @@ using CalmeFen.Undo;
 namespace CalmeFen;
 public partial class MainWindow
 {
+    /// <summary>Scale of the eraser flyout when it opens from the expanded bloom toolbar.</summary>
+    private const double BloomEraserClearFlyoutScale = 0.85;
+
+    private bool _eraserToolActive;
+    private bool _eraserClearPopupCompact;
+
     private void ApplyEraserClearPopupVisualScale()
     {
         if (EraserClearPopupChromeBorder is null)

@@ -11,8 +11,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Point = System.Windows.Point;
 using CalmeFen.Ink;
-using CalmeFen.Localization;
-using CalmeFen.Windows;
 using CalmeFen.PageImages;
 using CalmeFen.Pages;
 using CalmeFen.PageTexts;
@@ -23,6 +21,25 @@ namespace CalmeFen;
 
 public partial class MainWindow
 {
+    /// <summary>Most pages a board holds; adding, opening and HID page saving stop there.</summary>
+    internal const int MaxInkPages = 50;
+
+    /// <summary>Pen, eraser, selection and shape input on the main canvas and on the HID page canvas.</summary>
+    private InkCanvasStrokeAdapter? _inkAdapter;
+    private InkCanvasStrokeAdapter? _inkAdapterHidPage;
+    /// <summary>Wet-ink preview of the main canvas.</summary>
+    private XsWetInkStylusPlugIn? _mainWetInkPlugIn;
+
+    /// <summary>The board document the pages came from or were last saved to; null for a new board.</summary>
+    private string? _currentFilePath;
+
+    /// <summary>The flight of a HID region saved to a new page, while it runs.</summary>
+    private PageCollectFlyer? _hidSaveCollect;
+    private DispatcherTimer? _hidCollectPreviewHideTimer;
+    private bool _hidCollectPreviewHideCancelled;
+    private bool _hidCollectRevealPreview;
+    private bool _restoreHidZoomOnReturnToPage0;
+
     /// <summary>
     /// Change detector for the side thumbnail, not a unique id. Values are folded as sig * 31 + x,
     /// so collisions are possible. Images count only by number, backgrounds by byte length and

@@ -8,9 +8,7 @@ using System.Windows.Ink;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using CalmeFen.Mdao;
 using CalmeFen.Prompt;
-using CalmeFen.RemoteLayer;
 using CalmeFen.RemoteLayer.Models;
 using CalmeFen.BoardInBoard;
 using CalmeFen.Ink;
@@ -23,6 +21,21 @@ namespace CalmeFen;
 
 public partial class MainWindow
 {
+    /// <summary>Size of a page thumbnail in the bottom page bar, in DIP.</summary>
+    private const double PageThumbCardW = 160;
+    private const double PageThumbCardH = 90;
+
+    /// <summary>The board's background grid.</summary>
+    private BoardGridType _boardGridType;
+    /// <summary>Keeps the page number still while imported courseware pages arrive.</summary>
+    private bool _freezePageNumberDuringCoursewareImport;
+    private bool _pageThumbDisplayedQueued;
+    private bool _pageThumbWalkQueued;
+    private int _pageThumbWalkCursor;
+    /// <summary>Signature of page 0 when it was set aside as the HID writing page.</summary>
+    private bool _hidWritingPageReserved;
+    private int _hidWritingPageSig;
+
     /// <summary>
     /// Maps a canvas-local rectangle to screen coordinates, then divides by the DPI scale to get
     /// device-independent units. For example, at 150% scale a screen point at 300 becomes 200.

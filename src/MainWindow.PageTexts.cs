@@ -15,6 +15,13 @@ namespace CalmeFen;
 
 public partial class MainWindow
 {
+    /// <summary>Font size of a new text box, and the smallest one after scaling.</summary>
+    internal const double PageTextDefaultFontSize = 28;
+    internal const double PageTextMinFontSize = 8;
+    /// <summary>Smallest text box, in DIP.</summary>
+    internal const double PageTextMinWidthPx = 40;
+    internal const double PageTextMinHeightPx = 24;
+
     /// <summary>
     /// Press-and-hold and flicks are turned off so touch input edits text instead of raising
     /// right-click or flick gestures.

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CalmeFen.Export;
 using CalmeFen.Ink;
 using CalmeFen.Pages;
 using System.Windows;
@@ -11,6 +10,9 @@ namespace CalmeFen
 {
     public partial class MainWindow
     {
+        /// <summary>The page preview column beside the board.</summary>
+        private PagePreviewCoordinator? _pagePreview;
+
         private void SetupInkPages()
         {
             ResetAllPageStoresToSingleEmptyPage();

@@ -10,6 +10,22 @@ namespace CalmeFen
 {
     public partial class MainWindow
     {
+        // Slide-to-clear: the thumb dragged along the eraser flyout's track.
+        private bool _slideEraserDigitizerHandlersWired;
+        private bool _slideEraserDragging;
+        private StylusDevice? _slideEraserDraggingStylusDevice;
+        private TouchDevice? _slideEraserDraggingTouchDevice;
+        private double _slideEraserLastPointerX;
+
+        // The pen flyout dragged by its header.
+        private bool _penFlyoutDragHandlersWired;
+        private bool _penFlyoutDragging;
+        private Point _penFlyoutDragPointerInOverlay;
+        private double _penFlyoutDragStartLeft;
+        private double _penFlyoutDragStartTop;
+        private StylusDevice? _penFlyoutDragStylusDevice;
+        private TouchDevice? _penFlyoutDragTouchDevice;
+
         /// <summary>
         /// Wires the slide handlers once per window; the flag stops a repeat call from attaching a
         /// second copy of each handler. handledEventsToo makes them run even when the thumb or its

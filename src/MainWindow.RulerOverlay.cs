@@ -12,6 +12,21 @@ namespace CalmeFen
 {
     public partial class MainWindow
     {
+        /// <summary>Draws the compass arc as ink through the main canvas's adapter.</summary>
+        private CompassArcInkSink? _compassArcInkSink;
+
+        // The ruler picker flyout dragged by its header.
+        private bool _rulerPickerFlyoutDragHandlersWired;
+        private bool _rulerPickerFlyoutDragging;
+        private bool _rulerPickerFlyoutHasUserPosition;
+        private double _rulerPickerFlyoutUserLeft;
+        private double _rulerPickerFlyoutUserTop;
+        private Point _rulerPickerFlyoutDragPointerInOverlay;
+        private double _rulerPickerFlyoutDragStartLeft;
+        private double _rulerPickerFlyoutDragStartTop;
+        private StylusDevice? _rulerPickerFlyoutDragStylusDevice;
+        private TouchDevice? _rulerPickerFlyoutDragTouchDevice;
+
         private void PlaceProtractorOnCanvas()
         {
             if (MainInkCanvas is null || RulerOverlayCanvas is null)

@@ -16,6 +16,12 @@ namespace CalmeFen;
 
 public partial class MainWindow
 {
+    // Window-level pointer-up handlers that end a ruler manipulation released off the ruler.
+    private bool _rulerManipCleanupHandlersWired;
+    private StylusEventHandler? _rulerManipCleanupStylusUpHandler;
+    private MouseButtonEventHandler? _rulerManipCleanupMouseUpHandler;
+    private EventHandler<TouchEventArgs>? _rulerManipCleanupTouchUpHandler;
+
     /// <summary>
     /// Returns null, not an empty list, when the index is out of range or the page holds no text.
     /// Callers must treat null as "nothing to save". Doubles are narrowed to float, and the weight

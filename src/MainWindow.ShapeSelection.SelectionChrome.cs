@@ -10,6 +10,9 @@ namespace CalmeFen
 {
     public partial class MainWindow
     {
+        /// <summary>Selection of strokes, images and texts on the main canvas.</summary>
+        private SelectionController? _selection;
+
         /// <summary>
         /// Every member below forwards through ?., so until this runs they do nothing and
         /// IsSelectToolActive reads false. The controller is built once here with a SelectionChrome

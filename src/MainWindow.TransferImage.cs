@@ -6,14 +6,11 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using CalmeFen.BoardInBoard;
-using CalmeFen.CanvasManager;
 using CalmeFen.Ink;
-using CalmeFen.Input;
 using CalmeFen.PageImages;
 using CalmeFen.PageTexts;
 using CalmeFen.Pages;
 using CalmeFen.Share;
-using CalmeFen.Slides;
 using CalmeFen.Timing;
 using Windows.UI;
 using System.Windows.Automation;
@@ -26,6 +23,10 @@ namespace CalmeFen;
 
 public partial class MainWindow
 {
+    /// <summary>Grid step of successive pictures placed from uploads.</summary>
+    private const double UploadCascadeStepX = 220;
+    private const double UploadCascadeStepY = 160;
+
     /// <summary>
     /// Spreads successive uploads over a grid of at least 3×3 across the bounds. Once every slot is
     /// used, each new wave offsets by 28: x cycles through 4 steps and y grows every 4 waves.

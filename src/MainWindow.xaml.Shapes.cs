@@ -18,6 +18,31 @@ namespace CalmeFen
 {
     public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector
     {
+        /// <summary>Least distance between the centres of uploaded pictures placed on the board.</summary>
+        private const double UploadMinCenterSeparationPx = 96;
+
+        private bool _shapeToolActive;
+        private bool _shapeDragging;
+        private Point _shapeDragStartInk;
+        private Point _shapeDragCurrentInk;
+        private System.Windows.Shapes.Path? _shapePreviewPath;
+
+        // The shape picker flyout dragged by its header.
+        private bool _shapePickerFlyoutDragging;
+        private bool _shapePickerFlyoutHasUserPosition;
+        private double _shapePickerFlyoutUserLeft;
+        private double _shapePickerFlyoutUserTop;
+        private Point _shapePickerFlyoutDragPointerInOverlay;
+        private double _shapePickerFlyoutDragStartLeft;
+        private double _shapePickerFlyoutDragStartTop;
+        private StylusDevice? _shapePickerFlyoutDragStylusDevice;
+        private TouchDevice? _shapePickerFlyoutDragTouchDevice;
+
+        /// <summary>Phone upload of pictures to the board (QR code), and the count placed so far.</summary>
+        private CalmeFen.Share.ImageUploadSession? _imageUploadSession;
+        private bool _uploadQrCloseWired;
+        private int _uploadPlacementSerial;
+
         // ---------- 形状菜单 / 弹出板 ----------
 
         /// <summary>拖拽手把按下：记录指针在 PenFlyoutOverlay 中的位置与板的画布坐标。</summary>

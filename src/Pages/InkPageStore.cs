@@ -15,6 +15,9 @@ internal sealed class InkPageStore
     private readonly List<List<Stroke>> _strokes = new();
     private readonly List<byte[]?> _backgrounds = new();
 
+    /// <summary>A new board starts on one empty page, as the window's image and text stores do.</summary>
+    public InkPageStore() => AddEmptyPage();
+
     public int Count => _strokes.Count;
 
     public int CurrentIndex { get; set; }
