@@ -15,6 +15,13 @@ namespace CalmeFen
 {
     public partial class MainWindow
     {
+        private AiAnswerToolWindow? _aiAnswerToolWindow;
+        private AiAnswerSnippingFlow? _aiSnippingFlow;
+        /// <summary>The AI snipping overlay while it is open.</summary>
+        private SnippingOverlayWindow? _activeAiSnippingOverlay;
+        /// <summary>The open overlay (AI, desktop or meeting snipping) that HID contacts are fed to.</summary>
+        private ISnippingOverlayHidTarget? _activeSnippingHidTarget;
+
         /// <summary>
         /// Creates the AI answer window at most once; while an instance is alive, later calls
         /// return at once.

@@ -7,6 +7,8 @@ namespace CalmeFen
 {
     public partial class MainWindow
     {
+        private CurtainHost? _curtainHost;
+
         private bool IsCurtainOpen => _curtainHost?.IsOpen ?? false;
 
         private void SetupCurtainReveal()

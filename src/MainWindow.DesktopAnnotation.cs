@@ -13,6 +13,15 @@ namespace CalmeFen;
 
 public partial class MainWindow
 {
+   /// <summary>Desktop annotation mode: the board is hidden and the floating window annotates the desktop.</summary>
+   private bool _isInDesktopMode;
+   private bool _enteringDesktopModeTransition;
+   /// <summary>Set while the floating window finishes leaving desktop mode before the board shows again.</summary>
+   private bool _restoreFromDesktopPending;
+   /// <summary>The AI answer window was shown when desktop mode began, so it comes back with the board.</summary>
+   private bool _restoreAiAnswerAfterDesktop;
+   private DesktopSnipSession? _desktopSnipSession;
+
    /// <summary>
    /// Returns early while exiting or while a deferred restore is still waiting on the floating
    /// window, so repeated requests (for example a tray click during the leave transition) finish
@@ -135,6 +144,25 @@ public partial class MainWindow
    }
    private void OnFloatingScreenSnipRequested() => StartDesktopSnippingFlow();
 
+   /// <summary>Closes every window but this one at exit; the AI answer window is let close for good.</summary>
+   private void CloseAuxiliaryWindows()
+   {
+      _aiAnswerToolWindow?.CloseForAppExit();
+      foreach (Window w in Application.Current.Windows.Cast<Window>().ToList())
+      {
+         if (ReferenceEquals(w, this))
+            continue;
+         try
+         {
+            w.Close();
+         }
+         catch (Exception ex)
+         {
+            CrashLogger.LogException("UI: CloseAuxiliaryWindows", ex);
+         }
+      }
+   }
+
    private void MainWindow_Closed(object? sender, EventArgs e)
    {
       // Uninstalls the hit resolver only if it is still this window's, so another installed
@@ -249,57 +277,6 @@ public partial class MainWindow
    private void SetupDesktopSnipSession()
    {
       _desktopSnipSession = new DesktopSnipSession(new DesktopSnipChrome(this));
-   }
-
-   private sealed class DesktopSnipChrome : IDesktopSnipChrome
-   {
-      private readonly MainWindow _owner;
-
-      public DesktopSnipChrome(MainWindow owner) => _owner = owner;
-
-      public bool IsInDesktopMode => _owner._isInDesktopMode;
-
-      public void RestoreFromDesktopMode() => _owner.RestoreFromDesktopMode();
-
-      /// <summary>
-      /// Returns whether the snip started in desktop mode. Auxiliary windows are closed only when
-      /// starting from the board, and the flag asks for them to be reopened when the main window
-      /// regains focus.
-      /// </summary>
-      public bool PrepareForOverlayActivation()
-      {
-         bool fromDesktop = _owner._isInDesktopMode;
-         _owner._lastFocusLostOccurredInDesktopMode = fromDesktop;
-         _owner._restoreSecondaryAuxWindowsOnMainFocus = !fromDesktop;
-         if (!fromDesktop)
-            _owner.CloseAuxiliaryWindowsForSnip();
-         return fromDesktop;
-      }
-
-      public DesktopSnippingProgressWindow CreateProgressWindow() => new(_owner);
-
-      public DesktopSnippingOverlayWindow CreateOverlayWindow(
-         System.Windows.Media.Imaging.BitmapSource background, int left, int top, int width, int height,
-         bool extendedDesktopScrollCapture) =>
-         new(_owner, background, left, top, width, height, extendedDesktopScrollCapture);
-
-      public void PrepareSnipReturnToMain(DesktopSnippingOverlayWindow snip) => _owner.PrepareDesktopSnipReturnToMain(snip);
-
-      public void ReleaseDigitizerState() => _owner.ReleaseDesktopSnipDigitizerState();
-
-      public void RestoreMainWindowAfterCancel(bool animateInDesktopMode) =>
-         _owner.RestoreMainWindowAfterDesktopSnipCancel(animateInDesktopMode);
-
-      public void ShowCaptureFailedPrompt() => _owner.ShowDesktopSnipCaptureFailedPrompt();
-
-      public bool TryResolveTargetPageIndex(int activePageIndex, out int targetPage) =>
-         _owner.TryResolveDesktopSnipTargetPageIndex(activePageIndex, out targetPage);
-
-      public void FinishAfterBackgroundSave(int targetPage, int screenLeft, int screenTop, int screenW, int screenH,
-         System.Windows.Media.Imaging.BitmapSource bmpSource) =>
-         _owner.FinishDesktopSnipSaveAfterRestore(targetPage, screenLeft, screenTop, screenW, screenH, bmpSource);
-
-      public void AddRecentAttachment(string fileName) => _owner.AddRecentAttachment(fileName);
    }
 
    private void StartDesktopSnippingFlow() => _desktopSnipSession?.StartFromUser();

@@ -8,6 +8,10 @@ namespace CalmeFen
 {
     public partial class MainWindow
     {
+        /// <summary>While set and until the time, the board stays below the Doubao app's window.</summary>
+        private bool _yieldBoardZBelowDoubaoActive;
+        private DateTimeOffset _yieldBoardZBelowDoubaoUntil;
+
         private int _ownedModalDepth;
 
         private bool IsOwnedModalShowing => _ownedModalDepth > 0;

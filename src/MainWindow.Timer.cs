@@ -6,6 +6,8 @@ namespace CalmeFen;
 
 public partial class MainWindow
 {
+    private TimerFlyoutCoordinator _timerCoordinator;
+
     private bool IsTimerFlyoutOpen => IsToolbarFlyoutRootOpen(TimerPopupRootBorder);
 
     private void SetupTimerFlyoutCoordinator()
