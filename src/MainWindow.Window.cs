@@ -97,5 +97,24 @@ namespace CalmeFen
 
             ClassroomSetWindowLong32(hwnd, index, value);
         }
+
+        private const int ClassroomGwlExStyle = -20;
+        private const int ClassroomWsExToolWindow = 0x80;
+        private const int ClassroomWsExAppWindow = 0x40000;
+
+        [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "GetWindowLongW")]
+        private static extern int ClassroomGetWindowLong32(IntPtr hwnd, int index);
+
+        [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "GetWindowLongPtrW")]
+        private static extern IntPtr ClassroomGetWindowLongPtr64(IntPtr hwnd, int index);
+
+        [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "SetWindowLongW")]
+        private static extern int ClassroomSetWindowLong32(IntPtr hwnd, int index, int value);
+
+        [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "SetWindowLongPtrW")]
+        private static extern IntPtr ClassroomSetWindowLongPtr64(IntPtr hwnd, int index, IntPtr value);
+
+        [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "SetWindowPos")]
+        private static extern bool ClassroomSetWindowPos(IntPtr hwnd, IntPtr insertAfter, int x, int y, int cx, int cy, uint flags);
     }
 }
