@@ -714,6 +714,9 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>When the touch keyboard was last asked for, to drop repeats.</summary>
+    private long _lastTouchKeyboardShowTick;
+
     private void TryShowInlineEditTouchKeyboard()
     {
         var box = _inlineEditBox;
