@@ -1,5 +1,4 @@
 using CalmeFen.BoardInBoard;
-using ProjectionOverlaySlideDirection = CalmeFen.BoardInBoard.ProjectionOverlaySlideDirection;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Net.Http;
@@ -25,7 +24,6 @@ using CalmeFen.Ink;
 using CalmeFen.Ruler;
 using CalmeFen.Timing;
 using Forms = System.Windows.Forms;
-using WorkerWWallpaperDrawingSurfaceKind = WorkerW_Wallpaper.DrawingSurfaceKind;
 using System.Windows.Media.Animation;
 using MediaImage = System.Windows.Controls.Image;
 using Path = System.IO.Path;
