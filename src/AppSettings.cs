@@ -20,12 +20,18 @@ public static class AppSettings
 
     public static string? UpdateFeedUrl { get; set; } = Environment.GetEnvironmentVariable(UpdateFeedVariable);
 
-    /// <summary>Switches the settings home to the folder named by <see cref="HomeVariable"/>, when it is set.</summary>
+    /// <summary>
+    /// Uses the folder named by <see cref="HomeVariable"/> as the settings home while it is set,
+    /// and the normal home when it is not.
+    /// </summary>
     public static void ApplyIsolatedDebugHomeIfRequested()
     {
         var home = Environment.GetEnvironmentVariable(HomeVariable);
         if (string.IsNullOrWhiteSpace(home))
+        {
+            IsolatedHome = null;
             return;
+        }
         IsolatedHome = Path.GetFullPath(home.Trim());
         Directory.CreateDirectory(IsolatedHome);
     }

@@ -4,8 +4,16 @@ using UpdateFeed;
 namespace CalmeFen.Tests.Shell;
 
 [Collection("Shell")]
-public class AppUpdateServiceTests
+public class AppUpdateServiceTests : IDisposable
 {
+    readonly ShellHome _home = new();
+
+    public void Dispose()
+    {
+        AppSettings.UpdateFeedUrl = null;
+        _home.Dispose();
+    }
+
     static async Task<AppUpdatePhase> DownloadAsync()
     {
         var done = new TaskCompletionSource<AppUpdatePhase>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -23,9 +31,9 @@ public class AppUpdateServiceTests
         finally { AppUpdateService.Changed -= OnChanged; }
     }
 
-    static (FeedServer server, string installer) StartFeed(string version)
+    (FeedServer server, string installer) StartFeed(string version)
     {
-        var folder = Path.Combine(ShellHome.Ensure(), "feed-" + Guid.NewGuid().ToString("N"));
+        var folder = Path.Combine(_home.Dir, "feed");
         Directory.CreateDirectory(folder);
         var installer = Path.Combine(folder, "CalmeFenSetup.exe");
         File.WriteAllBytes(installer, Enumerable.Range(0, 300_000).Select(i => (byte)(i * 7)).ToArray());
@@ -51,7 +59,7 @@ public class AppUpdateServiceTests
 
             Assert.Equal(AppUpdatePhase.ReadyToInstall, await DownloadAsync());
             Assert.Equal(1, installReady);
-            Assert.True(File.Exists(Path.Combine(ShellHome.Ensure(), "updates", "CalmeFenSetup.exe")));
+            Assert.True(File.Exists(Path.Combine(_home.Dir, "updates", "CalmeFenSetup.exe")));
         }
         finally { AppUpdateService.InstallReady -= OnReady; }
     }
@@ -79,7 +87,7 @@ public class AppUpdateServiceTests
         File.WriteAllBytes(installer, bytes);
 
         Assert.Equal(AppUpdatePhase.DownloadFailed, await DownloadAsync());
-        Assert.False(File.Exists(Path.Combine(ShellHome.Ensure(), "updates", "CalmeFenSetup.exe")));
+        Assert.False(File.Exists(Path.Combine(_home.Dir, "updates", "CalmeFenSetup.exe")));
         Assert.False(AppUpdateService.TryLaunchDownloaded());
     }
 }

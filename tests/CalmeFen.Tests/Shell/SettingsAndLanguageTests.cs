@@ -9,7 +9,8 @@ public class SettingsAndLanguageTests
     [Fact]
     public void OlderSettingsFileIsMigratedSavedAndReadBack()
     {
-        var home = ShellHome.Ensure();
+        using var shellHome = new ShellHome();
+        var home = shellHome.Dir;
         var path = AppConfigPaths.ResolveSavePath();
         Assert.StartsWith(home, path);
         File.WriteAllText(path, """{ "Language": "en", "MainPenColor": "#102030", "LaserColor": "#FF0000FF", "EraserRadius": 40 }""");
@@ -71,7 +72,8 @@ public class SettingsAndLanguageTests
     [Fact]
     public void CrashLoggerWritesEnvironmentHeaderThenEntry()
     {
-        var dir = Path.Combine(ShellHome.Ensure(), "log-" + Guid.NewGuid().ToString("N"));
+        using var shellHome = new ShellHome();
+        var dir = Path.Combine(shellHome.Dir, "log");
         CrashLogger.SetLogDirectory(dir);
         CrashLogger.PrepareRuntimeContextForErrorLog(dir, startWithDesktopMode: true);
         try { throw new InvalidOperationException("boom", new IOException("disk")); }
