@@ -142,6 +142,7 @@ namespace CalmeFen
         {
             _startWithDesktopMode = startWithDesktopMode;
             InitializeComponent();
+            BuildLayout();
             SetupToolbarInputHitResolver();
             SetupCanvasDrop();
 
