@@ -1839,7 +1839,7 @@ public partial class MeetingDeviceConfigWindow : Window
         // work to drain before it touches the boards.
         var listRefresh = StopListRefreshForProvisionAsync();
         if (!IsAlive) return;
-        var dlg = new MeetingWifiProvisionWindow(_deviceManager, single: false, joinEnumeration: listRefresh)
+        var dlg = new MeetingWifiProvisionWindow(_deviceManager, settingsChrome: false, releaseBle: listRefresh)
         {
             Owner = this
         };

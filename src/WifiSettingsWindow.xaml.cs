@@ -88,7 +88,7 @@ namespace CalmeFen
                 // The lookup runs off the UI thread. It resumes on the UI thread because
                 // _discovered and the panel are touched afterwards. The window may have closed
                 // during the await, hence the IsLoaded check.
-                var endpoints = await Task.Run(() => _deviceManager.ListUsbWifiEndpoints(requestIfMissing: true))
+                var endpoints = await Task.Run(() => _deviceManager.ListUsbWifiEndpoints(queryMissing: true))
                     .ConfigureAwait(true);
                 if (!IsLoaded || endpoints.Count == 0)
                 {
@@ -200,7 +200,7 @@ namespace CalmeFen
 
             // ShowDialog blocks until the provisioning window closes. The owner may have closed
             // meanwhile, so IsLoaded is checked before browsing.
-            var provision = new MeetingWifiProvisionWindow(_deviceManager, connectAfterDone: true)
+            var provision = new MeetingWifiProvisionWindow(_deviceManager, settingsChrome: true)
             {
                 Owner = this,
             };
@@ -231,14 +231,14 @@ namespace CalmeFen
             try
             {
                 var endpoints = await _deviceManager.BrowseWifiBoardsAsync(
-                    discoverTimeout: TimeSpan.FromSeconds(5)).ConfigureAwait(true);
+                    duration: TimeSpan.FromSeconds(5)).ConfigureAwait(true);
                 // Network discovery replaces the list outright. USB endpoints are merged in
                 // afterwards, and a USB failure does not discard the network results.
                 _discovered = endpoints.ToList();
 
                 try
                 {
-                    var usbEps = await Task.Run(() => _deviceManager.ListUsbWifiEndpoints(requestIfMissing: true))
+                    var usbEps = await Task.Run(() => _deviceManager.ListUsbWifiEndpoints(queryMissing: true))
                         .ConfigureAwait(true);
                     foreach (var ep in usbEps)
                     {
