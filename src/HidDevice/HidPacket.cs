@@ -1,4 +1,4 @@
-namespace CalmeFen.HidDevice;
+namespace CalmeFen.Ink;
 
-/// <summary>One pen sample as the board reported it: canvas position and raw pressure.</summary>
+/// <summary>One HID pen sample as the board reported it: canvas position and raw device pressure.</summary>
 public readonly record struct HidPacket(double X, double Y, int Pressure);
