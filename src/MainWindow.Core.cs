@@ -65,7 +65,7 @@ namespace CalmeFen
         private readonly ConcurrentDictionary<int, byte> _hidIgnoredMeetingContacts = new();
         private readonly FingerPageSwipe _meetingFingerPageSwipe = new();
         private readonly Dictionary<int, Point> _hidEraserLastSampleByContact = new();
-        private readonly Dictionary<int, (int Cls, long AdmitTicks)> _hidContactActivity = new();
+        private readonly Dictionary<int, (int DeviceIndex, long LastTick)> _hidContactActivity = new();
         private readonly Dictionary<int, HidHullRectangleFit.Track> _hidHullRectTrack = new();
         /// <summary>
         /// -1 means no device.

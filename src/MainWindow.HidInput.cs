@@ -65,10 +65,10 @@ namespace CalmeFen
                 wetId,
                 phase,
                 new StylusPoint(x, y),
-                isTouch: true,
-                disposition: -1,
-                consumeToInk: true,
-                meetingPenDipState: phase == XsWetInkStylusPlugIn.ExternalPhase.Down && IsMeetingHidSinkActive()
+                bypassHostToolMode: true,
+                tabletDeviceId: -1,
+                trustFirmwareObjectIds: true,
+                speedPressure: phase == XsWetInkStylusPlugIn.ExternalPhase.Down && IsMeetingHidSinkActive()
                     ? new SpeedPressureStroke()
                     : null);
             if (!enqueued)
@@ -138,11 +138,11 @@ namespace CalmeFen
                     // stroke's last point. An empty stroke with no live tip is not ended through
                     // the adapter.
                     if (endAdapter.TryGetDryInkLiveTip(deviceSource, contactId, out var liveX, out var liveY))
-                        endAdapter.ProcessDryInkSample(deviceSource, contactId, liveX, liveY, isUp: true);
+                        endAdapter.ProcessDryInkSample(deviceSource, contactId, liveX, liveY, contactEnded: true, strokeOnDown: null);
                     else if (stroke.StylusPoints.Count > 0)
                     {
                         var last = stroke.StylusPoints[^1];
-                        endAdapter.ProcessDryInkSample(deviceSource, contactId, last.X, last.Y, isUp: true);
+                        endAdapter.ProcessDryInkSample(deviceSource, contactId, last.X, last.Y, contactEnded: true, strokeOnDown: null);
                     }
                 }
             }
@@ -236,7 +236,7 @@ namespace CalmeFen
                                 pressure);
                         }
 
-                        adapter.ProcessDryInkSample(deviceIndex, contactId, endX, endY, isUp: true);
+                        adapter.ProcessDryInkSample(deviceIndex, contactId, endX, endY, contactEnded: true, strokeOnDown: null);
                     }
                     else if (!IsHidOverlaySinkActive())
                     {
@@ -291,7 +291,7 @@ namespace CalmeFen
                     // schedules a fresh debounce rather than being lost.
                     Interlocked.Exchange(ref _hidLayoutRefreshScheduled, 0);
                     RefreshHidLayoutFromDevices();
-                    ApplyRotateObjectEraserSettingToInkAdapters(showToast: true);
+                    ApplyRotateObjectEraserSettingToInkAdapters(pushObjectShapeEnToHidDevices: true);
                 });
             }
             catch
@@ -617,12 +617,12 @@ namespace CalmeFen
 
         private void RefreshHidLayoutFromDevices()
         {
-            RefreshHidLayoutFromDevices(forceReapply: true);
+            RefreshHidLayoutFromDevices(respectOpenSettingsDialog: true);
         }
 
         internal void RefreshHidLayoutFromDevicesForce()
         {
-            RefreshHidLayoutFromDevices(forceReapply: false);
+            RefreshHidLayoutFromDevices(respectOpenSettingsDialog: false);
         }
 
         /// <summary>

@@ -15,6 +15,48 @@ namespace CalmeFen;
 
 public partial class MainWindow
 {
+   // HID board state, shared by the HidInput, HidPen, HidTouch and PenDevices files.
+
+   /// <summary>A wired contact silent this long (ms) gets a synthetic up.</summary>
+   private const int HidContactSyntheticUpTimeoutMs = 400;
+   /// <summary>Wi-Fi frames arrive in bursts, so its contacts get longer.</summary>
+   private const int HidWifiContactSyntheticUpTimeoutMs = 1200;
+   /// <summary>Contact diameters in 0.1 mm: a fine pen is at most 4 mm, a knuckle or finger at most 12 mm.</summary>
+   private const int MeetingHidFinePenDiameterRaw = 40;
+   private const int MeetingHidKnuckleFingerMaxDiameterRaw = 120;
+
+   /// <summary>Board settings: single-point writing, annotation from the board in desktop mode, layout 2 projected across.</summary>
+   private bool _subBoardSinglePoint;
+   private bool _subBoardAnnotationEnabled;
+   private bool _layout2CrossProject;
+
+   private bool _hasHidInterconnectLayout;
+   private int _hidActivePageIndex;
+   private bool _deferHidWritingPage;
+   private int _hidLayoutApplySeq;
+   private int _hidLayoutRefreshPass;
+   private int _hidLayoutRefreshScheduled;
+   /// <summary>Canvas size published for background-thread mapping (0 when none).</summary>
+   private double _hidMapCanvasW;
+   private double _hidMapCanvasH;
+   private bool _hidZoomActive;
+   private bool _restoreHidZoomOnReturnToPage0;
+
+   /// <summary>Set (1) while contacts must go through the UI thread instead of background wet ink.</summary>
+   private int _hidBlockBackgroundWetInk;
+   private int _hidUiDryStrokeCount;
+   private DispatcherTimer? _hidContactInactivityTimer;
+
+   private int _hidEraserContactsLive;
+   private bool _hidEraserSessionEligibleForPostGrace;
+   private long _hidPostLargeEraserGraceUntilTick;
+   private List<Stroke>? _hidEraserUndoBaseline;
+   private bool _hidEraserUndoHadEffect;
+   private HashSet<Stroke>? _hidSessionStartStrokeRefs;
+   private HidFittedRectSession? _hidFittedRectSession;
+   private bool _hidFittedFlushPending;
+   private MeetingHidReportedRectEraser? _meetingHidReportedRectEraser;
+
    /// <summary>
    /// Wi-Fi devices get their own silence timeout. An unknown index or any other path uses the
    /// wired timeout.
@@ -340,7 +382,7 @@ public partial class MainWindow
       else if (IsClassroomDesktopHidSinkActive())
          _floatingIconWindow!.ShowHidEraserPreview(info);
       else
-         UpdateEraserCursorVisual(info, show: true);
+         UpdateEraserCursorVisual(info, hidContour: true);
    }
 
    private void HideHidTouchEraserPreview()
