@@ -158,15 +158,15 @@ public partial class MainWindow
             stroke => PushStrokeToUndoWithCap(stroke),
             RemoveStrokesFromUndoRedoStacks,
             OnEraserUndoSessionCommittedHid,
-            reduceEraserRadiusTenPercentAfterHidContact: false,
-            onAfterHidStrokeSession: OnHidStrokeSessionCompletedForUndo,
-            onHidStrokeCurrentSegmentChanged: OnHidCurrentSegmentChanged);
+            subscribeCanvasStylusEvents: false,
+            onDryInkSessionCompleted: OnHidStrokeSessionCompletedForUndo,
+            onDryInkCurrentSegmentChanged: OnHidCurrentSegmentChanged);
         _inkAdapterHidPage.IsPenMode = true;
         _inkAdapterHidPage.SetEraserRadius(GetEffectiveMainEraserRadiusForCanvas());
         _inkAdapterHidPage.SetLargeTouchEraserThreshold(_mainScreenEraserSizeThreshold);
         _inkAdapterHidPage.BoardPhysicalSizeMmProvider = GetBoardPhysicalMmForInkContactMapping;
         _inkAdapterHidPage.SetConnectedTouchProductNames(CopyConnectedTouchProductNames());
-        ApplyRotateObjectEraserSettingToInkAdapters(force: true);
+        ApplyRotateObjectEraserSettingToInkAdapters(pushObjectShapeEnToHidDevices: true);
         // HID background ink changes must also refresh the thumbnail.
         HidBackgroundInkCanvas.Strokes.StrokesChanged += (_, _) => QueueDisplayedThumbnailRefresh();
     }
@@ -207,7 +207,7 @@ public partial class MainWindow
         EnsurePageStoreSlot(_inkPages.CurrentIndex);
         var list = new List<Stroke>();
         foreach (var s in MainInkCanvas.Strokes)
-            list.Add(CloneStrokeForPageStore(s, forMainInkCanvas: true));
+            list.Add(CloneStrokeForPageStore(s, fromMainCanvas: true));
         _inkPages.SetStrokes(_inkPages.CurrentIndex, list);
     }
 
@@ -260,7 +260,7 @@ public partial class MainWindow
         InsertPageThumbSlot(_inkPages.Count - 1);
     }
 
-    private void InsertInkPageWithStores(int index, List<Stroke> strokes, byte[]? background)
+    private void InsertInkPageWithStores(int index, List<Stroke> strokes, byte[]? background = null)
     {
         _inkPages.InsertPage(index, strokes, background);
         _pageImageStore.Insert(index, new List<PageImageItem>());
@@ -408,7 +408,7 @@ public partial class MainWindow
         UpdateHidDividerVisuals();
     }
 
-    private void ApplyOpenDocument(DocumentDto doc, string filePath)
+    private void ApplyOpenDocument(DocumentDto doc, string? filePath)
     {
         var hadHidLayout = _hasHidInterconnectLayout;
         var pageDtos = doc.Pages ?? new List<PageDto>();
@@ -452,8 +452,12 @@ public partial class MainWindow
         _inkPages.CurrentIndex = hadHidLayout && _inkPages.Count > 1 ? 1 : 0;
         _currentFilePath = filePath;
 
+        ApplySavedBoardInBoard(doc.BoardInBoard);
+
         void Finish()
         {
+            // Pages saved on a canvas of another size are rescaled to this one.
+            TryScalePageStoreToMatchSavedCanvasDimensions(pageDtos, reserveBlankPage ? 1 : 0);
             LoadPageIntoMainInkCanvas(_inkPages.CurrentIndex);
             LoadHidActivePageIntoBackgroundCanvas();
             RefreshPageThumbnails();
@@ -476,6 +480,143 @@ public partial class MainWindow
             Finish();
         else
             Dispatcher.BeginInvoke(Finish, DispatcherPriority.Loaded);
+    }
+
+    /// <summary>
+    /// The whole board as it is saved: each page's strokes, background, images and texts with the
+    /// canvas size they were made on, and the board-in-board pages.
+    /// </summary>
+    private DocumentDto BuildDocumentDto()
+    {
+        if (IsClassroomSessionCanvasUsable())
+            PersistAllDisplayedPagesToStore();
+        SyncPageBackgroundListCountToStore();
+        SyncPageImageStoreCountToStrokeStore();
+        SyncPageTextStoreCountToStrokeStore();
+        float? canvasW = MainInkCanvas is { ActualWidth: >= 1 } cw ? (float)cw.ActualWidth : null;
+        float? canvasH = MainInkCanvas is { ActualHeight: >= 1 } ch ? (float)ch.ActualHeight : null;
+        var pages = new List<PageDto>(_inkPages.Count);
+        for (var i = 0; i < _inkPages.Count; i++)
+        {
+            var background = _inkPages.BackgroundPngOn(i);
+            pages.Add(new PageDto
+            {
+                Strokes = XsboardStrokeSerializer.StrokesToDtos(_inkPages.StrokesOn(i)),
+                BackgroundImagePngBase64 = background is { Length: > 0 } ? Convert.ToBase64String(background) : null,
+                CanvasWidthDip = canvasW,
+                CanvasHeightDip = canvasH,
+                Images = BuildPageImageDtos(i),
+                Texts = BuildPageTextDtos(i)
+            });
+        }
+
+        return new DocumentDto { Pages = pages, BoardInBoard = BuildBoardInBoardDto() };
+    }
+
+    /// <summary>
+    /// Saves the board to its .xsboard file, asking for a file first when it has none. False when
+    /// the user cancels or the file can't be written.
+    /// </summary>
+    private async Task<bool> SaveCurrentDocumentAsync()
+    {
+        var path = _currentFilePath;
+        if (!BoardDocumentFormats.IsBoardDocumentPath(path))
+        {
+            var dlg = new Microsoft.Win32.SaveFileDialog
+            {
+                Title = Localizer.GetString("menu.save"),
+                Filter = Localizer.GetString("menu.save") + "|" + BoardDocumentFormats.SaveBoardFilterPattern,
+                DefaultExt = BoardDocumentFormats.PrimaryExtension,
+                AddExtension = true,
+                FileName = DateTime.Now.ToString("yyyyMMdd-HHmm") + BoardDocumentFormats.PrimaryExtension
+            };
+            if (dlg.ShowDialog(this) != true)
+                return false;
+            path = dlg.FileName;
+        }
+
+        var doc = BuildDocumentDto();
+        try
+        {
+            await Task.Run(() => XsboardStrokeSerializer.WriteDocument(path!, doc));
+        }
+        catch (Exception ex)
+        {
+            CrashLogger.LogException("SaveCurrentDocumentAsync", ex);
+            ShowAppPromptCooperatingWithAiAnswer(ex.Message, Localizer.GetString("app.name"), MessageBoxButton.OK, MessageBoxImage.Error);
+            return false;
+        }
+
+        _currentFilePath = path;
+        return true;
+    }
+
+    /// <summary>
+    /// Whether the main canvas shows the board's current page, so that its strokes may be written
+    /// back to the page store: the canvas exists and the window is not in desktop annotation mode,
+    /// where the canvas holds desktop ink.
+    /// </summary>
+    private bool IsClassroomSessionCanvasUsable() => MainInkCanvas != null && !_isInDesktopMode;
+
+    /// <summary>
+    /// Keeps the board for the next start (classroom-session.json), or removes an old snapshot when
+    /// the board is empty. Called when the classroom closes.
+    /// </summary>
+    internal void SaveClassroomSessionSnapshot()
+    {
+        if (!DocumentHasAnyStrokeContent())
+        {
+            ClassroomSessionSnapshotStore.Delete();
+            return;
+        }
+
+        ClassroomSessionSnapshotStore.Save(new ClassroomSessionSnapshotStore.SnapshotDto
+        {
+            CurrentIndex = _inkPages.CurrentIndex,
+            Document = BuildDocumentDto()
+        });
+    }
+
+    private bool _classroomSessionRestoreOffered;
+
+    private void MainWindow_Loaded_OfferClassroomSessionRestore(object sender, RoutedEventArgs e)
+    {
+        Loaded -= MainWindow_Loaded_OfferClassroomSessionRestore;
+        OfferClassroomSessionRestoreIfNeeded();
+    }
+
+    /// <summary>
+    /// Once a run, when the classroom board is shown: if the last session left a board, asks
+    /// whether to restore it. Yes opens it on the page it was left on; no discards it.
+    /// </summary>
+    private void OfferClassroomSessionRestoreIfNeeded()
+    {
+        if (_classroomSessionRestoreOffered || !IsClassroomSessionCanvasUsable())
+            return;
+        _classroomSessionRestoreOffered = true;
+
+        var snapshot = ClassroomSessionSnapshotStore.TryLoad();
+        if (!ClassroomSessionSnapshotStore.SnapshotHasContent(snapshot))
+        {
+            ClassroomSessionSnapshotStore.Delete();
+            return;
+        }
+
+        var answer = ShowAppPromptCooperatingWithAiAnswer(
+            Localizer.GetString("message.classroom_session_restore"),
+            Localizer.GetString("app.name"),
+            MessageBoxButton.YesNo,
+            MessageBoxImage.Question);
+        if (answer != MessageBoxResult.Yes)
+        {
+            ClassroomSessionSnapshotStore.Delete();
+            return;
+        }
+
+        ApplyOpenDocument(snapshot!.Document!, null);
+        var page = snapshot.CurrentIndex;
+        // Queued behind the document's own loading, which may wait for layout.
+        Dispatcher.BeginInvoke(() => SwitchToInkPage(Math.Clamp(page, 0, _inkPages.Count - 1)), DispatcherPriority.Loaded);
     }
 
     /// <summary>
@@ -736,8 +877,16 @@ public partial class MainWindow
         {
             // Only the flyer that is still current may clear the field; a cancelled older flyer
             // closing late leaves a newer batch alone.
-            if (ReferenceEquals(_hidSaveCollect, flyer))
-                _hidSaveCollect = null;
+            if (!ReferenceEquals(_hidSaveCollect, flyer))
+                return;
+            _hidSaveCollect = null;
+            // Landed: the thumbnail hidden for the landing shows again, and a preview opened only
+            // for the flight closes after a while.
+            var openedForFlight = _hidCollectRevealPreview;
+            _pagePreview?.RestoreCollectThumb();
+            RevealHidCollectPreview();
+            if (openedForFlight)
+                ScheduleHidCollectPreviewHide();
         };
         _hidSaveCollect = flyer;
         flyer.ShowOver(windowScreenDip, sourceScreenDip);
@@ -745,13 +894,13 @@ public partial class MainWindow
         // 等待縮圖列完成排版後再釘選目標縮圖
         int tries = 0;
         // At idle the thumbnail strip has had time to lay out. On failure one more idle attempt is
-        // queued; that attempt only updates the target and does not fade the thumbnail.
+        // queued, which sets the landing target again.
         Dispatcher.BeginInvoke(() =>
         {
             var f = _hidSaveCollect;
             if (f == null || MainInkCanvas == null || _pagePreview == null)
                 return;
-            if (!_pagePreview.TryGetCollectThumbScreenDip(landingIndex, out var target) || !f.UpdateTarget(target))
+            if (!_pagePreview.TryPrepareCollectLanding(landingIndex, out var target) || !f.UpdateTarget(target))
             {
                 if (++tries < 20)
                     Dispatcher.BeginInvoke(() =>
@@ -759,12 +908,11 @@ public partial class MainWindow
                         var retryF = _hidSaveCollect;
                         if (retryF == null || MainInkCanvas == null || _pagePreview == null)
                             return;
-                        if (_pagePreview.TryGetCollectThumbScreenDip(landingIndex, out var retryTarget))
+                        if (_pagePreview.TryPrepareCollectLanding(landingIndex, out var retryTarget))
                             retryF.UpdateTarget(retryTarget);
                     }, DispatcherPriority.ApplicationIdle);
                 return;
             }
-            _pagePreview.CollectPageThumbFadeOut(landingIndex);
         }, DispatcherPriority.ApplicationIdle);
     }
 

@@ -453,6 +453,46 @@ namespace CalmeFen
             }
         }
 
+        /// <summary>
+        /// The page's images as saved, each bitmap as PNG. Null, not an empty list, when the page
+        /// has none; images without a bitmap are left out.
+        /// </summary>
+        private List<PageImageDto>? BuildPageImageDtos(int pageIndex)
+        {
+            if (pageIndex < 0 || pageIndex >= _pageImageStore.Count || _pageImageStore[pageIndex].Count == 0)
+            {
+                return null;
+            }
+
+            var list = new List<PageImageDto>(_pageImageStore[pageIndex].Count);
+            foreach (var item in _pageImageStore[pageIndex])
+            {
+                if (item.Source == null)
+                {
+                    continue;
+                }
+
+                var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
+                encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(item.Source));
+                using var png = new MemoryStream();
+                encoder.Save(png);
+                list.Add(new PageImageDto
+                {
+                    Id = item.Id,
+                    PngBase64 = Convert.ToBase64String(png.ToArray()),
+                    CenterX = (float)item.CenterX,
+                    CenterY = (float)item.CenterY,
+                    Width = (float)item.Width,
+                    Height = (float)item.Height,
+                    AngleDegrees = (float)item.AngleDegrees,
+                    ZIndex = item.ZIndex,
+                    IsAboveInk = item.IsAboveInk
+                });
+            }
+
+            return list;
+        }
+
         private static PageImageItem? PageImageDtoToItem(PageImageDto? dto)
         {
             var source = DecodePageImageFromDto(dto);

@@ -624,31 +624,31 @@ public partial class MainWindow
             DrawPageImagesToDc(
                 dc,
                 pageIndex,
-                displayScale: 1,
-                originX: 0,
-                originY: 0,
+                scale: 1,
+                offsetX: 0,
+                offsetY: 0,
                 aboveInkFilter: false);
             DrawPageTextsToDc(
                 dc,
                 pageIndex,
-                displayScale: 1,
-                originX: 0,
-                originY: 0,
+                scale: 1,
+                offsetX: 0,
+                offsetY: 0,
                 aboveInkFilter: false);
             InkPenDrawingAttributes.DrawStrokesHighlighterThenPen(dc, strokes);
             DrawPageImagesToDc(
                 dc,
                 pageIndex,
-                displayScale: 1,
-                originX: 0,
-                originY: 0,
+                scale: 1,
+                offsetX: 0,
+                offsetY: 0,
                 aboveInkFilter: true);
             DrawPageTextsToDc(
                 dc,
                 pageIndex,
-                displayScale: 1,
-                originX: 0,
-                originY: 0,
+                scale: 1,
+                offsetX: 0,
+                offsetY: 0,
                 aboveInkFilter: true);
             dc.Pop();
         }

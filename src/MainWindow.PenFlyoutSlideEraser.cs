@@ -517,7 +517,7 @@ namespace CalmeFen
             _penFlyoutUserLeft = _penFlyoutDragStartLeft + dx;
             _penFlyoutUserTop = _penFlyoutDragStartTop + dy;
             _penFlyoutHasUserPosition = true;
-            ApplyPenFlyoutUserPositionClamped(moveIfExceedsBounds: true);
+            ApplyPenFlyoutUserPositionClamped(persistClamp: true);
         }
 
         private void EndPenFlyoutDragGesture()
