@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Windows.Input;
+using CalmeFen.HidDevice;
 
 namespace CalmeFen.Ink;
 
