@@ -1,4 +1,5 @@
 using System.Windows.Input;
+using CalmeFen.HidDevice;
 
 namespace CalmeFen.Ink;
 

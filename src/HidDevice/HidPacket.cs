@@ -1,4 +1,4 @@
-namespace CalmeFen.Ink;
+namespace CalmeFen.HidDevice;
 
 /// <summary>One HID pen sample as the board reported it: canvas position and raw device pressure.</summary>
 public readonly record struct HidPacket(double X, double Y, int Pressure);
