@@ -15,7 +15,8 @@ namespace CalmeFen.HidDevice;
 ///          FD A9 21 …  eraser hull: id, pressed, n, n × (x, y) u16 LE
 ///          FD A9 40 ev key   shortcut key (ev 1 press, 0 release)
 /// </code>
-/// rc 0 means success. Multi-byte numbers are little-endian; strings are UTF-8 with a length byte.
+/// rc 0 means success. Multi-byte numbers are little-endian. Texts in replies are UTF-8 after a
+/// length byte; texts in wireless commands fill bytes 4..63, zero-padded.
 /// </summary>
 public static class HidFdCommandProtocol
 {
@@ -49,9 +50,10 @@ public static class HidFdCommandProtocol
     public const byte WopSetAlias = 0x08;
     public const byte WopBleStackDisconnect = 0x09;
 
+    // Texts sent to the board fill bytes 4..63, zero-padded (so at most 60 bytes).
     public const int MaxSsidBytes = 32;
-    public const int MaxPasswordBytes = 56;
-    public const int MaxAliasBytes = 32;
+    public const int MaxPasswordBytes = 60;
+    public const int MaxAliasBytes = 48;
 
     public static byte[] NewCommand(byte op, byte sub)
     {
@@ -75,8 +77,7 @@ public static class HidFdCommandProtocol
         if (bytes.Length > maxBytes || (!allowEmpty && bytes.Length == 0))
             throw new ArgumentException($"Text must be {(allowEmpty ? 0 : 1)}..{maxBytes} UTF-8 bytes.", nameof(text));
         var cmd = Wireless(wop);
-        cmd[4] = (byte)bytes.Length;
-        bytes.CopyTo(cmd, 5);
+        bytes.CopyTo(cmd, 4);
         return cmd;
     }
 

@@ -153,7 +153,11 @@ public sealed class StandInBoard : IDisposable
         byte wop = cmd[3];
         r[3] = wop;
         var d = r.AsSpan(5);
-        string Text() => Encoding.UTF8.GetString(cmd, 5, Math.Min((int)cmd[4], Packet - 5));
+        string Text()
+        {
+            int end = Array.IndexOf(cmd, (byte)0, 4);
+            return Encoding.UTF8.GetString(cmd, 4, (end < 0 ? Packet : end) - 4);
+        }
         switch (wop)
         {
             case 0x00:
