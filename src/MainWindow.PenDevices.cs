@@ -40,7 +40,6 @@ public partial class MainWindow
    private double _hidMapCanvasW;
    private double _hidMapCanvasH;
    private bool _hidZoomActive;
-   private bool _restoreHidZoomOnReturnToPage0;
 
    /// <summary>Set (1) while contacts must go through the UI thread instead of background wet ink.</summary>
    private int _hidBlockBackgroundWetInk;
