@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.Json;
 using CalmeFen.Ink;
 
 namespace CalmeFen.Tests.Meeting;
@@ -67,5 +68,53 @@ public class MeetingStoreTests : IDisposable
         File.WriteAllText(AppLocalDataPaths.Combine("meeting-session.json"), "{\"Pages\":[{\"Strokes\":[");
         Assert.Null(MeetingSessionSnapshotStore.TryLoad());
         Assert.False(MeetingSessionSnapshotStore.HasInk());
+    }
+
+    [Fact]
+    public void SetupStoreNormalizesWhatItReadsAndWritesChangesBack()
+    {
+        var path = AppLocalDataPaths.Combine("meeting-setup.json");
+        File.WriteAllText(path, """
+            { "EdgeRailY": 1.7, "PagePreviewWidth": 600,
+              "WifiBoards": ["Jaltavel-A1", "jaltavel-a1", "USB", "Other"],
+              "WifiBoardAddresses": [
+                { "Name": "Jaltavel-A1", "Host": " 192.168.1.20 ", "Port": 0 },
+                { "Name": "Jaltavel-B2", "Host": "192.168.1.30", "Port": 27015 },
+                { "Name": "jaltavel-a1", "Host": "10.0.0.9", "Port": 1 } ] }
+            """);
+
+        Assert.Equal(1.0, MeetingSetupStore.LoadEdgeRailY());
+        Assert.Equal(MeetingSetupStore.PagePreviewWidthMax, MeetingSetupStore.LoadPagePreviewWidth());
+        Assert.Equal(new[] { "Jaltavel-A1" }, MeetingSetupStore.WifiBoardNames());
+        Assert.True(MeetingSetupStore.HasWifiBoard("JALTAVEL-a1"));
+        Assert.True(MeetingSetupStore.TryGetBoardAddress("jaltavel-A1", out var host, out var port));
+        Assert.Equal(("192.168.1.20", 27015), (host, port));
+        Assert.False(MeetingSetupStore.TryGetBoardAddress("Jaltavel-B2", out _, out _));
+
+        // An address is kept only for a remembered board, and never a loopback one.
+        MeetingSetupStore.RememberBoardAddress("Jaltavel-B2", "192.168.1.31", 9000);
+        Assert.False(MeetingSetupStore.HasWifiBoard("Jaltavel-B2"));
+        MeetingSetupStore.RememberBoard("Jaltavel-B2");
+        MeetingSetupStore.RememberBoardAddress("Jaltavel-B2", "192.168.1.31", 9000);
+        MeetingSetupStore.RememberBoardAddress("Jaltavel-A1", "127.0.0.1", 9000);
+        MeetingEdgeRailLayoutStore.SaveY(0.25);
+        Assert.Equal(0.25, MeetingEdgeRailLayoutStore.LoadY());
+
+        using (var doc = JsonDocument.Parse(File.ReadAllText(path)))
+        {
+            var root = doc.RootElement;
+            Assert.Equal(0.25, root.GetProperty("EdgeRailY").GetDouble());
+            Assert.Equal(480, root.GetProperty("PagePreviewWidth").GetDouble());
+            Assert.Equal(new[] { "Jaltavel-A1", "Jaltavel-B2" },
+                root.GetProperty("WifiBoards").EnumerateArray().Select(e => e.GetString()));
+            Assert.Equal(new[] { "Jaltavel-A1 192.168.1.20:27015", "Jaltavel-B2 192.168.1.31:9000" },
+                root.GetProperty("WifiBoardAddresses").EnumerateArray().Select(e =>
+                    $"{e.GetProperty("Name").GetString()} {e.GetProperty("Host").GetString()}:{e.GetProperty("Port").GetInt32()}"));
+        }
+
+        MeetingSetupStore.ForgetBoard("jaltavel-a1");
+        Assert.Equal(new[] { "Jaltavel-B2" }, MeetingSetupStore.WifiBoardNames());
+        Assert.False(MeetingSetupStore.TryGetBoardAddress("Jaltavel-A1", out _, out _));
+        Assert.DoesNotContain("Jaltavel-A1", File.ReadAllText(path));
     }
 }
