@@ -205,7 +205,7 @@ public partial class MeetingSettingsWindow : Window
             items.Add(new SettingsFlyoutPickerItem(
                 code,
                 Localizer.GetLanguageDisplayName(code),
-                isOk: true));
+                isEnabled: true));
         }
 
         LanguagePicker.SetItems(items);
@@ -349,7 +349,7 @@ public partial class MeetingSettingsWindow : Window
 
         // Lan requires its radio to be explicitly checked. Any other state, including neither
         // checked, yields Internet.
-        ResultShareMode = ShareModeLanRadio?.IsChecked == true ? ShareMode.Lan : ShareMode.Internet;
+        ResultShareMode = ShareModeLanRadio?.IsChecked == true ? ShareMode.Lan : ShareMode.Cloud;
         ResultRunAtStartup = RunAtStartupCheckBox?.IsChecked == true;
         ResultCloudBoardAnnotation = CloudBoardAnnotationCheckBox?.IsChecked == true;
 

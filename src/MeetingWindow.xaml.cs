@@ -146,7 +146,7 @@ namespace CalmeFen
         private double _postEditSliderThumbX;
 
         private ShareFlowCoordinator? _shareFlow;
-        private ShareMode _shareMode = ShareMode.Repeatable;
+        private ShareMode _shareMode = ShareMode.Cloud;
         private bool _meetingSaveInProgress;
         private DispatcherFrame? _shareQrFrame;
         private bool _shareQrCloseWired;
