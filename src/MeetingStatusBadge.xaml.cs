@@ -40,8 +40,8 @@ public partial class MeetingStatusBadge : UserControl
 
     internal System.Windows.Controls.Button PageTokenButtonControl => PageTokenButton;
 
-    internal void Apply(bool visible, string text, bool showWireless, bool isWifi, int? rssiDbm,
-        string? iconGlyph = null, string? pageToken = null)
+    internal void Apply(bool visible, string text, bool showSignalBars, bool isWifi, int? rssiDbm,
+        string? miniKind = null, string? trailingSpaceSmallText = null)
     {
         // A hidden badge returns early and keeps the icon, label and token from the last visible
         // update.
@@ -49,7 +49,7 @@ public partial class MeetingStatusBadge : UserControl
         if (!visible) return;
 
         if (IconText is not null)
-            IconText.Icon = string.IsNullOrEmpty(iconGlyph) ? "pen" : iconGlyph;
+            IconText.Icon = string.IsNullOrEmpty(miniKind) ? "pen" : miniKind;
 
         if (LabelText is not null)
         {
@@ -61,13 +61,13 @@ public partial class MeetingStatusBadge : UserControl
         {
             // The token button shows only for a non-empty token; when hidden its old text is left
             // in place.
-            bool showToken = !string.IsNullOrEmpty(pageToken);
+            bool showToken = !string.IsNullOrEmpty(trailingSpaceSmallText);
             PageTokenButton.Visibility = showToken ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
             if (showToken && PageTokenText is not null)
-                PageTokenText.Text = pageToken!;
+                PageTokenText.Text = trailingSpaceSmallText!;
         }
 
-        SetWirelessIconsVisible(showWireless, isWifi, rssiDbm);
+        SetWirelessIconsVisible(showSignalBars, isWifi, rssiDbm);
         // This must run after the token visibility is set, because SyncHitTesting reads
         // PageTokenButton.Visibility.
         SyncHitTesting();

@@ -14,8 +14,6 @@ using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Web.WebView2.Core;
 using CalmeFen.HidDevice;
 using CalmeFen.Ink;
-using CalmeFen.Network;
-using CalmeFen.Processor.Chat;
 using CalmeFen.Share;
 using WinForms = System.Windows.Forms;
 

@@ -6,7 +6,6 @@ using System.Windows.Ink;
 using System.Windows.Media;
 using CalmeFen.Ink;
 using CalmeFen.Share;
-using CalmeFen.Utils;
 
 namespace CalmeFen;
 

@@ -5,7 +5,6 @@ using System.Windows.Input;
 using System.Windows.Ink;
 using System.Windows.Media;
 using CalmeFen.Share;
-using CalmeFen.Utils;
 using MediaBrush = System.Windows.Media.Brush;
 
 namespace CalmeFen;

@@ -25,7 +25,7 @@ public class AiAnswerModelOptionsTests
 }
 
 /// <summary>The store lives under LocalApplicationData, pointed at a temporary folder for these tests.</summary>
-[Collection("LocalAppData")]
+[Collection("LocalAppDataCollection")]
 public class AiCustomModelStoreTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("calmefen-ai-").FullName;
