@@ -1,6 +1,7 @@
 // Stand-in for the cloud share service that CalmeFen reaches through ShareServiceConfig.BaseUrl
 // (the CloudShareBaseUrl setting). It serves only what the program calls: the live-sessions routes
-// and the /hubs/stroke SignalR hub of WanStrokeSignalHost, and POST /transcript of
+// and the /hubs/stroke SignalR hub of WanStrokeSignalHost, POST /share of ShareFlowCoordinator (the
+// uploaded PDF is kept in memory and served back at the URL it answers), and POST /transcript of
 // WebShareTranscriptClient, whose answer is computed from the request (no AI behind it).
 // It listens on 127.0.0.1 only. Run: dotnet run --project stubs/ShareServer -- [port]
 using System.Collections.Concurrent;
@@ -28,12 +29,16 @@ public static class ShareServerApp
         builder.WebHost.UseUrls("http://127.0.0.1:" + port);
         builder.Logging.ClearProviders();
         builder.Services.AddSingleton<LiveSessionStore>();
+        builder.Services.AddSingleton<ConcurrentDictionary<string, SharedFile>>();
         builder.Services.AddSignalR(o => o.MaximumReceiveMessageSize = 32 * 1024 * 1024);
         var app = builder.Build();
         app.UseWebSockets();
         MapLiveSessions(app);
         app.MapHub<StrokeHub>("/hubs/stroke");
         app.MapPost("/transcript", Transcribe).DisableAntiforgery();
+        app.MapPost("/share", UploadShare).DisableAntiforgery();
+        app.MapGet("/share/{id}/{name}", (string id, ConcurrentDictionary<string, SharedFile> files) =>
+            files.TryGetValue(id, out var f) ? Results.File(f.Bytes, f.ContentType, f.Name) : Results.NotFound());
         app.Start();
         return app;
     }
@@ -76,6 +81,25 @@ public static class ShareServerApp
         });
     }
 
+    /// <summary>Keeps the posted "file" and answers {"url"} where it can be downloaded.</summary>
+    private static async Task<IResult> UploadShare(HttpRequest req, ConcurrentDictionary<string, SharedFile> files)
+    {
+        if (!req.HasFormContentType)
+            return Results.Json(new { error = "multipart form expected" }, statusCode: 400);
+        var form = await req.ReadFormAsync();
+        var file = form.Files["file"];
+        if (file is null || file.Length == 0)
+            return Results.Json(new { error = "file is required" }, statusCode: 400);
+        using var ms = new MemoryStream();
+        await file.CopyToAsync(ms);
+        var name = Path.GetFileName(file.FileName);
+        if (name.Length == 0) name = "board.pdf";
+        var id = Guid.NewGuid().ToString("N")[..12];
+        files[id] = new SharedFile(name, file.ContentType ?? "application/octet-stream", ms.ToArray());
+        var url = $"{req.Scheme}://{req.Host}/share/{id}/{Uri.EscapeDataString(name)}";
+        return Results.Json(new { url });
+    }
+
     /// <summary>
     /// Answers with a plain description of the posted page image (its PNG size) and the prompt, in
     /// the {"text"} / {"error"} shape the client reads.
@@ -103,6 +127,8 @@ public static class ShareServerApp
         return Results.Json(new { text });
     }
 }
+
+public sealed record SharedFile(string Name, string ContentType, byte[] Bytes);
 
 /// <summary>One live share: its host secret, the viewer page the host wrote, and who is connected.</summary>
 public sealed class LiveSession(string id, string hostSecret)
