@@ -9,6 +9,12 @@ namespace CalmeFen
 {
     public partial class MainWindow
     {
+        private BoardInBoardPanel? _boardInBoardPanel;
+        /// <summary>Whether the panel's hit area is registered with the toolbar input surface.</summary>
+        private bool _boardInBoardHitRegistered;
+        /// <summary>Set when desktop mode hid an open panel, so leaving desktop mode reopens it.</summary>
+        private bool _restoreBoardInBoardAfterDesktop;
+
         private void MorePopupBoardInBoardButton_Click(object sender, RoutedEventArgs e)
         {
             SetMoreFlyoutOpen(false);

@@ -10,6 +10,11 @@ namespace CalmeFen;
 
 public partial class MainWindow
 {
+    private ShareFlowCoordinator _shareFlow;
+    private bool _shareQrCloseWired;
+    /// <summary>The nested frame that ShowClassroomShareQr runs while the share QR card shows.</summary>
+    private System.Windows.Threading.DispatcherFrame _shareQrFrame;
+
     /// <summary>
     /// A blank or whitespace-only setting falls back to a "UserFile" folder on the desktop. A set
     /// path is used trimmed.
