@@ -24,20 +24,20 @@ public class AiAnswerModelOptionsTests
     }
 }
 
-/// <summary>The store lives under LocalApplicationData, pointed at a temporary folder for these tests.</summary>
-[Collection("LocalAppData")]
+/// <summary>The store lives in the settings home, which the shell tests point at a temporary folder.</summary>
+[Collection("Shell")]
 public class AiCustomModelStoreTests : IDisposable
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("calmefen-ai-").FullName;
-    private readonly string? _oldXdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    private readonly string _file;
 
-    public AiCustomModelStoreTests() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir);
-
-    public void Dispose()
+    public AiCustomModelStoreTests()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _oldXdg);
-        Directory.Delete(_dir, recursive: true);
+        CalmeFen.Tests.Shell.ShellHome.Ensure();
+        _file = AppLocalDataPaths.Combine("ai-models.json");
+        File.Delete(_file);
     }
+
+    public void Dispose() => File.Delete(_file);
 
     [Fact]
     public void EntriesAreWrittenReadBackUpdatedAndRemoved()
@@ -65,8 +65,7 @@ public class AiCustomModelStoreTests : IDisposable
     [Fact]
     public void BadEntriesAndDamagedFilesAreRejected()
     {
-        string file = AppLocalDataPaths.Combine("ai-models.json");
-        File.WriteAllText(file, """
+        File.WriteAllText(_file, """
             {"items":[
               {"id":"doubao","name":"Shadow","url":"https://evil.example"},
               {"id":"a1","name":" ","url":"https://a.example"},
@@ -82,7 +81,7 @@ public class AiCustomModelStoreTests : IDisposable
         Assert.False(AiCustomModelStore.TryNormalizeUrl("javascript://alert(1)", out _));
         Assert.False(AiCustomModelStore.TryNormalizeUrl("https://", out _));
 
-        File.WriteAllText(file, "{ not json");
+        File.WriteAllText(_file, "{ not json");
         Assert.Empty(AiCustomModelStore.Load());
     }
 }
