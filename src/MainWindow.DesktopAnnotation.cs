@@ -7,6 +7,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using WpfPoint = System.Windows.Point;
 using CalmeFen.DesktopAnnotation;
+using CalmeFen.Undo;
 using CalmeFen.Prompt;
 
 namespace CalmeFen;
@@ -285,62 +286,26 @@ public partial class MainWindow
       int targetPage, int screenLeft, int screenTop, int screenW, int screenH,
       System.Windows.Media.Imaging.BitmapSource bmpSource)
    {
-      // Runs at Loaded priority after the restore. Encoding reads the bitmap on the UI thread, and
-      // only the finished PNG bytes go to the worker.
+      // Runs at Loaded priority after the restore.
       Dispatcher.BeginInvoke(() =>
       {
          try
          {
-            EnsurePageImageStoreSlot(targetPage);
-            EnsurePagePaintListsMatchCount();
-
-            int imgW = bmpSource.PixelWidth;
-            int imgH = bmpSource.PixelHeight;
-            double imgDipW = screenW;
-            double imgDipH = screenH;
+            // Stored at 1:1 with the captured screen size: the canvas rect starts at the origin
+            // and is screenW x screenH DIP. The page's other images stay; undo takes the snip out.
             var fsContentRect = new Rect(0, 0, screenW, screenH);
-
-            byte[] pngBytes;
-            var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
-            encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bmpSource));
-            using (var ms = new MemoryStream())
-            {
-               encoder.Save(ms);
-               pngBytes = ms.ToArray();
-            }
-
-            _ = Task.Run(() =>
-            {
-               try
-               {
-                  lock (_pageStoreLock)
-                  {
-                     // The page list may have shrunk since the slot was ensured. In that case the
-                     // snip is dropped rather than written out of range.
-                     if (targetPage >= _pageImageStore.Count)
-                        return;
-                     // Stored at 1:1 with the captured screen size: the canvas rect starts at the
-                     // origin and is screenW x screenH DIP, with StretchScale 1.
-                     _pageImageStore[targetPage] = new PageImageInfo
-                     {
-                        PngBytes = pngBytes,
-                        DisplayWidth = imgDipW,
-                        DisplayHeight = imgDipH,
-                        CanvasLeft = fsContentRect.Left,
-                        CanvasTop = fsContentRect.Top,
-                        CanvasWidth = fsContentRect.Width,
-                        CanvasHeight = fsContentRect.Height,
-                        IsDesktopSnip = true,
-                        DesktopLeft = screenLeft,
-                        DesktopTop = screenTop,
-                        DesktopWidth = screenW,
-                        DesktopHeight = screenH,
-                        StretchScale = 1.0
-                     };
-                  }
-               }
-               catch (Exception ex) { Debug.WriteLine($"[DesktopSnip] BG save failed: {ex.Message}"); }
-            });
+            bool shown = targetPage == _inkPages.CurrentIndex;
+            if (shown)
+               PersistAllDisplayedPagesToStore();
+            EnsurePageImageStoreSlot(targetPage);
+            var before = ClonePageImageList(_pageImageStore[targetPage]);
+            if (InsertSnipImageToPage(targetPage, bmpSource, fsContentRect) == null)
+               return;
+            _undoController.Push(new PageImagesSnapshotUndoStep(
+               targetPage, before, ClonePageImageList(_pageImageStore[targetPage])));
+            if (shown)
+               RebuildPageImageCanvas(targetPage);
+            RefreshPageThumbnails();
          }
          catch (Exception ex) { Debug.WriteLine($"[DesktopSnip] OnCapture failed: {ex.Message}"); }
       }, DispatcherPriority.Loaded);
