@@ -10,8 +10,8 @@ public partial class AiAnswerToolWindow
 {
     /// <summary>
     /// Keeps the page selection as it stood when the page lost focus (the user clicked into the
-    /// window's own bar), and defines the board helpers: the last reply's text (or that selection)
-    /// and its images. Safe to run more than once per document.
+    /// window's own bar), and defines the board helpers: that selection, the last reply's text (or
+    /// the selection) and its images. Safe to run more than once per document.
     /// </summary>
     private const string CaptureBlurSelectionScript = """
         (() => {
@@ -33,6 +33,7 @@ public partial class AiAnswerToolWindow
             const parts = [...text.matchAll(/\[\[start\]\]([\s\S]*?)\[\[end\]\]/g)].map(m => m[1].trim()).filter(Boolean);
             return parts.length ? parts.at(-1) : text;
           };
+          window.__xsBoardSelection = () => blurSelection || selectionText();
           window.__xsBoardPeekReply = preferMarks => {
             const picked = blurSelection || selectionText();
             if (picked) return { ok: true, text: picked, viaCopy: false };

@@ -152,12 +152,17 @@ public partial class AiAnswerToolWindow
     }
 
     /// <summary>
-    /// The latest reply, read the way its site allows: ChatGPT and Doubao through their helpers,
-    /// any other page through the board bridge (the selection, else the last reply).
+    /// The text selected in the page, else the latest reply, read the way its site allows: ChatGPT
+    /// and Doubao through their helpers, any other page through the board bridge.
     /// </summary>
     private async Task<(string? Text, IReadOnlyList<BitmapSource> Images, bool Generating)> ReadReplyForBoardAsync()
     {
         var none = Array.Empty<BitmapSource>();
+        // Text the user selected in the page wins, as the bar's hint says.
+        if (WebView.CoreWebView2 is not null
+            && JsonSerializer.Deserialize<string?>(await WebView.ExecuteScriptAsync("window.__xsBoardSelection?.() || ''").ConfigureAwait(true))
+                is { Length: > 0 } selection)
+            return (RepairMathLineBreaks(selection), none, false);
         if (IsChatGptBoardReply)
         {
             var reply = await TryReadChatGptReplyAsync().ConfigureAwait(true);
