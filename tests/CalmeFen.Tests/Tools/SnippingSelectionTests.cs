@@ -48,4 +48,24 @@ public class SnippingSelectionTests
         Assert.Equal(SnippingPhase.Dragging, controller.Phase);
         Assert.False(controller.IsPointInMovableSelection(new Point(10, 10)));
     }
+
+    [Fact]
+    public void HidTrackerKeepsDrivingUntilTheLastContactLifts()
+    {
+        var hid = new SnippingHidContactTracker();
+        Assert.True(hid.Add(7));
+        Assert.False(hid.Add(7));
+        hid.MarkDriving(7);
+        Assert.True(hid.Add(9));
+
+        // The driving contact lifts first: no driver, but the gesture still runs on contact 9.
+        Assert.True(hid.Remove(7));
+        Assert.Equal(int.MinValue, hid.DrivingId);
+        Assert.True(hid.IsDriving);
+        Assert.False(hid.Remove(7));
+
+        Assert.True(hid.Remove(9));
+        Assert.False(hid.IsDriving);
+        Assert.Equal(0, hid.Count);
+    }
 }
