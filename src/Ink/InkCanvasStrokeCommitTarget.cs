@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Windows.Controls;
 using System.Windows.Ink;
 using System.Windows.Input;
+using CalmeFen.HidDevice;
 
 namespace CalmeFen.Ink;
 
@@ -70,7 +71,7 @@ public sealed class InkCanvasStrokeCommitTarget : IInkStrokeCommitTarget
 
         try
         {
-            rebuilt = InkWaterWidth.RebuildSmoothed(inkPoints, preserveLift: true, width, lifted.Packets);
+            rebuilt = InkWaterWidth.RebuildSmoothed(inkPoints, applyTaper: true, width, lifted.Packets);
             // A rebuild with fewer than two points keeps the original points. rebuilt is null
             // whenever the original points are kept, including after an exception, and DumpFit
             // receives it in that state.
