@@ -24,7 +24,7 @@ public partial class FloatingIconWindow : Window
     /// <summary>The user picked another annotation pen width or colour.</summary>
     public event Action<float, Color>? AnnotationPenOptionsChanged;
 
-    readonly InkCanvas _canvas;
+    readonly XsInkCanvas _canvas;
     readonly Canvas _chromeLayer;
     readonly Canvas _previewLayer = new() { IsHitTestVisible = false };
     readonly System.Windows.Shapes.Ellipse _eraserCircle = new() { Visibility = Visibility.Collapsed };
@@ -54,7 +54,7 @@ public partial class FloatingIconWindow : Window
         Topmost = true;
         WindowStartupLocation = WindowStartupLocation.Manual;
 
-        _canvas = new InkCanvas { Background = null, IsHitTestVisible = false };
+        _canvas = new XsInkCanvas { Background = null, IsHitTestVisible = false };
         _canvas.SizeChanged += (_, _) => HidCanvasSizeChanged?.Invoke(this, EventArgs.Empty);
         _canvas.PreviewTouchDown += (_, e) =>
         {
