@@ -355,13 +355,13 @@ public partial class MainWindow : Window
         /// changes the shared list. It always returns a fresh list, and an empty one when there are
         /// no lines.
         /// </summary>
-        public List<(bool IsHorizontal, float Ink)> CopyHidDividerLines()
+        public List<(bool, float)> CopyHidDividerLines()
         {
             lock (_w._hidDeviceLayoutLock)
             {
                 return _w._hidDividerLines.Count > 0
-                    ? new List<(bool IsHorizontal, float Ink)>(_w._hidDividerLines)
-                    : new List<(bool IsHorizontal, float Ink)>();
+                    ? new List<(bool, float)>(_w._hidDividerLines)
+                    : new List<(bool, float)>();
             }
         }
 
