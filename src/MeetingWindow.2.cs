@@ -417,7 +417,7 @@ namespace CalmeFen
             var tabletType = stylus.TabletDevice?.Type;
             // Touch input also arrives here as stylus events, with TabletDeviceType.Touch. Those
             // are left to the touch handlers.
-            if (tabletType != TabletDeviceType.Stylus && tabletType != TabletDeviceType.Mouse)
+            if (tabletType != TabletDeviceType.Stylus)
                 return;
 
             // A second stylus contact during a drag only retakes capture.

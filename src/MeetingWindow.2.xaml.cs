@@ -238,7 +238,7 @@ public partial class MeetingWindow : Window
         }
 
         if (movedAny)
-            PersistCurrentMeetingPage(syncToCloud: true);
+            PersistCurrentMeetingPage(true);
     }
 
     private void OnSignaturePreviewMouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
@@ -295,7 +295,7 @@ public partial class MeetingWindow : Window
         // persisted here. A press that never passed the slop opens the delete menu whatever commit
         // is.
         if (commit && wasMoved)
-            PersistCurrentMeetingPage(syncToCloud: true);
+            PersistCurrentMeetingPage(true);
         else if (!wasMoved && !string.IsNullOrEmpty(clientId))
             ShowSignatureDeleteMenu(clientId);
 
@@ -465,7 +465,7 @@ public partial class MeetingWindow : Window
         }
 
         if (ReflowSignatureGroups(MeetingInkCanvas.Strokes))
-            PersistCurrentMeetingPage(syncToCloud: true);
+            PersistCurrentMeetingPage(true);
         _signatureRowNeedsReflow = false;
     }
 

@@ -34,8 +34,7 @@ public partial class MeetingWindow
             OnMeetingDryStrokeCollected,
             _ => { },
             OnMeetingEraserUndoSessionCommitted,
-            useHidUndoRedo: true,
-            onInkSessionCompleted: OnMeetingDryInkSessionCompleted);
+            onDryInkSessionCompleted: OnMeetingDryInkSessionCompleted);
         _inkAdapter.IsPenMode = true;
         _inkAdapter.ToolEraserMode = false;
         _inkAdapter.SelectToolMode = false;

@@ -53,10 +53,10 @@ public partial class MeetingWindow
                         if (request.Revoke)
                         {
                             // No layout refresh here because a reflow follows in both branches.
-                            EndSignatureMouseDrag(refreshLayout: false);
+                            EndSignatureMouseDrag(commit: false);
                             // Persisting first means the page search below also sees unsaved
                             // strokes on the live canvas.
-                            PersistCurrentMeetingPage(confirmTextBoxes: true);
+                            PersistCurrentMeetingPage(true);
 
                             // Capture the affected pages before the client's ink is removed.
                             var affectedPages = FindPagesWithSignatureClient(request.ClientId);
@@ -73,7 +73,7 @@ public partial class MeetingWindow
                         if (request.Strokes == null || request.Strokes.Count == 0)
                             return;
 
-                        EndSignatureMouseDrag(refreshLayout: false);
+                        EndSignatureMouseDrag(commit: false);
                         // The toast shows only for a client's first signature. A replacement
                         // returns false.
                         if (ApplySignatureInkToLivePage(request.ClientId, request.Strokes))
@@ -676,7 +676,7 @@ public partial class MeetingWindow
             }
 
             ReflowCenteredSignatures();
-            PersistCurrentMeetingPage(confirmTextBoxes: true);
+            PersistCurrentMeetingPage(true);
             UpdateSignatureStage();
         }
         else
@@ -704,7 +704,7 @@ public partial class MeetingWindow
 
         // Persisting first makes the stored copy of the current page match the canvas before the
         // removal.
-        PersistCurrentMeetingPage(confirmTextBoxes: true);
+        PersistCurrentMeetingPage(true);
 
         var removed = false;
         // At least page 0 is scanned, even when no pages are recorded.
@@ -735,7 +735,7 @@ public partial class MeetingWindow
 
         // Persisting again makes the stored page reflect the removal.
         if (removed)
-            PersistCurrentMeetingPage(confirmTextBoxes: true);
+            PersistCurrentMeetingPage(true);
         return removed;
     }
 

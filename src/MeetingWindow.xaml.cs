@@ -138,7 +138,10 @@ namespace CalmeFen
         {
             None,
             Track,
-            Thumb
+            Thumb,
+            Mouse,
+            Stylus,
+            Touch
         }
 
         private PostEditSliderPointerKind _postEditSliderPointer = PostEditSliderPointerKind.None;
