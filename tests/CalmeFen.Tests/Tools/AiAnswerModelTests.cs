@@ -28,16 +28,20 @@ public class AiAnswerModelOptionsTests
 [Collection("Shell")]
 public class AiCustomModelStoreTests : IDisposable
 {
+    private readonly CalmeFen.Tests.Shell.ShellHome _home = new();
     private readonly string _file;
 
     public AiCustomModelStoreTests()
     {
-        CalmeFen.Tests.Shell.ShellHome.Ensure();
         _file = AppLocalDataPaths.Combine("ai-models.json");
         File.Delete(_file);
     }
 
-    public void Dispose() => File.Delete(_file);
+    public void Dispose()
+    {
+        File.Delete(_file);
+        _home.Dispose();
+    }
 
     [Fact]
     public void EntriesAreWrittenReadBackUpdatedAndRemoved()
