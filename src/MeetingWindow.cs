@@ -620,7 +620,7 @@ public partial class MeetingWindow : Window
         for (var i = 0; i < take; i++)
         {
             var strokes = XsboardStrokeSerializer.PageDtoToStrokes(dto.Pages[i]);
-            _meetingPages.AddPage(strokes);
+            _meetingPages.AddPage(strokes, null);
         }
 
         if (_meetingPages.Count <= 0)

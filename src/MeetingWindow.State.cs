@@ -1,0 +1,431 @@
+using System;
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Ink;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using CalmeFen.HidDevice;
+using CalmeFen.HidBoardInk;
+using CalmeFen.Ink;
+using CalmeFen.Pages;
+using CalmeFen.Share;
+using CalmeFen.Undo;
+
+namespace CalmeFen;
+
+// The meeting window's state and the members that its other parts and the main window call.
+public partial class MeetingWindow
+{
+    /// <summary>Phone signatures are drawn in this colour, which is how their strokes are told apart.</summary>
+    private static readonly Color SignatureInkColor = Color.FromRgb(0x1F, 0x3A, 0x93);
+
+    /// <summary>The pen colours that a pen click cycles through, the first being the default.</summary>
+    private static readonly Color[] MeetingPenColors =
+    {
+        Colors.Black,
+        Color.FromRgb(0xE5, 0x39, 0x35),
+        Color.FromRgb(0x1E, 0x6F, 0xE5),
+    };
+
+    private readonly InkPageStore _meetingPages = new();
+    /// <summary>Each page's projection size (DIP), by page index; 0 × 0 when none was recorded.</summary>
+    private readonly List<Size> _pageProjection = new();
+    /// <summary>Where each phone's signature sits on the stage, by client id.</summary>
+    private readonly Dictionary<string, Rect> _signatureSlotsByClient = new(StringComparer.Ordinal);
+    private readonly UndoController _postEditUndo = new();
+    /// <summary>Live view packets waiting to be sent, oldest first.</summary>
+    private readonly Queue<string> _liveViewOutbox = new();
+    private (double w, double h) _liveViewLastGoodSize;
+    private bool _bottomChromeCollapsed;
+    private float _eraserRadius = 52f;
+    private int _mainScreenEraserSizeThreshold = 20;
+    private Color _meetingInkColor = MeetingPenColors[0];
+    /// <summary>The page the signature session collects on; -1 when none runs.</summary>
+    private int _signaturePageIndex = -1;
+    /// <summary>The sign row's bottom at the last band measure; NaN before the first.</summary>
+    private double _signatureBandBottomY = double.NaN;
+
+    /// <summary>Raised when the surface that board contacts map onto changes size.</summary>
+    internal event EventHandler? HidCanvasSizeChanged;
+
+    public MeetingWindow()
+    {
+        InitializeComponent();
+        Loaded += OnMeetingWindowLoaded;
+        Closed += OnMeetingWindowClosed;
+    }
+
+    private void OnMeetingWindowLoaded(object sender, RoutedEventArgs e)
+    {
+        Loaded -= OnMeetingWindowLoaded;
+        EnsureInk();
+        WireMeetingStatusBadge();
+        WirePostEditBar();
+        WireSignatureMouseDrag();
+        WirePagePreviewDismiss();
+        WireMoreMenu();
+        ApplyLanguage();
+        RefreshMeetingPageLabels();
+    }
+
+    private void OnMeetingWindowClosed(object? sender, EventArgs e)
+    {
+        _meetingWindowClosed = true;
+        StopSignatureHost();
+        CloseDesktopOverlayWindow();
+        UnwireMeetingStatusBadge();
+        TeardownInk();
+    }
+
+    /// <summary>Wires the chrome bar and the edge rail (the "more" menu) to the meeting's actions.</summary>
+    private void WireMoreMenu()
+    {
+        if (_moreMenuWired)
+            return;
+        _moreMenuWired = true;
+
+        if (ChromeBar != null)
+        {
+            BottomToolbarControl.WireButton(ChromeBar.ThumbButtonControl, (_, _) => ShowMeetingPagePreview());
+            BottomToolbarControl.WireButton(ChromeBar.DesktopButtonControl, (_, _) => ToggleMeetingDesktopOverlay());
+            BottomToolbarControl.WireButton(ChromeBar.PostEditButtonControl, (_, _) => TogglePostMeetingEdit());
+            BottomToolbarControl.WireButton(ChromeBar.LiveViewButtonControl, (_, _) => ToggleLiveView());
+            BottomToolbarControl.WireButton(ChromeBar.MoreButtonControl, (_, _) =>
+            {
+                if (EdgeRail == null)
+                    return;
+                if (EdgeRail.IsExpanded)
+                    EdgeRail.Collapse();
+                else
+                    EdgeRail.Visibility = Visibility.Visible;
+            });
+        }
+
+        if (EdgeRail == null)
+            return;
+        EdgeRail.PageClicked += (_, _) => ShowMeetingPagePreview();
+        EdgeRail.LiveViewRequested += (_, _) => ToggleLiveView();
+        EdgeRail.SignatureRequested += (_, _) =>
+        {
+            if (_signatureHost?.IsSessionActive == true)
+                StopSignatureHost();
+            else
+                StartSignature();
+        };
+        EdgeRail.PostEditRequested += (_, _) => TogglePostMeetingEdit();
+        EdgeRail.DeviceConfigRequested += (_, _) => DeviceConfigRequested?.Invoke(this, EventArgs.Empty);
+        EdgeRail.SettingsRequested += (_, _) => SettingsRequested?.Invoke(this, EventArgs.Empty);
+        EdgeRail.AboutRequested += (_, _) => AboutRequested?.Invoke(this, EventArgs.Empty);
+        EdgeRail.ExitRequested += (_, _) => ExitRequested?.Invoke(this, EventArgs.Empty);
+        EdgeRail.VerticalAlignment = VerticalAlignment.Top;
+        EdgeRail.Margin = new Thickness(0, Math.Max(0, ActualHeight * MeetingEdgeRailLayoutStore.LoadY() - 120), 0, 0);
+        EdgeRail.VerticalDragDelta += (_, dy) =>
+            EdgeRail.Margin = new Thickness(0, Math.Clamp(EdgeRail.Margin.Top + dy, 0, Math.Max(0, ActualHeight - EdgeRail.ActualHeight)), 0, 0);
+        EdgeRail.VerticalDragEnded += (_, _) =>
+            MeetingEdgeRailLayoutStore.SaveY(ActualHeight > 1 ? (EdgeRail.Margin.Top + 120) / ActualHeight : MeetingEdgeRailLayoutStore.DefaultY);
+    }
+
+    internal void ApplyLanguage()
+    {
+        ChromeBar?.ApplyLanguage();
+        PostEditBar?.ApplyLanguage();
+        EdgeRail?.ApplyLanguage();
+        RefreshPageHintTextForLanguage();
+        UpdateMeetingStatusBadge();
+    }
+
+    internal void SetShareOptions(ShareMode mode, string shareFolderPath)
+    {
+        _shareMode = mode;
+        _shareFolderPath = shareFolderPath;
+    }
+
+    private string _shareFolderPath = string.Empty;
+
+    /// <summary>The pen LED follows the board from now on (see PushMeetingPenLedToBoard).</summary>
+    internal void ArmPenLedFollow()
+    {
+        _penLedFollowArmed = true;
+        PushMeetingPenLedToBoard();
+    }
+
+    /// <summary>
+    /// Sets the board pen's lamp to the meeting pen colour (steady lamps 1, 2, 3 for the colours in
+    /// order) and keeps it as the follow value for boards that connect later.
+    /// </summary>
+    private void PushMeetingPenLedToBoard()
+    {
+        if (!_penLedFollowArmed)
+            return;
+        var lamp = (byte)(_meetingPenColorIndex + 1);
+        DeviceManager.Instance.SetMeetingPenLedFollow(lamp);
+        DeviceManager.Instance.TrySetPenLed(lamp);
+    }
+
+    // ── HID sink ──
+
+    /// <summary>The canvas that board contacts land on: the desktop overlay's while it is shown.</summary>
+    internal InkCanvas? HidInkCanvas =>
+        _meetingDesktopOverlay && _desktopOverlayWindow != null ? _desktopOverlayWindow.InkCanvas : MeetingInkCanvas;
+
+    internal bool TryGetHidCanvasSize(out double width, out double height)
+    {
+        if (_meetingDesktopOverlay && _desktopOverlayWindow != null)
+        {
+            width = _desktopOverlayWindow.InkCanvas.ActualWidth;
+            height = _desktopOverlayWindow.InkCanvas.ActualHeight;
+            return width >= 1 && height >= 1;
+        }
+        return TryGetHidProjectionSize(out width, out height);
+    }
+
+    private void RaiseHidCanvasSizeChanged() => HidCanvasSizeChanged?.Invoke(this, EventArgs.Empty);
+
+    internal void ShowHidEraserHull(IReadOnlyList<Point> inkPoints) => UpdateEraserHullVisual(inkPoints);
+
+    internal void HideHidEraserHull() => CollapseEraserHullVisual();
+
+    internal void ShowHidEraserFitRect(IReadOnlyList<Point> inkPoints) => UpdateEraserFitRectVisual(inkPoints);
+
+    internal void HideHidEraserFitRect() => CollapseEraserFitRectVisual();
+
+    /// <summary>Puts the arrow cursor and the eraser previews back after another window had the pointer.</summary>
+    internal void RestoreMeetingPointerChrome()
+    {
+        CollapseEraserPreviewVisuals();
+        ApplyInkCursor(Cursors.Arrow);
+    }
+
+    /// <summary>A board's shortcut key during the meeting; false when the meeting has no such action.</summary>
+    internal bool TryExecuteHidShortcut(HidShortcutAction action, int deviceIndex)
+    {
+        switch (action)
+        {
+            case HidShortcutAction.PrevPage:
+                GoToPreviousMeetingPage();
+                return true;
+            case HidShortcutAction.NextPage:
+                GoToNextMeetingPage();
+                return true;
+            case HidShortcutAction.SaveDevicePage:
+                SaveMeetingPageAndStartNew();
+                return true;
+            case HidShortcutAction.Desktop:
+                ToggleMeetingDesktopOverlay();
+                return true;
+            case HidShortcutAction.ClearDeviceOnPage1:
+                ClearMeetingPageInk();
+                return true;
+            case HidShortcutAction.PenWhite:
+            case HidShortcutAction.PenRed:
+            case HidShortcutAction.PenBlue:
+                SetMeetingPenColorIndex(action == HidShortcutAction.PenRed ? 1 : action == HidShortcutAction.PenBlue ? 2 : 0);
+                return true;
+            default:
+                return false;
+        }
+    }
+
+    // ── Pen ──
+
+    /// <summary>The pen width scaled with the canvas, as the eraser radius is (FHD logical space).</summary>
+    private double GetEffectiveMeetingPenWidth()
+    {
+        if (MeetingInkCanvas == null || MeetingInkCanvas.ActualWidth < 1 || MeetingInkCanvas.ActualHeight < 1)
+            return MeetingInkWidth;
+        return MeetingInkWidth * InkLayoutScale.GetScaleVsFhd(MeetingInkCanvas.ActualWidth, MeetingInkCanvas.ActualHeight);
+    }
+
+    private void ApplyMeetingPenStyle()
+    {
+        var width = GetEffectiveMeetingPenWidth();
+        if (MeetingInkCanvas != null)
+            MeetingInkCanvas.DefaultDrawingAttributes = InkPenDrawingAttributes.CreatePen(width, _meetingInkColor);
+        _inkAdapter?.ApplyPen(width, _meetingInkColor);
+        if (_meetingDesktopOverlay)
+            _desktopOverlayWindow?.ApplyPen(_meetingInkColor, width);
+        PostEditBar?.SetPenIconColor(_meetingInkColor);
+    }
+
+    private void CycleMeetingPenColor() => SetMeetingPenColorIndex(_meetingPenColorIndex + 1);
+
+    private void SetMeetingPenColorIndex(int index)
+    {
+        _meetingPenColorIndex = ((index % MeetingPenColors.Length) + MeetingPenColors.Length) % MeetingPenColors.Length;
+        _meetingInkColor = MeetingPenColors[_meetingPenColorIndex];
+        ApplyMeetingPenStyle();
+        PushMeetingPenLedToBoard();
+    }
+
+    // ── More menu (the edge rail) ──
+
+    internal void CloseMoreMenu() => EdgeRail?.Collapse();
+
+    private void SetMoreMenuPostEditActive(bool on) => EdgeRail?.SetPostEditActive(on);
+
+    /// <summary>Share, transcript and the rest of the cloud features need a verified board; a running live view or signature stays usable.</summary>
+    private void UpdateVerifiedDependentUI()
+    {
+        EdgeRail?.SetVerifiedCloudFeaturesEnabled(
+            DeviceManager.Instance.VerifiedDeviceCount > 0,
+            keepLive: IsLiveViewActive,
+            keepSign: _signatureHost?.IsSessionActive == true);
+        EdgeRail?.SetLiveViewActive(IsLiveViewActive);
+    }
+
+    /// <summary>A progress window for starting a host, owned by this window; canClose gates closing, onCancel runs on a user close.</summary>
+    private Window CreateStartingProgress(string title, Func<bool> canClose, Action onCancel)
+        => ShareDialogChrome.CreateShareProgressWindow(this, title, canClose, onCancel, null);
+
+    // ── Signatures ──
+
+    /// <summary>Starts collecting phone signatures on the current page (LAN or cloud, as the share mode says).</summary>
+    private void StartSignature()
+    {
+        if (_signatureStarting || _signatureHost?.IsSessionActive == true)
+            return;
+        _signatureStarting = true;
+        try
+        {
+            EnsureLiveMeetingPageVisible();
+            PersistCurrentMeetingPage(true);
+            _signaturePageIndex = CurrentMeetingPageIndex;
+            if (_shareMode == ShareMode.Lan)
+            {
+                var lan = new LanSignatureHost();
+                AttachSignatureHost(lan);
+                ShowSignatureQrBadge(lan.Start());
+            }
+            else
+            {
+                var wan = new WanSignatureHost();
+                AttachSignatureHost(wan);
+                ShowSignatureQrBadge(wan.Start());
+            }
+        }
+        catch (Exception ex)
+        {
+            CrashLogger.LogException("Sign: start", ex);
+            StopSignatureHost();
+            MeetingGlassPrompt.ShowOk(
+                this,
+                Localizer.GetString("sign.title"),
+                Localizer.GetString(ex is NoLanNetworkException ? "message.share_lan_fail" : "message.start_fail"));
+        }
+        finally
+        {
+            _signatureStarting = false;
+        }
+    }
+
+    private void StopSignatureHost()
+    {
+        var host = _signatureHost;
+        _signatureHost = null;
+        _signatureQrShowing = false;
+        if (host != null)
+        {
+            host.SignatureRequestReceived -= OnSignatureRequestReceived;
+            if (host is WanSignatureHost wan)
+                wan.SessionEnded -= OnWanSignatureSessionEnded;
+            try { host.Dispose(); } catch (Exception ex) { CrashLogger.LogException("Sign: stop", ex); }
+        }
+        if (SignatureQrCard != null)
+            SignatureQrCard.Visibility = Visibility.Collapsed;
+        UpdateSignatureStage();
+        UpdateVerifiedDependentUI();
+    }
+
+    /// <summary>True when the LAN signing page points at an address this machine no longer has as its LAN address.</summary>
+    private bool SignatureLanAddressStale()
+    {
+        if (_signatureHost is not LanSignatureHost lan)
+            return false;
+        var ip = LanNetworkUtil.GetPrimaryLanIpv4();
+        return !string.IsNullOrEmpty(ip) && !lan.IsBoundToIpv4(ip);
+    }
+
+    /// <summary>The share QR card keeps its corner above the sign row when a band is shown, else the default corner.</summary>
+    private void PlaceShareQrCards()
+    {
+        if (ShareQrCard == null || ShareQrCard.IsUserPlaced)
+            return;
+        var bottom = TryMeasureSignatureBand(out var band) && SignatureRule?.Visibility == Visibility.Visible
+            ? band.QrBottomMargin
+            : SignatureEdgeMargin;
+        PinCornerQr(ShareQrCard, bottom);
+    }
+
+    // ── Pointer helpers ──
+
+    /// <summary>The press position in window coordinates, for mouse, stylus and touch.</summary>
+    private bool TryGetPreviewPosition(RoutedEventArgs e, out Point pos)
+    {
+        switch (e)
+        {
+            case TouchEventArgs t:
+                pos = t.GetTouchPoint(this).Position;
+                return true;
+            case StylusEventArgs s:
+                pos = s.GetPosition(this);
+                return true;
+            case MouseEventArgs m:
+                pos = m.GetPosition(this);
+                return true;
+            default:
+                pos = default;
+                return false;
+        }
+    }
+
+    /// <summary>A press that lands on the ink surface (not on the chrome, the rail or the page preview).</summary>
+    private bool AllowsMeetingInkAt(Point posInWindow)
+    {
+        if (IsPointOverPagePreview(posInWindow))
+            return false;
+        foreach (FrameworkElement chrome in new FrameworkElement?[] { BottomChromeSlideHost, TopChromeHost, EdgeRail })
+        {
+            if (chrome is not { IsVisible: true } || chrome.ActualWidth < 1)
+                continue;
+            var topLeft = chrome.TranslatePoint(new Point(0, 0), this);
+            if (new Rect(topLeft, chrome.RenderSize).Contains(posInWindow))
+                return false;
+        }
+        return true;
+    }
+
+    private bool IsPostEditEraserSizeFlyoutHit(DependencyObject source)
+        => PostEditEraserSizeFlyout != null && (ReferenceEquals(source, PostEditEraserSizeFlyout) || PostEditEraserSizeFlyout.IsAncestorOf(source));
+
+    private bool IsPointOnPostEditEraserSizeFlyout(Point posInWindow)
+    {
+        if (PostEditEraserSizeFlyout is not { IsVisible: true })
+            return false;
+        var topLeft = PostEditEraserSizeFlyout.TranslatePoint(new Point(0, 0), this);
+        return new Rect(topLeft, PostEditEraserSizeFlyout.RenderSize).Contains(posInWindow);
+    }
+
+    // ── Rendering ──
+
+    /// <summary>Draws the strokes of a canvas cw × ch, on white, into a bitmap destW × destH.</summary>
+    private static BitmapSource? RenderMeetingStrokesToBitmap(IReadOnlyList<Stroke> strokes, double cw, double ch, double destW, double destH)
+    {
+        if (cw < 1 || ch < 1 || destW < 1 || destH < 1)
+            return null;
+        var visual = new DrawingVisual();
+        using (var dc = visual.RenderOpen())
+        {
+            dc.DrawRectangle(Brushes.White, null, new Rect(0, 0, destW, destH));
+            dc.PushTransform(new ScaleTransform(destW / cw, destH / ch));
+            foreach (var s in strokes)
+                s.Draw(dc);
+            dc.Pop();
+        }
+        var bmp = new RenderTargetBitmap((int)Math.Ceiling(destW), (int)Math.Ceiling(destH), 96, 96, PixelFormats.Pbgra32);
+        bmp.Render(visual);
+        bmp.Freeze();
+        return bmp;
+    }
+}
