@@ -38,6 +38,11 @@ public class AiCustomModelStoreTests : IDisposable
     }
 
     public void Dispose() => _home.Dispose();
+    public void Dispose()
+    {
+        File.Delete(_file);
+        _home.Dispose();
+    }
 
     [Fact]
     public void EntriesAreWrittenReadBackUpdatedAndRemoved()
