@@ -8,7 +8,7 @@ namespace CalmeFen.Tests.Ink;
 /// The saved forms of a board: the .xsboard document and the classroom snapshot. They run on the
 /// data types alone (strokes as points), since Stroke itself needs the desktop graphics stack.
 /// </summary>
-[Collection(nameof(LocalAppDataCollection))]
+[Collection(LocalAppDataCollection.Name)]
 public class BoardDocumentTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("calmefen-ink-").FullName;
@@ -128,7 +128,12 @@ public class BoardDocumentTests : IDisposable
     }
 }
 
-[CollectionDefinition(nameof(LocalAppDataCollection), DisableParallelization = true)]
+/// <summary>
+/// Tests that point LocalApplicationData (XDG_DATA_HOME) at a temporary folder; they run alone,
+/// since the variable is process-wide.
+/// </summary>
+[CollectionDefinition(Name, DisableParallelization = true)]
 public class LocalAppDataCollection
 {
+    public const string Name = "LocalAppData";
 }

@@ -4,7 +4,7 @@ using CalmeFen.Ink;
 namespace CalmeFen.Tests.Meeting;
 
 /// <summary>The stores live under LocalApplicationData, pointed at a temporary folder for these tests.</summary>
-[Collection("LocalAppDataCollection")]
+[Collection("LocalAppData")]
 public class MeetingStoreTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("calmefen-meeting-").FullName;
