@@ -38,7 +38,6 @@ public partial class MainWindow
     private DispatcherTimer? _hidCollectPreviewHideTimer;
     private bool _hidCollectPreviewHideCancelled;
     private bool _hidCollectRevealPreview;
-    private bool _restoreHidZoomOnReturnToPage0;
 
     /// <summary>
     /// Change detector for the side thumbnail, not a unique id. Values are folded as sig * 31 + x,
@@ -480,6 +479,20 @@ public partial class MainWindow
             Finish();
         else
             Dispatcher.BeginInvoke(Finish, DispatcherPriority.Loaded);
+    }
+
+    /// <summary>
+    /// Fits the HID interconnect layout to the board as it is now laid out. Regions and divider
+    /// lines are kept as fractions of the board, so their spans follow the canvas once the HID
+    /// mapping has the canvas's current size and the dividers are drawn again. Before layout it does
+    /// nothing; the next layout pass publishes the size.
+    /// </summary>
+    private void TryScaleHidInterconnectSpansToCurrentBoardSize()
+    {
+        if (!_hasHidInterconnectLayout || MainInkCanvas is not { ActualWidth: >= 1, ActualHeight: >= 1 })
+            return;
+        PublishHidMapCanvasSize();
+        UpdateHidDividerVisuals();
     }
 
     /// <summary>

@@ -9,7 +9,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using CalmeFen.Prompt;
-using CalmeFen.RemoteLayer.Models;
 using CalmeFen.BoardInBoard;
 using CalmeFen.Ink;
 using CalmeFen.Pages;
@@ -379,7 +378,7 @@ public partial class MainWindow
         // With the preview open it is rebuilt in full, since every page after the removed one has
         // a new index.
         if (keepPreviewAfterPrompt)
-            _pagePreview?.RefreshPageThumbnails(forceRebuild: true);
+            _pagePreview?.RefreshPageThumbnails();
         else
             RefreshPageThumbnails();
         UpdateHidDividerVisuals();
