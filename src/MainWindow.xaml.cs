@@ -69,7 +69,7 @@ public partial class MainWindow : Window
             CommitInlinePageTextEdit(accept: true);
 
         if (!IsSelectToolActive)
-            EnterMarqueeSelectToolMode(switchImmediatelyOnce: true);
+            EnterMarqueeSelectToolMode();
 
         if (!_selection.IsPageTextSelected(item) || _selection.SelectedPageTexts.Count != 1)
             SelectPageTextsAfterExternalInsert(new[] { item });
