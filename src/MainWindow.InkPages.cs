@@ -485,7 +485,7 @@ public partial class MainWindow
     /// Fits the HID interconnect layout to the board as it is now laid out. Regions and divider
     /// lines are kept as fractions of the board, so their spans follow the canvas once the HID
     /// mapping has the canvas's current size and the dividers are drawn again. Before layout it does
-    /// nothing; the next layout pass publishes the size.
+    /// nothing.
     /// </summary>
     private void TryScaleHidInterconnectSpansToCurrentBoardSize()
     {
