@@ -37,6 +37,13 @@ internal sealed class InkPageStore
         CurrentIndex = 0;
     }
 
+    /// <summary>Drops every page and leaves one empty page, current.</summary>
+    public void ResetToSingleEmptyPage()
+    {
+        Clear();
+        AddEmptyPage();
+    }
+
     public void AddEmptyPage() => AddPage(new List<Stroke>(), null);
 
     public void AddPage(List<Stroke> strokes, byte[]? background)
