@@ -46,13 +46,6 @@ internal sealed class InkPageStore
 
     public void AddEmptyPage() => AddPage(new List<Stroke>(), null);
 
-    /// <summary>Back to one empty page, the current one.</summary>
-    public void ResetToSingleEmptyPage()
-    {
-        Clear();
-        AddEmptyPage();
-    }
-
     public void AddPage(List<Stroke> strokes, byte[]? background)
     {
         SyncBackgroundCount();

@@ -37,7 +37,6 @@ public class AiCustomModelStoreTests : IDisposable
         File.Delete(_file);
     }
 
-    public void Dispose() => _home.Dispose();
     public void Dispose()
     {
         File.Delete(_file);
