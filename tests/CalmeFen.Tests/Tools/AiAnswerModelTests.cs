@@ -37,7 +37,11 @@ public class AiCustomModelStoreTests : IDisposable
         File.Delete(_file);
     }
 
-    public void Dispose() => _home.Dispose();
+    public void Dispose()
+    {
+        File.Delete(_file);
+        _home.Dispose();
+    }
 
     [Fact]
     public void EntriesAreWrittenReadBackUpdatedAndRemoved()
