@@ -119,12 +119,16 @@ public partial class MeetingWindow
         EdgeRail.SettingsRequested += (_, _) => SettingsRequested?.Invoke(this, EventArgs.Empty);
         EdgeRail.AboutRequested += (_, _) => AboutRequested?.Invoke(this, EventArgs.Empty);
         EdgeRail.ExitRequested += (_, _) => ExitRequested?.Invoke(this, EventArgs.Empty);
+        // The rail's remembered place is a fraction of the room it can move in (0 top, 1 bottom).
         EdgeRail.VerticalAlignment = VerticalAlignment.Top;
-        EdgeRail.Margin = new Thickness(0, Math.Max(0, ActualHeight * MeetingEdgeRailLayoutStore.LoadY() - 120), 0, 0);
+        double Room() => Math.Max(0, ActualHeight - EdgeRail.ActualHeight);
+        Dispatcher.BeginInvoke(
+            () => EdgeRail.Margin = new Thickness(0, Room() * MeetingEdgeRailLayoutStore.LoadY(), 0, 0),
+            System.Windows.Threading.DispatcherPriority.Loaded);
         EdgeRail.VerticalDragDelta += (_, dy) =>
-            EdgeRail.Margin = new Thickness(0, Math.Clamp(EdgeRail.Margin.Top + dy, 0, Math.Max(0, ActualHeight - EdgeRail.ActualHeight)), 0, 0);
+            EdgeRail.Margin = new Thickness(0, Math.Clamp(EdgeRail.Margin.Top + dy, 0, Room()), 0, 0);
         EdgeRail.VerticalDragEnded += (_, _) =>
-            MeetingEdgeRailLayoutStore.SaveY(ActualHeight > 1 ? (EdgeRail.Margin.Top + 120) / ActualHeight : MeetingEdgeRailLayoutStore.DefaultY);
+            MeetingEdgeRailLayoutStore.SaveY(Room() > 0 ? EdgeRail.Margin.Top / Room() : MeetingEdgeRailLayoutStore.DefaultY);
     }
 
     internal void ApplyLanguage()
