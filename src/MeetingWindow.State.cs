@@ -107,6 +107,7 @@ public partial class MeetingWindow
             return;
         EdgeRail.PageClicked += (_, _) => ShowMeetingPagePreview();
         EdgeRail.LiveViewRequested += (_, _) => ToggleLiveView();
+        EdgeRail.TranscriptRequested += (_, _) => ExportMeetingTranscript();
         EdgeRail.SignatureRequested += (_, _) =>
         {
             if (_signatureHost?.IsSessionActive == true)
