@@ -73,6 +73,7 @@ public partial class MeetingWindow
     private void OnMeetingWindowClosed(object? sender, EventArgs e)
     {
         _meetingWindowClosed = true;
+        _ = StopLiveViewAsync();
         StopSignatureHost();
         CloseDesktopOverlayWindow();
         UnwireMeetingStatusBadge();
