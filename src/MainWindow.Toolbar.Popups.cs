@@ -412,8 +412,8 @@ namespace CalmeFen
         /// </summary>
         internal void RecoverMainInkAfterAiAnswerWindowFocus()
         {
-            _inkAdapter?.RecoverFromInterruptedPointerSession(releaseMouseCapture: true);
-            _inkAdapterHidPage?.RecoverFromInterruptedPointerSession(releaseMouseCapture: true);
+            _inkAdapter?.RecoverFromInterruptedPointerSession();
+            _inkAdapterHidPage?.RecoverFromInterruptedPointerSession();
             ClearLaserPointerTrail();
         }
 

@@ -307,8 +307,8 @@ namespace CalmeFen
                                 deviceIndex,
                                 contactId,
                                 mainPos,
-                                pt.RawWidth,
-                                pt.RawHeight,
+                                pt.Width,
+                                pt.Height,
                                 postGrace,
                                 autoEraserCandidate);
                         }
@@ -366,7 +366,7 @@ namespace CalmeFen
                         // fitted-rect session.
                         _hidEraserLastSampleByContact[contactId] = mainPos;
                         HidFittedRectSession pipeline = GetHidFittedRectSession();
-                        HidFittedPulse erasePulse = pipeline.OnSample(deviceIndex, contactId, mainPos, pt.RawWidth, pt.RawHeight);
+                        HidFittedPulse erasePulse = pipeline.OnSample(deviceIndex, contactId, mainPos, pt.Width, pt.Height);
                         ApplyFittedPulse(in erasePulse);
                     }
                     else
@@ -380,8 +380,8 @@ namespace CalmeFen
                                 deviceIndex,
                                 contactId,
                                 mainPos,
-                                pt.RawWidth,
-                                pt.RawHeight,
+                                pt.Width,
+                                pt.Height,
                                 inPostLargeEraserGrace: InkLargeAreaAutoEraserPolicy.IsPostSessionGraceActive(_hidPostLargeEraserGraceUntilTick),
                                 hidSizeQualifies: true);
                         }
