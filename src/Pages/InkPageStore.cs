@@ -37,13 +37,6 @@ internal sealed class InkPageStore
         CurrentIndex = 0;
     }
 
-    /// <summary>Drops every page and leaves one empty page, current.</summary>
-    public void ResetToSingleEmptyPage()
-    {
-        Clear();
-        AddEmptyPage();
-    }
-
     public void AddEmptyPage() => AddPage(new List<Stroke>(), null);
 
     /// <summary>Back to one empty page, the current one.</summary>
