@@ -37,6 +37,13 @@ internal sealed class InkPageStore
         CurrentIndex = 0;
     }
 
+    /// <summary>Back to one empty page, the current one.</summary>
+    public void ResetToSingleEmptyPage()
+    {
+        Clear();
+        AddEmptyPage();
+    }
+
     public void AddEmptyPage() => AddPage(new List<Stroke>(), null);
 
     public void AddPage(List<Stroke> strokes, byte[]? background)
