@@ -29,6 +29,15 @@ public partial class MainWindow
     private InkCanvasStrokeAdapter? _inkAdapterHidPage;
     /// <summary>Wet-ink preview of the main canvas.</summary>
     private XsWetInkStylusPlugIn? _mainWetInkPlugIn;
+    /// <summary>Where the wet strokes are drawn, on their own ink thread.</summary>
+    private FloatingLineVisualHost? _mainWetPreviewHost;
+    private InkPreviewDispatcherManager? _mainWetInkPreviewDispatcher;
+    /// <summary>Pen, highlighter or laser; the laser returns to the tool used before it.</summary>
+    private BoardInkTool _inkTool;
+    private BoardInkTool _inkToolBeforeLaser;
+    private LaserPointerLayer? _laserPointerLayer;
+    /// <summary>The eraser's last outline on the main canvas, while it is shown.</summary>
+    private InkEraserPreviewInfo? _lastMainInkEraserPreview;
 
     /// <summary>The board document the pages came from or were last saved to; null for a new board.</summary>
     private string? _currentFilePath;
@@ -38,6 +47,8 @@ public partial class MainWindow
     private DispatcherTimer? _hidCollectPreviewHideTimer;
     private bool _hidCollectPreviewHideCancelled;
     private bool _hidCollectRevealPreview;
+    /// <summary>Leaving page 0 while zoomed into a HID region: zoom back in on return.</summary>
+    private bool _restoreHidZoomOnReturnToPage0;
 
     /// <summary>
     /// Change detector for the side thumbnail, not a unique id. Values are folded as sig * 31 + x,

@@ -22,6 +22,8 @@ namespace CalmeFen
         private const double UploadMinCenterSeparationPx = 96;
 
         private bool _shapeToolActive;
+        private bool _shapeOverlayWired;
+        private bool _shapePickerFlyoutDragHandlersWired;
         private bool _shapeDragging;
         private Point _shapeDragStartInk;
         private Point _shapeDragCurrentInk;
