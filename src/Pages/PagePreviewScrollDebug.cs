@@ -2,7 +2,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Input;
 
-namespace CalmeFen;
+namespace CalmeFen.Pages;
 
 /// <summary>
 /// Diagnostic log of finger, pen and mouse scrolling in the page preview column. Off unless
