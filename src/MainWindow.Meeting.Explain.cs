@@ -18,6 +18,16 @@ namespace CalmeFen;
 
 public partial class MainWindow
 {
+    /// <summary>The meeting window, created on the first meeting and kept until the app exits.</summary>
+    private MeetingWindow? _meetingWindow;
+    /// <summary>A meeting is running (read from the HID threads too).</summary>
+    private bool _meetingSessionActive;
+    /// <summary>A settings, device or about dialog of the meeting is open.</summary>
+    private bool _meetingChromeDialogOpen;
+    private MeetingExplainWindow? _meetingExplainWindow;
+    /// <summary>The newest explain turn; cancelling it ends that turn.</summary>
+    private CancellationTokenSource? _meetingExplainCts;
+
     private void StartMeetingExplainSnippingFlow()
     {
         if (_meetingExplainWindow != null && _meetingExplainWindow.IsVisible)
@@ -257,7 +267,7 @@ public partial class MainWindow
             _meetingExplainCts?.Cancel();
             var turn = new CancellationTokenSource();
             _meetingExplainCts = turn;
-            _ = RunMeetingExplainCaptureAsync(web, pasteBmp, turn.Token);
+            _ = ExplainMeetingAIAsync_A(turn.Token, web, pasteBmp);
         }
         catch (Exception ex)
         {
