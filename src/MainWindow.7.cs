@@ -186,5 +186,65 @@ namespace CalmeFen
                 catch { /* ignore */ }
             }
         }
+
+        /// <summary>
+        /// Writes every board page to a PDF at <paramref name="path"/> for sharing: each page is
+        /// drawn the way its thumbnail is (background or board colour, images and texts around the
+        /// ink), at the board's size with its width held to 1920 pixels.
+        /// </summary>
+        private async Task ExportToPdfAsync(string path)
+        {
+            PersistAllDisplayedPagesToStore();
+            double boardW = MainInkCanvasHost is { ActualWidth: > 1 } ? MainInkCanvasHost.ActualWidth : 1280;
+            double boardH = MainInkCanvasHost is { ActualHeight: > 1 } ? MainInkCanvasHost.ActualHeight : 720;
+            double scale = Math.Min(1.0, 1920 / boardW);
+            int pixW = Math.Max(1, (int)Math.Round(boardW * scale));
+            int pixH = Math.Max(1, (int)Math.Round(boardH * scale));
+
+            var pages = new System.Collections.Generic.List<BoardPdfPage>(_inkPages.Count);
+            for (int i = 0; i < _inkPages.Count; i++)
+                pages.Add(RenderPageForPdf(i, pixW, pixH, scale));
+
+            await Task.Run(() =>
+            {
+                using var file = System.IO.File.Create(path);
+                BoardPdfWriter.Write(file, pages);
+            });
+        }
+
+        private BoardPdfPage RenderPageForPdf(int pageIndex, int pixW, int pixH, double scale)
+        {
+            var bg = _inkPages.HasBackground(pageIndex) ? _inkPages.DecodeBackground(pageIndex, pixW) : null;
+            var dv = new DrawingVisual();
+            using (var dc = dv.RenderOpen())
+            {
+                var full = new Rect(0, 0, pixW, pixH);
+                dc.DrawRectangle(new SolidColorBrush(_boardBackgroundColor), null, full);
+                if (bg != null)
+                    dc.DrawRectangle(new ImageBrush(bg) { Stretch = Stretch.UniformToFill }, null, full);
+                else if (_boardGridType != BoardGridType.None && BoardGridCanvas?.Background != null)
+                    dc.DrawRectangle(BoardGridCanvas.Background, null, full);
+                dc.PushTransform(new ScaleTransform(scale, scale));
+                DrawPageImagesToDc(dc, pageIndex, scale: 1, offsetX: 0, offsetY: 0, aboveInkFilter: false);
+                DrawPageTextsToDc(dc, pageIndex, scale: 1, offsetX: 0, offsetY: 0, aboveInkFilter: false);
+                Ink.InkPenDrawingAttributes.DrawStrokesHighlighterThenPen(dc, _inkPages.StrokesOn(pageIndex));
+                DrawPageImagesToDc(dc, pageIndex, scale: 1, offsetX: 0, offsetY: 0, aboveInkFilter: true);
+                DrawPageTextsToDc(dc, pageIndex, scale: 1, offsetX: 0, offsetY: 0, aboveInkFilter: true);
+                dc.Pop();
+            }
+            var bmp = new RenderTargetBitmap(pixW, pixH, 96, 96, PixelFormats.Pbgra32);
+            bmp.Render(dv);
+            var bgra = new byte[pixW * pixH * 4];
+            bmp.CopyPixels(bgra, pixW * 4, 0);
+            // The page is opaque (the board colour is drawn first), so premultiplied BGRA is plain RGB.
+            var rgb = new byte[pixW * pixH * 3];
+            for (int p = 0, q = 0; p < bgra.Length; p += 4, q += 3)
+            {
+                rgb[q] = bgra[p + 2];
+                rgb[q + 1] = bgra[p + 1];
+                rgb[q + 2] = bgra[p];
+            }
+            return new BoardPdfPage(pixW, pixH, rgb);
+        }
     }
 }
