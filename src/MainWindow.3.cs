@@ -149,6 +149,12 @@ namespace CalmeFen
         /// 监听会议窗口画布尺寸、overlay 与会后编辑切换。
         /// 切换 overlay 时中止 HID 接触，避免坐标系跳变误落笔。
         /// </summary>
+        /// <summary>Set while the meeting window's canvas events are subscribed.</summary>
+        private bool _meetingHidCanvasSizeHooked;
+
+        /// <summary>Set while Activated is hooked to keep the meeting window in front.</summary>
+        private bool _meetingActivationGuardHooked;
+
         private void WireMeetingHidCanvasSize()
         {
             // The flag keeps a second call from subscribing the three handlers twice.

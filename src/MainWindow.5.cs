@@ -8,6 +8,18 @@ namespace CalmeFen;
 
 public partial class MainWindow
 {
+    /// <summary>The board pen's tool: pen, highlighter or laser.</summary>
+    private Ink.BoardInkTool _inkTool = Ink.BoardInkTool.Pen;
+
+    /// <summary>The tool to go back to when the laser is turned off (pen or highlighter).</summary>
+    private Ink.BoardInkTool _inkToolBeforeLaser = Ink.BoardInkTool.Pen;
+
+    /// <summary>What a finger does on the board: 0 erases, 1 selects, 2 turns pages.</summary>
+    private int _penFlyoutFingerSubTool;
+
+    /// <summary>The pen flyout's twelve colour swatches, gathered on first use.</summary>
+    private System.Windows.Controls.Button[]? _penColorButtons;
+
     private void PenPopupDragHandle_PreviewStylusDown(object sender, System.Windows.Input.StylusDownEventArgs e)
     {
         if (!_penFlyoutPinned || PenFlyoutOverlay == null || e.StylusDevice == null)
