@@ -32,9 +32,6 @@ public partial class MainWindow
     /// <summary>Where the wet strokes are drawn, on their own ink thread.</summary>
     private FloatingLineVisualHost? _mainWetPreviewHost;
     private InkPreviewDispatcherManager? _mainWetInkPreviewDispatcher;
-    /// <summary>Pen, highlighter or laser; the laser returns to the tool used before it.</summary>
-    private BoardInkTool _inkTool;
-    private BoardInkTool _inkToolBeforeLaser;
     private LaserPointerLayer? _laserPointerLayer;
     /// <summary>The eraser's last outline on the main canvas, while it is shown.</summary>
     private InkEraserPreviewInfo? _lastMainInkEraserPreview;
