@@ -428,6 +428,8 @@ namespace CalmeFen
         // ═══════════════════════════════════════════
         // Lock/Unlock Board
         // ═══════════════════════════════════════════
+        private bool _isBoardLocked;
+
         void ToggleLockBoard()
         {
             // Toggling in either direction leaves desktop mode.

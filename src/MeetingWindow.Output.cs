@@ -11,6 +11,10 @@ namespace CalmeFen;
 
 public partial class MeetingWindow
 {
+    /// <summary>The meeting pen as board strokes take it: what the main window gives a HID pad's ink while the meeting sink is active.</summary>
+    internal DrawingAttributes CreateHidPenDrawingAttributes() =>
+        InkPenDrawingAttributes.CreatePen(GetEffectiveMeetingPenWidth(), _meetingInkColor);
+
     private void EnsureInk()
     {
         // The eraser fills are set on every call, before the early return, so they are refreshed
