@@ -38,6 +38,11 @@ namespace CalmeFen;
 
 public partial class MainWindow
 {
+    /// <summary>Set once the window-level mouse handlers that keep the arrow over the ink are added.</summary>
+    private bool _inkAreaMouseArrowHookRegistered;
+
+    private MagnifierFlow? _magnifierFlow;
+
     private void WireMainInkCanvasMouseArrowCursor()
     {
         // This guard keeps the two window-level handlers from being added twice if
