@@ -212,7 +212,7 @@ namespace CalmeFen
             _shareFolderPath = dlg.ResultShareFolderPath ?? "";
             _shareMode = dlg.ResultShareMode;
             CrashLogger.SetLogDirectory(_shareFolderPath);
-            PagePreviewScrollDebug.SetLogDirectory(_shareFolderPath);
+            CalmeFen.Pages.PagePreviewScrollDebug.SetLogDirectory(_shareFolderPath);
             _runAtStartup = dlg.ResultRunAtStartup;
             _currentLanguage = dlg.ResultLanguage;
             // The new strings must be loaded before the title, RefreshUiLanguage and the meeting
