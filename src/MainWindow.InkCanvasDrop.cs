@@ -24,6 +24,9 @@ namespace CalmeFen
     /// </remarks>
     public partial class MainWindow
     {
+        /// <summary>Set while the pen flyout overlay is hidden for a magnifier capture.</summary>
+        private bool _penFlyoutOverlayHiddenForMagnifier;
+
         private void RestorePenFlyoutOverlayAfterMagnifier()
         {
             // The overlay is restored only if it was hidden for the magnifier. The flag is cleared
