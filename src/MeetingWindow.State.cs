@@ -413,6 +413,25 @@ public partial class MeetingWindow
         return new Rect(topLeft, PostEditEraserSizeFlyout.RenderSize).Contains(posInWindow);
     }
 
+    // ── Explain panes ──
+
+    /// <summary>The room the explain panes keep clear: the top chrome above, the bottom chrome below (56 and 96 at least).</summary>
+    internal void GetExplainSafeVerticalInsets(out double top, out double bottom)
+    {
+        top = Math.Max(56, GetTopChromeInset() + 8);
+        bottom = !_bottomChromeCollapsed && BottomChromeSlideHost is { IsVisible: true, ActualHeight: > 1 } host
+            ? Math.Max(96, host.ActualHeight + host.Margin.Bottom + 8)
+            : 96;
+    }
+
+    /// <summary>As <see cref="GetExplainSafeVerticalInsets"/>, and the edge rail on the left (56 at least on each side).</summary>
+    internal void GetExplainSafeInsets(out double left, out double top, out double right, out double bottom)
+    {
+        GetExplainSafeVerticalInsets(out top, out bottom);
+        left = EdgeRail is { IsVisible: true, ActualWidth: > 1 } rail ? Math.Max(56, rail.ActualWidth + 8) : 56;
+        right = 56;
+    }
+
     // ── Rendering ──
 
     /// <summary>Draws the strokes of a canvas cw × ch, on white, into a bitmap destW × destH.</summary>
