@@ -273,6 +273,18 @@ public partial class FloatingIconWindow : Window
         BeginAnimation(OpacityProperty, fade);
     }
 
+    /// <summary>
+    /// Leaving desktop mode: ends a bar drag and the eraser preview, then runs <paramref name="then"/>
+    /// once the pending layout and render work (the cleared layer) is done.
+    /// </summary>
+    public void PrepareLeaveDesktopThen(Action then)
+    {
+        _dragging = false;
+        _bar.ReleaseMouseCapture();
+        HideHidEraserPreview();
+        Dispatcher.BeginInvoke(then, System.Windows.Threading.DispatcherPriority.Background);
+    }
+
     public void ClearAnnotationCanvas() => _canvas.Strokes.Clear();
 
     /// <summary>Lays the annotation layer out again once the clear has been rendered.</summary>

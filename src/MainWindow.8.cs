@@ -80,9 +80,8 @@ namespace CalmeFen
                 // If this call throws or is cancelled, pasteBmp is still set, so the finally block
                 // disposes it. It is cleared only after the call returns.
                 var pasted = await web.PasteAndSendToWebViewAsync(
-                    promptText, pasteBmp, sendButton: true, tencentFocus: false,
-                    beginNewChat: true, cancellationToken: token,
-                    onlyFocusOnSlotChange: false)
+                    promptText, pasteBmp, sendAfterPaste: true, meetingExplain: true,
+                    cancellationToken: token)
                     .ConfigureAwait(true);
                 // 图片已交给网页面板，这里不再释放
                 pasteBmp = null;

@@ -89,6 +89,12 @@ namespace CalmeFen
             Loaded += assignOwner;
         }
 
+        private void MainWindow_Loaded_PreloadAiAnswer(object sender, RoutedEventArgs e)
+        {
+            Loaded -= MainWindow_Loaded_PreloadAiAnswer;
+            EnsureAiAnswerToolWindowPreloaded();
+        }
+
         private void SetupAiAnswerSnippingFlow()
         {
             _aiSnippingFlow = new AiAnswerSnippingFlow(new AiAnswerSnippingChrome(this));

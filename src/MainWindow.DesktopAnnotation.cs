@@ -22,6 +22,8 @@ public partial class MainWindow
    /// <summary>The AI answer window was shown when desktop mode began, so it comes back with the board.</summary>
    private bool _restoreAiAnswerAfterDesktop;
    private DesktopSnipSession? _desktopSnipSession;
+   /// <summary>Set once the classroom board has come back on screen after desktop mode.</summary>
+   private bool _classroomBoardShown;
 
    /// <summary>
    /// Returns early while exiting or while a deferred restore is still waiting on the floating

@@ -478,8 +478,8 @@ public partial class MainWindow
             var sent = await web.PasteAndSendToWebViewAsync(
                     MeetingTranscriptPrompt.DoubaoWebForCurrentLanguage(followOnBatch),
                     bmps,
-                    openCanvas: true,
-                    docRef: false)
+                    sendAfterPaste: true,
+                    meetingExplain: true)
                 .ConfigureAwait(true);
             // Once the bitmaps have been handed to the send call, clearing the list stops the
             // finally block from disposing them. If the send throws first, finally still disposes

@@ -159,6 +159,10 @@ public partial class MainWindow
         }
     }
 
+    private CalmeFen.Recording.RecordingSession? _recordingSession;
+    /// <summary>Created hidden once (<see cref="EnsureRecordingIndicatorPrepared"/>) and reused for every recording.</summary>
+    private CalmeFen.Recording.RecordingIndicatorWindow? _recordingIndicatorWindow;
+
     private void SetupRecordingSession()
     {
         _recordingSession = new CalmeFen.Recording.RecordingSession(new RecordingChrome(this));
