@@ -30,6 +30,8 @@ public partial class MainWindow
    private bool _subBoardAnnotationEnabled;
    private bool _layout2CrossProject;
 
+   /// <summary>Hot-plug host of the USB/BLE/Wi-Fi boards (made in the window's constructor).</summary>
+   private HidBoardInk.MainWindowHidInterconnectHost? _hidInterconnectHost;
    private bool _hasHidInterconnectLayout;
    private int _hidActivePageIndex;
    private bool _deferHidWritingPage;

@@ -667,8 +667,8 @@ public partial class MeetingDeviceConfigWindow : Window
                 known,
                 null,
                 () => !IsAlive || probeToken.IsCancellationRequested,
-                release: WifiBoardBleRelease.OpenedOnly,
-                ct: probeToken)).ConfigureAwait(true);
+                bleRelease: WifiBoardBleRelease.OpenedOnly,
+                cancellationToken: probeToken)).ConfigureAwait(true);
             // Results are dropped if the window closed, the probe was cancelled, or provisioning
             // abandoned the refresh while the probe ran.
             if (!IsAlive || probeToken.IsCancellationRequested
@@ -699,11 +699,10 @@ public partial class MeetingDeviceConfigWindow : Window
         IReadOnlyList<WifiMdnsEndpoint> boards;
         try
         {
-            // An interactive browse waits up to 5 s and a background browse waits up to 3 s. RSSI
-            // probing is off so the browse does not contact the boards.
+            // An interactive browse waits up to 5 s and a background browse waits up to 3 s. The
+            // browse does no RSSI probing of the boards.
             boards = await _deviceManager.BrowseWifiBoardsAsync(
-                TimeSpan.FromSeconds(interactive ? 5 : 3),
-                rssiProbe: false).ConfigureAwait(true);
+                TimeSpan.FromSeconds(interactive ? 5 : 3)).ConfigureAwait(true);
         }
         catch (System.Exception ex)
         {
@@ -1378,7 +1377,7 @@ public partial class MeetingDeviceConfigWindow : Window
             Localizer.GetString("meeting.device.projection_group"),
             choices,
             closeButton,
-            width: 360);
+            maxWidth: 360);
         // This dialog is modal and owned by this window. It returns after a choice closes it or
         // the user cancels.
         _ = dialog.ShowDialog();
@@ -2167,7 +2166,7 @@ public partial class MeetingDeviceConfigWindow : Window
             {
                 // During refresh only cached USB endpoints are read, so no device is queried.
                 // Errors leave the USB part empty.
-                usbBoards = fromRefresh ? _deviceManager.ListCachedUsbWifiEndpoints() : _deviceManager.ListUsbWifiEndpoints();
+                usbBoards = fromRefresh ? _deviceManager.ListCachedUsbWifiEndpoints() : _deviceManager.ListUsbWifiEndpoints(queryMissing: true);
             }
             catch
             {
@@ -2584,14 +2583,14 @@ public partial class MeetingDeviceConfigWindow : Window
             IconBrush(),
             LabelBrush(),
             canRename: CanRenameAlias,
-            busy: () => _wifiBusy,
-            showBoardStatus: (text, error) =>
+            isBusy: () => _wifiBusy,
+            showStatus: (text, error) =>
             {
                 if (IsAlive) SetWifiStatus(text, error);
             },
-            applyAliasAsync: newAlias => _deviceManager.TrySetWifiBoardAlias(newAlias, devicePath),
-            onEditingChanged: editing => Interlocked.Exchange(ref _aliasEditing, editing ? 1 : 0),
-            onAliasApplied: () =>
+            save: newAlias => _deviceManager.TrySetWifiBoardAlias(newAlias, devicePath),
+            editingChanged: editing => Interlocked.Exchange(ref _aliasEditing, editing ? 1 : 0),
+            saved: () =>
             {
                 if (!IsAlive) return;
                 // The repaint is deferred to a later dispatcher turn, so the editor finishes its
@@ -2603,9 +2602,9 @@ public partial class MeetingDeviceConfigWindow : Window
                     QueueHidDeviceListReload();
                 }));
             },
-            wireButton: (b, h) => BottomToolbarControl.WireButton(b, h),
-            chipButtonStyle: TryFindResource("MeetingGlassChipButtonStyle") as System.Windows.Style,
-            editorTextBoxStyle: TryFindResource("MeetingGlassTextBoxStyle") as System.Windows.Style);
+            wireClick: (b, h) => BottomToolbarControl.WireButton(b, h),
+            editStyle: TryFindResource("MeetingGlassChipButtonStyle") as System.Windows.Style,
+            boxStyle: TryFindResource("MeetingGlassTextBoxStyle") as System.Windows.Style);
     }
 
     /// <summary>探测明确不可达（多为邻域 AP）时不可连接。</summary>
