@@ -78,7 +78,7 @@ public partial class MainWindow
 
         // The clip radius must match CornerRadius above. EraserClearPopupRootBorder_SizeChanged
         // reapplies the same value.
-        ApplyRoundedClip(EraserClearPopupChromeBorder, compact ? 3 : 6);
+        Share.ShareDialogChrome.ApplyRoundedClip(EraserClearPopupChromeBorder, compact ? 3 : 6);
     }
 
     private static void ApplyEraserClearPopupTextSharpness(DependencyObject text, bool compact)
@@ -147,7 +147,7 @@ public partial class MainWindow
     private void PenPopupRootBorder_SizeChanged(object sender, SizeChangedEventArgs e)
     {
         if (sender is Border penRoot && penRoot.Child is Border penPopupBody)
-            ApplyRoundedClip(penPopupBody, 6d);
+            Share.ShareDialogChrome.ApplyRoundedClip(penPopupBody, 6d);
         UpdatePenFlyoutPosition();
         UpdatePenPopupTabRailClip();
     }
@@ -158,7 +158,7 @@ public partial class MainWindow
     private void PagePreviewRootBorder_SizeChanged(object sender, SizeChangedEventArgs e)
     {
         if (sender is Border previewRoot && previewRoot.Child is Border previewBody)
-            ApplyRoundedClip(previewBody, 6d);
+            Share.ShareDialogChrome.ApplyRoundedClip(previewBody, 6d);
         UpdatePagePreviewFlyoutPosition();
         if (IsPagePreviewFlyoutOpen)
             UpdatePagePreviewPanelMaxHeight();
@@ -174,7 +174,7 @@ public partial class MainWindow
     private void MenuPopupRootBorder_SizeChanged(object sender, SizeChangedEventArgs e)
     {
         if (sender is Border menuRoot && menuRoot.Child is Border menuPopupBody)
-            ApplyRoundedClip(menuPopupBody, 6d);
+            Share.ShareDialogChrome.ApplyRoundedClip(menuPopupBody, 6d);
         UpdateMenuFlyoutPosition();
     }
 
@@ -232,7 +232,7 @@ public partial class MainWindow
     private void EraserClearPopupRootBorder_SizeChanged(object sender, SizeChangedEventArgs e)
     {
         if (sender is Border root && root.Child is Border chrome)
-            ApplyRoundedClip(chrome, _eraserClearPopupCompact ? 3 : 6);
+            Share.ShareDialogChrome.ApplyRoundedClip(chrome, _eraserClearPopupCompact ? 3 : 6);
         UpdateEraserFlyoutPosition();
     }
 

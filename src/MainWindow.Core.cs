@@ -133,6 +133,14 @@ namespace CalmeFen
         /// <summary>The meeting flag as the settings file had it; the board itself always starts as a board.</summary>
         private bool _startInMeetingFromFile;
         private string? _cloudShareBaseUrl;
+        /// <summary>Contact diameter above which a touch counts as the large pen; null leaves it off.</summary>
+        private double? _largePenContactDiameterThreshold;
+        private Share.ShareMode _shareMode = Share.ShareMode.Cloud;
+        private bool _cloudBoardAnnotationEnabled;
+        /// <summary>System touch is taken only while a verified device is connected (UpdateVerifiedDependentUI).</summary>
+        private bool _allowSystemTouch;
+        /// <summary>Set while a courseware import runs; the HID writing page is then brought forward afterwards.</summary>
+        private bool _coursewareImportActive;
         private FloatingIconWindow? _floatingIconWindow;
         private TrayIcon? _trayIcon;
         /// <summary>Set once the window is closing for good; repeated exit requests return early.</summary>
@@ -189,7 +197,7 @@ namespace CalmeFen
                 OnHidShortcutKeyReceived,
                 OnHidEraserHullReceived);
             // The host rescans every 5000 ms, that is every 5 seconds.
-            _hidInterconnectHost.StartScanning(scanIntervalMs: 5000);
+            _hidInterconnectHost.StartScanning(intervalMs: 5000);
             Loaded += MainWindow_Loaded_HidLayout;
             _floatingIconWindow = new FloatingIconWindow();
             _floatingIconWindow.RestoreRequested += RestoreFromDesktopMode;
