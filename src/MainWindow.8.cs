@@ -261,8 +261,8 @@ namespace CalmeFen
 
         /// <summary>
         /// The clean exit (menu, tray, update): asks to save a board with content, finishes a
-        /// running screen recording, closes the helper windows, then closes the main window, which
-        /// ends the app. Cancel or a cancelled save keeps the app running.
+        /// running screen recording, keeps the board for the next start's restore offer, closes the
+        /// board-in-board and the helper windows, then closes the main window, which ends the app. Cancel or a cancelled save keeps the app running.
         /// </summary>
         internal async Task RequestExitAsync()
         {
@@ -287,6 +287,8 @@ namespace CalmeFen
                 }
                 if (IsScreenRecordingSessionActive())
                     await StopAndFinalizeRecordingForExitAsync();
+                SaveClassroomSessionSnapshot();
+                CloseBoardInBoardOnExit();
                 CloseAuxiliaryWindows();
                 _isExiting = true;
                 Close();

@@ -645,10 +645,14 @@ namespace CalmeFen
 
         private void ExecuteHidShortcutAction(HidShortcutAction action, int deviceIndex)
         {
-            // In a meeting, every shortcut goes to the meeting window and none is handled here.
+            // In a meeting, the AI key runs the meeting's explain shortcut and every other shortcut
+            // goes to the meeting window; none is handled here.
             if (IsMeetingSessionActive())
             {
-                _meetingWindow?.TryExecuteHidShortcut(action, deviceIndex);
+                if (action == HidShortcutAction.AiAnswer)
+                    TryExecuteMeetingAiShortcut();
+                else
+                    _meetingWindow?.TryExecuteHidShortcut(action, deviceIndex);
                 return;
             }
 
