@@ -288,7 +288,7 @@ public partial class MeetingWindow
     // ── Signatures ──
 
     /// <summary>Starts collecting phone signatures on the current page (LAN or cloud, as the share mode says).</summary>
-    private void StartSignature()
+    private async void StartSignature()
     {
         if (_signatureStarting || _signatureHost?.IsSessionActive == true)
             return;
@@ -308,7 +308,7 @@ public partial class MeetingWindow
             {
                 var wan = new WanSignatureHost();
                 AttachSignatureHost(wan);
-                ShowSignatureQrBadge(wan.Start());
+                ShowSignatureQrBadge(await wan.StartAsync(ShareServiceConfig.BaseUrl).ConfigureAwait(true));
             }
         }
         catch (Exception ex)

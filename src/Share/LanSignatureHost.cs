@@ -493,7 +493,7 @@ internal sealed class LanSignatureHost : ISignatureInkHost, IDisposable
     /// points. Visible text is HTML-encoded, and script strings go in as JSON string literals.
     /// Replace swaps every match, so both __TITLE__ places are filled.
     /// </summary>
-    private string BuildSignHtml()
+    internal static string BuildSignHtml()
     {
         var js = Localizer.HtmlLanguage;
         return @"<!DOCTYPE html>

@@ -2,7 +2,8 @@
 // (the CloudShareBaseUrl setting). It serves only what the program calls: the live-sessions routes
 // and the /hubs/stroke SignalR hub of WanStrokeSignalHost, POST /share of ShareFlowCoordinator (the
 // uploaded PDF is kept in memory and served back at the URL it answers), and POST /transcript of
-// WebShareTranscriptClient, whose answer is computed from the request (no AI behind it).
+// WebShareTranscriptClient, whose answer is computed from the request (no AI behind it), and the
+// /sign-sessions routes of WanSignatureHost (SignSessions.cs).
 // It listens on 127.0.0.1 only. Run: dotnet run --project stubs/ShareServer -- [port]
 using System.Collections.Concurrent;
 using System.Text;
@@ -34,6 +35,7 @@ public static class ShareServerApp
         var app = builder.Build();
         app.UseWebSockets();
         MapLiveSessions(app);
+        SignSessions.Map(app);
         app.MapHub<StrokeHub>("/hubs/stroke");
         app.MapPost("/transcript", Transcribe).DisableAntiforgery();
         app.MapPost("/share", UploadShare).DisableAntiforgery();
