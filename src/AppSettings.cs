@@ -9,7 +9,7 @@ namespace CalmeFen;
 /// </summary>
 public static class AppSettings
 {
-    /// <summary>Names a folder that replaces %LocalAppData%\XS Board for all settings and data (debug runs, tests).</summary>
+    /// <summary>Names a folder that replaces the LocalAppData folder of AppLocalDataPaths for all settings and data (debug runs, tests).</summary>
     public const string HomeVariable = "CALMEFEN_HOME";
 
     /// <summary>Base address of the update feed (see <see cref="AppUpdateService"/>); unset turns updates off.</summary>
