@@ -40,15 +40,15 @@ internal static class CloudPage
         }
     }
 
-    internal static string LiveHtml() => """
+    /// <summary>The viewer page's head and drawing script, which the LAN live view shares.</summary>
+    internal const string ViewerHead = """
 <!DOCTYPE html>
 <html><head><meta charset="utf-8"><meta name="viewport" content="width=device-width,initial-scale=1">
 <title>Live board</title>
 <style>html,body{margin:0;height:100%;background:#333}canvas{display:block;margin:auto;background:#fff}
 #s{position:fixed;left:8px;top:8px;color:#ccc;font:14px sans-serif}</style></head>
 <body><div id="s">…</div><canvas id="c"></canvas><script>
-const RS='\x1e',cv=document.getElementById('c'),g=cv.getContext('2d'),st=document.getElementById('s');
-const sid=new URLSearchParams(location.search).get('session')||location.pathname.split('/').slice(-2)[0];
+const cv=document.getElementById('c'),g=cv.getContext('2d'),st=document.getElementById('s');
 let W=1600,H=900,bg='#ffffff',ink='#000000',strokes=[];
 function fit(){const k=Math.min(innerWidth/W,innerHeight/H);cv.width=W;cv.height=H;
  cv.style.width=W*k+'px';cv.style.height=H*k+'px';draw();}
@@ -67,6 +67,11 @@ function packet(p){switch(p.t){
  case 'remove':case 'erase':strokes=strokes.filter(s=>s.id!==p.id);draw();return;}
  const q=pts(p);if(!q.length)return;
  const s={id:p.id,c:p.c||p.color||ink,w:p.w||p.width||p.size||3,pts:q};strokes.push(s);line(s);}
+""";
+
+    internal static string LiveHtml() => ViewerHead + "\n" + """
+const RS='\x1e';
+const sid=new URLSearchParams(location.search).get('session')||location.pathname.split('/').slice(-2)[0];
 function connect(){const u=new URL('../../hubs/stroke',location.href);u.protocol=u.protocol.replace('http','ws');
  const ws=new WebSocket(u);
  ws.onopen=()=>{ws.send('{"protocol":"json","version":1}'+RS);
