@@ -24,6 +24,8 @@ public partial class MainWindow
     private bool _meetingSessionActive;
     /// <summary>A settings, device or about dialog of the meeting is open.</summary>
     private bool _meetingChromeDialogOpen;
+    /// <summary>Tells windows that wait for the board to come back that the meeting was left.</summary>
+    private readonly MeetingFlowEvents _meetingFlow = new();
     private MeetingExplainWindow? _meetingExplainWindow;
     /// <summary>The newest explain turn; cancelling it ends that turn.</summary>
     private CancellationTokenSource? _meetingExplainCts;
@@ -1116,5 +1118,13 @@ public partial class MainWindow
 
         // Published even if the restore failed.
         PublishHidMapCanvasSize();
+        _meetingFlow.RaiseMeetingExited(this);
+    }
+
+    private sealed class MeetingFlowEvents
+    {
+        internal event EventHandler? MeetingExited;
+
+        internal void RaiseMeetingExited(object sender) => MeetingExited?.Invoke(sender, EventArgs.Empty);
     }
 }

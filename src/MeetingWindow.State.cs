@@ -187,7 +187,91 @@ public partial class MeetingWindow
         return TryGetHidProjectionSize(out width, out height);
     }
 
+    /// <summary>The stroke adapter of <see cref="HidInkCanvas"/>.</summary>
+    internal InkCanvasStrokeAdapter? HidInkAdapter =>
+        _meetingDesktopOverlay && _desktopOverlayWindow != null ? _desktopOverlayWindow.HidInkAdapter : _inkAdapter;
+
+    /// <summary>The wet-ink plug-in of <see cref="HidInkCanvas"/>.</summary>
+    internal XsWetInkStylusPlugIn? HidWetInkPlugIn =>
+        _meetingDesktopOverlay && _desktopOverlayWindow != null ? _desktopOverlayWindow.HidWetInkPlugIn : _wetInkPlugIn;
+
+    /// <summary>True while the window is open and shown and the board's canvas has its ink set up.</summary>
+    internal bool IsHidInkReady => !_meetingWindowClosed && IsVisible && HidInkAdapter != null;
+
+    /// <summary>A board eraser's preview, shown as the meeting canvas's own eraser shows it.</summary>
+    internal void ShowHidEraserPreview(InkEraserPreviewInfo info)
+    {
+        if (_meetingDesktopOverlay && _desktopOverlayWindow != null)
+            _desktopOverlayWindow.ShowHidEraserPreview(info);
+        else
+            InkAdapter_EraserPreviewChanged(this, info);
+    }
+
+    internal void HideHidEraserPreview()
+    {
+        _desktopOverlayWindow?.HideHidEraserPreview();
+        InkAdapter_EraserPreviewEnded(this, EventArgs.Empty);
+    }
+
     private void RaiseHidCanvasSizeChanged() => HidCanvasSizeChanged?.Invoke(this, EventArgs.Empty);
+
+    // ── Board glasses ──
+
+    /// <summary>A board's content rect on the canvas, and inside its glass frame the rect its ink lands in.</summary>
+    internal readonly record struct BoardGlassLayout(Rect Letterbox, Rect Writing);
+
+    /// <summary>
+    /// Each board's letterbox is its content rect within the canvas; its writing rect is the
+    /// letterbox less the glass frame (zero-sized where the frame leaves no room).
+    /// </summary>
+    internal static List<BoardGlassLayout> LayoutBoardGlasses(IReadOnlyList<Rect> holes, double canvasW, double canvasH)
+    {
+        var canvas = new Rect(0, 0, Math.Max(0, canvasW), Math.Max(0, canvasH));
+        var layouts = new List<BoardGlassLayout>(holes.Count);
+        foreach (var hole in holes)
+        {
+            var letterbox = Rect.Intersect(hole, canvas);
+            if (letterbox.IsEmpty || letterbox.Width < 1 || letterbox.Height < 1)
+                continue;
+            var writing = new Rect(
+                letterbox.X + GlassFrameLeft,
+                letterbox.Y + GlassFrameTop,
+                Math.Max(0, letterbox.Width - GlassFrameLeft - GlassFrameRight),
+                Math.Max(0, letterbox.Height - GlassFrameTop - GlassFrameBottom));
+            layouts.Add(new BoardGlassLayout(letterbox, writing));
+        }
+        return layouts;
+    }
+
+    /// <summary>Lays the glass over the projected canvas, cut open at each board's writing rect.</summary>
+    internal void ShowBoardGlasses(double canvasW, double canvasH, IReadOnlyList<Rect> holes)
+    {
+        if (BoardGlass == null)
+            return;
+        Geometry glass = new RectangleGeometry(new Rect(0, 0, canvasW, canvasH));
+        foreach (var layout in LayoutBoardGlasses(holes, canvasW, canvasH))
+        {
+            if (layout.Writing.Width >= 1 && layout.Writing.Height >= 1)
+                glass = Geometry.Combine(glass, new RectangleGeometry(layout.Writing), GeometryCombineMode.Exclude, null);
+        }
+        glass.Freeze();
+        BoardGlass.Clip = glass;
+        BoardGlass.Visibility = Visibility.Visible;
+    }
+
+    internal void ClearBoardGlasses()
+    {
+        if (BoardGlass == null)
+            return;
+        BoardGlass.Visibility = Visibility.Collapsed;
+        BoardGlass.Clip = null;
+    }
+
+    /// <summary>Stops the LAN host that serves the meeting's shared file, at app exit.</summary>
+    internal void StopShareLanHost() => _shareFlow?.StopLanHost();
+
+    /// <summary>Closes the window for good when the app exits or the meeting could not start.</summary>
+    internal void CloseForAppExit() => Close();
 
     internal void ShowHidEraserHull(IReadOnlyList<Point> inkPoints) => UpdateEraserHullVisual(inkPoints);
 
