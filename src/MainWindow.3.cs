@@ -58,6 +58,7 @@ namespace CalmeFen
             _meetingWindow.ExitRequested += (_, _) => ExitFromMeetingWithoutSavePrompt();
             _meetingWindow.SetShareOptions(_shareMode, GetEffectiveShareFolderPath());
             _meetingWindow.SetCloudBoardAnnotationEnabled(_cloudBoardAnnotationEnabled);
+            _meetingWindow.SyncVerifiedTouchCapability(_allowSystemTouch);
             if (Icon != null)
             {
                 _meetingWindow.Icon = Icon;

@@ -650,6 +650,7 @@ namespace CalmeFen
             ToolbarBloomOverlayHost?.RefreshPetalPresentation();
             _floatingIconWindow?.SyncVerifiedTouchCapability(hasVerified);
             _boardInBoardPanel?.SyncVerifiedTouchCapability(hasVerified);
+            _meetingWindow?.SyncVerifiedTouchCapability(hasVerified);
         }
 
         internal HidDevice.DeviceManager? DeviceManager => _hidInterconnectHost?.Manager;

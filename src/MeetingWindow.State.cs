@@ -267,6 +267,9 @@ public partial class MeetingWindow
         BoardGlass.Clip = null;
     }
 
+    /// <summary>The main window's verified-device state; sharing (the live view) starts only while it holds.</summary>
+    internal void SyncVerifiedTouchCapability(bool allowSystemTouch) => _allowSystemTouch = allowSystemTouch;
+
     /// <summary>Stops the LAN host that serves the meeting's shared file, at app exit.</summary>
     internal void StopShareLanHost() => _shareFlow?.StopLanHost();
 
