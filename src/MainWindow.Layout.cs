@@ -277,7 +277,8 @@ public partial class MainWindow
         UploadQrCard = new CornerQrCard { HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 24, 96), Visibility = Visibility.Collapsed };
 
         BottomToolbarGapHitGrid = new Grid { VerticalAlignment = VerticalAlignment.Bottom };
-        BottomToolbarHost = new BottomToolbarControl { VerticalAlignment = VerticalAlignment.Bottom, HorizontalAlignment = HorizontalAlignment.Stretch };
+        // The side margins keep the bars clear of the bloom toggles at the two bottom corners.
+        BottomToolbarHost = new BottomToolbarControl { VerticalAlignment = VerticalAlignment.Bottom, HorizontalAlignment = HorizontalAlignment.Stretch, Margin = new Thickness(64, 0, 64, 12) };
 
         (BloomToolbarToggleHost, BloomToolbarShadowChrome, BloomToolbarInnerClipBorder, BloomModeButton, BloomChevronPrimary) =
             BloomToggle(HorizontalAlignment.Left, "chevronDoubleLeft");
@@ -317,7 +318,6 @@ public partial class MainWindow
             VerticalAlignment = VerticalAlignment.Bottom,
             Margin = new Thickness(12, 0, 12, 12),
             Child = shadow,
-            Visibility = Visibility.Collapsed,
         };
         return (host, shadow, clip, button, chevron);
     }
@@ -365,7 +365,8 @@ public partial class MainWindow
         };
         MenuPopupMainColumnGrid.Children.Add(items);
 
-        Button ToggleRow(string key, out TextBlock title, out ToggleButton toggle)
+        // The row's Tag names the setting that MenuBoardWhiteboardSettingRowHost_Click toggles.
+        Button ToggleRow(string key, string tag, out TextBlock title, out ToggleButton toggle)
         {
             title = ChromeLabel(key, 14);
             toggle = new CheckBox { IsHitTestVisible = false, Focusable = false, VerticalAlignment = VerticalAlignment.Center };
@@ -378,13 +379,14 @@ public partial class MainWindow
             var button = FlatButton(grid);
             button.HorizontalContentAlignment = HorizontalAlignment.Stretch;
             button.Padding = new Thickness(12, 8, 12, 8);
+            button.Tag = tag;
             return button;
         }
 
-        MenuBoardDualPenHost = ToggleRow("menu.dual_color_pen", out MenuBoardDualPenTitleText, out MenuBoardDualPenToggle);
-        MenuBoardFingerPenHost = ToggleRow("menu.finger_pen_selection", out MenuBoardFingerPenTitleText, out MenuBoardFingerPenToggle);
-        MenuBoardPressureHost = ToggleRow("menu.pressure_toggle", out MenuBoardPressureTitleText, out MenuBoardPressureToggle);
-        MenuBoardRotateEraserHost = ToggleRow("menu.rotate_eraser", out MenuBoardRotateEraserTitleText, out MenuBoardRotateEraserToggle);
+        MenuBoardDualPenHost = ToggleRow("menu.dual_color_pen", "dual", out MenuBoardDualPenTitleText, out MenuBoardDualPenToggle);
+        MenuBoardFingerPenHost = ToggleRow("menu.finger_pen_selection", "finger", out MenuBoardFingerPenTitleText, out MenuBoardFingerPenToggle);
+        MenuBoardPressureHost = ToggleRow("menu.pressure_toggle", "pressure", out MenuBoardPressureTitleText, out MenuBoardPressureToggle);
+        MenuBoardRotateEraserHost = ToggleRow("menu.rotate_eraser", "rotate", out MenuBoardRotateEraserTitleText, out MenuBoardRotateEraserToggle);
         MenuBoardDualPenThresholdBorder = Item("menu.dual_pen_threshold", out MenuBoardDualPenThresholdText, "chevronRight", out var thresholdChevron);
         MenuBoardDualPenThresholdChevron = thresholdChevron!;
         MenuBoardBgColorBorder = Item("menu.bg_color", out MenuBoardBgColorText, "chevronRight", out var bgChevron);
@@ -517,6 +519,8 @@ public partial class MainWindow
         PenPopupDualPenButton0 = FlatButton(PenPopupDualPenIcon0, 40, 40);
         PenPopupDualPenButton1 = FlatButton(PenPopupDualPenIcon1, 40, 40);
         PenPopupFingerToolButton = FlatButton(PenPopupFingerToolIcon, 40, 40);
+        // PenPopupDualPenSlot_Click reads the slot from the Tag.
+        (PenPopupDualPenButton0.Tag, PenPopupDualPenButton1.Tag) = ("0", "1");
         Grid.SetRow(PenPopupDualPenButton1, 1);
         Grid.SetRow(PenPopupFingerToolButton, 2);
         PenPopupDualPenPanel = new Grid

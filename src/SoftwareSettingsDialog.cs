@@ -2200,6 +2200,7 @@ namespace CalmeFen
             TitleText.Text = title;
             LanguagePicker.TabControl = SettingsTabs;
             LanguagePicker.RequiredTabIndex = 0;
+            LanguagePicker.ShowOptionsInGrid = true;
             LanguagePicker.FlyoutHost = SettingsFlyoutOverlayHost;
             LanguagePicker.SelectionChanged += LanguagePicker_SelectionChanged;
             SettingsFlyoutOverlayHost?.AttachToWindow(this);
