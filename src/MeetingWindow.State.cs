@@ -68,6 +68,22 @@ public partial class MeetingWindow
         WireMoreMenu();
         ApplyLanguage();
         RefreshMeetingPageLabels();
+        // Queued behind the main window's own start of the meeting, so the prompt opens on the shown board.
+        Dispatcher.BeginInvoke(OfferMeetingSessionRestore, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+    }
+
+    /// <summary>
+    /// Once a window: if the last meeting left ink, asks whether to restore it. On no the snapshot
+    /// stays until this session writes its own (or clears it) on leaving.
+    /// </summary>
+    private void OfferMeetingSessionRestore()
+    {
+        if (_sessionRestorePrompted || !MeetingSessionSnapshotStore.HasInk())
+            return;
+        _sessionRestorePrompted = true;
+        if (MeetingGlassPrompt.ShowYesNo(this, Localizer.GetString("app.name"),
+                Localizer.GetString("message.meeting_session_restore")) == MessageBoxResult.Yes)
+            TryRestoreMeetingSessionSnapshot();
     }
 
     private void OnMeetingWindowClosed(object? sender, EventArgs e)
@@ -93,6 +109,7 @@ public partial class MeetingWindow
             BottomToolbarControl.WireButton(ChromeBar.DesktopButtonControl, (_, _) => ToggleMeetingDesktopOverlay());
             BottomToolbarControl.WireButton(ChromeBar.PostEditButtonControl, (_, _) => TogglePostMeetingEdit());
             BottomToolbarControl.WireButton(ChromeBar.LiveViewButtonControl, (_, _) => ToggleLiveView());
+            BottomToolbarControl.WireButton(ChromeBar.ShareButtonControl, (_, _) => ShareMeeting());
             BottomToolbarControl.WireButton(ChromeBar.MoreButtonControl, (_, _) =>
             {
                 if (EdgeRail == null)
@@ -108,6 +125,7 @@ public partial class MeetingWindow
             return;
         EdgeRail.PageClicked += (_, _) => ShowMeetingPagePreview();
         EdgeRail.LiveViewRequested += (_, _) => ToggleLiveView();
+        EdgeRail.ShareRequested += (_, _) => ShareMeeting();
         EdgeRail.TranscriptRequested += (_, _) => ExportMeetingTranscript();
         EdgeRail.SignatureRequested += (_, _) =>
         {

@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using System.Windows.Threading;
+using CalmeFen.Prompt;
+using CalmeFen.Share;
+
+namespace CalmeFen;
+
+// The chrome bar's and edge rail's Share: the meeting pages as a PDF, handed out by the share flow.
+public partial class MeetingWindow
+{
+    private async void ShareMeeting()
+    {
+        _shareFlow ??= new ShareFlowCoordinator(new MeetingShareFlowChrome(this));
+        await _shareFlow.StartAsync();
+    }
+
+    /// <summary>
+    /// Does not return until the card is hidden: PushFrame runs a nested message loop that ends
+    /// only when HideMeetingShareQr clears the frame.
+    /// </summary>
+    private void ShowMeetingShareQr(BitmapSource qr, string modeLabel)
+    {
+        if (!_shareQrCloseWired)
+        {
+            _shareQrCloseWired = true;
+            BottomToolbarControl.WireButton(ShareQrCard.CloseButtonControl, (_, e) =>
+            {
+                e.Handled = true;
+                HideMeetingShareQr();
+            });
+            Closed += (_, _) => HideMeetingShareQr();
+        }
+
+        ShareQrCard.QrSource = qr;
+        ShareQrCard.ModeText = modeLabel;
+        ShareQrCard.Caption = Localizer.GetString("share.qr_caption");
+        ShareQrCard.Visibility = Visibility.Visible;
+        PlaceShareQrCards();
+        _shareQrFrame = new DispatcherFrame();
+        Dispatcher.PushFrame(_shareQrFrame);
+    }
+
+    private void HideMeetingShareQr()
+    {
+        ShareQrCard.Visibility = Visibility.Collapsed;
+        if (_shareQrFrame == null)
+            return;
+        _shareQrFrame.Continue = false;
+        _shareQrFrame = null;
+    }
+
+    /// <summary>Writes every meeting page, on white at the canvas's size held to 1920 pixels wide, to a PDF.</summary>
+    private async Task ExportMeetingPdfAsync(string path)
+    {
+        PersistCurrentMeetingPage();
+        var (cw, _) = GetMeetingCanvasSize();
+        var pages = new List<BoardPdfPage>(MeetingPageCount);
+        for (var i = 0; i < MeetingPageCount; i++)
+        {
+            if (RenderMeetingPageThumbnail(i, Math.Min(1920, cw)) is not { } bmp)
+                continue;
+            int w = bmp.PixelWidth, h = bmp.PixelHeight;
+            var bgra = new byte[w * h * 4];
+            bmp.CopyPixels(bgra, w * 4, 0);
+            // Drawn on white, so premultiplied BGRA is plain RGB.
+            var rgb = new byte[w * h * 3];
+            for (int p = 0, q = 0; p < bgra.Length; p += 4, q += 3)
+            {
+                rgb[q] = bgra[p + 2];
+                rgb[q + 1] = bgra[p + 1];
+                rgb[q + 2] = bgra[p];
+            }
+            pages.Add(new BoardPdfPage(w, h, rgb));
+        }
+
+        await Task.Run(() =>
+        {
+            using var file = System.IO.File.Create(path);
+            BoardPdfWriter.Write(file, pages);
+        });
+    }
+
+    /// <summary>Gives the share flow what it needs from the meeting window, in the meeting's glass style.</summary>
+    private sealed class MeetingShareFlowChrome : IShareFlowChrome
+    {
+        private readonly MeetingWindow _w;
+
+        public MeetingShareFlowChrome(MeetingWindow w) => _w = w;
+
+        public Window Owner => _w;
+        public Brush ShareResultHintForeground => MeetingGlassDialog.LabelBrush;
+        public Brush ShareResultPathForeground => MeetingGlassDialog.LabelBrush;
+
+        public Window CreateShareProgressWindow(string title, Func<bool> canClose, Action? onCancel = null) =>
+            MeetingGlassDialog.CreateProgress(_w, title, canClose, null, onCancel);
+
+        public Window CreateShareResultWindow(string title, UIElement body, Button okButton) =>
+            MeetingGlassDialog.CreateResult(_w, title, body, okButton);
+
+        public bool TryShowCornerShareQr(BitmapSource qr, string modeLabel)
+        {
+            _w.ShowMeetingShareQr(qr, modeLabel);
+            return true;
+        }
+
+        public bool AllowSystemTouch => _w._allowSystemTouch;
+        public bool IsDesktopMode => _w._meetingDesktopOverlay;
+        public void RestoreFromDesktopMode() => _w.LeaveMeetingDesktopOverlay();
+        public ShareMode ShareMode => _w._shareMode;
+        public string GetShareFolderPath() => _w._shareFolderPath;
+        public Task ExportPdfAsync(string path) => _w.ExportMeetingPdfAsync(path);
+
+        public void EndYieldZOrder() => (Application.Current?.MainWindow as MainWindow)?.EndYieldZOrderToDoubaoPartner();
+
+        // The meeting shows no AI answer window over its board, so there is none to suspend.
+        public bool SuspendAi() => false;
+        public void ResumeAi(bool restore) { }
+
+        public void ShowPrompt(string message, string title, MessageBoxButton button, MessageBoxImage image,
+            PromptVisualTone tone = PromptVisualTone.Standard) =>
+            MeetingGlassPrompt.ShowOk(_w, title, message);
+
+        public void ShowModal(Window dialog)
+        {
+            dialog.Owner = _w;
+            dialog.ShowDialog();
+        }
+
+        public void ActivateOwner()
+        {
+            if (_w.IsVisible)
+                _w.Activate();
+        }
+    }
+}
