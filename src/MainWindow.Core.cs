@@ -245,7 +245,7 @@ namespace CalmeFen
             // Runs once here so the verified-only buttons start disabled unless the device manager
             // already counts a verified device.
             UpdateVerifiedDependentUI();
-            ToolbarBloomOverlayHost.UpdateForBoardBackground(_boardBackgroundColor);
+            ApplyBoardBackgroundColor();
             // Compared case-insensitively; "bloom" prepares the toolbar chrome before the window
             // loads.
             if (string.Equals(_bloomStartupState, "bloom", StringComparison.OrdinalIgnoreCase))

@@ -135,7 +135,7 @@ public partial class MainWindow
         InkEraserRectPreviewChrome.ApplyHidContourChrome(EraserCursorEllipse);
         InkEraserRectPreviewChrome.ApplyHidContourChrome(EraserCursorRect);
         InkOverlayCanvas = new Canvas { IsHitTestVisible = false, Children = { EraserCursorEllipse, EraserCursorRect } };
-        SelectionOverlayCanvas = new SelectionOverlayCanvas { IsHitTestVisible = false };
+        SelectionOverlayCanvas = new SelectionOverlayCanvas { Background = Brushes.Transparent, IsHitTestVisible = false };
         RulerOverlayCanvas = new RulerOverlayCanvas();
 
         // Back to front: page background, grid, images and texts under the ink, then the board's

@@ -17,6 +17,7 @@ namespace CalmeFen
         {
             ResetAllPageStoresToSingleEmptyPage();
             _hidActivePageIndex = 0;
+            ApplyPageBackgroundVisual(_inkPages.CurrentIndex);
         }
 
         private void SetupPagePreviewCoordinator()
