@@ -1,28 +1,67 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using CalmeFen.Prompt;
 using CalmeFen.Share;
+using Button = System.Windows.Controls.Button;
 
 namespace CalmeFen;
 
-// The chrome bar's and edge rail's Share: the meeting pages as a PDF, handed out by the share flow.
+// The meeting's Share button: the meeting pages go out as a PDF through the share flow
+// (ShareFlowCoordinator), over the LAN or through the cloud share service as the share mode says,
+// and the link stays on the share QR card until it is closed.
 public partial class MeetingWindow
 {
-    private async void ShareMeeting()
+    /// <summary>Sharing needs a verified board, as the live view does.</summary>
+    private async void StartMeetingShare()
     {
+        if (!_allowSystemTouch)
+            return;
+        CloseMoreMenu();
         _shareFlow ??= new ShareFlowCoordinator(new MeetingShareFlowChrome(this));
-        await _shareFlow.StartAsync();
+        await _shareFlow.StartAsync().ConfigureAwait(true);
+    }
+
+    /// <summary>Every meeting page as it is drawn for its thumbnail, at the canvas size with its width held to 1920 pixels.</summary>
+    private async Task ExportMeetingPdfAsync(string path)
+    {
+        PersistCurrentMeetingPage(true);
+        var (cw, ch) = GetMeetingCanvasSize();
+        var scale = Math.Min(1.0, 1920 / cw);
+        var pixW = Math.Max(1, (int)Math.Round(cw * scale));
+        var pixH = Math.Max(1, (int)Math.Round(ch * scale));
+        var pages = new List<BoardPdfPage>(MeetingPageCount);
+        for (var i = 0; i < MeetingPageCount; i++)
+        {
+            var bmp = RenderMeetingStrokesToBitmap(_meetingPages.StrokesOn(i), cw, ch, pixW, pixH)!;
+            var bgra = new byte[pixW * pixH * 4];
+            bmp.CopyPixels(bgra, pixW * 4, 0);
+            // The page is opaque (drawn on white), so premultiplied BGRA is plain RGB.
+            var rgb = new byte[pixW * pixH * 3];
+            for (int p = 0, q = 0; p < bgra.Length; p += 4, q += 3)
+            {
+                rgb[q] = bgra[p + 2];
+                rgb[q + 1] = bgra[p + 1];
+                rgb[q + 2] = bgra[p];
+            }
+            pages.Add(new BoardPdfPage(pixW, pixH, rgb));
+        }
+
+        await Task.Run(() =>
+        {
+            using var file = File.Create(path);
+            BoardPdfWriter.Write(file, pages);
+        });
     }
 
     /// <summary>
-    /// Does not return until the card is hidden: PushFrame runs a nested message loop that ends
-    /// only when HideMeetingShareQr clears the frame.
+    /// Does not return until the card is hidden: PushFrame runs a nested message loop that only
+    /// HideMeetingShareQr ends.
     /// </summary>
     private void ShowMeetingShareQr(BitmapSource qr, string modeLabel)
     {
@@ -41,57 +80,30 @@ public partial class MeetingWindow
         ShareQrCard.ModeText = modeLabel;
         ShareQrCard.Caption = Localizer.GetString("share.qr_caption");
         ShareQrCard.Visibility = Visibility.Visible;
-        PlaceShareQrCards();
+        UpdateSignatureStage();
         _shareQrFrame = new DispatcherFrame();
         Dispatcher.PushFrame(_shareQrFrame);
     }
 
     private void HideMeetingShareQr()
     {
-        ShareQrCard.Visibility = Visibility.Collapsed;
+        if (ShareQrCard != null)
+            ShareQrCard.Visibility = Visibility.Collapsed;
+        UpdateSignatureStage();
         if (_shareQrFrame == null)
             return;
         _shareQrFrame.Continue = false;
         _shareQrFrame = null;
     }
 
-    /// <summary>Writes every meeting page, on white at the canvas's size held to 1920 pixels wide, to a PDF.</summary>
-    private async Task ExportMeetingPdfAsync(string path)
-    {
-        PersistCurrentMeetingPage();
-        var (cw, _) = GetMeetingCanvasSize();
-        var pages = new List<BoardPdfPage>(MeetingPageCount);
-        for (var i = 0; i < MeetingPageCount; i++)
-        {
-            if (RenderMeetingPageThumbnail(i, Math.Min(1920, cw)) is not { } bmp)
-                continue;
-            int w = bmp.PixelWidth, h = bmp.PixelHeight;
-            var bgra = new byte[w * h * 4];
-            bmp.CopyPixels(bgra, w * 4, 0);
-            // Drawn on white, so premultiplied BGRA is plain RGB.
-            var rgb = new byte[w * h * 3];
-            for (int p = 0, q = 0; p < bgra.Length; p += 4, q += 3)
-            {
-                rgb[q] = bgra[p + 2];
-                rgb[q + 1] = bgra[p + 1];
-                rgb[q + 2] = bgra[p];
-            }
-            pages.Add(new BoardPdfPage(w, h, rgb));
-        }
-
-        await Task.Run(() =>
-        {
-            using var file = System.IO.File.Create(path);
-            BoardPdfWriter.Write(file, pages);
-        });
-    }
-
-    /// <summary>Gives the share flow what it needs from the meeting window, in the meeting's glass style.</summary>
+    /// <summary>Gives the share flow what it needs from the meeting window, in the meeting's glass dialogs.</summary>
     private sealed class MeetingShareFlowChrome : IShareFlowChrome
     {
         private readonly MeetingWindow _w;
 
         public MeetingShareFlowChrome(MeetingWindow w) => _w = w;
+
+        private static MainWindow? Main => Application.Current?.MainWindow as MainWindow;
 
         public Window Owner => _w;
         public Brush ShareResultHintForeground => MeetingGlassDialog.LabelBrush;
@@ -103,8 +115,11 @@ public partial class MeetingWindow
         public Window CreateShareResultWindow(string title, UIElement body, Button okButton) =>
             MeetingGlassDialog.CreateResult(_w, title, body, okButton);
 
+        /// <summary>False only when the window has no share card, so the flow shows its result window.</summary>
         public bool TryShowCornerShareQr(BitmapSource qr, string modeLabel)
         {
+            if (_w.ShareQrCard == null)
+                return false;
             _w.ShowMeetingShareQr(qr, modeLabel);
             return true;
         }
@@ -115,27 +130,23 @@ public partial class MeetingWindow
         public ShareMode ShareMode => _w._shareMode;
         public string GetShareFolderPath() => _w._shareFolderPath;
         public Task ExportPdfAsync(string path) => _w.ExportMeetingPdfAsync(path);
-
-        public void EndYieldZOrder() => (Application.Current?.MainWindow as MainWindow)?.EndYieldZOrderToDoubaoPartner();
-
-        // The meeting shows no AI answer window over its board, so there is none to suspend.
-        public bool SuspendAi() => false;
-        public void ResumeAi(bool restore) { }
+        public void EndYieldZOrder() => Main?.EndYieldZOrderToDoubaoPartner();
+        public bool SuspendAi() => Main?.SuspendAiAnswerWindowForModal() == true;
+        public void ResumeAi(bool restore) => Main?.ResumeAiAnswerWindowAfterModal(restore);
 
         public void ShowPrompt(string message, string title, MessageBoxButton button, MessageBoxImage image,
             PromptVisualTone tone = PromptVisualTone.Standard) =>
             MeetingGlassPrompt.ShowOk(_w, title, message);
 
-        public void ShowModal(Window dialog)
-        {
-            dialog.Owner = _w;
-            dialog.ShowDialog();
-        }
+        public void ShowModal(Window dialog) => dialog.ShowDialog();
 
         public void ActivateOwner()
         {
-            if (_w.IsVisible)
-                _w.Activate();
+            try
+            {
+                if (_w.IsVisible) _w.Activate();
+            }
+            catch { /* a failed focus change never breaks the share flow */ }
         }
     }
 }
