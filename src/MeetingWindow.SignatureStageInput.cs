@@ -19,6 +19,7 @@ public partial class MeetingWindow
         _signatureMouseHookRegistered = true;
         // handledEventsToo is true, so these still fire when a child has already handled the
         // event.
+        AddHandler(PreviewMouseLeftButtonDownEvent, new MouseButtonEventHandler(OnSignaturePreviewMouseDown), true);
         AddHandler(PreviewMouseMoveEvent, new MouseEventHandler(OnSignaturePreviewMouseMove), true);
         AddHandler(PreviewMouseLeftButtonUpEvent, new MouseButtonEventHandler(OnSignaturePreviewMouseUp), true);
         AddHandler(Mouse.LostMouseCaptureEvent, new MouseEventHandler(OnSignatureLostMouseCapture), true);
@@ -38,6 +39,16 @@ public partial class MeetingWindow
             ChromeBar.SizeChanged += (_, _) => UpdateSignatureStage();
         if (PostEditBar != null)
             PostEditBar.SizeChanged += (_, _) => UpdateSignatureStage();
+    }
+
+    /// <summary>
+    /// A mouse press on a signature starts its drag (or, if it never moves, its delete menu); the
+    /// corner QR cards and the delete button keep their own presses.
+    /// </summary>
+    private void OnSignaturePreviewMouseDown(object sender, MouseButtonEventArgs e)
+    {
+        if (!IsSignatureQrCardHit(e.OriginalSource) && !IsSignatureDeleteMenuHit(e.OriginalSource))
+            TryBeginSignatureMouseDrag(e);
     }
 
     private void OnSignaturePreviewDismissMenu(object sender, StylusDownEventArgs e)

@@ -549,6 +549,7 @@ public partial class MeetingWindow : Window
     private void RefreshMeetingPageLabels()
     {
         UpdateMeetingStatusBadge();
+        EdgeRail?.SetPageLabel(CurrentMeetingPageIndex + 1, MeetingPageCount);
         if (_pagePreview is { IsVisible: true } preview)
             preview.SyncToCurrentPage();
     }
