@@ -292,7 +292,27 @@ public partial class MeetingWindow
     internal void StopShareLanHost() => _shareFlow?.StopLanHost();
 
     /// <summary>Closes the window for good when the app exits or the meeting could not start.</summary>
-    internal void CloseForAppExit() => Close();
+    internal void CloseForAppExit()
+    {
+        _closeForAppExit = true;
+        Close();
+    }
+
+    /// <summary>
+    /// Any other close (Alt+F4, the taskbar) is the window chrome's: it exits the app the way the
+    /// edge rail's Exit does, rather than leave the classroom parked off screen behind a closed
+    /// meeting.
+    /// </summary>
+    protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
+    {
+        base.OnClosing(e);
+        if (_closeForAppExit || _exitFromChromeClose)
+            return;
+        e.Cancel = true;
+        _exitFromChromeClose = true;
+        // Posted, so the exit closes this window only after this cancelled close has unwound.
+        Dispatcher.BeginInvoke(() => ExitRequested?.Invoke(this, EventArgs.Empty));
+    }
 
     internal void ShowHidEraserHull(IReadOnlyList<Point> inkPoints) => UpdateEraserHullVisual(inkPoints);
 
@@ -325,6 +345,9 @@ public partial class MeetingWindow
                 return true;
             case HidShortcutAction.Desktop:
                 ToggleMeetingDesktopOverlay();
+                return true;
+            case HidShortcutAction.Share:
+                StartMeetingShare();
                 return true;
             case HidShortcutAction.ClearDeviceOnPage1:
                 ClearMeetingPageInk();
