@@ -93,7 +93,6 @@ public partial class MeetingWindow
             BottomToolbarControl.WireButton(ChromeBar.DesktopButtonControl, (_, _) => ToggleMeetingDesktopOverlay());
             BottomToolbarControl.WireButton(ChromeBar.PostEditButtonControl, (_, _) => TogglePostMeetingEdit());
             BottomToolbarControl.WireButton(ChromeBar.LiveViewButtonControl, (_, _) => ToggleLiveView());
-            BottomToolbarControl.WireButton(ChromeBar.ShareButtonControl, (_, _) => StartMeetingShare());
             BottomToolbarControl.WireButton(ChromeBar.MoreButtonControl, (_, _) =>
             {
                 if (EdgeRail == null)
@@ -108,7 +107,6 @@ public partial class MeetingWindow
         if (EdgeRail == null)
             return;
         EdgeRail.PageClicked += (_, _) => ShowMeetingPagePreview();
-        EdgeRail.ShareRequested += (_, _) => StartMeetingShare();
         EdgeRail.LiveViewRequested += (_, _) => ToggleLiveView();
         EdgeRail.TranscriptRequested += (_, _) => ExportMeetingTranscript();
         EdgeRail.SignatureRequested += (_, _) =>
