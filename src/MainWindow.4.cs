@@ -73,8 +73,9 @@ namespace CalmeFen
                 if (config == null) return;
                 var migrated = AppConfigMigration.Migrate(config);
                 // Each numeric setting has its own accepted range. A value outside it, such as an
-                // eraser radius of 5, leaves the field's current value in place.
-                if (config.EraserRadius.HasValue && config.EraserRadius.Value >= 10 && config.EraserRadius.Value <= 200)
+                // eraser radius of 4, leaves the field's current value in place. The radius takes
+                // the settings slider's whole range (5 up).
+                if (config.EraserRadius.HasValue && config.EraserRadius.Value >= 5 && config.EraserRadius.Value <= 200)
                     _eraserRadius = (float)config.EraserRadius.Value;
                 if (config.MainScreenEraserThreshold.HasValue && config.MainScreenEraserThreshold.Value >= 1 && config.MainScreenEraserThreshold.Value <= 2000)
                     _mainScreenEraserSizeThreshold = config.MainScreenEraserThreshold.Value;

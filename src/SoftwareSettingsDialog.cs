@@ -2478,8 +2478,24 @@ namespace CalmeFen
             Close();
         }
 
+        /// <summary>
+        /// Five taps on the About version line, each within a second of the one before, ask for the
+        /// meeting session: the dialog closes with SessionSwitchRequested set.
+        /// </summary>
         private void WireAboutVersionSessionSwitchTaps()
         {
+            if (AboutVersion == null)
+                return;
+            int taps = 0, lastTapTick = 0;
+            AboutVersion.MouseLeftButtonUp += (_, _) =>
+            {
+                taps = Environment.TickCount - lastTapTick <= 1000 ? taps + 1 : 1;
+                lastTapTick = Environment.TickCount;
+                if (taps < 5)
+                    return;
+                SessionSwitchRequested = true;
+                Close();
+            };
         }
 
         /// <summary>

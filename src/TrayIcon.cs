@@ -21,7 +21,9 @@ internal sealed class TrayIcon : IDisposable
         // The notification area cuts tooltips at 127 characters.
         _icon.Text = tooltip.Length > 127 ? tooltip[..127] : tooltip;
         var menu = new ContextMenuStrip();
-        menu.Items.Add(Localizer.GetString("menu.exit"), null, (_, _) => ExitRequested?.Invoke(this, EventArgs.Empty));
+        var exit = menu.Items.Add(Localizer.GetString("menu.exit"), null, (_, _) => ExitRequested?.Invoke(this, EventArgs.Empty));
+        // The menu follows a language switched since the icon was shown.
+        menu.Opening += (_, _) => exit.Text = Localizer.GetString("menu.exit");
         _icon.ContextMenuStrip?.Dispose();
         _icon.ContextMenuStrip = menu;
         _icon.MouseClick -= OnMouseClick;
