@@ -327,6 +327,9 @@ namespace CalmeFen
                     _mainWindow.Show();
                     _mainWindow.Activate();
                     AppUpdateService.InstallReady += OnUpdateInstallReady;
+                    // A download that finished while the splash showed raised InstallReady before this hook.
+                    if (AppUpdateService.Current.Phase == AppUpdatePhase.ReadyToInstall)
+                        OnUpdateInstallReady();
                 }
                 catch { }
             };
