@@ -289,6 +289,7 @@ public partial class MainWindow
         BloomOverlayHost = new BloomOverlayCanvas();
         ToolbarBloomOverlayHost = new ToolbarBloomOverlay { Visibility = Visibility.Collapsed };
         PenFlyoutOverlay = new ToolFlyoutOverlayCanvas();
+        CurtainRevealOverlay = new Curtain.CurtainRevealOverlay();
 
         foreach (UIElement e in new UIElement[]
                  {

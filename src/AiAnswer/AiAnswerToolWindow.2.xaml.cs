@@ -85,4 +85,12 @@ public partial class AiAnswerToolWindow : Window
                 return match.Value;
             });
         }
+
+        private async void OnLoadedFirstNavigate(object sender, RoutedEventArgs e)
+        {
+            // Unsubscribing first makes the first navigation run only once, even if Loaded fires
+            // again.
+            Loaded -= OnLoadedFirstNavigate;
+            await EnsureWebViewInitializedAsync(false);
+        }
 }

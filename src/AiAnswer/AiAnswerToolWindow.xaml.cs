@@ -190,67 +190,6 @@ public partial class AiAnswerToolWindow
         };
     }
 
-    private async void OnLoadedFirstNavigate(object? sender, RoutedEventArgs e)
-    {
-        // Prefit against the on-screen size when restoring a persisted window: WebView2
-        // fixes the compat-viewport width at its first zoom estimate, so doing this
-        // before navigation gives the viewport the right width from the start.
-        // fitBeforeShow is false on warm restores — the window is already on its
-        // target monitor and immutable — so the fit resolves after navigation instead.
-        if (_fitBeforeShow && IsLoaded &&
-            (WindowState == WindowState.Minimized || (Top <= -30000 && Left <= -30000)))
-        {
-            // Recreated off-screen (or minimized) — move it back before the first fit.
-            TryShowBackFromOffScreenIfNeeded();
-        }
-
-        await EnsureWebViewInitializedAsync();
-        if (_portalNavigated)
-            return;
-
-        // The zoom is reset to 1 before sizing, so the fit below measures at real scale.
-        WebView.ZoomFactor = 1.0;
-        SyncWebViewToHost();
-        if (_fitBeforeShow)
-        {
-            await TryFitWebPageExtentsToView();
-            SyncWebViewToHost();
-        }
-
-        _portalNavigated = true;
-        EnsureWebViewNavigationSyncHook();
-        // Navigation starts after the hook is attached, so this navigation's completion runs the
-        // capture script and the sync.
-        WebView.CoreWebView2.Navigate(_portalUrl);
-        // Do not run TryFitWebPageExtentsToView here — document not ready yet
-        // (just_created + display change covers the first navigation with readiness wait).
-
-        if (_fitBeforeShow && IsLoaded)
-        {
-            if (_context?.Show == true)
-                ShowWindow(true, reuseOffScreenPlacement: true, activate: false);
-            else if (IsVisible)
-                RestackWindowRelativeToMainWindowDeferred();
-            Dispatcher.BeginInvoke(new Action(() =>
-            {
-                try
-                {
-                    TryRestackMeetingSplitSoon();
-                }
-                catch
-                {
-                    /* ignore */
-                }
-            }), System.Windows.Threading.DispatcherPriority.Loaded);
-        }
-        else if (_context?.Show == true && IsLoaded)
-        {
-            ShowWindow(true, reuseOffScreenPlacement: true);
-            if (_context.AutoAskInIdle)
-                _ = EnsureIdleAiPromptInjectedAfterWebReadyAsync();
-        }
-    }
-
     private async Task EnsureWebViewInitializedAsync(bool showFailureUi = true)
     {
         // A second caller during init returns at once without waiting for the first call to
