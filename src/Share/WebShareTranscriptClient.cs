@@ -41,6 +41,12 @@ internal static class WebShareTranscriptClient
             return ArkTranscriptResult.Fail(MeetingArkTranscriptError.Failed, ex.Message);
         }
 
+        return await TranscribePngAsync(pngBytes, prompt).ConfigureAwait(false);
+    }
+
+    /// <summary>Posts the page's PNG bytes to the transcript API and maps the answer.</summary>
+    internal static async Task<ArkTranscriptResult> TranscribePngAsync(byte[] pngBytes, string prompt)
+    {
         using var http = new HttpClient { Timeout = RequestTimeout };
         using var form = new MultipartFormDataContent();
         var pageContent = new ByteArrayContent(pngBytes);
