@@ -109,7 +109,7 @@ public partial class MeetingWindow
             BottomToolbarControl.WireButton(ChromeBar.DesktopButtonControl, (_, _) => ToggleMeetingDesktopOverlay());
             BottomToolbarControl.WireButton(ChromeBar.PostEditButtonControl, (_, _) => TogglePostMeetingEdit());
             BottomToolbarControl.WireButton(ChromeBar.LiveViewButtonControl, (_, _) => ToggleLiveView());
-            BottomToolbarControl.WireButton(ChromeBar.ShareButtonControl, (_, _) => StartMeetingShare());
+            BottomToolbarControl.WireButton(ChromeBar.ShareButtonControl, (_, _) => ShareMeeting());
             BottomToolbarControl.WireButton(ChromeBar.MoreButtonControl, (_, _) =>
             {
                 if (EdgeRail == null)
@@ -124,8 +124,8 @@ public partial class MeetingWindow
         if (EdgeRail == null)
             return;
         EdgeRail.PageClicked += (_, _) => ShowMeetingPagePreview();
-        EdgeRail.ShareRequested += (_, _) => StartMeetingShare();
         EdgeRail.LiveViewRequested += (_, _) => ToggleLiveView();
+        EdgeRail.ShareRequested += (_, _) => ShareMeeting();
         EdgeRail.TranscriptRequested += (_, _) => ExportMeetingTranscript();
         EdgeRail.SignatureRequested += (_, _) =>
         {
@@ -347,7 +347,7 @@ public partial class MeetingWindow
                 ToggleMeetingDesktopOverlay();
                 return true;
             case HidShortcutAction.Share:
-                StartMeetingShare();
+                ShareMeeting();
                 return true;
             case HidShortcutAction.ClearDeviceOnPage1:
                 ClearMeetingPageInk();
