@@ -177,7 +177,7 @@ namespace CalmeFen
         }
 
         /// <summary>AI 答题与模态对话框互斥：显示对话框前先隐藏答题窗；返回是否需在对话框关闭后恢复。</summary>
-        private bool SuspendAiAnswerWindowForModal()
+        internal bool SuspendAiAnswerWindowForModal()
         {
             // The field is read once because Closed can set it to null.
             var ai = _aiAnswerToolWindow;
@@ -227,7 +227,7 @@ namespace CalmeFen
         /// restore is the result of SuspendAiAnswerWindowForModal. False means this code did not
         /// hide the window, so nothing is shown.
         /// </summary>
-        private void ResumeAiAnswerWindowAfterModal(bool restore)
+        internal void ResumeAiAnswerWindowAfterModal(bool restore)
         {
             if (!restore || _aiAnswerToolWindow == null)
                 return;

@@ -120,11 +120,11 @@ public partial class MeetingWindow
         public string GetShareFolderPath() => _w._shareFolderPath;
         public Task ExportPdfAsync(string path) => _w.ExportMeetingPdfAsync(path);
 
-        public void EndYieldZOrder() => (Application.Current?.MainWindow as MainWindow)?.EndYieldZOrderToDoubaoPartner();
-
-        // The meeting shows no AI answer window over its board, so there is none to suspend.
-        public bool SuspendAi() => false;
-        public void ResumeAi(bool restore) { }
+        // The AI answer window (the explain pair's left pane) is the main window's.
+        private static MainWindow? Main => Application.Current?.MainWindow as MainWindow;
+        public void EndYieldZOrder() => Main?.EndYieldZOrderToDoubaoPartner();
+        public bool SuspendAi() => Main?.SuspendAiAnswerWindowForModal() == true;
+        public void ResumeAi(bool restore) => Main?.ResumeAiAnswerWindowAfterModal(restore);
 
         public void ShowPrompt(string message, string title, MessageBoxButton button, MessageBoxImage image,
             PromptVisualTone tone = PromptVisualTone.Standard) =>
