@@ -355,8 +355,25 @@ public partial class MeetingAboutWindow : Window
         }
     }
 
+    /// <summary>
+    /// Five taps on the version line, each within a second of the one before, ask to leave the
+    /// meeting for the classroom (as the settings About tab's taps ask for the meeting): the window
+    /// closes with SessionSwitchRequested set.
+    /// </summary>
     private void WireAboutVersionSessionSwitchTaps()
     {
+        if (AboutVersion == null)
+            return;
+        int taps = 0, lastTapTick = 0;
+        AboutVersion.MouseLeftButtonUp += (_, _) =>
+        {
+            taps = Environment.TickCount - lastTapTick <= 1000 ? taps + 1 : 1;
+            lastTapTick = Environment.TickCount;
+            if (taps < 5)
+                return;
+            SessionSwitchRequested = true;
+            Close();
+        };
     }
 
     private void OnCloseClicked(object sender, RoutedEventArgs e) => Close();
