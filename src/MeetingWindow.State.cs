@@ -68,6 +68,22 @@ public partial class MeetingWindow
         WireMoreMenu();
         ApplyLanguage();
         RefreshMeetingPageLabels();
+        // Queued behind the main window's own start of the meeting, so the prompt opens on the shown board.
+        Dispatcher.BeginInvoke(OfferMeetingSessionRestore, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+    }
+
+    /// <summary>
+    /// Once a window: if the last meeting left ink, asks whether to restore it. On no the snapshot
+    /// stays until this session writes its own (or clears it) on leaving.
+    /// </summary>
+    private void OfferMeetingSessionRestore()
+    {
+        if (_sessionRestorePrompted || !MeetingSessionSnapshotStore.HasInk())
+            return;
+        _sessionRestorePrompted = true;
+        if (MeetingGlassPrompt.ShowYesNo(this, Localizer.GetString("app.name"),
+                Localizer.GetString("message.meeting_session_restore")) == MessageBoxResult.Yes)
+            TryRestoreMeetingSessionSnapshot();
     }
 
     private void OnMeetingWindowClosed(object? sender, EventArgs e)
@@ -93,6 +109,7 @@ public partial class MeetingWindow
             BottomToolbarControl.WireButton(ChromeBar.DesktopButtonControl, (_, _) => ToggleMeetingDesktopOverlay());
             BottomToolbarControl.WireButton(ChromeBar.PostEditButtonControl, (_, _) => TogglePostMeetingEdit());
             BottomToolbarControl.WireButton(ChromeBar.LiveViewButtonControl, (_, _) => ToggleLiveView());
+            BottomToolbarControl.WireButton(ChromeBar.ShareButtonControl, (_, _) => ShareMeeting());
             BottomToolbarControl.WireButton(ChromeBar.MoreButtonControl, (_, _) =>
             {
                 if (EdgeRail == null)
@@ -108,6 +125,7 @@ public partial class MeetingWindow
             return;
         EdgeRail.PageClicked += (_, _) => ShowMeetingPagePreview();
         EdgeRail.LiveViewRequested += (_, _) => ToggleLiveView();
+        EdgeRail.ShareRequested += (_, _) => ShareMeeting();
         EdgeRail.TranscriptRequested += (_, _) => ExportMeetingTranscript();
         EdgeRail.SignatureRequested += (_, _) =>
         {
@@ -274,7 +292,27 @@ public partial class MeetingWindow
     internal void StopShareLanHost() => _shareFlow?.StopLanHost();
 
     /// <summary>Closes the window for good when the app exits or the meeting could not start.</summary>
-    internal void CloseForAppExit() => Close();
+    internal void CloseForAppExit()
+    {
+        _closeForAppExit = true;
+        Close();
+    }
+
+    /// <summary>
+    /// Any other close (Alt+F4, the taskbar) is the window chrome's: it exits the app the way the
+    /// edge rail's Exit does, rather than leave the classroom parked off screen behind a closed
+    /// meeting.
+    /// </summary>
+    protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
+    {
+        base.OnClosing(e);
+        if (_closeForAppExit || _exitFromChromeClose)
+            return;
+        e.Cancel = true;
+        _exitFromChromeClose = true;
+        // Posted, so the exit closes this window only after this cancelled close has unwound.
+        Dispatcher.BeginInvoke(() => ExitRequested?.Invoke(this, EventArgs.Empty));
+    }
 
     internal void ShowHidEraserHull(IReadOnlyList<Point> inkPoints) => UpdateEraserHullVisual(inkPoints);
 
@@ -307,6 +345,9 @@ public partial class MeetingWindow
                 return true;
             case HidShortcutAction.Desktop:
                 ToggleMeetingDesktopOverlay();
+                return true;
+            case HidShortcutAction.Share:
+                ShareMeeting();
                 return true;
             case HidShortcutAction.ClearDeviceOnPage1:
                 ClearMeetingPageInk();
