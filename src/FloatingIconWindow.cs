@@ -110,6 +110,12 @@ public partial class FloatingIconWindow : Window
         _previewLayer.Children.Add(_eraserRect);
 
         Content = new Grid { Children = { _canvas, _previewLayer, _chromeLayer } };
+        // Pointer routing between the bar and the annotation layer, as the main window wires its own
+        // (no bloom here). Its resolver stays per window: the main window's stays installed.
+        var inputHit = new ToolbarInputHitResolver();
+        inputHit.ConfigureDesktopAnnotation(this, _canvas, _canvas, _labelled.ConvertAll(l => l.button));
+        ClickGuard.InstallFor(this, inputHit.AllowsInkInput);
+        Toolbar.Pointer.ToolbarPointerArbiter.WireDesktopAnnotation(this, inputHit);
         ApplyPen();
         ApplyEraser();
         RefreshToolbarLanguage();
