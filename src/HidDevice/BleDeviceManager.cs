@@ -913,6 +913,8 @@ public sealed class BleDeviceManager : IDisposable
             // Same "BLE:{DeviceId}" key form that _bleDevices uses.
             _bleTouchDevicePath = "BLE:" + client.DeviceId;
             client.Disconnected += OnBleGattTouchDisconnected;
+            client.TouchFrameReceived += frame => OnBleTouchFrame(client, frame);
+            client.ShortcutKeyReceived += key => OnBleShortcutKey(client, key);
             // The index survives link-loss reconnects, since link-loss handling does not reset it.
             // Explicit disconnect, unpair and switch reset it to -1, so a new one is allocated.
             if (_bleTouchDeviceIndex < 0)
@@ -1324,6 +1326,32 @@ public sealed class BleDeviceManager : IDisposable
             _ctx.InvalidateLayoutCache("BLE UsbDup flag flipped");
             _ctx.NotifyDeviceListChanged("BLE UsbDup flag flipped");
         }
+    }
+
+    /// <summary>
+    /// Hands a frame of the current session on like a USB board's: only from a verified path, not
+    /// while suppressed as a USB duplicate, with contact ids offset by the device index.
+    /// </summary>
+    private void OnBleTouchFrame(BleXsGattClient client, HidTouchFrame frame)
+    {
+        if (BleTouchInputIndex(client) is int idx)
+            _ctx.PublishFrameReceived(idx, TouchFrameRemap.RemapContactIds(frame, idx * _ctx.ContactIdStride));
+    }
+
+    private void OnBleShortcutKey(BleXsGattClient client, byte key)
+    {
+        if (BleTouchInputIndex(client) is int idx)
+            _ctx.PublishShortcutKeyReceived(idx, key);
+    }
+
+    private int? BleTouchInputIndex(BleXsGattClient client)
+    {
+        int idx = _bleTouchDeviceIndex;
+        if (!ReferenceEquals(client, _bleTouchClient) || idx < 0
+            || !_ctx.IsVerifiedPath(_bleTouchDevicePath)
+            || Volatile.Read(ref _suppressTouchAsUsbDuplicate) != 0)
+            return null;
+        return idx;
     }
 
     private void OnBleGattTouchDisconnected()

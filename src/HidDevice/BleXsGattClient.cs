@@ -64,6 +64,11 @@ public sealed class BleXsGattClient : IDisposable
     /// </summary>
     public event Action? Disconnected;
 
+    /// <summary>Touch frames and shortcut keys the board notifies on the response characteristic.</summary>
+    public event Action<HidTouchFrame>? TouchFrameReceived;
+    public event Action<byte>? ShortcutKeyReceived;
+    private readonly HidFdTouchFrameParser _touchParser = new();
+
     public static async Task<IReadOnlyList<BleXsGattDeviceEntry>> FindByNameAsync(
         string deviceName = "Jaltavel",
         CancellationToken cancellationToken = default)
@@ -958,11 +963,21 @@ public sealed class BleXsGattClient : IDisposable
     private void OnResponseValueChanged(GattCharacteristic sender, GattValueChangedEventArgs args)
     {
         byte[] packet = ReadPacket(args.CharacteristicValue);
-        // Shortcut and touch packets share the response characteristic. They are skipped here so
-        // that they never complete a pending command.
-        if (HidFdCommandProtocol.IsShortcutPacket(packet)
-            || HidFdTouchFrameParser.IsTouchPacket(packet))
+        // Shortcut and touch packets share the response characteristic. They are raised as events
+        // and never complete a pending command.
+        if (HidFdCommandProtocol.IsShortcutPacket(packet))
         {
+            if (HidFdCommandProtocol.TryParseShortcutPressPacket(packet, out var key))
+                ShortcutKeyReceived?.Invoke(key);
+            return;
+        }
+        if (HidFdTouchFrameParser.IsTouchPacket(packet))
+        {
+            HidTouchFrame? frame;
+            lock (_touchParser)
+                frame = _touchParser.TryAccumulate(packet);
+            if (frame.HasValue)
+                TouchFrameReceived?.Invoke(frame.Value);
             return;
         }
 
