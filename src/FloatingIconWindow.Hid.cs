@@ -10,73 +10,30 @@ namespace CalmeFen;
 /// </summary>
 public partial class FloatingIconWindow
 {
-    InkCanvasStrokeAdapter? _hidAdapter;
-    XsWetInkStylusPlugIn? _hidWetPlugIn;
-    FloatingLineVisualHost? _wetPreviewHost;
-    InkPreviewDispatcherManager? _wetPreviewDispatcher;
-
     /// <summary>True while the window is shown and its board ink is set up.</summary>
     public bool IsHidInkReady => IsVisible && EnsureHidInk();
 
-    public InkCanvasStrokeAdapter? HidInkAdapter => EnsureHidInk() ? _hidAdapter : null;
+    public InkCanvasStrokeAdapter? HidInkAdapter => EnsureHidInk() ? _hidInk.Adapter : null;
 
-    public XsWetInkStylusPlugIn? HidWetInkPlugIn => EnsureHidInk() ? _hidWetPlugIn : null;
+    public XsWetInkStylusPlugIn? HidWetInkPlugIn => EnsureHidInk() ? _hidInk.WetPlugIn : null;
 
-    bool EnsureHidInk()
+    bool EnsureHidInk() => _hidInk.Ensure("FloatingIconWindow", adapter =>
     {
-        if (_hidAdapter != null)
-            return true;
-        try
-        {
-            _hidAdapter = new InkCanvasStrokeAdapter(_canvas, _ => { }, _ => { });
-            _hidAdapter.IsPenMode = true;
-            _hidAdapter.IgnoreRealMouseInk = true;
-            _hidAdapter.AcceptSystemTouch = false;
-            _hidAdapter.SetLargeTouchEraserThreshold(_mainScreenEraserThreshold);
-            _hidAdapter.ApplyPen(_penWidth, _penColor);
-            _hidAdapter.SetEraserRadius(_eraserRadius);
-            _hidAdapter.EraserPreviewChanged += (_, info) => ShowHidEraserPreview(info);
-            _hidAdapter.EraserPreviewEnded += (_, _) => HideHidEraserPreview();
-            OnModeChanged();
-
-            InkCanvasBuiltInDynamicInkSuppressor.TryStop(_canvas);
-            _wetPreviewHost = new FloatingLineVisualHost();
-            _wetPreviewDispatcher = new InkPreviewDispatcherManager();
-            _wetPreviewHost.SetFrozenDrawingAttributes(_canvas.DefaultDrawingAttributes);
-            _wetPreviewHost.AttachToInkPresenter(_canvas);
-            _wetPreviewHost.AttachInkThread(_wetPreviewDispatcher, Dispatcher);
-            var adapter = _hidAdapter;
-            _hidWetPlugIn = new XsWetInkStylusPlugIn(
-                _wetPreviewHost,
-                _wetPreviewDispatcher,
-                new InkCanvasStrokeCommitTarget(_canvas),
-                () => adapter.IsEraserContactActive || adapter.ToolEraserMode
-                    ? WetInkPresentationMode.None
-                    : WetInkPresentationMode.PenStroke);
-            adapter.RequestAbortTransientWetInk = () => _hidWetPlugIn?.AbortTransientWetStrokes();
-            adapter.HasActiveWetInkDrawing = excludeStylusId =>
-                excludeStylusId is { } id
-                    ? _hidWetPlugIn?.HasActiveWetStrokesOtherThan(id) == true
-                    : _hidWetPlugIn?.HasActiveWetStrokes == true;
-            InkCanvasBuiltInDynamicInkSuppressor.AddStylusPlugIn(_canvas, _hidWetPlugIn);
-            return true;
-        }
-        catch (Exception ex)
-        {
-            CrashLogger.LogException("FloatingIconWindow: board ink setup", ex);
-            return false;
-        }
-    }
+        adapter.SetLargeTouchEraserThreshold(_mainScreenEraserThreshold);
+        adapter.ApplyPen(_penWidth, _penColor);
+        adapter.SetEraserRadius(_eraserRadius);
+        OnModeChanged();
+    });
 
     /// <summary>Board contacts follow the bar's tool: the eraser erases, any other tool draws.</summary>
     partial void OnModeChanged()
     {
-        if (_hidAdapter == null)
+        if (_hidInk.Adapter is not { } adapter)
             return;
-        _hidAdapter.ToolEraserMode = _mode == DesktopAnnotation.FloatingDesktopMode.Eraser;
-        _hidAdapter.ApplyPen(_penWidth, _penColor);
-        _hidAdapter.SetEraserRadius(_eraserRadius);
-        _hidAdapter.SetLargeTouchEraserThreshold(_mainScreenEraserThreshold);
-        _wetPreviewHost?.SetFrozenDrawingAttributes(_canvas.DefaultDrawingAttributes);
+        adapter.ToolEraserMode = _mode == DesktopAnnotation.FloatingDesktopMode.Eraser;
+        adapter.ApplyPen(_penWidth, _penColor);
+        adapter.SetEraserRadius(_eraserRadius);
+        adapter.SetLargeTouchEraserThreshold(_mainScreenEraserThreshold);
+        _hidInk.SyncPreviewPen();
     }
 }

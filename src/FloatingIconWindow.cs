@@ -27,9 +27,7 @@ public partial class FloatingIconWindow : Window
     readonly XsInkCanvas _canvas;
     readonly Canvas _chromeLayer;
     readonly Canvas _previewLayer = new() { IsHitTestVisible = false };
-    readonly System.Windows.Shapes.Ellipse _eraserCircle = new() { Visibility = Visibility.Collapsed };
-    readonly System.Windows.Shapes.Rectangle _eraserRect = new() { Visibility = Visibility.Collapsed };
-    readonly RotateTransform _eraserRectRotate = new();
+    readonly BoardPenCanvasInk _hidInk;
     readonly Border _bar;
     readonly Dictionary<FloatingDesktopMode, Button> _modeButtons = new();
     readonly List<(Button button, string key)> _labelled = new();
@@ -102,12 +100,7 @@ public partial class FloatingIconWindow : Window
         };
         _chromeLayer = new Canvas { Children = { _bar } };
 
-        InkEraserRectPreviewChrome.ApplyHidContourChrome(_eraserCircle);
-        InkEraserRectPreviewChrome.ApplyHidContourChrome(_eraserRect);
-        _eraserRect.RenderTransform = _eraserRectRotate;
-        _eraserRect.RenderTransformOrigin = new Point(0.5, 0.5);
-        _previewLayer.Children.Add(_eraserCircle);
-        _previewLayer.Children.Add(_eraserRect);
+        _hidInk = new BoardPenCanvasInk(_canvas, _previewLayer, () => _eraserRadius);
 
         Content = new Grid { Children = { _canvas, _previewLayer, _chromeLayer } };
         // Pointer routing between the bar and the annotation layer, as the main window wires its own
@@ -302,31 +295,9 @@ public partial class FloatingIconWindow : Window
         }), System.Windows.Threading.DispatcherPriority.Render);
 
     /// <summary>Shows where board (HID) eraser contacts erase: a rotated rectangle or a circle.</summary>
-    public void ShowHidEraserPreview(InkEraserPreviewInfo info)
-    {
-        if (info.IsRectangle)
-        {
-            _eraserCircle.Visibility = Visibility.Collapsed;
-            _eraserRect.Visibility = Visibility.Visible;
-            InkEraserRectPreviewChrome.SetSizeIfChanged(_eraserRect, info.RectangleWidth, info.RectangleHeight);
-            InkEraserRectPreviewChrome.ApplyCornerRadius(_eraserRect, info.RectangleWidth, info.RectangleHeight);
-            InkEraserRectPreviewChrome.SetCanvasPositionIfChanged(_eraserRect,
-                info.CenterInk.X - info.RectangleWidth * 0.5, info.CenterInk.Y - info.RectangleHeight * 0.5);
-            InkEraserRectPreviewChrome.SetRotateAngleIfChanged(_eraserRectRotate, info.RotationDegrees);
-            return;
-        }
-        _eraserRect.Visibility = Visibility.Collapsed;
-        _eraserCircle.Visibility = Visibility.Visible;
-        double radius = info.IsContactSizedCircle ? info.ContactCircleDiameter * 0.5 : _eraserRadius;
-        InkEraserRectPreviewChrome.SetSizeIfChanged(_eraserCircle, radius * 2, radius * 2);
-        InkEraserRectPreviewChrome.SetCanvasPositionIfChanged(_eraserCircle, info.CenterInk.X - radius, info.CenterInk.Y - radius);
-    }
+    public void ShowHidEraserPreview(InkEraserPreviewInfo info) => _hidInk.ShowEraserPreview(info);
 
-    public void HideHidEraserPreview()
-    {
-        _eraserCircle.Visibility = Visibility.Collapsed;
-        _eraserRect.Visibility = Visibility.Collapsed;
-    }
+    public void HideHidEraserPreview() => _hidInk.HideEraserPreview();
 
     public bool TryGetHidCanvasSize(out double width, out double height)
     {

@@ -26,13 +26,7 @@ internal sealed class MeetingDesktopOverlayWindow : Window
     private double _eraserRadius = 20;
     private int _largeTouchEraserThreshold = int.MaxValue;
     private bool _touchErasing;
-    private readonly System.Windows.Shapes.Ellipse _eraserCircle = new() { Visibility = Visibility.Collapsed };
-    private readonly System.Windows.Shapes.Rectangle _eraserRect = new() { Visibility = Visibility.Collapsed };
-    private readonly RotateTransform _eraserRectRotate = new();
-    private InkCanvasStrokeAdapter? _hidAdapter;
-    private XsWetInkStylusPlugIn? _hidWetPlugIn;
-    private FloatingLineVisualHost? _wetPreviewHost;
-    private InkPreviewDispatcherManager? _wetPreviewDispatcher;
+    private readonly BoardPenCanvasInk _hidInk;
 
     internal event EventHandler? CanvasSizeChanged;
     internal event EventHandler? ReturnToMeetingRequested;
@@ -75,14 +69,11 @@ internal sealed class MeetingDesktopOverlayWindow : Window
             Children = { _statusBadge, _liveMeetingBadge, back },
         };
 
-        InkEraserRectPreviewChrome.ApplyHidContourChrome(_eraserCircle);
-        InkEraserRectPreviewChrome.ApplyHidContourChrome(_eraserRect);
-        _eraserRect.RenderTransform = _eraserRectRotate;
-        _eraserRect.RenderTransformOrigin = new Point(0.5, 0.5);
-        var previewLayer = new Canvas { IsHitTestVisible = false, Children = { _eraserCircle, _eraserRect } };
+        var previewLayer = new Canvas { IsHitTestVisible = false };
+        _hidInk = new BoardPenCanvasInk(_canvas, previewLayer, () => _eraserRadius);
 
         Content = new Grid { Children = { _canvas, previewLayer, chrome } };
-        Closed += (_, _) => TeardownHidInk();
+        Closed += (_, _) => _hidInk.Teardown();
     }
 
     /// <summary>The canvas that board pen ink lands on while the overlay is shown.</summary>
@@ -103,119 +94,40 @@ internal sealed class MeetingDesktopOverlayWindow : Window
         _canvas.DefaultDrawingAttributes = InkPenDrawingAttributes.CreatePen(penWidth, inkColor);
         if (!_touchErasing)
             _canvas.EditingMode = InkCanvasEditingMode.Ink;
-        _hidAdapter?.ApplyPen(penWidth, inkColor);
-        _wetPreviewHost?.SetFrozenDrawingAttributes(_canvas.DefaultDrawingAttributes);
+        _hidInk.Adapter?.ApplyPen(penWidth, inkColor);
+        _hidInk.SyncPreviewPen();
     }
 
     internal void SetEraserRadius(float radiusPx)
     {
         _eraserRadius = Math.Max(1, radiusPx);
         _canvas.EraserShape = new System.Windows.Ink.EllipseStylusShape(_eraserRadius * 2, _eraserRadius * 2);
-        _hidAdapter?.SetEraserRadius((float)_eraserRadius);
+        _hidInk.Adapter?.SetEraserRadius((float)_eraserRadius);
     }
 
     internal void SetLargeTouchEraserThreshold(int pixels)
     {
         _largeTouchEraserThreshold = Math.Max(1, pixels);
-        _hidAdapter?.SetLargeTouchEraserThreshold(_largeTouchEraserThreshold);
+        _hidInk.Adapter?.SetLargeTouchEraserThreshold(_largeTouchEraserThreshold);
     }
 
     // ── Board (HID) ink: the stroke adapter and wet-ink plug-in over the canvas, made on first use ──
 
-    internal InkCanvasStrokeAdapter? HidInkAdapter => EnsureHidInk() ? _hidAdapter : null;
+    internal InkCanvasStrokeAdapter? HidInkAdapter => EnsureHidInk() ? _hidInk.Adapter : null;
 
-    internal XsWetInkStylusPlugIn? HidWetInkPlugIn => EnsureHidInk() ? _hidWetPlugIn : null;
+    internal XsWetInkStylusPlugIn? HidWetInkPlugIn => EnsureHidInk() ? _hidInk.WetPlugIn : null;
 
-    private bool EnsureHidInk()
+    private bool EnsureHidInk() => _hidInk.Ensure("MeetingDesktopOverlayWindow", adapter =>
     {
-        if (_hidAdapter != null)
-            return true;
-        try
-        {
-            var adapter = new InkCanvasStrokeAdapter(_canvas, _ => { }, _ => { });
-            _hidAdapter = adapter;
-            adapter.IsPenMode = true;
-            adapter.IgnoreRealMouseInk = true;
-            adapter.AcceptSystemTouch = false;
-            adapter.SetLargeTouchEraserThreshold(_largeTouchEraserThreshold);
-            adapter.ApplyPen(_canvas.DefaultDrawingAttributes.Width, _canvas.DefaultDrawingAttributes.Color);
-            adapter.SetEraserRadius((float)_eraserRadius);
-            adapter.EraserPreviewChanged += (_, info) => ShowHidEraserPreview(info);
-            adapter.EraserPreviewEnded += (_, _) => HideHidEraserPreview();
-
-            InkCanvasBuiltInDynamicInkSuppressor.TryStop(_canvas);
-            _wetPreviewHost = new FloatingLineVisualHost();
-            _wetPreviewDispatcher = new InkPreviewDispatcherManager();
-            _wetPreviewHost.SetFrozenDrawingAttributes(_canvas.DefaultDrawingAttributes);
-            _wetPreviewHost.AttachToInkPresenter(_canvas);
-            _wetPreviewHost.AttachInkThread(_wetPreviewDispatcher, Dispatcher);
-            _hidWetPlugIn = new XsWetInkStylusPlugIn(
-                _wetPreviewHost,
-                _wetPreviewDispatcher,
-                new InkCanvasStrokeCommitTarget(_canvas),
-                () => adapter.IsEraserContactActive || adapter.ToolEraserMode
-                    ? WetInkPresentationMode.None
-                    : WetInkPresentationMode.PenStroke);
-            adapter.RequestAbortTransientWetInk = () => _hidWetPlugIn?.AbortTransientWetStrokes();
-            adapter.HasActiveWetInkDrawing = excludeStylusId =>
-                excludeStylusId is { } id
-                    ? _hidWetPlugIn?.HasActiveWetStrokesOtherThan(id) == true
-                    : _hidWetPlugIn?.HasActiveWetStrokes == true;
-            InkCanvasBuiltInDynamicInkSuppressor.AddStylusPlugIn(_canvas, _hidWetPlugIn);
-            return true;
-        }
-        catch (Exception ex)
-        {
-            CrashLogger.LogException("MeetingDesktopOverlayWindow: board ink setup", ex);
-            return false;
-        }
-    }
-
-    private void TeardownHidInk()
-    {
-        HideHidEraserPreview();
-        if (_hidWetPlugIn != null)
-        {
-            try { InkCanvasBuiltInDynamicInkSuppressor.RemoveStylusPlugIn(_canvas, _hidWetPlugIn); } catch { }
-            _hidWetPlugIn = null;
-        }
-        if (_wetPreviewHost != null && _wetPreviewDispatcher != null)
-        {
-            try { _wetPreviewHost.Shutdown(_wetPreviewDispatcher); } catch { }
-            try { _wetPreviewDispatcher.Dispose(); } catch { }
-        }
-        _wetPreviewHost = null;
-        _wetPreviewDispatcher = null;
-        try { _hidAdapter?.Dispose(); } catch { }
-        _hidAdapter = null;
-    }
+        adapter.SetLargeTouchEraserThreshold(_largeTouchEraserThreshold);
+        adapter.ApplyPen(_canvas.DefaultDrawingAttributes.Width, _canvas.DefaultDrawingAttributes.Color);
+        adapter.SetEraserRadius((float)_eraserRadius);
+    });
 
     /// <summary>Shows where board eraser contacts erase: a rotated rectangle or a circle.</summary>
-    internal void ShowHidEraserPreview(InkEraserPreviewInfo info)
-    {
-        if (info.IsRectangle)
-        {
-            _eraserCircle.Visibility = Visibility.Collapsed;
-            _eraserRect.Visibility = Visibility.Visible;
-            InkEraserRectPreviewChrome.SetSizeIfChanged(_eraserRect, info.RectangleWidth, info.RectangleHeight);
-            InkEraserRectPreviewChrome.ApplyCornerRadius(_eraserRect, info.RectangleWidth, info.RectangleHeight);
-            InkEraserRectPreviewChrome.SetCanvasPositionIfChanged(_eraserRect,
-                info.CenterInk.X - info.RectangleWidth * 0.5, info.CenterInk.Y - info.RectangleHeight * 0.5);
-            InkEraserRectPreviewChrome.SetRotateAngleIfChanged(_eraserRectRotate, info.RotationDegrees);
-            return;
-        }
-        _eraserRect.Visibility = Visibility.Collapsed;
-        _eraserCircle.Visibility = Visibility.Visible;
-        double radius = info.IsContactSizedCircle ? info.ContactCircleDiameter * 0.5 : _eraserRadius;
-        InkEraserRectPreviewChrome.SetSizeIfChanged(_eraserCircle, radius * 2, radius * 2);
-        InkEraserRectPreviewChrome.SetCanvasPositionIfChanged(_eraserCircle, info.CenterInk.X - radius, info.CenterInk.Y - radius);
-    }
+    internal void ShowHidEraserPreview(InkEraserPreviewInfo info) => _hidInk.ShowEraserPreview(info);
 
-    internal void HideHidEraserPreview()
-    {
-        _eraserCircle.Visibility = Visibility.Collapsed;
-        _eraserRect.Visibility = Visibility.Collapsed;
-    }
+    internal void HideHidEraserPreview() => _hidInk.HideEraserPreview();
 
     internal void ClearInk() => _canvas.Strokes.Clear();
 
