@@ -360,21 +360,11 @@ public partial class MeetingAboutWindow : Window
     /// meeting for the classroom (as the settings About tab's taps ask for the meeting): the window
     /// closes with SessionSwitchRequested set.
     /// </summary>
-    private void WireAboutVersionSessionSwitchTaps()
+    private void WireAboutVersionSessionSwitchTaps() => AboutVersionTaps.Wire(AboutVersion, () =>
     {
-        if (AboutVersion == null)
-            return;
-        int taps = 0, lastTapTick = 0;
-        AboutVersion.MouseLeftButtonUp += (_, _) =>
-        {
-            taps = Environment.TickCount - lastTapTick <= 1000 ? taps + 1 : 1;
-            lastTapTick = Environment.TickCount;
-            if (taps < 5)
-                return;
-            SessionSwitchRequested = true;
-            Close();
-        };
-    }
+        SessionSwitchRequested = true;
+        Close();
+    });
 
     private void OnCloseClicked(object sender, RoutedEventArgs e) => Close();
 

@@ -2483,21 +2483,11 @@ namespace CalmeFen
         /// Five taps on the About version line, each within a second of the one before, ask for the
         /// meeting session: the dialog closes with SessionSwitchRequested set.
         /// </summary>
-        private void WireAboutVersionSessionSwitchTaps()
+        private void WireAboutVersionSessionSwitchTaps() => AboutVersionTaps.Wire(AboutVersion, () =>
         {
-            if (AboutVersion == null)
-                return;
-            int taps = 0, lastTapTick = 0;
-            AboutVersion.MouseLeftButtonUp += (_, _) =>
-            {
-                taps = Environment.TickCount - lastTapTick <= 1000 ? taps + 1 : 1;
-                lastTapTick = Environment.TickCount;
-                if (taps < 5)
-                    return;
-                SessionSwitchRequested = true;
-                Close();
-            };
-        }
+            SessionSwitchRequested = true;
+            Close();
+        });
 
         /// <summary>
         /// Registered once. The handlers pass handledEventsToo, so cursor switching still works
