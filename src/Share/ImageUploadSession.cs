@@ -77,33 +77,13 @@ internal sealed class ImageUploadSession
         if (!IPAddress.TryParse(lanIpv4, out _))
             throw new NoLanNetworkException();
         LanFirewallAccess.EnsureInboundAllowed();
-        _token = Guid.NewGuid().ToString("N")[..16];
-        Exception? lastError = null;
-        for (var i = 0; i < MaxPortAttempts; i++)
-        {
-            var listener = new TcpListener(IPAddress.Any, PreferredPort + i);
-            try
-            {
-                listener.Start();
-            }
-            catch (SocketException ex)
-            {
-                lastError = ex;
-                continue;
-            }
-
-            _listener = listener;
-            _cts = new CancellationTokenSource();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            UploadUrl = "http://" + lanIpv4 + ":" + port + "/u/" + _token;
-            var ct = _cts.Token;
-            var token = _token;
-            _ = Task.Run(() => AcceptLoopAsync(listener, token, ct));
-            return UploadUrl;
-        }
-
-        _token = null;
-        throw new InvalidOperationException(Localizer.GetString("message.start_fail"), lastError);
+        var listener = _listener = LanTcpListener.StartOnFreePort(PreferredPort, PreferredPort + MaxPortAttempts - 1);
+        var token = _token = Guid.NewGuid().ToString("N")[..16];
+        _cts = new CancellationTokenSource();
+        UploadUrl = "http://" + lanIpv4 + ":" + ((IPEndPoint)listener.LocalEndpoint).Port + "/u/" + token;
+        var ct = _cts.Token;
+        _ = Task.Run(() => LanTcpListener.AcceptLoopAsync(listener, client => HandleClientAsync(client, token), ct));
+        return UploadUrl;
     }
 
     /// <summary>Stops the host and takes the QR code down.</summary>
@@ -121,24 +101,6 @@ internal sealed class ImageUploadSession
             _chrome.HideUploadQr();
         else
             _chrome.Dispatcher.BeginInvoke(_chrome.HideUploadQr);
-    }
-
-    private async Task AcceptLoopAsync(TcpListener listener, string token, CancellationToken ct)
-    {
-        while (!ct.IsCancellationRequested)
-        {
-            TcpClient client;
-            try
-            {
-                client = await listener.AcceptTcpClientAsync(ct).ConfigureAwait(false);
-            }
-            catch (Exception ex) when (ex is OperationCanceledException or ObjectDisposedException or SocketException or InvalidOperationException)
-            {
-                break;
-            }
-
-            _ = Task.Run(() => HandleClientAsync(client, token));
-        }
     }
 
     private async Task HandleClientAsync(TcpClient client, string token)

@@ -54,32 +54,13 @@ internal sealed class LanLiveViewHost : ILiveStrokeHost
 
         LanFirewallAccess.EnsureInboundAllowed();
 
-        _token = Guid.NewGuid().ToString("N")[..16];
-        Exception? lastError = null;
-        for (var port = PreferredPort; port <= LastPort; port++)
-        {
-            var listener = new TcpListener(IPAddress.Any, port);
-            try
-            {
-                listener.Start();
-            }
-            catch (SocketException ex)
-            {
-                lastError = ex;
-                continue;
-            }
-
-            _listener = listener;
-            _cts = new CancellationTokenSource();
-            ViewerUrl = "http://" + ip + ":" + ((IPEndPoint)listener.LocalEndpoint).Port + "/v/" + _token;
-            var token = _token;
-            var ct = _cts.Token;
-            _ = Task.Run(() => AcceptLoopAsync(listener, token, ct));
-            return ViewerUrl;
-        }
-
-        _token = null;
-        throw new InvalidOperationException(Localizer.GetString("message.start_fail"), lastError);
+        var listener = _listener = LanTcpListener.StartOnFreePort(PreferredPort, LastPort);
+        var token = _token = Guid.NewGuid().ToString("N")[..16];
+        _cts = new CancellationTokenSource();
+        ViewerUrl = "http://" + ip + ":" + ((IPEndPoint)listener.LocalEndpoint).Port + "/v/" + token;
+        var ct = _cts.Token;
+        _ = Task.Run(() => LanTcpListener.AcceptLoopAsync(listener, client => HandleClientAsync(client, token, ct), ct));
+        return ViewerUrl;
     }
 
     internal void Stop()
@@ -176,23 +157,6 @@ internal sealed class LanLiveViewHost : ILiveStrokeHost
             removed = _viewers.Remove(v);
         v.Close();
         return removed;
-    }
-
-    private async Task AcceptLoopAsync(TcpListener listener, string token, CancellationToken ct)
-    {
-        while (!ct.IsCancellationRequested)
-        {
-            TcpClient client;
-            try
-            {
-                client = await listener.AcceptTcpClientAsync(ct).ConfigureAwait(false);
-            }
-            catch (Exception ex) when (ex is OperationCanceledException or ObjectDisposedException or SocketException or InvalidOperationException)
-            {
-                break;
-            }
-            _ = Task.Run(() => HandleClientAsync(client, token, ct));
-        }
     }
 
     private async Task HandleClientAsync(TcpClient client, string token, CancellationToken ct)
