@@ -7,7 +7,24 @@ using System.Text;
 namespace CalmeFen;
 
 /// <summary>One rendered board page: 8-bit RGB rows, top row first, no padding.</summary>
-internal sealed record BoardPdfPage(int PixelWidth, int PixelHeight, byte[] Rgb);
+internal sealed record BoardPdfPage(int PixelWidth, int PixelHeight, byte[] Rgb)
+{
+    /// <summary>A page drawn on an opaque colour, so its premultiplied BGRA is plain RGB.</summary>
+    internal static BoardPdfPage FromOpaque(System.Windows.Media.Imaging.BitmapSource bmp)
+    {
+        int w = bmp.PixelWidth, h = bmp.PixelHeight;
+        var bgra = new byte[w * h * 4];
+        bmp.CopyPixels(bgra, w * 4, 0);
+        var rgb = new byte[w * h * 3];
+        for (int p = 0, q = 0; p < bgra.Length; p += 4, q += 3)
+        {
+            rgb[q] = bgra[p + 2];
+            rgb[q + 1] = bgra[p + 1];
+            rgb[q + 2] = bgra[p];
+        }
+        return new BoardPdfPage(w, h, rgb);
+    }
+}
 
 /// <summary>
 /// Writes board pages as a PDF with one full-page image each (Flate-compressed RGB). A pixel is

@@ -234,17 +234,8 @@ namespace CalmeFen
             }
             var bmp = new RenderTargetBitmap(pixW, pixH, 96, 96, PixelFormats.Pbgra32);
             bmp.Render(dv);
-            var bgra = new byte[pixW * pixH * 4];
-            bmp.CopyPixels(bgra, pixW * 4, 0);
-            // The page is opaque (the board colour is drawn first), so premultiplied BGRA is plain RGB.
-            var rgb = new byte[pixW * pixH * 3];
-            for (int p = 0, q = 0; p < bgra.Length; p += 4, q += 3)
-            {
-                rgb[q] = bgra[p + 2];
-                rgb[q + 1] = bgra[p + 1];
-                rgb[q + 2] = bgra[p];
-            }
-            return new BoardPdfPage(pixW, pixH, rgb);
+            // The page is opaque: the board colour is drawn first.
+            return BoardPdfPage.FromOpaque(bmp);
         }
     }
 }

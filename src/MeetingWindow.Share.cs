@@ -67,20 +67,9 @@ public partial class MeetingWindow
         var pages = new List<BoardPdfPage>(MeetingPageCount);
         for (var i = 0; i < MeetingPageCount; i++)
         {
-            if (RenderMeetingPageThumbnail(i, Math.Min(1920, cw)) is not { } bmp)
-                continue;
-            int w = bmp.PixelWidth, h = bmp.PixelHeight;
-            var bgra = new byte[w * h * 4];
-            bmp.CopyPixels(bgra, w * 4, 0);
-            // Drawn on white, so premultiplied BGRA is plain RGB.
-            var rgb = new byte[w * h * 3];
-            for (int p = 0, q = 0; p < bgra.Length; p += 4, q += 3)
-            {
-                rgb[q] = bgra[p + 2];
-                rgb[q + 1] = bgra[p + 1];
-                rgb[q + 2] = bgra[p];
-            }
-            pages.Add(new BoardPdfPage(w, h, rgb));
+            // Drawn on white, so opaque.
+            if (RenderMeetingPageThumbnail(i, Math.Min(1920, cw)) is { } bmp)
+                pages.Add(BoardPdfPage.FromOpaque(bmp));
         }
 
         await Task.Run(() =>

@@ -175,22 +175,7 @@ public partial class AiAnswerToolWindow
             return capture;
         capture.Text = string.IsNullOrWhiteSpace(last) ? null : RepairMathLineBreaks(last);
         if (lastImages > 0 && WebView.CoreWebView2 is not null)
-        {
-            string raw = await WebView.ExecuteScriptAsync(ExtractReplyImagesScript(false)).ConfigureAwait(true);
-            string[] sources;
-            try
-            {
-                sources = JsonSerializer.Deserialize<string[]>(raw) ?? Array.Empty<string>();
-            }
-            catch (JsonException)
-            {
-                sources = Array.Empty<string>();
-            }
-
-            foreach (string src in sources)
-                if (await TryLoadReplyImageAsync(src).ConfigureAwait(true) is BitmapSource bitmap)
-                    capture.Images.Add(bitmap);
-        }
+            capture.Images.AddRange(await LoadReplyImagesAsync(false).ConfigureAwait(true));
 
         return capture;
     }

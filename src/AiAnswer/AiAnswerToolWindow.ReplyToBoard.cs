@@ -68,6 +68,27 @@ public partial class AiAnswerToolWindow
         return Regex.Replace(board, @"\n{3,}", "\n\n");
     }
 
+    /// <summary>The pictures that <see cref="ExtractReplyImagesScript"/> finds on the page, each that loads.</summary>
+    private async Task<List<BitmapSource>> LoadReplyImagesAsync(bool preferMarks)
+    {
+        string raw = await WebView.ExecuteScriptAsync(ExtractReplyImagesScript(preferMarks)).ConfigureAwait(true);
+        string[] sources;
+        try
+        {
+            sources = JsonSerializer.Deserialize<string[]>(raw) ?? Array.Empty<string>();
+        }
+        catch (JsonException)
+        {
+            sources = Array.Empty<string>();
+        }
+
+        var images = new List<BitmapSource>();
+        foreach (string src in sources)
+            if (await TryLoadReplyImageAsync(src).ConfigureAwait(true) is { } bitmap)
+                images.Add(bitmap);
+        return images;
+    }
+
     /// <summary>
     /// Loads a reply image: data: addresses are decoded, others are fetched by the page itself
     /// (with its sign-in), and http(s) ones directly when that fails. Null when it can't be had.
@@ -188,24 +209,7 @@ public partial class AiAnswerToolWindow
         if (WebView.CoreWebView2 is null)
             return (null, none, false);
         string? plain = await TryExtractFromScriptAsync(() => WebView.ExecuteScriptAsync(PeekReplyScript(true))!).ConfigureAwait(true);
-        var images = new List<BitmapSource>();
-        if (_canvasPasteImages)
-        {
-            string raw = await WebView.ExecuteScriptAsync(ExtractReplyImagesScript(true)).ConfigureAwait(true);
-            string[] sources;
-            try
-            {
-                sources = JsonSerializer.Deserialize<string[]>(raw) ?? Array.Empty<string>();
-            }
-            catch (JsonException)
-            {
-                sources = Array.Empty<string>();
-            }
-
-            foreach (string src in sources)
-                if (await TryLoadReplyImageAsync(src).ConfigureAwait(true) is { } bitmap)
-                    images.Add(bitmap);
-        }
+        var images = _canvasPasteImages ? await LoadReplyImagesAsync(true).ConfigureAwait(true) : new List<BitmapSource>();
 
         return (_canvasPasteImagesOnly ? null : plain, images, false);
     }

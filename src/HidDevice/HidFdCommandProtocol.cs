@@ -104,22 +104,18 @@ public static class HidFdCommandProtocol
         return cmd;
     }
 
-    public static bool TryParseObjectShapeEn(byte[] cmd, byte[] resp, out bool enabled)
-    {
-        enabled = false;
-        if (!TryData(cmd, resp, out var at))
-            return false;
-        enabled = resp[at] != 0;
-        return true;
-    }
+    public static bool TryParseObjectShapeEn(byte[] cmd, byte[] resp, out bool enabled) => TryParseFlag(cmd, resp, out enabled);
 
     /// <summary>C3 query reply data: ready flag, then the alias block.</summary>
-    public static bool TryParseC3Ready(byte[] cmd, byte[] resp, out bool ready)
+    public static bool TryParseC3Ready(byte[] cmd, byte[] resp, out bool ready) => TryParseFlag(cmd, resp, out ready);
+
+    /// <summary>A reply whose first data byte is a flag.</summary>
+    private static bool TryParseFlag(byte[] cmd, byte[] resp, out bool flag)
     {
-        ready = false;
+        flag = false;
         if (!TryData(cmd, resp, out var at))
             return false;
-        ready = resp[at] != 0;
+        flag = resp[at] != 0;
         return true;
     }
 
