@@ -309,6 +309,9 @@ public partial class MainWindow
         catch (Exception ex)
         {
             CrashLogger.LogException("MenuPopupOpen_Click", ex);
+            ShowAppPromptCooperatingWithAiAnswer(
+                Localizer.GetString("message.open_fail"), Localizer.GetString("menu.open"),
+                MessageBoxButton.OK, MessageBoxImage.Error);
             return;
         }
         ApplyOpenDocument(doc, path);

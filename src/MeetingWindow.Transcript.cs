@@ -53,6 +53,7 @@ public partial class MeetingWindow
         try
         {
             var pages = new List<MeetingTranscriptPage>();
+            var failed = new Dictionary<MeetingArkTranscriptError, int>();
             foreach (var index in pageIndexes)
             {
                 if (cancelled)
@@ -60,10 +61,25 @@ public partial class MeetingWindow
                 var shot = TryRenderCollectShot(index);
                 var result = await main.TranscribeMeetingPageViaArkAsync(shot).ConfigureAwait(true);
                 pages.Add(BuildTranscriptPage(index, shot, result));
+                if (result.Error != MeetingArkTranscriptError.None)
+                    failed[result.Error] = failed.GetValueOrDefault(result.Error) + 1;
             }
             if (cancelled)
                 return;
             MeetingDocxWriter.Write(dialog.FileName, title, pages);
+            if (failed.Count > 0)
+            {
+                // The pages that failed were written with only their signatures; the prompt says
+                // how many, for each reason.
+                ShareDialogChrome.CloseProgressWindow(ref progress, ref allowClose);
+                MeetingGlassPrompt.ShowOk(this, title, string.Join("\n", failed.Select(f => string.Format(
+                    Localizer.GetString(f.Key switch
+                    {
+                        MeetingArkTranscriptError.ServiceUnavailable => "meeting.transcript.fail_service_unavailable",
+                        MeetingArkTranscriptError.TimedOut => "meeting.transcript.fail_timed_out",
+                        _ => "meeting.transcript.fail_failed",
+                    }), f.Value))));
+            }
         }
         catch (Exception ex)
         {
