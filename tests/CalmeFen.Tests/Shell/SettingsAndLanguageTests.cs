@@ -59,12 +59,20 @@ public class SettingsAndLanguageTests
         // A translation whose {n} differs from the source text would make string.Format throw.
         static string Holes(string s) => string.Join(",", System.Text.RegularExpressions.Regex.Matches(s, @"\{\d+\}").Select(m => m.Value).Order());
         var holes = keys.ToDictionary(k => k, k => Holes(Localizer.GetString(k)));
+        Dictionary<string, string> Values(string code) { Localizer.Load(code); return keys.ToDictionary(k => k, Localizer.GetString); }
+        var en = Values("en");
+        var zh = Values("zh");
         foreach (var code in Localizer.SupportedLanguages)
         {
-            Localizer.Load(code);
+            var values = Values(code);
             Assert.Equal(code, Localizer.CurrentLanguage);
-            Assert.All(keys, k => Assert.NotEqual(k, Localizer.GetString(k)));
-            Assert.All(keys, k => Assert.Equal(holes[k], Holes(Localizer.GetString(k))));
+            Assert.All(keys, k => Assert.NotEqual(k, values[k]));
+            Assert.All(keys, k => Assert.Equal(holes[k], Holes(values[k])));
+            // A file still holding the English text (zht: the Simplified Chinese) is not translated;
+            // names such as "Wi-Fi" or "PDF" stay the same, far fewer than a tenth of the values.
+            var source = code == "zht" ? zh : en;
+            if (code != "en")
+                Assert.True(keys.Count(k => values[k] == source[k]) < keys.Count / 10, code);
         }
         Localizer.Load("zh");
     }
