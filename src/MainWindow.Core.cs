@@ -551,6 +551,8 @@ namespace CalmeFen
 
         private void MorePopupExperimentButton_Click(object sender, RoutedEventArgs e)
         {
+            SetMoreFlyoutOpen(false);
+            OpenExperimentChooser();
         }
 
         private void SetMoreFlyoutOpen(bool open)

@@ -655,9 +655,7 @@ public partial class MainWindow
         MorePopupTextButton = Tile("text", "toolbar.text", out _, out MorePopupTextLabel);
         MorePopupBoardInBoardButton = Tile("boardInBoard", "toolbar.board_in_board", out _, out MorePopupBoardInBoardLabel);
         MorePopupRecordScreenButton = Tile("record", "toolbar.record", out _, out MorePopupRecordLabel);
-        // The experiment slot has no action yet, so it stays hidden.
-        MorePopupExperimentButton = Tile("ai", "toolbar.more", out _, out MorePopupExperimentLabel);
-        MorePopupExperimentButton.Visibility = Visibility.Collapsed;
+        MorePopupExperimentButton = Tile("ai", "toolbar.experiment", out _, out MorePopupExperimentLabel);
         MorePopupWrapPanel = new WrapPanel
         {
             Children =

@@ -43,6 +43,7 @@ public partial class MainWindow
             if (MorePopupTimerLabel != null) MorePopupTimerLabel.Text = Localizer.GetString("toolbar.timer");
             if (MorePopupRecordLabel != null) MorePopupRecordLabel.Text = Localizer.GetString("toolbar.record");
             if (MorePopupTextLabel != null) MorePopupTextLabel.Text = Localizer.GetString("toolbar.text");
+            if (MorePopupExperimentLabel != null) MorePopupExperimentLabel.Text = Localizer.GetString("toolbar.experiment");
             if (ShapePickerTitleLabel != null) ShapePickerTitleLabel.Text = Localizer.GetString("toolbar.shape");
             if (RulerPickerTitleLabel != null) RulerPickerTitleLabel.Text = Localizer.GetString("toolbar.ruler");
             UpdateShapePickerPinVisual();

@@ -198,6 +198,7 @@ public partial class MainWindow
 
     internal void OpenExperimentChooser()
     {
+        new CalmeFen.Test.DebugNetworkInterconnectWindow { Owner = this }.Show();
     }
 
     /// <summary>录制按钮：开始/停止录屏。</summary>
