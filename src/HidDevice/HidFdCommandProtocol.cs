@@ -7,7 +7,7 @@ namespace CalmeFen.HidDevice;
 /// The board's FD command protocol, shared by USB HID, BLE GATT and the Wi-Fi TCP link. Every
 /// message is one 64-byte packet:
 /// <code>
-/// command: FD op sub args…           op 0xA9 = board commands, 0xA3 = integrity probe
+/// command: FD op sub args…           op 0xA9 = board commands, 0xA3 = description and integrity probe
 ///          sub 0x0A = the wireless group, whose operation is byte 3
 /// reply:   FD op (sub|0x80) rc data… wireless group: FD A9 8A wop rc data…
 /// board-initiated (sub &lt; 0x80):
@@ -82,7 +82,7 @@ public static class HidFdCommandProtocol
     }
 
     public static byte[] BuildQueryCollaborativeInfo() => NewCommand(OpBoard, SubQueryCollaborative);
-    public static byte[] BuildQueryDeviceDesc() => NewCommand(OpBoard, SubQueryDeviceDesc);
+    public static byte[] BuildQueryDeviceDesc() => NewCommand(OpIntegrity, SubQueryDeviceDesc);
     public static byte[] BuildPulseShortcutLed() => NewCommand(OpBoard, SubPulseShortcutLed);
     public static byte[] BuildC3ReadyQuery() => Wireless(WopC3Query);
     public static byte[] BuildBleLinkPing() => Wireless(WopPing);
@@ -203,7 +203,7 @@ public static class HidFdCommandProtocol
         return true;
     }
 
-    /// <summary>Reply data: length byte and the board's UTF-8 description.</summary>
+    /// <summary>Reply (FD A3 81 rc) data: length byte and the board's UTF-8 description.</summary>
     public static string? TryParseDeviceDescResponse(byte[] query, byte[] response)
         => TryData(query, response, out var at) && TryReadText(response, at, out var desc) && desc.Length > 0
             ? desc

@@ -110,7 +110,7 @@ public sealed class StandInBoard : IDisposable
         }
         if (cmd[1] == 0xA3)
         {
-            r[3] = 1;
+            if (cmd[2] == 0x01) WriteText(r.AsSpan(4), Description); else r[3] = 1;
             return (r, false);
         }
         if (cmd[2] == 0x0A)
@@ -126,9 +126,6 @@ public sealed class StandInBoard : IDisposable
                 BinaryPrimitives.WriteUInt16LittleEndian(d[5..], (ushort)WidthMm);
                 BinaryPrimitives.WriteUInt16LittleEndian(d[7..], (ushort)HeightMm);
                 BinaryPrimitives.WriteUInt16LittleEndian(d[9..], RadioChecksum);
-                break;
-            case 0x01:
-                WriteText(d, Description);
                 break;
             case 0x02:
                 if (cmd[3] > 18) r[3] = 1; else Position = cmd[3];

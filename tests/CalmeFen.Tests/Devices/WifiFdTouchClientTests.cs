@@ -68,6 +68,7 @@ public sealed class WifiFdTouchClientTests : IDisposable
         _board.Alias = "Room 3";
         await ConnectAsync();
 
+        Assert.Equal(new byte[] { 0xFD, 0xA3, 0x01 }, HidFdCommandProtocol.BuildQueryDeviceDesc()[..3]);
         Assert.Equal("XS-STANDIN-0001", _client.QueryDeviceDesc());
         var collab = _client.QueryCollaborativeInfo(out var checksum, out var w, out var h, out var radio);
         Assert.NotNull(collab);
