@@ -24,6 +24,12 @@ public partial class MainWindow
     static readonly Brush ChromeRim = Frozen(Color.FromArgb(0x33, 0, 0, 0));
     static readonly Brush ChromeText = Frozen(Color.FromRgb(0x1F, 0x1F, 0x1F));
     static readonly Brush SelectionBlue = Frozen(Color.FromRgb(0x1E, 0x88, 0xE5));
+    // The pen flyout and the shape and ruler pickers are dark cards: their code paints their icons,
+    // pins and labels white or #E0E0E0.
+    static readonly Brush DarkChromeFill = Frozen(Color.FromRgb(0x2D, 0x2F, 0x33));
+    static readonly Brush DarkChromeRail = Frozen(Color.FromRgb(0x1F, 0x20, 0x23));
+    static readonly Brush DarkChromeRim = Frozen(Color.FromArgb(0x33, 0xFF, 0xFF, 0xFF));
+    static readonly Brush DarkChromeText = Frozen(Color.FromRgb(0xE0, 0xE0, 0xE0));
 
     /// <summary>The twelve palette colours of the pen flyout and the selection colour panel, in their fields' order.</summary>
     static readonly (string Name, Color Color)[] PaletteColors =
@@ -41,15 +47,21 @@ public partial class MainWindow
         return b;
     }
 
-    static Border FlyoutRoot(UIElement child) => new()
+    static Border FlyoutRoot(UIElement child, bool dark = false) => new()
     {
-        Background = ChromeFill,
-        BorderBrush = ChromeRim,
+        Background = dark ? DarkChromeFill : ChromeFill,
+        BorderBrush = dark ? DarkChromeRim : ChromeRim,
         BorderThickness = new Thickness(1),
         CornerRadius = new CornerRadius(12),
         Padding = new Thickness(8),
         Child = child,
     };
+
+    /// <summary>
+    /// A toolbar flyout's root: a transparent ring of PopupGlowPaddingDip (the glow's blur) around its
+    /// card, which the placement code counts on and whose Child Border the SizeChanged handlers clip.
+    /// </summary>
+    static Border FlyoutRing(Border card) => new() { Padding = new Thickness(PopupGlowPaddingDip), Child = card };
 
     static TextBlock ChromeLabel(string key, double size = 13) => new()
     {
@@ -290,6 +302,9 @@ public partial class MainWindow
         BloomOverlayHost = new BloomOverlayCanvas();
         ToolbarBloomOverlayHost = new ToolbarBloomOverlay { Visibility = Visibility.Collapsed };
         PenFlyoutOverlay = new ToolFlyoutOverlayCanvas();
+        // Above the bar, whose ZIndex is 50, or 52 while bloomed; the flyouts above the petals.
+        Panel.SetZIndex(BloomOverlayHost, 53);
+        Panel.SetZIndex(PenFlyoutOverlay, 54);
         CurtainRevealOverlay = new Curtain.CurtainRevealOverlay();
 
         foreach (UIElement e in new UIElement[]
@@ -311,14 +326,14 @@ public partial class MainWindow
             Background = ChromeFill,
             BorderBrush = ChromeRim,
             BorderThickness = new Thickness(1),
-            Child = clip,
         };
+        // As the bar's hosts: a Grid of the plate (shadow) and the inner clip border.
         var host = new Border
         {
             HorizontalAlignment = side,
             VerticalAlignment = VerticalAlignment.Bottom,
             Margin = new Thickness(12, 0, 12, 12),
-            Child = shadow,
+            Child = new Grid { Children = { shadow, clip } },
         };
         return (host, shadow, clip, button, chevron);
     }
@@ -437,7 +452,7 @@ public partial class MainWindow
         Grid.SetColumn(MenuPopupSettingsRightBlockGrid, 1);
         MenuPopupTopRowGrid.Children.Add(MenuPopupMainColumnGrid);
         MenuPopupTopRowGrid.Children.Add(MenuPopupSettingsRightBlockGrid);
-        MenuPopupRootBorder = FlyoutRoot(MenuPopupTopRowGrid);
+        MenuPopupRootBorder = FlyoutRing(FlyoutRoot(MenuPopupTopRowGrid));
     }
 
     private void BuildEraserClearPopup()
@@ -483,7 +498,7 @@ public partial class MainWindow
             Focusable = false,
         };
         EraserClearPopupChromeBorder = FlyoutRoot(EraserSlideHost);
-        EraserClearPopupRootBorder = new Border { Child = EraserClearPopupChromeBorder };
+        EraserClearPopupRootBorder = FlyoutRing(EraserClearPopupChromeBorder);
     }
 
     private void BuildPenPopup()
@@ -492,8 +507,6 @@ public partial class MainWindow
         PenPopupPinIcon.RenderTransform = new RotateTransform(45, 10, 10);
         PenPopupPinButton = FlatButton(PenPopupPinIcon, 32, 32);
         PenPopupPinButton.HorizontalAlignment = HorizontalAlignment.Right;
-        PenPopupDragHandle = new Grid { Height = 28, Background = Brushes.Transparent, Cursor = Cursors.SizeAll };
-        PenPopupTabRail = new Border { Child = new Grid { Children = { PenPopupDragHandle, PenPopupPinButton } } };
 
         Button ToolButton(string icon, out Path path, int column)
         {
@@ -511,7 +524,12 @@ public partial class MainWindow
         PenPopupInkToolGrid.Children.Add(PenPopupPenModeButton);
         PenPopupInkToolGrid.Children.Add(PenPopupHighlighterButton);
         PenPopupInkToolGrid.Children.Add(PenPopupLaserButton);
-        PenPopupInkToolRow = new Border { Margin = new Thickness(0, 0, 0, 6), Child = PenPopupInkToolGrid };
+        PenPopupInkToolRow = new Border { HorizontalAlignment = HorizontalAlignment.Left, Child = PenPopupInkToolGrid };
+        // The rail holds the drag handle, and the handle the tool tabs and the pin, which its drag
+        // leaves to them (IsPenPopupDragExcludedSource); UpdatePenPopupTabRailClip cuts the chosen tab
+        // out of the rail's fill.
+        PenPopupDragHandle = new Grid { Background = Brushes.Transparent, Cursor = Cursors.SizeAll, Children = { PenPopupInkToolRow, PenPopupPinButton } };
+        PenPopupTabRail = new Border { Background = DarkChromeRail, CornerRadius = new CornerRadius(8), Margin = new Thickness(0, 0, 0, 6), Child = PenPopupDragHandle };
 
         // Left column: the two dual-pen slots and the finger tool.
         PenPopupDualPenIcon0 = Glyph("pen", 18);
@@ -579,6 +597,7 @@ public partial class MainWindow
         for (int i = 0; i < PaletteColors.Length; i++)
         {
             swatches[i] = Swatch(PaletteColors[i].Color, out checks[i]);
+            swatches[i].BorderBrush = DarkChromeRim;
             Grid.SetRow(swatches[i], i / 3);
             Grid.SetColumn(swatches[i], i % 3);
             PenPopupColorGrid.Children.Add(swatches[i]);
@@ -597,7 +616,8 @@ public partial class MainWindow
             card = new Border
             {
                 CornerRadius = new CornerRadius(8),
-                Background = Frozen(Color.FromRgb(0xF3, 0xF4, 0xF6)),
+                Background = Frozen(Color.FromArgb(0x1A, 0xFF, 0xFF, 0xFF)),
+                BorderThickness = new Thickness(1),
                 Padding = new Thickness(8, 6, 8, 6),
                 Child = new StackPanel { Children = { glyph, label } },
             };
@@ -631,7 +651,7 @@ public partial class MainWindow
         body.Children.Add(PenPopupColorGrid);
         body.Children.Add(PenPopupFingerActionsPanel);
 
-        PenPopupRootBorder = FlyoutRoot(new StackPanel { Children = { PenPopupTabRail, PenPopupInkToolRow, body } });
+        PenPopupRootBorder = FlyoutRing(FlyoutRoot(new StackPanel { Children = { PenPopupTabRail, body } }, dark: true));
     }
 
     private void BuildMorePopup()
@@ -668,13 +688,14 @@ public partial class MainWindow
             },
         };
         MorePopupInnerClipBorder = new Border { CornerRadius = new CornerRadius(8), ClipToBounds = true, Child = MorePopupWrapPanel };
-        MorePopupRootBorder = FlyoutRoot(MorePopupInnerClipBorder);
+        MorePopupRootBorder = FlyoutRing(FlyoutRoot(MorePopupInnerClipBorder));
     }
 
     private void BuildPickerPopups()
     {
         TimerFlyoutPanel = new Timing.TimerFlyoutPanel();
-        TimerPopupRootBorder = FlyoutRoot(TimerFlyoutPanel);
+        // The timer panel brings its own ring (its 12 DIP outer margin) and white card.
+        TimerPopupRootBorder = new Border { Child = TimerFlyoutPanel };
 
         (Grid handle, TextBlock title, Button pin, FluentIcon pinIcon) Header(string key)
         {
@@ -683,6 +704,7 @@ public partial class MainWindow
             title.Margin = new Thickness(4, 0, 40, 0);
             var pinIcon = Glyph("pin", 16);
             pinIcon.RenderTransform = new RotateTransform(45, 10, 10);
+            title.Foreground = pinIcon.Foreground = DarkChromeText;
             var pin = FlatButton(pinIcon, 32, 32);
             pin.HorizontalAlignment = HorizontalAlignment.Right;
             var handle = new Grid { Height = 32, Background = Brushes.Transparent, Cursor = Cursors.SizeAll, Children = { title } };
@@ -691,17 +713,17 @@ public partial class MainWindow
 
         (ShapePickerDragHandle, ShapePickerTitleLabel, ShapePickerPinButton, ShapePickerPinIcon) = Header("toolbar.shape");
         ShapePickerGrid = new UniformGrid { Columns = 4 };
-        ShapePickerPopupRootBorder = FlyoutRoot(new StackPanel
+        ShapePickerPopupRootBorder = FlyoutRing(FlyoutRoot(new StackPanel
         {
             Children = { new Grid { Children = { ShapePickerDragHandle, ShapePickerPinButton } }, ShapePickerGrid },
-        });
+        }, dark: true));
 
         (RulerPickerDragHandle, RulerPickerTitleLabel, RulerPickerPinButton, RulerPickerPinIcon) = Header("toolbar.ruler");
         RulerPickerGrid = new WrapPanel { MaxWidth = 320 };
-        RulerPickerPopupRootBorder = FlyoutRoot(new StackPanel
+        RulerPickerPopupRootBorder = FlyoutRing(FlyoutRoot(new StackPanel
         {
             Children = { new Grid { Children = { RulerPickerDragHandle, RulerPickerPinButton } }, RulerPickerGrid },
-        });
+        }, dark: true));
 
         PageThumbnailStack = new StackPanel();
         PagePreviewScrollViewer = new ScrollViewer
@@ -711,6 +733,6 @@ public partial class MainWindow
             Content = PageThumbnailStack,
         };
         PagePreviewPanel = new Border { Child = PagePreviewScrollViewer };
-        PagePreviewRootBorder = FlyoutRoot(PagePreviewPanel);
+        PagePreviewRootBorder = FlyoutRing(FlyoutRoot(PagePreviewPanel));
     }
 }

@@ -71,6 +71,7 @@ public partial class MainWindow
             if (PenPopupFingerEraseLabel != null) PenPopupFingerEraseLabel.Text = Localizer.GetString("pen.finger_erase");
             if (PenPopupFingerSelectLabel != null) PenPopupFingerSelectLabel.Text = Localizer.GetString("pen.finger_select");
             if (PenPopupFingerPageLabel != null) PenPopupFingerPageLabel.Text = Localizer.GetString("pen.finger_page");
+            if (EraserSlideHintText != null) EraserSlideHintText.Text = Localizer.GetString("eraser.slide_clear");
             if (MenuBoardRotateEraserTitleText != null) MenuBoardRotateEraserTitleText.Text = Localizer.GetString("menu.rotate_eraser");
             if (MenuBoardPressureTitleText != null) MenuBoardPressureTitleText.Text = Localizer.GetString("menu.pressure_toggle");
             if (MenuBoardDualPenThresholdText != null) MenuBoardDualPenThresholdText.Text = Localizer.GetString("menu.dual_pen_threshold");
