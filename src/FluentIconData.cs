@@ -61,6 +61,7 @@ internal static class FluentIconData
         ["hand"] = "M8,2 A1.5,1.5 0 0 1 11,2 V9 H15 A2,2 0 0 1 17,11 V14 A5,5 0 0 1 12,19 H10 A5,5 0 0 1 5,14 V10 A1.5,1.5 0 0 1 8,10 Z",
         ["highlighter"] = "M12,2 L18,8 L10,16 L6,16 L4,14 L4,10 Z M3,17 H9 V19 H3 Z",
         ["laser"] = "M7,10 A3,3 0 1 1 13,10 A3,3 0 1 1 7,10 Z M9.25,1 H10.75 V5 H9.25 Z M9.25,15 H10.75 V19 H9.25 Z M1,9.25 H5 V10.75 H1 Z M15,9.25 H19 V10.75 H15 Z",
+        ["tabletLaptop"] = "M1,5 H7.5 V17 H1 Z M2.5,6.5 V15.5 H6 V6.5 Z M9.5,4 H18 V12 H9.5 Z M11,5.5 V10.5 H16.5 V5.5 Z M8.5,13 H19 V14.5 H8.5 Z",
         ["pagePreview"] = "M2,3 H9 V9 H2 Z M11,3 H18 V9 H11 Z M2,11 H9 V17 H2 Z M11,11 H18 V17 H11 Z",
         ["wifi_1"] = WifiDot,
         ["wifi_2"] = WifiDot + WifiArc1,

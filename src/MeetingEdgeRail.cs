@@ -158,7 +158,7 @@ public partial class MeetingEdgeRail : UserControl
     /// <summary>
     /// Expanded is raised only on an actual transition. Collapse raises no event.
     /// </summary>
-    private void Expand()
+    internal void Expand()
     {
         if (_expanded)
         {

@@ -11,7 +11,8 @@ using CalmeFen.Share;
 
 namespace CalmeFen;
 
-// The chrome bar's and edge rail's Share: the meeting pages as a PDF, handed out by the share flow.
+// The chrome bar's and edge rail's Share: the meeting pages as a PDF, handed out by the share flow;
+// the chrome bar's Save file keeps that PDF in the share folder.
 public partial class MeetingWindow
 {
     /// <summary>Sharing needs a verified board, as the live view does (the edge rail's Share is disabled without one).</summary>
@@ -22,6 +23,32 @@ public partial class MeetingWindow
         CloseMoreMenu();
         _shareFlow ??= new ShareFlowCoordinator(new MeetingShareFlowChrome(this));
         await _shareFlow.StartAsync();
+    }
+
+    /// <summary>The chrome bar's Save file: the meeting pages, as the Share exports them, to a PDF in the share folder.</summary>
+    private async void SaveMeetingFile()
+    {
+        if (_meetingSaveInProgress)
+            return;
+        _meetingSaveInProgress = true;
+        CloseMoreMenu();
+        var title = Localizer.GetString("meeting.chrome.save_file");
+        try
+        {
+            var path = System.IO.Path.Combine(CrashLogger.ResolveShareOutputDirectory(_shareFolderPath),
+                "board-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".pdf");
+            await ExportMeetingPdfAsync(path);
+            MeetingGlassPrompt.ShowOk(this, title, string.Format(Localizer.GetString("upload.file_saved"), path));
+        }
+        catch (Exception ex)
+        {
+            CrashLogger.LogException("Meeting: save file", ex);
+            MeetingGlassPrompt.ShowOk(this, title, ex.Message);
+        }
+        finally
+        {
+            _meetingSaveInProgress = false;
+        }
     }
 
     /// <summary>

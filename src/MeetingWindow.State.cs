@@ -109,6 +109,7 @@ public partial class MeetingWindow
             BottomToolbarControl.WireButton(ChromeBar.DesktopButtonControl, (_, _) => ToggleMeetingDesktopOverlay());
             BottomToolbarControl.WireButton(ChromeBar.PostEditButtonControl, (_, _) => TogglePostMeetingEdit());
             BottomToolbarControl.WireButton(ChromeBar.LiveViewButtonControl, (_, _) => ToggleLiveView());
+            BottomToolbarControl.WireButton(ChromeBar.SaveFileButtonControl, (_, _) => SaveMeetingFile());
             BottomToolbarControl.WireButton(ChromeBar.ShareButtonControl, (_, _) => ShareMeeting());
             BottomToolbarControl.WireButton(ChromeBar.MoreButtonControl, (_, _) =>
             {
@@ -117,7 +118,7 @@ public partial class MeetingWindow
                 if (EdgeRail.IsExpanded)
                     EdgeRail.Collapse();
                 else
-                    EdgeRail.Visibility = Visibility.Visible;
+                    EdgeRail.Expand();
             });
         }
 
