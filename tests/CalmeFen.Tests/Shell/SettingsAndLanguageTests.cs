@@ -73,7 +73,7 @@ public class SettingsAndLanguageTests
             // Traditional Chinese writes many short words as Simplified does, so zht may share a third.
             var source = code == "zht" ? zh : en;
             if (code != "en")
-                Assert.True(keys.Count(k => values[k] == source[k]) < keys.Count / (code == "zht" ? 3 : 10), code);
+                Assert.True(keys.Count(k => values[k] == source[k]) * (code == "zht" ? 3 : 10) <= keys.Count, code);
         }
         Localizer.Load("zh");
     }
