@@ -68,7 +68,7 @@ public partial class FloatingIconWindow : Window
         panel.Children.Add(_modeButtons[FloatingDesktopMode.Eraser] = MakeButton("eraser", "toolbar.eraser", () => SetMode(FloatingDesktopMode.Eraser)));
         panel.Children.Add(MakeButton("delete", "floating.clear", ClearAnnotationCanvas));
         panel.Children.Add(MakeButton("crop", "floating.snip", () => ScreenSnipRequested?.Invoke()));
-        panel.Children.Add(MakeButton("ai", "toolbar.answer", () => AiAnswerRequested?.Invoke()));
+        panel.Children.Add(MakeButton("ai", "toolbar.answer", () => { SetMode(FloatingDesktopMode.Select); AiAnswerRequested?.Invoke(); }));
         _bar = new Border
         {
             Background = new SolidColorBrush(Color.FromArgb(0xF0, 0xFF, 0xFF, 0xFF)),

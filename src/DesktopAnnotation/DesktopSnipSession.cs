@@ -81,8 +81,9 @@ internal sealed class DesktopSnipSession
 
         var progress = new DesktopSnippingProgressWindow(owner);
         progress.Show();
-        // Loaded priority: after the board is shown again.
-        owner.Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(() =>
+        // Background priority, the floating window's for its restore, so this runs behind it:
+        // after the board is shown again.
+        owner.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
         {
             try
             {

@@ -283,10 +283,10 @@ namespace CalmeFen.Timing
             CountdownFinishedText.Visibility = System.Windows.Visibility.Collapsed;
 
             System.TimeSpan ts = _session.DisplayTime;
-            // TimeSpan.Hours is the 0–23 hour component, so whole days are not shown: 1 day 2 h
-            // reads 02:00:00.
-            HourTensText.Text = (ts.Hours / 10).ToString();
-            HourOnesText.Text = (ts.Hours % 10).ToString();
+            // Whole hours, not TimeSpan.Hours (the 0–23 component), so whole days are shown: 1 day
+            // 2 h reads 26:00:00.
+            HourTensText.Text = ((int)ts.TotalHours / 10).ToString();
+            HourOnesText.Text = ((int)ts.TotalHours % 10).ToString();
             MinuteTensText.Text = (ts.Minutes / 10).ToString();
             MinuteOnesText.Text = (ts.Minutes % 10).ToString();
             SecondTensText.Text = (ts.Seconds / 10).ToString();

@@ -88,7 +88,7 @@ namespace CalmeFen.Timing
             FinishedText.Visibility = Visibility.Collapsed;
 
             var t = _session.DisplayTime;
-            HourText.Text = t.Hours.ToString("D2");
+            HourText.Text = ((int)t.TotalHours).ToString("D2");
             MinuteText.Text = t.Minutes.ToString("D2");
             SecondText.Text = t.Seconds.ToString("D2");
 

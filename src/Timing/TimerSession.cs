@@ -89,37 +89,37 @@ namespace CalmeFen.Timing
             if (!CanAdjust) return;
             // Digit adjusters do not carry between fields. ApplySetDuration clamps each field, so
             // minutes 55 plus one ten-step gives 59, not 1:05.
-            ApplySetDuration(DisplayTime.Hours + delta * 10, DisplayTime.Minutes, DisplayTime.Seconds);
+            ApplySetDuration((int)DisplayTime.TotalHours + delta * 10, DisplayTime.Minutes, DisplayTime.Seconds);
         }
 
         public void AdjustHourOnes(int delta)
         {
             if (!CanAdjust) return;
-            ApplySetDuration(DisplayTime.Hours + delta, DisplayTime.Minutes, DisplayTime.Seconds);
+            ApplySetDuration((int)DisplayTime.TotalHours + delta, DisplayTime.Minutes, DisplayTime.Seconds);
         }
 
         public void AdjustMinuteTens(int delta)
         {
             if (!CanAdjust) return;
-            ApplySetDuration(DisplayTime.Hours, DisplayTime.Minutes + delta * 10, DisplayTime.Seconds);
+            ApplySetDuration((int)DisplayTime.TotalHours, DisplayTime.Minutes + delta * 10, DisplayTime.Seconds);
         }
 
         public void AdjustMinuteOnes(int delta)
         {
             if (!CanAdjust) return;
-            ApplySetDuration(DisplayTime.Hours, DisplayTime.Minutes + delta, DisplayTime.Seconds);
+            ApplySetDuration((int)DisplayTime.TotalHours, DisplayTime.Minutes + delta, DisplayTime.Seconds);
         }
 
         public void AdjustSecondTens(int delta)
         {
             if (!CanAdjust) return;
-            ApplySetDuration(DisplayTime.Hours, DisplayTime.Minutes, DisplayTime.Seconds + delta * 10);
+            ApplySetDuration((int)DisplayTime.TotalHours, DisplayTime.Minutes, DisplayTime.Seconds + delta * 10);
         }
 
         public void AdjustSecondOnes(int delta)
         {
             if (!CanAdjust) return;
-            ApplySetDuration(DisplayTime.Hours, DisplayTime.Minutes, DisplayTime.Seconds + delta);
+            ApplySetDuration((int)DisplayTime.TotalHours, DisplayTime.Minutes, DisplayTime.Seconds + delta);
         }
 
         public void AdjustHours(int delta)
@@ -129,7 +129,7 @@ namespace CalmeFen.Timing
                 return;
             }
 
-            var hh = Clamp(DisplayTime.Hours + delta, 0, 99);
+            var hh = Clamp((int)DisplayTime.TotalHours + delta, 0, 99);
             ApplySetDuration(hh, DisplayTime.Minutes, DisplayTime.Seconds);
         }
 
@@ -142,7 +142,7 @@ namespace CalmeFen.Timing
 
             // Carries across fields. For example 1:59 plus one minute gives 120 minutes, which
             // becomes 2:00. 5999 is 99:59.
-            var total = DisplayTime.Hours * 60 + DisplayTime.Minutes + delta;
+            var total = (int)DisplayTime.TotalHours * 60 + DisplayTime.Minutes + delta;
             total = Math.Clamp(total, 0, 5999);
             var hh = total / 60;
             var mm = total % 60;

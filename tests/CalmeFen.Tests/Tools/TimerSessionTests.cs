@@ -57,6 +57,15 @@ public class TimerSessionTests
         Assert.Equal(new TimeSpan(0, 59, 0), session.DisplayTime);
         session.AdjustSeconds(-100000);
         Assert.Equal(TimeSpan.Zero, session.DisplayTime);
+        // Past 23 hours the adjusters read whole hours: three hour-tens steps make 30 h, and the
+        // minute digit and the carrying minutes keep them.
+        session.AdjustHourTens(1);
+        session.AdjustHourTens(1);
+        session.AdjustHourTens(1);
+        session.AdjustMinuteOnes(1);
+        Assert.Equal(new TimeSpan(30, 1, 0), session.DisplayTime);
+        session.AdjustMinutes(59);
+        Assert.Equal(new TimeSpan(31, 0, 0), session.DisplayTime);
         session.AdjustHours(200);
         Assert.Equal(TimeSpan.FromHours(99), session.DisplayTime);
         session.AdjustSeconds(100000000);
