@@ -69,11 +69,12 @@ public class SettingsAndLanguageTests
             Assert.All(keys, k => Assert.NotEqual(k, values[k]));
             Assert.All(keys, k => Assert.Equal(holes[k], Holes(values[k])));
             // A file still holding the English text (zht: the Simplified Chinese) is not translated.
-            // Names such as "Wi-Fi" or "PDF" stay the same, far fewer than a tenth of the values;
-            // Traditional Chinese writes many short words as Simplified does, so zht may share a third.
+            // Besides the languages' own names, words such as "Wi-Fi" or "PDF" stay the same, at most a
+            // tenth of the values; Traditional Chinese writes many short words as Simplified does, so
+            // zht may share a third.
             var source = code == "zht" ? zh : en;
             if (code != "en")
-                Assert.True(keys.Count(k => values[k] == source[k]) * (code == "zht" ? 3 : 10) <= keys.Count, code);
+                Assert.True(keys.Count(k => !k.StartsWith("menu.lang_") && values[k] == source[k]) * (code == "zht" ? 3 : 10) <= keys.Count, code);
         }
         Localizer.Load("zh");
     }
