@@ -228,7 +228,7 @@ namespace CalmeFen.AiAnswer
                         var sent = await SendChatGptScreenshotAsync(chatGptRequest!,
                             meetingExplain,
                             cancellationToken).ConfigureAwait(true);
-                        if (meetingExplain && !sent) { return false; }
+                        if (!sent) { return false; }
                     }
                     else
                     {
