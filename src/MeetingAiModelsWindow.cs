@@ -223,7 +223,8 @@ public partial class MeetingAiModelsWindow : Window
     {
         if (sender is not Button button || button.Tag is not string id)
             return;
-        AiCustomModelStore.Remove(id);
+        // A file that cannot be read is left as it is; the list is redrawn either way.
+        try { AiCustomModelStore.Remove(id); } catch (Exception) { }
         // Clears the form if it was holding the entry just removed.
         if (string.Equals(_editingId, id, StringComparison.OrdinalIgnoreCase))
             ClearEditor();
@@ -244,10 +245,18 @@ public partial class MeetingAiModelsWindow : Window
 
         // If the edited entry has gone, Update returns false and the values are added as a new
         // entry rather than lost.
-        if (_editingId == null)
-            AiCustomModelStore.Add(name, url);
-        else if (!AiCustomModelStore.Update(_editingId, name, url))
-            AiCustomModelStore.Add(name, url);
+        // A file that cannot be read is not overwritten; the form then keeps the typed values.
+        try
+        {
+            if (_editingId == null)
+                AiCustomModelStore.Add(name, url);
+            else if (!AiCustomModelStore.Update(_editingId, name, url))
+                AiCustomModelStore.Add(name, url);
+        }
+        catch (Exception)
+        {
+            return;
+        }
 
         ClearEditor();
         RefreshList();

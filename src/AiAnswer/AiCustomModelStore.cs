@@ -33,7 +33,16 @@ internal static class AiCustomModelStore
     internal static IReadOnlyList<Entry> Load()
     {
         lock (Gate)
-            return Read();
+        {
+            try
+            {
+                return Read();
+            }
+            catch (Exception)
+            {
+                return new List<Entry>();
+            }
+        }
     }
 
     /// <summary>按 id 查找（忽略大小写）。</summary>
@@ -44,7 +53,16 @@ internal static class AiCustomModelStore
             return false;
         lock (Gate)
         {
-            foreach (var e in Read())
+            List<Entry> items;
+            try
+            {
+                items = Read();
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+            foreach (var e in items)
                 if (e.Id.Equals(id, StringComparison.OrdinalIgnoreCase))
                 {
                     entry = e;
@@ -135,8 +153,8 @@ internal static class AiCustomModelStore
             var path = FilePath;
             if (!File.Exists(path))
                 return list;
-            // Any read or parse failure ends in the empty catch, so a damaged file reads as an
-            // empty list.
+            // Any read or parse failure propagates to the caller, so a locked or damaged file is
+            // never taken as an empty list and then overwritten.
             var dto = JsonSerializer.Deserialize<FileDto>(File.ReadAllText(path), JsonOpts);
             if (dto?.Items == null)
                 return list;
@@ -157,6 +175,7 @@ internal static class AiCustomModelStore
         }
         catch (Exception)
         {
+            throw;
         }
         return list;
     }

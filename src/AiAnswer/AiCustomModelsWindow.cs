@@ -184,7 +184,8 @@ public partial class AiCustomModelsWindow : Window
     private void Delete_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not Button button || button.Tag is not string id) return;
-        AiCustomModelStore.Remove(id);
+        // A file that cannot be read is left as it is; the list is rebuilt either way.
+        try { AiCustomModelStore.Remove(id); } catch (Exception) { }
         // If the entry being edited is deleted, leave edit mode so the editor no longer holds a
         // removed id.
         if (string.Equals(_editingId, id, StringComparison.OrdinalIgnoreCase))
@@ -206,8 +207,16 @@ public partial class AiCustomModelsWindow : Window
 
         // Update returns false when the entry no longer exists, for example if it was deleted
         // meanwhile. The input is then added as a new entry instead of being lost.
-        if (_editingId == null) AiCustomModelStore.Add(name, url);
-        else if (!AiCustomModelStore.Update(_editingId, name, url)) AiCustomModelStore.Add(name, url);
+        // A file that cannot be read is not overwritten; the editor then keeps the typed values.
+        try
+        {
+            if (_editingId == null) AiCustomModelStore.Add(name, url);
+            else if (!AiCustomModelStore.Update(_editingId, name, url)) AiCustomModelStore.Add(name, url);
+        }
+        catch (Exception)
+        {
+            return;
+        }
 
         ClearEditor();
         RefreshList();
