@@ -1393,6 +1393,7 @@ public partial class BoardInBoardPanel : UserControl
         PersistCurrentPage();
         ReleaseChromePointerCapture();
         DisarmInkWhileHidden();
+        Mouse.OverrideCursor = null;
         IsHitTestVisible = false;
         IsEnabled = false;
         Visibility = Visibility.Collapsed;
