@@ -1024,7 +1024,13 @@ public sealed class BleXsGattClient : IDisposable
         }
         finally
         {
-            _sendGate.Release();
+            try
+            {
+                _sendGate.Release();
+            }
+            catch (ObjectDisposedException)
+            {
+            }
         }
     }
 
@@ -1046,7 +1052,13 @@ public sealed class BleXsGattClient : IDisposable
         }
         finally
         {
-            _sendGate.Release();
+            try
+            {
+                _sendGate.Release();
+            }
+            catch (ObjectDisposedException)
+            {
+            }
         }
     }
 
