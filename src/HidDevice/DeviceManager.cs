@@ -1272,7 +1272,8 @@ public sealed class DeviceManager : IDisposable, IDeviceManagerContext
         // Plain USB paths get a full-brightness SetLamp with a 300 ms timeout. This happens before
         // the wireless check, so it works even when C3Wireless is off.
         if (!string.IsNullOrEmpty(path) && !WifiDeviceManager.IsWifiDevicePath(path)
-            && !BleXsGattConstants.IsBleDevicePath(path))
+            && !BleXsGattConstants.IsBleDevicePath(path)
+            && !(C3Wireless.Enabled && _hid.GetWirelessKind(path) == XsWirelessKind.C3))
         {
             var set = HidFdCommandProtocol.BuildSetLamp(255);
             var ackUsb = _hid.SendFdCommand(path, set, 300);
