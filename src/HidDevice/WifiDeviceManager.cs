@@ -1711,7 +1711,12 @@ namespace CalmeFen.HidDevice {
         private void OnClientDisconnected(WifiSession session, WifiFdTouchClient client) {
             ThreadPool.QueueUserWorkItem(_ => {
                 try {
-                    if (!Owns(session, client)) {
+                    // The client is no longer connected here, so only the binding is checked.
+                    bool bound;
+                    lock (_lock) {
+                        bound = ReferenceEquals(session.Client, client);
+                    }
+                    if (!bound) {
                         return;
                     }
                     TearDownSessionAsync(
