@@ -606,10 +606,10 @@ public sealed class WifiFdTouchClient : IDisposable
     public void Dispose()
     {
         if (_disposed) return;
-        // Set the flag first so calls that arrive during teardown return early. Disposing the gate
-        // then makes pending gate waits return false.
+        // Set the flag first so calls that arrive during teardown return early. The gate is not
+        // disposed: a command that holds it returns once Disconnect ends its wait, and its release
+        // lets a pending gate wait through to the flag check, which returns null.
         _disposed = true;
         Disconnect();
-        _sendGate.Dispose();
     }
 }
