@@ -164,7 +164,7 @@ internal sealed class HidFittedRectSession
       if (width < MinDipSize.W || height < MinDipSize.H)
         return default;
 
-      bool previewAllowed = showPreview || _previewSuppressed.Contains(contactId);
+      bool previewAllowed = showPreview || !_previewSuppressed.Contains(contactId);
       if (!previewAllowed)
         return default;
 
