@@ -33,6 +33,7 @@ public sealed class DryInkStrokeSessionController : System.IDisposable
 
     /// <summary>与 Wet 一致的拦截采样链：<see cref="InkEmaQuadraticStrokePipeline"/> 的 PushRawSample。</summary>
     private readonly InkEmaQuadraticStrokePipeline _strokePipeline = new();
+    private float? _smoothAlpha;
     /// <summary>
     /// One scratch buffer is shared by all sessions and cleared at the start of every append.
     /// </summary>
@@ -107,9 +108,17 @@ public sealed class DryInkStrokeSessionController : System.IDisposable
         if (strokeOnDown is not null)
         {
             // A new down on a key that is still tracked discards that key's smoothing and taper
-            // state before the tracker is replaced.
+            // state and its live preview before the tracker is replaced.
             if (_trackers.ContainsKey(taperKey))
+            {
                 FinalizeTaperZone(taperKey);
+                if (_liveDrySessions.Remove(taperKey, out var liveOld))
+                {
+                    if (_dryLiveRoot is not null && _dryLiveRoot.Children.Contains(liveOld.Container))
+                        _dryLiveRoot.Children.Remove(liveOld.Container);
+                    liveOld.Dispose();
+                }
+            }
 
             // AppendWithLiveTaper only calls BeginBatch/EndBatch when the points are a
             // BatchableStylusPointCollection, so the collection is wrapped once here at down.
@@ -125,7 +134,9 @@ public sealed class DryInkStrokeSessionController : System.IDisposable
 
             var ss = new SessionState
             {
-                CurrentSegment = strokeOnDown
+                CurrentSegment = strokeOnDown,
+                SmoothAlpha = _smoothAlpha,
+                PostQuadraticSmoothing = _strokePipeline.PostQuadraticSmoothingEnabled
             };
             _trackers[taperKey] = ss;
 
@@ -433,6 +444,8 @@ public sealed class DryInkStrokeSessionController : System.IDisposable
         pts.Add(endPt);
 
         var lineStroke = new Stroke(pts, da);
+        if (session.CurrentSegment is not null && _canvas.Strokes.Contains(session.CurrentSegment))
+            _canvas.Strokes.Remove(session.CurrentSegment);
         _canvas.Strokes.Add(lineStroke);
 
         var completed = new List<Stroke> { lineStroke };
@@ -553,6 +566,8 @@ public sealed class DryInkStrokeSessionController : System.IDisposable
             sppts.Add(new StylusPoint(p.X, p.Y));
 
         var arcStroke = new Stroke(sppts, da);
+        if (session.CurrentSegment is not null && _canvas.Strokes.Contains(session.CurrentSegment))
+            _canvas.Strokes.Remove(session.CurrentSegment);
         _canvas.Strokes.Add(arcStroke);
         return arcStroke;
     }
@@ -583,6 +598,7 @@ public sealed class DryInkStrokeSessionController : System.IDisposable
         if (_disposed)
             return;
         _strokePipeline.SetAlpha(alpha);
+        _smoothAlpha = alpha;
     }
 
     /// <summary>EMA 之后的二次贝塞尔平滑开关。</summary>
@@ -700,9 +716,10 @@ public sealed class DryInkStrokeSessionController : System.IDisposable
         System.Collections.Generic.List<int>? drop = null;
         foreach (var kv in _trackers)
         {
-            // Sessions whose segment is no longer on the canvas are dropped. Keys are gathered
-            // first because removing entries during enumeration throws.
-            if (!_canvas.Strokes.Contains(kv.Value.CurrentSegment))
+            // Sessions without a live preview whose segment is no longer on the canvas are
+            // dropped. Keys are gathered first because removing entries during enumeration throws.
+            if (!_liveDrySessions.ContainsKey(kv.Key)
+                && !_canvas.Strokes.Contains(kv.Value.CurrentSegment))
             {
                 drop ??= new System.Collections.Generic.List<int>();
                 drop.Add(kv.Key);
@@ -839,6 +856,9 @@ public sealed class DryInkStrokeSessionController : System.IDisposable
 
             // Dry：与实时路径相同的 PushRawSample 平滑，再锥度
             var pipeline = new InkEmaQuadraticStrokePipeline();
+            if (session.SmoothAlpha is { } alpha)
+                pipeline.SetAlpha(alpha);
+            pipeline.PostQuadraticSmoothingEnabled = session.PostQuadraticSmoothing;
             var taper = new InkLiveTaperProcessor(10);
             var bezBuf = new System.Collections.Generic.List<StylusPoint>(32);
 
@@ -924,5 +944,9 @@ public sealed class DryInkStrokeSessionController : System.IDisposable
         /// <summary>UP 时重建单笔画的源属性（DA + 原始 StylusPointDescription）。</summary>
         public DrawingAttributes? ReconstructDa { get; set; }
         public StylusPointDescription? ReconstructDesc { get; set; }
+
+        /// <summary>落笔时的平滑设置，供 UP 重建与实时路径一致。</summary>
+        public float? SmoothAlpha { get; set; }
+        public bool PostQuadraticSmoothing { get; set; }
     }
 }
