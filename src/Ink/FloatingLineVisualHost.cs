@@ -83,6 +83,7 @@ public sealed partial class FloatingLineVisualHost : FrameworkElement
     private readonly bool[] _suppressPresentOnSlot = new bool[MaxConcurrentWetStrokeSlots];
     private readonly HashSet<int> _handoffSessionIds = new();
     private readonly Dictionary<int, int> _sessionSlots = new();
+    private readonly DrawingVisual?[] _slotPresentVisuals = new DrawingVisual?[MaxConcurrentWetStrokeSlots];
 
     private enum SlotPhase : byte
     {
@@ -1117,9 +1118,49 @@ public sealed partial class FloatingLineVisualHost : FrameworkElement
         DrawSessionOnInkThread(inkSessionId, points, template, flushPrefix);
     }
 
-    // 绘制至端侧槽位；命令内携带 Session Id，槽号仅作粗粒度隔离。
+    // 绘制至端侧槽位；槽内仅保留最新一次全量绘制。
     public void PresentFromInkThread(int hostSlot, StylusPointCollection points)
-        => PresentSessionFromInkThread(hostSlot, points);
+        => PresentSlotOnInkThread(hostSlot, points);
+
+    private void PresentSlotOnInkThread(int hostSlot, StylusPointCollection points)
+    {
+        if (_inkMgr is null || !IsValidHandoffSlot(hostSlot))
+            return;
+
+        EnsureVisualTargetsOnInkThread();
+        lock (_slotLock)
+        {
+            if (_slotPhase[hostSlot] == SlotPhase.Transitioning || _suppressPresentOnSlot[hostSlot])
+                return;
+        }
+
+        var container = _rootContainers[hostSlot];
+        var template = _frozenDrawingAttributes;
+        if (container is null)
+            return;
+
+        var dv = new DrawingVisual();
+        if (points is not null && template is not null)
+        {
+            var drawable = StylusPointCollectionUtil.ToDrawableStrokePoints(points);
+            if (drawable.Count >= 2)
+            {
+                using var dc = dv.RenderOpen();
+                new Stroke(drawable, template.Clone()).Draw(dc);
+            }
+        }
+
+        container.Children.Add(dv);
+        RemoveSlotPresentVisual(hostSlot);
+        _slotPresentVisuals[hostSlot] = dv;
+    }
+
+    private void RemoveSlotPresentVisual(int hostSlot)
+    {
+        if (_slotPresentVisuals[hostSlot] is { } old && VisualTreeHelper.GetParent(old) is ContainerVisual parent)
+            parent.Children.Remove(old);
+        _slotPresentVisuals[hostSlot] = null;
+    }
 
     /// <summary>
     /// The ids are copied so later changes to the caller's list cannot affect a running handoff
@@ -1222,6 +1263,7 @@ public sealed partial class FloatingLineVisualHost : FrameworkElement
         if (container is null)
             return;
 
+        RemoveSlotPresentVisual(hostSlot);
         lock (_sessionDrawLock)
         {
             var toRemove = new List<int>();
