@@ -3230,6 +3230,7 @@ public sealed class InkCanvasStrokeAdapter : IDisposable
         // undo session is committed before that clearing drops its baseline.
         FinalizeMouseHybridInkSessionIfNeeded();
         ReleaseStylusAndMouseCaptureToOurSurfacesOnly();
+        FlushAllPendingEraserThrottle();
         TryCommitEraserUndoSession();
         ClearActiveDrawingTracking();
         try
