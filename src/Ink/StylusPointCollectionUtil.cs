@@ -10,7 +10,7 @@ internal static class StylusPointCollectionUtil
     public static StylusPointCollection Clone(StylusPointCollection source)
     {
         var count = source.Count;
-        var copy = new StylusPointCollection(count);
+        var copy = new StylusPointCollection(source.Description, count);
         for (var i = 0; i < count; i++)
             copy.Add(source[i]);
         return copy;
