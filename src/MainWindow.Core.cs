@@ -86,8 +86,8 @@ namespace CalmeFen
         private Color _laserColor = LaserPointerLayer.DefaultRed;
         private float _laserWidth = 4f;
         /// <summary>
-        /// Default board colour. The colour picker's cancel path uses the same value as its
-        /// fallback.
+        /// Default board colour. The colour picker's cancel path restores the colour held before
+        /// the dialog opened.
         /// </summary>
         private Color _boardBackgroundColor = Color.FromRgb(27, 58, 45);
         private float _largePenWidth = 4f;
@@ -321,6 +321,8 @@ namespace CalmeFen
         {
             // The preview callbacks write the fields and repaint live, so the fields can hold an
             // uncommitted colour and grid while the dialog is open.
+            var originalBoardColor = _boardBackgroundColor;
+            var originalGridType = _boardGridType;
             var dlg = new BgColorPickerDialog(_boardBackgroundColor, _boardGridType)
             {
                 Owner = this
@@ -353,13 +355,13 @@ namespace CalmeFen
                 }
             }
 
-            // 取消 → 按当前窗口底色恢复
+            // 取消 → 恢复打开前的底色与网格
             if (dlg.DialogResult != true)
             {
-                // This fallback matches the field's default board colour (27, 58, 45); keep the
-                // two in sync.
-                _boardBackgroundColor = Background is SolidColorBrush brush ? brush.Color : Color.FromRgb(27, 58, 45);
-                ApplyBoardGrid();
+                // Restores the colour and grid held before the dialog opened.
+                _boardBackgroundColor = originalBoardColor;
+                _boardGridType = originalGridType;
+                ApplyBoardBackgroundColor();
             }
         }
 
