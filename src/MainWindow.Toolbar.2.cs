@@ -410,11 +410,12 @@ public partial class MainWindow
                 // The capture flag is cleared even if petal mode collapsed in the meantime. In
                 // that case nothing is re-shown.
                 if (BottomToolbarHost?.IsBloomExpanded != true) return;
-                if (_bloomTogglesHiddenForBoardInBoard)
-                    return; // 板内绘制：切换钮保持隐藏，仅尊重"截图结束"
                 BloomOverlayHost.Visibility = System.Windows.Visibility.Visible;
-                BloomToolbarToggleHost.Visibility = System.Windows.Visibility.Visible;
-                BloomToolbarToggleHostRight.Visibility = System.Windows.Visibility.Visible;
+                if (!_bloomTogglesHiddenForBoardInBoard) // 板内绘制：切换钮保持隐藏，仅尊重"截图结束"
+                {
+                    BloomToolbarToggleHost.Visibility = System.Windows.Visibility.Visible;
+                    BloomToolbarToggleHostRight.Visibility = System.Windows.Visibility.Visible;
+                }
                 ToolbarBloomOverlayHost.ResumeAfterScreenCapture();
             }
         }
