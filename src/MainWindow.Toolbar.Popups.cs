@@ -240,9 +240,10 @@ namespace CalmeFen
 
             if (closePen) SetPenFlyoutOpen(false);
             SetEraserFlyoutOpen(false);
-            // This path closes the page preview even while a HID save collect is active, and
-            // closing it cancels that collect.
-            SetPagePreviewFlyoutOpen(false);
+            // The page preview stays open while a HID save collect is running, because closing it
+            // cancels that collect.
+            if (_hidSaveCollect == null)
+                SetPagePreviewFlyoutOpen(false);
             CloseMenuPopup();
             if (IsMoreFlyoutOpen) SetMoreFlyoutOpen(false);
             if (closeShape) SetShapePickerFlyoutOpen(false);
