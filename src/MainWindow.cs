@@ -84,7 +84,8 @@ public partial class MainWindow
         // clears it.
         var over = Mouse.DirectlyOver as DependencyObject;
         if (over != null && (object.ReferenceEquals(over, MainInkCanvasHost) ||
-                             MainInkCanvasHost.IsAncestorOf(over)))
+                             ((over is Visual || over is System.Windows.Media.Media3D.Visual3D) &&
+                              MainInkCanvasHost.IsAncestorOf(over))))
         {
             ApplyMouseArrowCursorToInkCanvases();
             Mouse.OverrideCursor = Cursors.Arrow;
