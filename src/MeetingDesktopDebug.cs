@@ -26,6 +26,7 @@ internal static class MeetingDesktopDebug
                 sb.AppendLine();
                 sb.Append(Environment.StackTrace);
             }
+            System.Diagnostics.Trace.WriteLine(sb.ToString());
         }
         catch
         {
