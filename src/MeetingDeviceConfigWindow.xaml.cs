@@ -2139,6 +2139,10 @@ public partial class MeetingDeviceConfigWindow : Window
             await _deviceManager.StartupWifiBoardProbe.ConfigureAwait(true);
         }
         catch (System.OperationCanceledException) { }
+        catch (System.Exception ex)
+        {
+            CrashLogger.LogException("Meeting: wait startup probe", ex);
+        }
 
         // This polls every 40 ms until the running list load has left its finally block.
         while (IsAlive && Volatile.Read(ref _deviceListLoading) != 0)
