@@ -203,11 +203,23 @@ internal static partial class MeetingDocxWriter
             if (br < 0) continue;
             attachedBranch[i] = br;
             consumed[br] = true; // 分支会和 flow 一起画,不单独生成图
+        }
+
+        // A flow that has its own attached branch is never taken as another flow's join target.
+        var joinBlocked = new bool[blocks.Count];
+        for (int i = 0; i < blocks.Count; i++)
+            joinBlocked[i] = consumed[i] || attachedBranch[i] >= 0;
+
+        for (int i = 0; i < blocks.Count; i++)
+        {
+            int br = attachedBranch[i];
+            if (br < 0 || consumed[i]) continue;
             // A join is only looked for once a branch is attached, and the join layout needs both.
-            int join = FindJoinFlow(blocks, i, blocks[br], consumed);
+            int join = FindJoinFlow(blocks, i, blocks[br], joinBlocked);
             if (join < 0) continue;
             joinedFlow[i] = join;
             consumed[join] = true;
+            joinBlocked[join] = true;
         }
 
         for (int i = 0; i < blocks.Count; i++)
