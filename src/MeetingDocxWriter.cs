@@ -199,6 +199,10 @@ internal static partial class MeetingDocxWriter
         var host = HostForBranch(hosts, branch);
         // Labels beyond the arm list still produce edges, pointing at an empty slot.
         int count = Math.Max(branch.Arms.Count, branch.Labels.Count);
+        // Arms start beside any host node that sits below the host, so they do not cover it.
+        long baseX = host.X;
+        foreach (var n in hosts)
+            if (n.Y >= host.Bottom && n.Right + ConnGap > baseX) baseX = n.Right + ConnGap;
         int armCol = 0;
         for (int i = 0; i < count; i++)
         {
@@ -210,7 +214,7 @@ internal static partial class MeetingDocxWriter
 
             // Columns are spaced by the host's width, not the arm's. Example: host X 0 and Cx
             // 1,828,800 put column 1 at 2,560,320.
-            long armX = host.X + armCol * (host.Cx + ConnGap);
+            long armX = baseX + armCol * (host.Cx + ConnGap);
             long armY = host.Bottom + VGap;
             // With no new node, the arrow ends at the centre of the slot a host-width node would
             // take.
