@@ -138,7 +138,9 @@ internal static class MeetingDoubaoHtml
             // Decodes only when no '<' exists but an escaped one does, and at most twice:
             // "&amp;lt;p&amp;gt;" becomes "&lt;p&gt;" and then "<p>". HTML that already contains
             // '<' is not decoded here.
-            if (html.IndexOf('<') < 0 && html.Contains("&lt;", StringComparison.OrdinalIgnoreCase))
+            if (html.IndexOf('<') < 0 &&
+                (html.Contains("&lt;", StringComparison.OrdinalIgnoreCase) ||
+                 html.Contains("&amp;lt;", StringComparison.OrdinalIgnoreCase)))
             {
                 html = WebUtility.HtmlDecode(html);
                 if (html.IndexOf('<') < 0 && html.Contains("&lt;", StringComparison.OrdinalIgnoreCase))
