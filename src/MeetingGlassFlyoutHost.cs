@@ -375,7 +375,7 @@ namespace CalmeFen
                 // The list is at least as wide as the trigger and never narrower than 108.
                 double minWidth = Math.Max(trigger.ActualWidth, 108);
                 FlyoutChrome.MinWidth = minWidth;
-                FlyoutChrome.Width = minWidth;
+                FlyoutChrome.Width = double.NaN;
                 FlyoutChrome.UpdateLayout();
                 FlyoutRoot.UpdateLayout();
                 double width = Math.Max(FlyoutChrome.ActualWidth, minWidth);
