@@ -746,7 +746,10 @@ namespace CalmeFen
 
         private void DestroyDesktopOverlayWindow()
         {
+            bool settlePending = _desktopOverlaySettleTimer != null;
             StopDesktopOverlaySettleTimer();
+            if (settlePending)
+                _enteringDesktopOverlayTransition = false;
             // The field is cleared and the handlers detached before Close, so closing cannot call
             // back into overlay handling through this window's events.
             MeetingDesktopOverlayWindow? overlay = _desktopOverlayWindow;
