@@ -451,6 +451,10 @@ internal sealed class PagePreviewDigitizerScroll
 
     private void ReleaseAllPagePreviewScrollCapture()
     {
+        // Tracking is marked ended while capture is released, so the lost-capture handlers do
+        // not take the contact back.
+        bool pointerDown = _pagePreviewScrollPointerDown;
+        _pagePreviewScrollPointerDown = false;
         try
         {
             // Capture is released only where this owner holds it. Capture taken by another element
@@ -465,6 +469,7 @@ internal sealed class PagePreviewDigitizerScroll
         catch
         {
         }
+        _pagePreviewScrollPointerDown = pointerDown;
     }
 
     public void AbortPagePreviewScrollGesture()
