@@ -376,7 +376,14 @@ public partial class PromptDialog : Window
         button.Click += (_, _) =>
         {
             MessageResult = result;
-            DialogResult = true;
+            try
+            {
+                DialogResult = true;
+            }
+            catch (System.InvalidOperationException)
+            {
+                // DialogResult can only be set when the window was shown with ShowDialog.
+            }
             Close();
         };
         ButtonPanelHost.Children.Add(button);
