@@ -2292,7 +2292,7 @@ namespace CalmeFen.Selection
             return;
         }
 
-        if (_selectPhase is SelectPhase.LassoSelect or SelectPhase.MoveDrag or SelectPhase.ResizeDrag)
+        if (_selectPhase is SelectPhase.LassoSelect or SelectPhase.MoveDrag or SelectPhase.ResizeDrag or SelectPhase.RotateDrag)
         {
             if (!_gestureExclusiveTouchId.HasValue || _gestureExclusiveTouchId.Value != td.Id)
             {
