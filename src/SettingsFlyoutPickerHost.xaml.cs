@@ -414,7 +414,9 @@ namespace CalmeFen
         }
 
         private bool IsPointInsideActivePicker(Point pointInRoot) =>
-            IsPointInFlyout(pointInRoot);
+            IsPointInFlyout(pointInRoot) ||
+            (_activePicker != null && ResolvePositioningRoot() is { } root &&
+             IsPointInElement(_activePicker.TriggerButton, root, pointInRoot));
 
         private bool IsPointInFlyout(Point pointInRoot)
         {
