@@ -181,6 +181,10 @@ internal static class ShapeSvgTemplate
             // 避免自交区域被渲染为镂空。
             pg.FillRule = FillRule.Nonzero;
         }
+        else if (geom is StreamGeometry sg)
+        {
+            sg.FillRule = FillRule.Nonzero;
+        }
 
         // Frozen so the cached instance can be handed to every caller. Callers must clone before
         // changing it.
