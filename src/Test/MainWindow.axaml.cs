@@ -549,14 +549,15 @@ canvas{display:block;width:100%;height:100%;touch-action:none;background:transpa
             stream.Write(respBytes, 0, respBytes.Length);
             stream.Flush();
 
-            // The 60 s handshake timeouts would drop viewers that never send anything. Idle
-            // sessions are kept alive by the ping timer instead.
+            // The 60 s read timeout would drop viewers that never send anything. Idle
+            // sessions are kept alive by the ping timer instead. The write timeout stays, so a
+            // viewer that stops reading cannot hold _sendLock forever.
             stream.ReadTimeout = System.Threading.Timeout.Infinite;
-            stream.WriteTimeout = System.Threading.Timeout.Infinite;
+            stream.WriteTimeout = 60_000;
             try
             {
                 client.ReceiveTimeout = System.Threading.Timeout.Infinite;
-                client.SendTimeout = System.Threading.Timeout.Infinite;
+                client.SendTimeout = 60_000;
             }
             catch { }
 
