@@ -1280,7 +1280,7 @@ namespace CalmeFen.Toolbar.Pointer
             }
             else if (ShouldSwallowPromotedMouseForIconEllipse(session, posInWindow, source, e))
             {
-                if (e.RoutedEvent == UIElement.MouseLeftButtonUpEvent)
+                if (e.RoutedEvent == UIElement.PreviewMouseLeftButtonUpEvent)
                     ToolbarPointerIconEllipseDispatcher.NotifyPromotedMouseUpSeen(session.Window);
                 e.Handled = true;
             }
