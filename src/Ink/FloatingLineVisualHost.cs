@@ -1586,7 +1586,7 @@ public sealed partial class FloatingLineVisualHost : FrameworkElement
         if (length < 1)
             return new StylusPointCollection();
 
-        var c = new StylusPointCollection(length);
+        var c = new StylusPointCollection(src.Description, length);
         var end = start + length;
         for (var i = start; i < end; i++)
             c.Add(src[i]);
