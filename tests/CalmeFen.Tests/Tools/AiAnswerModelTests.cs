@@ -88,4 +88,15 @@ public class AiCustomModelStoreTests : IDisposable
         File.WriteAllText(_file, "{ not json");
         Assert.Empty(AiCustomModelStore.Load());
     }
+
+    [Fact]
+    public void AFileThatCannotBeReadIsNotOverwritten()
+    {
+        const string damaged = """{"items":[null,{"id":"a1","name":"Kept","url":"https://a.example"}]}""";
+        File.WriteAllText(_file, damaged);
+
+        Assert.ThrowsAny<Exception>(() => AiCustomModelStore.Add("New", "https://new.example"));
+        Assert.ThrowsAny<Exception>(() => AiCustomModelStore.Update("a1", "Other", "https://b.example"));
+        Assert.Equal(damaged, File.ReadAllText(_file));
+    }
 }
