@@ -92,4 +92,64 @@ public class MeetingDocxWriterTests : IDisposable
             .Select(d => d.Id!.Value).ToList();
         Assert.Equal(ids.Count, ids.Distinct().Count());
     }
+
+    [Fact]
+    public void FlowWithItsOwnBranchKeepsItWhenAnotherFlowsBranchArmNamesOneOfItsNodes()
+    {
+        // The first flow carries a two-arm branch; the second flow's single arm names the first
+        // flow's "Review" node, so the second flow looks for a join target.
+        var pages = new List<MeetingTranscriptPage>
+        {
+            new()
+            {
+                Heading = "Process",
+                RawText = "{\"blocks\":[" +
+                          "{\"type\":\"flow\",\"dir\":\"h\",\"nodes\":[\"Start\",\"Review\"]}," +
+                          "{\"type\":\"branch\",\"from\":\"Review\",\"arms\":[\"Approve\",\"Reject\"]}," +
+                          "{\"type\":\"flow\",\"dir\":\"h\",\"nodes\":[\"Draft\",\"Send\"]}," +
+                          "{\"type\":\"branch\",\"from\":\"Send\",\"arms\":[\"Review\"]}]}",
+            },
+        };
+        var path = Path.Combine(_dir, "join.docx");
+
+        MeetingDocxWriter.Write(path, "Flows", pages);
+
+        using var doc = WordprocessingDocument.Open(path, false);
+        var shapes = doc.MainDocumentPart!.Document!.Body!.Descendants<Wps.WordprocessingShape>()
+            .Select(s => s.InnerText).ToList();
+        foreach (var node in new[] { "Start", "Review", "Draft", "Send", "Approve", "Reject" })
+            Assert.Contains(node, shapes);
+    }
+
+    [Fact]
+    public void VerticalFlowBranchFromAMiddleNodeDoesNotCoverTheNodesBelow()
+    {
+        var pages = new List<MeetingTranscriptPage>
+        {
+            new()
+            {
+                Heading = "Steps",
+                RawText = "{\"blocks\":[" +
+                          "{\"type\":\"flow\",\"dir\":\"v\",\"nodes\":[\"Plan\",\"Check\",\"Ship\"]}," +
+                          "{\"type\":\"branch\",\"from\":\"Check\",\"arms\":[\"Redo\"]}]}",
+            },
+        };
+        var path = Path.Combine(_dir, "vertical.docx");
+
+        MeetingDocxWriter.Write(path, "Flows", pages);
+
+        using var doc = WordprocessingDocument.Open(path, false);
+        var boxes = doc.MainDocumentPart!.Document!.Body!.Descendants<Wps.WordprocessingShape>()
+            .Where(s => s.InnerText is "Redo" or "Ship")
+            .ToDictionary(s => s.InnerText, s =>
+            {
+                var xf = s.Descendants<DocumentFormat.OpenXml.Drawing.Transform2D>().Single();
+                return (X: xf.Offset!.X!.Value, Y: xf.Offset.Y!.Value, R: xf.Offset.X.Value + xf.Extents!.Cx!.Value,
+                    B: xf.Offset.Y.Value + xf.Extents.Cy!.Value);
+            });
+        var arm = boxes["Redo"];
+        var below = boxes["Ship"];
+        bool apart = arm.R <= below.X || below.R <= arm.X || arm.B <= below.Y || below.B <= arm.Y;
+        Assert.True(apart);
+    }
 }
