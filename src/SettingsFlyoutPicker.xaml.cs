@@ -193,10 +193,8 @@ namespace CalmeFen
                 FlyoutHost.Close();
                 return;
             }
-            // An open flyout for this picker is closed by the preview handlers, not here.
-            if (FlyoutHost.IsOpenFor(this))
-                return;
-
+            // Open closes a flyout already open for this picker. A pen tap on the trigger gets here,
+            // because the mouse and touch preview handlers close it on the press.
             FlyoutHost.Open(this);
         }
 
