@@ -419,7 +419,9 @@ public partial class MeetingWindow
             System.Windows.Input.Mouse.OverrideCursor = null;
             return;
         }
-        if (over != MeetingInkCanvas && !MeetingInkCanvas.IsAncestorOf(over))
+        if (over != MeetingInkCanvas &&
+            !((over is System.Windows.Media.Visual || over is System.Windows.Media.Media3D.Visual3D) &&
+              MeetingInkCanvas.IsAncestorOf(over)))
         {
             System.Windows.Input.Mouse.OverrideCursor = null;
             return;
