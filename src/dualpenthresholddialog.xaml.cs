@@ -481,7 +481,9 @@ namespace CalmeFen
             }
             var over = Mouse.DirectlyOver as System.Windows.DependencyObject;
             // Over the canvas the pen cursor is forced, and elsewhere the override is cleared.
-            if (over != null && (over == ic || ic.IsAncestorOf(over)))
+            if (over != null && (over == ic ||
+                                 ((over is Visual || over is System.Windows.Media.Media3D.Visual3D) &&
+                                  ic.IsAncestorOf(over))))
             {
                 ic.UseCustomCursor = true;
                 ic.Cursor = Cursors.Pen;
