@@ -1310,7 +1310,8 @@ public partial class BoardInBoardPanel : UserControl
     private bool IsOverInkCanvasSubtree(DependencyObject? over)
     {
         if (over is null || InkCanvas is null) return false;
-        return over == InkCanvas || InkCanvas.IsAncestorOf(over);
+        return over == InkCanvas ||
+               ((over is Visual || over is System.Windows.Media.Media3D.Visual3D) && InkCanvas.IsAncestorOf(over));
     }
 
     // ---- Touch auto-hide for mouse cursor ------------------------------------
