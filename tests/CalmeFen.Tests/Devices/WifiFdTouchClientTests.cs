@@ -133,4 +133,28 @@ public sealed class WifiFdTouchClientTests : IDisposable
         // A loopback address is never a board.
         Assert.False(await other.ConnectAsync("127.0.0.1", _board.Port, 3000));
     }
+
+    [Fact]
+    public async Task Dispose_frees_a_command_waiting_behind_another()
+    {
+        // A board that never answers: the first command holds the send gate, the second waits on
+        // it. Whether the first gives the gate back before Dispose ends is down to timing, so the
+        // case runs a few times.
+        using var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        var query = HidFdCommandProtocol.BuildWifiStatusQuery();
+        for (int i = 0; i < 10; i++)
+        {
+            var client = new WifiFdTouchClient();
+            Assert.True(await client.ConnectAsync(BoardHost, ((IPEndPoint)silent.LocalEndpoint).Port, 3000));
+            using var board = await silent.AcceptTcpClientAsync();
+            var first = client.SendCommandAsync(query, 30_000);
+            var second = client.SendCommandAsync(query, 30_000);
+            await Task.Delay(50);
+
+            client.Dispose();
+            Assert.Null(await first.WaitAsync(TimeSpan.FromSeconds(5)));
+            Assert.Null(await second.WaitAsync(TimeSpan.FromSeconds(5)));
+        }
+    }
 }
