@@ -291,8 +291,11 @@ internal sealed class LanLiveViewHost : ILiveStrokeHost
                 await _write.WaitAsync(ct).ConfigureAwait(false);
                 try
                 {
-                    await stream.WriteAsync(bytes, ct).ConfigureAwait(false);
-                    await stream.FlushAsync(ct).ConfigureAwait(false);
+                    // A page that stops reading must not hold _write, and every later packet, forever.
+                    using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                    timeout.CancelAfter(TimeSpan.FromSeconds(60));
+                    await stream.WriteAsync(bytes, timeout.Token).ConfigureAwait(false);
+                    await stream.FlushAsync(timeout.Token).ConfigureAwait(false);
                 }
                 finally
                 {
