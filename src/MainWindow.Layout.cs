@@ -14,7 +14,7 @@ using Rectangle = System.Windows.Shapes.Rectangle;
 namespace CalmeFen;
 
 /// <summary>
-/// The board window's view: builds every element that MainWindow.6 declares, in its plainest
+/// The board window's view: builds every element that MainWindow.LayoutFields declares, in its plainest
 /// working form. The board layers fill the window; the toolbars sit at the bottom; each flyout root
 /// is built here and mounted into <see cref="PenFlyoutOverlay"/> when it opens.
 /// </summary>

@@ -1,7 +1,7 @@
 // A second copy of the software-settings flow, written for a settings dialog with another
 // constructor and other results (pages sync port, background pin list, AI portal, bloom start
 // state) than SoftwareSettingsDialog has. The menu opens the dialog through
-// OpenSoftwareSettingsAsync (MainWindow.8.cs), which matches it; this copy stays out of the build.
+// OpenSoftwareSettingsAsync (MainWindow.ExplainSettingsAndExit.cs), which matches it; this copy stays out of the build.
 using System.Windows;
 
 namespace CalmeFen
