@@ -104,7 +104,7 @@ internal static class MeetingTranscriptJson
         }
     }
 
-    // Moved here from MeetingWindow (MeetingWindow.2.xaml.cs), so that the reader and the .docx
+    // Moved here from MeetingWindow (MeetingWindow.SignatureLayoutAndBadge.cs), so that the reader and the .docx
     // writer load without the WPF window type.
     /// <summary>Transcript diagnostics are off.</summary>
     private const bool TranscriptDebugLog = false;
