@@ -12,7 +12,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using CalmeFen.AiAnswer;
-using ClipboardIo = System.Windows.IDataObject;
 
 namespace CalmeFen;
 

@@ -27,11 +27,6 @@ using CalmeFen.PageImages;
 using CalmeFen.Recording;
 using CalmeFen.Selection;
 using CalmeFen.Undo;
-using SdClipboard = System.Windows.Clipboard;
-using SdDataFormats = System.Windows.DataFormats;
-using SdDataObject = System.Windows.DataObject;
-using SdStrokeCollection = System.Windows.Ink.StrokeCollection;
-using SdDrawingAttributes = System.Windows.Ink.DrawingAttributes;
 
 namespace CalmeFen
 {

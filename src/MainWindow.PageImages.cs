@@ -6,7 +6,6 @@ using System.Linq;
 using CalmeFen.Ink;
 using CalmeFen.PageImages;
 using CalmeFen.Undo;
-using SdStrokeCollection = System.Windows.Ink.StrokeCollection;
 
 namespace CalmeFen
 {

@@ -4,7 +4,6 @@ using System.Linq;
 using CalmeFen.Ink;
 using CalmeFen.Pages;
 using System.Windows;
-using SdStrokeCollection = System.Windows.Ink.StrokeCollection;
 
 namespace CalmeFen
 {

@@ -28,8 +28,6 @@ using CalmeFen.Prompt;
 using System.Runtime.InteropServices.WindowsRuntime;
 using Windows.Storage;
 using OcrLine = Windows.Media.Ocr.OcrLine;
-using OcrLine2 = Windows.Media.Ocr.OcrLine;
-using OcrResult2 = Windows.Media.Ocr.OcrResult;
 using OcrResult = Windows.Media.Ocr.OcrResult;
 using Point = System.Windows.Point;
 using Size = System.Windows.Size;

@@ -40,7 +40,7 @@ using WpfStackPanel = System.Windows.Controls.StackPanel;
 using WpfFrameworkElement = System.Windows.FrameworkElement;
 using WpfUIElement = System.Windows.UIElement;
 using WpfGrid = System.Windows.Controls.Grid;
-using DrDrawingRectangle = System.Drawing.Rectangle;
+using DrawingRectangle = System.Drawing.Rectangle;
 namespace CalmeFen;
 
 /// <summary>设备配置：已连接设备摘要（HID + Wi‑Fi 列表）。</summary>
@@ -1476,7 +1476,7 @@ public partial class MeetingDeviceConfigWindow : Window
             var hwnd = new System.Windows.Interop.WindowInteropHelper(Owner ?? this).Handle;
             if (hwnd == IntPtr.Zero) return 16.0 / 9.0;
             var screen = System.Windows.Forms.Screen.FromHandle(hwnd);
-            DrDrawingRectangle b = screen.Bounds;
+            DrawingRectangle b = screen.Bounds;
             if (b.Width < 1 || b.Height < 1) return 16.0 / 9.0;
             return b.Width / (double)b.Height;
         }

@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
-using ITable = DocumentFormat.OpenXml.Wordprocessing.Table;
-using ITableCell = DocumentFormat.OpenXml.Wordprocessing.TableCell;
-using ITableRow = DocumentFormat.OpenXml.Wordprocessing.TableRow;
 
 namespace CalmeFen;
 
@@ -30,7 +27,7 @@ internal static partial class MeetingDocxWriter
             inner.AppendChild(pair);
             return WrapTableCell(inner, width);
         }
-        var cell = new ITableCell(
+        var cell = new TableCell(
             new TableCellProperties(new TableCellWidth { Type = TableWidthUnitValues.Dxa, Width = width },
                 NilCellBorders(), new TableCellVerticalAlignment { Val = TableVerticalAlignmentValues.Center }));
         // The label is appended first, so it sits above the arrow, at 10 pt against the arrow's
@@ -130,7 +127,7 @@ internal static partial class MeetingDocxWriter
 
     /// <summary>Turns one page's text into Word body: prose lines become paragraphs;
     /// pipe tables (markdown separator rows ignored) become a real Word
-    /// <see cref="ITable"/>. ``` fence markers are dropped.</summary>
+    /// <see cref="Table"/>. ``` fence markers are dropped.</summary>
     private static void AppendPageBody(Body body, IReadOnlyList<string> lines)
     {
         var i = 0;
