@@ -439,8 +439,8 @@ namespace CalmeFen
                     Stroke = new SolidColorBrush(Color.FromRgb(0xE0, 0xE0, 0xE0)),
                     StrokeThickness = 1.4,
                     Fill = Brushes.Transparent,
-                    Width = MainWindow.PageTextDefaultFontSize,
-                    Height = MainWindow.PageTextDefaultFontSize,
+                    Width = 28,
+                    Height = 28,
                     HorizontalAlignment = HorizontalAlignment.Center,
                     VerticalAlignment = VerticalAlignment.Center,
                     IsHitTestVisible = false

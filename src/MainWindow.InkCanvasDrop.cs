@@ -184,7 +184,7 @@ namespace CalmeFen
             // at 1232.
             double width = Math.Max(
                 PageTextMinWidthPx,
-                Math.Min(canvasW * BloomEraserClearFlyoutScale, canvasW - 48d));
+                Math.Min(canvasW * 0.85, canvasW - 48d));
             double fontSize = PageTextDefaultFontSize;
             double maxH = Math.Max(80d, canvasH - 32d);
 

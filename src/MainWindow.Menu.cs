@@ -705,7 +705,7 @@ public partial class MainWindow
         var textBlock = new TextBlock
         {
             Text = text,
-            FontSize = PopupGlowPaddingDip,
+            FontSize = 12,
             Foreground = Brushes.Black,
             VerticalAlignment = VerticalAlignment.Center,
             HorizontalAlignment = HorizontalAlignment.Stretch,

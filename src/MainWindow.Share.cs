@@ -56,7 +56,7 @@ namespace CalmeFen
                     int dr = c.R - currentColor.R;
                     int dg = c.G - currentColor.G;
                     int db = c.B - currentColor.B;
-                    bool match = dr * dr + dg * dg + db * db < HidContactSyntheticUpTimeoutMs;
+                    bool match = dr * dr + dg * dg + db * db < 400;
                     check.Visibility = match ? Visibility.Visible : Visibility.Collapsed;
                 }
             }

@@ -79,8 +79,8 @@ namespace CalmeFen
                 if (!barMirrored)
                 {
                     // With a root width of 1920 and a panel of 400, x is 1520 -
-                    // PageTextMinHeightPx + PopupGlowPaddingDip.
-                    x = RootGrid.ActualWidth - actualW - PageTextMinHeightPx + PopupGlowPaddingDip;
+                    // 24 + PopupGlowPaddingDip.
+                    x = RootGrid.ActualWidth - actualW - 24 + PopupGlowPaddingDip;
                 }
                 else
                 {

@@ -553,7 +553,7 @@ namespace CalmeFen
                     StatusBadgeBluetooth.Icon = BleXsGattConstants.RssiToWifiGlyph(rssiDbm);
                     StatusBadgeBluetooth.Foreground =
                         BleXsGattConstants.WifiRssiBrush(rssiDbm)
-                        ?? new SolidColorBrush(Color.FromRgb(0x00, (byte)MeetingHidKnuckleFingerMaxDiameterRaw, 0xD4));
+                        ?? new SolidColorBrush(Color.FromRgb(0x00, 0x78, 0xD4));
                     StatusBadgeBluetooth.Margin = new Thickness(10, -2, 0, 0);
                     // A null RSSI is shown as 0 in the tooltip.
                     StatusBadgeBluetooth.ToolTip = string.Format(Localizer.GetString("wifi.signal_fmt"),

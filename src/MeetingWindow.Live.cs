@@ -454,7 +454,7 @@ public partial class MeetingWindow
         {
             Text = Localizer.GetString("meeting.live.hint"),
             FontSize = 13,
-            LineHeight = SignatureHitPad,
+            LineHeight = 20,
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 6, 0, 0),
             Opacity = 0.78,
@@ -596,7 +596,7 @@ public partial class MeetingWindow
         // virtual screen.
         const double pad = 40;
 
-        return x < vr - pad && y < vb - pad && x > vl - BottomChromeSlideMs && y > vt - pad;
+        return x < vr - pad && y < vb - pad && x > vl - 200 && y > vt - pad;
     }
 
     private static void StyleChipButton(Window win, Button button, string text, Brush foreground)

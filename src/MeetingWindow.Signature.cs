@@ -525,7 +525,7 @@ public partial class MeetingWindow
             stageW = ActualWidth;
         if (stageH < 1)
             stageH = ActualHeight;
-        if (stageW < BottomChromeSlideMs || stageH < BottomChromeSlideMs)
+        if (stageW < 200 || stageH < 200)
             return false;
 
         // The default keeps the sign row 110 px above the stage bottom.

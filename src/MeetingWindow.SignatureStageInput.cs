@@ -111,7 +111,7 @@ public partial class MeetingWindow
         var menuW = SignatureDeleteButton.DesiredSize.Width;
         var menuH = SignatureDeleteButton.DesiredSize.Height;
         // Fallback sizes used if the button still measures as zero.
-        if (menuW < 1) menuW = SignatureSlotHeight;
+        if (menuW < 1) menuW = 72;
         if (menuH < 1) menuH = 40;
 
         // Stroke bounds are in canvas coordinates. The button is placed on the overlay.
