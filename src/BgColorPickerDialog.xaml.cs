@@ -154,7 +154,7 @@ public partial class BgColorPickerDialog : Window
             swatch.Click += (_, _) =>
             {
                 // Tag was set to a Color when the swatch was created, so this unboxing cast holds.
-                _pendingColor = (Color)((Button)swatch).Tag;
+                _pendingColor = (Color)swatch.Tag;
                 PreviewColorChanged?.Invoke(_pendingColor);
                 // Rebuilt so the check moves to the newly chosen swatch.
                 BuildColorGrid(_pendingColor);
@@ -227,7 +227,7 @@ public partial class BgColorPickerDialog : Window
 
             card.Click += (_, _) =>
             {
-                _pendingGridType = (BoardGridType)((Button)card).Tag;
+                _pendingGridType = (BoardGridType)card.Tag;
                 PreviewGridChanged?.Invoke(_pendingGridType);
                 // Only this panel is rebuilt, because the colour swatches do not depend on the
                 // grid type.

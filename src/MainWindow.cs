@@ -98,11 +98,11 @@ public partial class MainWindow
         {
             // InkCanvas 默认 UseCustomCursor=false 时会覆盖光标；须置 true 后显式设置 Arrow。
             MainInkCanvas.UseCustomCursor = true;
-            ((FrameworkElement)MainInkCanvas).Cursor = Cursors.Arrow;
+            MainInkCanvas.Cursor = Cursors.Arrow;
         }
 
         if (SelectionOverlayCanvas is { } sel)
-            ((FrameworkElement)sel).Cursor = Cursors.Arrow;
+            sel.Cursor = Cursors.Arrow;
     }
 
     /// <summary>触点矩形换算所用的板面物理毫米：先按 tablet 与产品名查表，未命中时按拆屏尺寸聚合。</summary>

@@ -49,7 +49,7 @@ public partial class MeetingWindow : Window
         _signatureDragAccumY = 0;
         // Capture keeps move and up events arriving off the canvas. If capture fails the drag
         // still runs, and losing capture later ends it through OnSignatureLostMouseCapture.
-        try { ((System.Windows.UIElement)MeetingInkCanvas).CaptureMouse(); } catch (Exception) { }
+        try { MeetingInkCanvas.CaptureMouse(); } catch (Exception) { }
         e.Handled = true;
         UpdateMouseCursorOverInkFromCurrentPosition();
         return true;
@@ -141,9 +141,9 @@ public partial class MeetingWindow : Window
         // no region.
         try
         {
-            var topLeft = ((System.Windows.UIElement)SignatureStageOverlay).TranslatePoint(
+            var topLeft = SignatureStageOverlay.TranslatePoint(
                 new System.Windows.Point(band.SlotLeft, ruleBottom), MeetingInkCanvas);
-            var bottomRight = ((System.Windows.UIElement)SignatureStageOverlay).TranslatePoint(
+            var bottomRight = SignatureStageOverlay.TranslatePoint(
                 new System.Windows.Point(band.SlotRightLimit, slotBottom), MeetingInkCanvas);
             var left = Math.Min(topLeft.X, bottomRight.X);
             var top = Math.Min(topLeft.Y, bottomRight.Y);
@@ -280,9 +280,9 @@ public partial class MeetingWindow : Window
         _signatureDragAccumX = 0;
         _signatureDragAccumY = 0;
 
-        if (MeetingInkCanvas != null && ((System.Windows.UIElement)MeetingInkCanvas).IsMouseCaptured)
+        if (MeetingInkCanvas != null && MeetingInkCanvas.IsMouseCaptured)
         {
-            try { ((System.Windows.UIElement)MeetingInkCanvas).ReleaseMouseCapture(); } catch (Exception) { }
+            try { MeetingInkCanvas.ReleaseMouseCapture(); } catch (Exception) { }
         }
 
         if (wasMoved && !string.IsNullOrEmpty(clientId) && (accumX != 0 || accumY != 0)
@@ -522,11 +522,11 @@ public partial class MeetingWindow : Window
         {
             try
             {
-                var leftCanvas = ((System.Windows.UIElement)SignatureStageOverlay).TranslatePoint(
+                var leftCanvas = SignatureStageOverlay.TranslatePoint(
                     new System.Windows.Point(slotLeft, bottomRowY), MeetingInkCanvas);
-                var rightCanvas = ((System.Windows.UIElement)SignatureStageOverlay).TranslatePoint(
+                var rightCanvas = SignatureStageOverlay.TranslatePoint(
                     new System.Windows.Point(slotRightLimit, bottomRowY), MeetingInkCanvas);
-                var centerCanvas = ((System.Windows.UIElement)SignatureStageOverlay).TranslatePoint(
+                var centerCanvas = SignatureStageOverlay.TranslatePoint(
                     new System.Windows.Point(ruleCenterX, bottomRowY), MeetingInkCanvas);
                 slotLeft = leftCanvas.X;
                 slotRightLimit = rightCanvas.X;
