@@ -98,9 +98,9 @@ internal static partial class MeetingDocxWriter
                 new FontSizeComplexScript { Val = ToHalfPoints(fontPt) });
             // Colour is written only when normalisation yields a value. A null colour reaches here
             // as an empty string.
-            var kolor = NormalizeInkColor(ink.Color);
-            if (kolor.Length > 0)
-                runProps.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Color { Val = kolor });
+            var color = NormalizeInkColor(ink.Color);
+            if (color.Length > 0)
+                runProps.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Color { Val = color });
             // Preserve keeps leading and trailing spaces, which Word would otherwise drop.
             paragraph.AppendChild(new Run(
                 runProps,

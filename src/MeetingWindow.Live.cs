@@ -264,8 +264,8 @@ public partial class MeetingWindow
                 // Cleared before building, so a request raised during the build causes one more
                 // pass.
                 _liveViewSnapshotNeeded = false;
-                var shapshotPackets = BuildLiveViewSnapshotPackets();
-                foreach (var packet in shapshotPackets)
+                var snapshotPackets = BuildLiveViewSnapshotPackets();
+                foreach (var packet in snapshotPackets)
                     EnqueueLiveViewJson(packet);
             } while (_liveViewSnapshotNeeded && IsLiveViewActive);
         }
@@ -289,9 +289,9 @@ public partial class MeetingWindow
         var host = _liveViewHost;
         if (host is null) return;
 
-        var shapshotPackets = BuildLiveViewSnapshotPackets();
+        var snapshotPackets = BuildLiveViewSnapshotPackets();
 
-        foreach (var packet in shapshotPackets)
+        foreach (var packet in snapshotPackets)
             await host.TryPublishJsonAsync(packet).ConfigureAwait(true);
     }
 
