@@ -592,14 +592,14 @@ public partial class MeetingWindow
         const double slotUnit = 232;
         // 232 includes a 12 px gap, and +12 drops the trailing gap. For example, 1456 wide gives
         // floor(1468/232) = 6 columns.
-        var columns = Math.Max(1, (int)Math.Floor((ruleRight - ruleLeft + 12) / slotUnit));
+        var columns = Math.Max(1, (int)Math.Floor((ruleRight - ruleLeft + SignatureSlotGap) / slotUnit));
         // At least one row, even with no clients. For example, 7 clients in 6 columns gives 2
         // rows.
         var rowCount = clients <= 0 ? 1 : Math.Max(1, (int)Math.Ceiling((double)clients / columns));
         const double slotStackGap = 84;
         // Each extra row stacks 84 px upward, and the rule sits 8 px above the top row. For
         // example, bottomRowY 900 with 2 rows gives 808 − SignatureRuleHeight.
-        var ruleTop = bottomRowY - (rowCount - 1) * slotStackGap - 8 - SignatureRuleHeight;
+        var ruleTop = bottomRowY - (rowCount - 1) * slotStackGap - SignatureRuleGap - SignatureRuleHeight;
         if (ruleTop < 8)
             ruleTop = 8;
 

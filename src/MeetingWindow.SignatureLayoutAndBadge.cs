@@ -82,8 +82,7 @@ public partial class MeetingWindow : Window
         {
             var totalDx = pos.X - _signatureDragOrigin.X;
             var totalDy = pos.Y - _signatureDragOrigin.Y;
-            const double slop = 8.0;
-            if (totalDx * totalDx + totalDy * totalDy <= slop * slop)
+            if (totalDx * totalDx + totalDy * totalDy <= SignatureClickSlopDip * SignatureClickSlopDip)
                 return;
             _signatureDragMoved = true;
             HideSignatureDeleteMenu();
@@ -135,7 +134,7 @@ public partial class MeetingWindow : Window
         if (!TryMeasureSignatureBand(out var band))
             return false;
 
-        var ruleBottom = band.RuleTop + SignatureRuleHeight + 8.0;
+        var ruleBottom = band.RuleTop + SignatureRuleHeight + SignatureRuleGap;
         var slotBottom = band.BottomRowY + SignatureSlotHeight;
         // TranslatePoint throws when the two elements share no visual ancestor; any failure means
         // no region.
@@ -563,7 +562,7 @@ public partial class MeetingWindow : Window
             // Two slots give a row width of 2 × SignatureSlotWidth + 12. The row left edge is kept
             // between slotLeft and slotRightLimit - rowWidth, and slotLeft wins when the row is
             // wider than that span.
-            var rowWidth = inRow * SignatureSlotWidth + Math.Max(0, inRow - 1) * 12.0;
+            var rowWidth = inRow * SignatureSlotWidth + Math.Max(0, inRow - 1) * SignatureSlotGap;
             var rowLeft = ruleCenterX - rowWidth * 0.5;
             var rowRightLimit = slotRightLimit - rowWidth;
             if (rowLeft < slotLeft)
