@@ -134,7 +134,7 @@ namespace CalmeFen
             // The panel's visible page goes into the session first, so its strokes are included.
             _boardInBoardPanel?.PersistCurrentPage();
             // At most 50 pages are saved, the same cap ApplySavedBoardInBoard uses when loading.
-            int cap = Math.Min(_boardInBoardSession.Pages.Count, 50);
+            int cap = Math.Min(_boardInBoardSession.Pages.Count, BoardInBoardSession.MaxPages);
             var pages = new List<List<StrokeDto>>(cap);
             int lastUsedPageIndex = -1;
             for (int i = 0; i < cap; i++)
@@ -179,7 +179,7 @@ namespace CalmeFen
             if (dto?.Pages == null || dto.Pages.Count == 0)
                 return;
 
-            int count = Math.Min(dto.Pages.Count, 50);
+            int count = Math.Min(dto.Pages.Count, BoardInBoardSession.MaxPages);
             _boardInBoardSession.Pages.Clear();
             for (int i = 0; i < count; i++)
             {

@@ -483,7 +483,7 @@ namespace CalmeFen
                 Width = dropW,
                 Height = dropH,
                 FontFamily = Localizer.BoardTextFontFamily,
-                FontSize = 28d
+                FontSize = PageTextDefaultFontSize
             };
             FitPageTextItemToContent(probe);
             dropW = probe.Width;

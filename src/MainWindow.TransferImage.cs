@@ -221,7 +221,7 @@ public partial class MainWindow
             Width = width,
             Height = height,
             FontFamily = Localizer.BoardTextFontFamily,
-            FontSize = 28d
+            FontSize = PageTextDefaultFontSize
         };
         // Fitted before the search so placement uses the real size. It is fitted again after
         // insertion on the stored item.
