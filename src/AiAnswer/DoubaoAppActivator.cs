@@ -664,7 +664,7 @@ internal static class DoubaoAppActivator
 		nint fg = GetForegroundWindow();
 		uint ourTid = GetCurrentThreadId();
 		// With no foreground window the thread id is 0, which skips attaching to it.
-		uint fgTid = (uint)(fg != IntPtr.Zero ? GetWindowThreadProcessIdNative(fg, out _) : 0);
+		uint fgTid = fg != IntPtr.Zero ? GetWindowThreadProcessIdNative(fg, out _) : 0;
 		uint targetTid = GetWindowThreadProcessIdNative(hwnd, out _);
 		// Input is attached to both the foreground thread and the target thread so that this
 		// thread may set the foreground. Thread id 0, or our own thread, is skipped.

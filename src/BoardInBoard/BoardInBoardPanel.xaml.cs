@@ -1557,7 +1557,7 @@ public partial class BoardInBoardPanel : UserControl
             // fullscreen.
             WindowChromeBorder.Background = _isFullscreen
                 ? fill
-                : (Brush)WindowedChromeBrush;
+                : WindowedChromeBrush;
             WindowChromeBorder.CornerRadius = new CornerRadius(_isFullscreen ? 0 : 8);
             if (WindowShadowChrome is not null)
             {

@@ -752,7 +752,7 @@ namespace CalmeFen.HidDevice
                 // Checksum is 0 when no info is cached, and a blank alias becomes null.
                 list.Add(new UsbWifiFact
                 {
-                    Checksum = info?.Checksum ?? (ushort)0,
+                    Checksum = info?.Checksum ?? 0,
                     AliasKnown = aliasKnown,
                     Alias = string.IsNullOrWhiteSpace(alias) ? null : alias,
                     HasStatus = hasStatus,

@@ -76,7 +76,7 @@ namespace CalmeFen.Pages
         {
             var panel = _chrome.Panel;
             var root = _chrome.RootGrid;
-            var toolbar = _chrome.PageToolbar as FrameworkElement;
+            var toolbar = _chrome.PageToolbar;
             if (panel == null || root == null || toolbar == null) return;
             if (!_chrome.IsFlyoutOpen) return;
 

@@ -219,7 +219,7 @@ namespace CalmeFen.Selection
     /// </summary>
     private void ScheduleAttachOverlay()
     {
-        if (((FrameworkElement)_chrome.Owner).IsLoaded)
+        if (_chrome.Owner.IsLoaded)
         {
             AttachOverlay();
             return;
@@ -228,10 +228,10 @@ namespace CalmeFen.Selection
         RoutedEventHandler onLoaded = null;
         onLoaded = (_, _) =>
         {
-            ((FrameworkElement)_chrome.Owner).Loaded -= onLoaded;
+            _chrome.Owner.Loaded -= onLoaded;
             AttachOverlay();
         };
-        ((FrameworkElement)_chrome.Owner).Loaded += onLoaded;
+        _chrome.Owner.Loaded += onLoaded;
     }
 
     /// <summary>
@@ -262,7 +262,7 @@ namespace CalmeFen.Selection
         {
             _selectionWindowStylusUpHooked = true;
             _selectionWindowPreviewStylusUpHandler ??= OnSelectionWindowPreviewStylusUp;
-            ((UIElement)_chrome.Owner).AddHandler(UIElement.PreviewStylusUpEvent, _selectionWindowPreviewStylusUpHandler, true);
+            _chrome.Owner.AddHandler(UIElement.PreviewStylusUpEvent, _selectionWindowPreviewStylusUpHandler, true);
         }
 
         if (_chrome.ActionMenu != null)
@@ -270,7 +270,7 @@ namespace CalmeFen.Selection
             ToolbarMouseOnlyHover.WireToolbarHost(_chrome.ActionMenu);
         }
 
-        ((UIElement)_chrome.Owner).PreviewKeyDown += OnInlineEditPreviewKeyDown;
+        _chrome.Owner.PreviewKeyDown += OnInlineEditPreviewKeyDown;
     }
 
     /// <summary>

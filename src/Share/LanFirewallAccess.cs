@@ -61,7 +61,7 @@ internal static class LanFirewallAccess
             }
 
             dynamic policy = Activator.CreateInstance(policyType)!;
-            foreach (dynamic rule in (dynamic)policy.Rules)
+            foreach (dynamic rule in policy.Rules)
             {
                 if (rule.Enabled != true)
                 {

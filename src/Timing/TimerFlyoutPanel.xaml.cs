@@ -34,8 +34,8 @@ namespace CalmeFen.Timing
         /// </summary>
         static TimerFlyoutPanel()
         {
-            ((System.Windows.Freezable)ModeButtonSelectedBackground).Freeze();
-            ((System.Windows.Freezable)ModeButtonUnselectedForeground).Freeze();
+            ModeButtonSelectedBackground.Freeze();
+            ModeButtonUnselectedForeground.Freeze();
         }
 
         private readonly TimerSession _session = new();
@@ -89,8 +89,8 @@ namespace CalmeFen.Timing
 
             _session.TimeChanged += OnSessionTimeChanged;
             _session.StateChanged += OnSessionStateChanged;
-            ((System.Windows.FrameworkElement)MainContentBorder).SizeChanged += OnTimerChromeSizeChanged;
-            ((System.Windows.FrameworkElement)TimeDisplayGrid).SizeChanged += OnTimerChromeSizeChanged;
+            MainContentBorder.SizeChanged += OnTimerChromeSizeChanged;
+            TimeDisplayGrid.SizeChanged += OnTimerChromeSizeChanged;
             // Any mouse movement or press re-arms the five-second delay. While compact this is
             // ignored, so a press on the shrunken digits is handled by the drag-end tap logic
             // instead.
