@@ -1558,13 +1558,13 @@ public partial class BoardInBoardPanel : UserControl
             WindowChromeBorder.Background = _isFullscreen
                 ? fill
                 : WindowedChromeBrush;
-            WindowChromeBorder.CornerRadius = new CornerRadius(_isFullscreen ? 0 : 8);
+            WindowChromeBorder.CornerRadius = new CornerRadius(_isFullscreen ? 0 : WindowedCornerRadius);
             if (WindowShadowChrome is not null)
             {
                 WindowShadowChrome.Visibility = _isFullscreen
                     ? Visibility.Collapsed
                     : Visibility.Visible;
-                WindowShadowChrome.CornerRadius = new CornerRadius(_isFullscreen ? 0 : 8);
+                WindowShadowChrome.CornerRadius = new CornerRadius(_isFullscreen ? 0 : WindowedCornerRadius);
                 WindowShadowChrome.Background = WindowedChromeBrush;
             }
             ApplyChromeClip();
@@ -1584,7 +1584,7 @@ public partial class BoardInBoardPanel : UserControl
         double w = WindowChromeBorder.ActualWidth;
         double h = WindowChromeBorder.ActualHeight;
         if (w < 1 || h < 1) return;
-        double r = _isFullscreen ? 0d : 8d;
+        double r = _isFullscreen ? 0d : WindowedCornerRadius;
         WindowChromeBorder.Clip = new RectangleGeometry(new Rect(0, 0, w, h), r, r);
     }
 

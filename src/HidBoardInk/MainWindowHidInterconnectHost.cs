@@ -50,7 +50,7 @@ public sealed class MainWindowHidInterconnectHost : IDisposable
         Manager.EraserHullReceived += OnEraserHullBackground;
     }
 
-    public void StartScanning(int intervalMs = 5000) => Manager.StartScanning(intervalMs);
+    public void StartScanning(int intervalMs = DeviceManager.DeviceWatchIntervalMs) => Manager.StartScanning(intervalMs);
 
     public void SetTouchDetectCallback(Action<int>? callback) => _touchDetectCallback = callback;
 

@@ -71,7 +71,7 @@ public sealed class DeviceManager : IDisposable, IDeviceManagerContext
         _hid.DeviceListChanged += OnChildDeviceListChanged;
     }
 
-    public void StartScanning(int intervalMs = 5000)
+    public void StartScanning(int intervalMs = DeviceWatchIntervalMs)
     {
         if (C3Wireless.Enabled)
             _wifi.StartLanWatch();
@@ -647,7 +647,7 @@ public sealed class DeviceManager : IDisposable, IDeviceManagerContext
     /// <summary>连接指定 Wi-Fi 板。多块时须传选中实例的 Host 与 InstanceName。</summary>
     public Task<(bool Ok, string Message)> ConnectWifiBoardAsync(
         string host,
-        int port = 27015,
+        int port = WifiFdTouchClient.DefaultPort,
         string? instanceName = null,
         int? rssiDbm = null) =>
         _wifi.ConnectAsync(host, port, instanceName, rssiDbm, true);
@@ -736,7 +736,7 @@ public sealed class DeviceManager : IDisposable, IDeviceManagerContext
                 Alias = usb.Alias,
                 AliasKnown = usb.AliasKnown,
                 Host = host,
-                Port = 27015,
+                Port = WifiFdTouchClient.DefaultPort,
                 RssiDbm = usb.Status.RssiDbm
             });
         }

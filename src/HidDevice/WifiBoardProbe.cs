@@ -80,7 +80,7 @@ public static class WifiBoardProbe
                 Alias = board.Alias,
                 AliasKnown = !string.IsNullOrWhiteSpace(board.Alias),
                 Host = board.Ip,
-                Port = board.Port > 0 ? board.Port : 27015,
+                Port = board.Port > 0 ? board.Port : WifiFdTouchClient.DefaultPort,
                 RssiDbm = board.RssiDbm,
                 Ssid = string.IsNullOrWhiteSpace(board.Ssid) ? null : board.Ssid.Trim(),
                 PingOk = board.PingOk,
@@ -802,7 +802,7 @@ public static class WifiBoardProbe
             card.RssiDbm ??= card.Scan?.RssiDbm ?? card.Usb?.RssiDbm ?? card.Ble?.RssiDbm ?? card.Tcp?.RssiDbm;
             // 27015 is the same default port CopyReachable uses.
             if (card.Port <= 0)
-                card.Port = 27015;
+                card.Port = WifiFdTouchClient.DefaultPort;
         }
 
         private static WifiMdnsEndpoint? FindByHost(IEnumerable<WifiMdnsEndpoint>? list, string? ip)

@@ -653,7 +653,7 @@ namespace CalmeFen.HidDevice {
             }
         }
 
-        public bool TrySetBoardPosition(string? path, BoardPosition position, int timeoutMs = 3000) {
+        public bool TrySetBoardPosition(string? path, BoardPosition position, int timeoutMs = CommandTimeoutMs) {
             WifiSession? session = FindLiveByPath(path);
             WifiFdTouchClient? client = session?.Client;
             if (session == null || client?.IsConnected != true) {
@@ -973,7 +973,7 @@ namespace CalmeFen.HidDevice {
             }
             if (background) {
                 long lastTouch = Interlocked.Read(ref session.LastTouchTick);
-                if (lastTouch != 0 && Environment.TickCount64 - lastTouch < 5000) {
+                if (lastTouch != 0 && Environment.TickCount64 - lastTouch < TouchBusySkipMs) {
                     return true;
                 }
                 WifiFdTouchClient? boundClient = client;
@@ -1020,7 +1020,7 @@ namespace CalmeFen.HidDevice {
             long lastTouch = Interlocked.Read(ref session.LastTouchTick);
             // Touch within the last 5000 ms defers the verify unless forced. SyncDeviceWatchTimer
             // lets the periodic watch retry it later.
-            if (!force && lastTouch != 0 && Environment.TickCount64 - lastTouch < 5000) {
+            if (!force && lastTouch != 0 && Environment.TickCount64 - lastTouch < TouchBusySkipMs) {
                 WifiDebugLogger.Log("PostConnectVerify defer (touch busy)");
                 _ctx.SyncDeviceWatchTimer();
                 return;
@@ -1326,7 +1326,7 @@ namespace CalmeFen.HidDevice {
                 return;
             }
             long lastTouch = Interlocked.Read(ref session.LastTouchTick);
-            if (lastTouch != 0 && Environment.TickCount64 - lastTouch < 5000) {
+            if (lastTouch != 0 && Environment.TickCount64 - lastTouch < TouchBusySkipMs) {
                 Interlocked.Exchange(ref session.LinkProbeInFlight, 0);
                 return;
             }

@@ -70,7 +70,7 @@ public static class WifiMdnsBrowser
                 Alias = alias,
                 AliasKnown = aliasKnown,
                 Host = ep.Host,
-                Port = ep.Port > 0 ? ep.Port : existing?.Port ?? 27015,
+                Port = ep.Port > 0 ? ep.Port : existing?.Port ?? WifiFdTouchClient.DefaultPort,
                 RssiDbm = ep.RssiDbm ?? existing?.RssiDbm,
                 Ssid = string.IsNullOrWhiteSpace(ep.Ssid) ? existing?.Ssid : ep.Ssid,
                 PingOk = ep.PingOk ?? existing?.PingOk,
@@ -131,7 +131,7 @@ public static class WifiMdnsBrowser
                         InstanceName = name,
                         Alias = dnsSd.Alias,
                         Host = hostFromApi,
-                        Port = dnsSd.Port > 0 ? dnsSd.Port : 27015,
+                        Port = dnsSd.Port > 0 ? dnsSd.Port : WifiFdTouchClient.DefaultPort,
                         RssiDbm = dnsSd.RssiDbm,
                     };
                 }
@@ -142,7 +142,7 @@ public static class WifiMdnsBrowser
                         InstanceName = dnsSd.InstanceName,
                         Alias = dnsSd.Alias,
                         Host = hostFromApi,
-                        Port = dnsSd.Port > 0 ? dnsSd.Port : 27015,
+                        Port = dnsSd.Port > 0 ? dnsSd.Port : WifiFdTouchClient.DefaultPort,
                         RssiDbm = dnsSd.RssiDbm,
                     };
                 }
@@ -159,7 +159,7 @@ public static class WifiMdnsBrowser
             .ConfigureAwait(false);
         // The lookup gives only an address, so port 27015 is assumed.
         return WifiFdTouchClient.TryParseIpv4(hostOnly, out var gai)
-            ? new WifiMdnsEndpoint { InstanceName = name, Host = gai, Port = 27015 }
+            ? new WifiMdnsEndpoint { InstanceName = name, Host = gai, Port = WifiFdTouchClient.DefaultPort }
             : null;
     }
 
@@ -585,7 +585,7 @@ public static class WifiMdnsBrowser
                             var inst = StripServiceSuffix(name);
                             if (string.IsNullOrEmpty(inst))
                                 continue;
-                            var port = srv.Port <= 0 ? 27015 : srv.Port;
+                            var port = srv.Port <= 0 ? WifiFdTouchClient.DefaultPort : srv.Port;
                             var target = NormalizeName(srv.Target?.ToString());
                             srvByInstance[inst] = (port, target);
                             instances.TryAdd(inst, 0);
@@ -1138,7 +1138,7 @@ public static class WifiMdnsBrowser
                         var inst = StripServiceSuffix(owner);
                         if (!string.IsNullOrEmpty(inst))
                         {
-                            srvByInstance[inst] = (port > 0 ? port : 27015, target);
+                            srvByInstance[inst] = (port > 0 ? port : WifiFdTouchClient.DefaultPort, target);
                             instances.TryAdd(inst, 0);
                             MarkLive(inst);
                             any = true;
@@ -1295,7 +1295,7 @@ public static class WifiMdnsBrowser
     {
         foreach (var inst in instances.Keys)
         {
-            var port = 27015;
+            var port = WifiFdTouchClient.DefaultPort;
             var host = string.Empty;
             if (srvByInstance.TryGetValue(inst, out var srv))
             {

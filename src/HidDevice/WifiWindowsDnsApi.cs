@@ -114,7 +114,7 @@ namespace CalmeFen.HidDevice
                 {
                     InstanceName = name,
                     Host = query,
-                    Port = 27015
+                    Port = WifiFdTouchClient.DefaultPort
                 };
             }
 
@@ -302,7 +302,7 @@ namespace CalmeFen.HidDevice
             var inst0 = Marshal.PtrToStringUni(inst.InstanceName) ?? string.Empty;
             inst0 = WifiWindowsDnssdBrowserNormalize(inst0);
             // A port of 0 falls back to 27015, the same default the multicast path uses.
-            var p = inst.Port > 0 ? inst.Port : 27015;
+            var p = inst.Port > 0 ? inst.Port : WifiFdTouchClient.DefaultPort;
             return new WifiMdnsEndpoint
             {
                 InstanceName = inst0,

@@ -356,7 +356,7 @@ namespace CalmeFen.HidDevice
                 InstanceName = instance,
                 Alias = alias,
                 Host = host,
-                Port = port > 0 ? port : 27015,
+                Port = port > 0 ? port : WifiFdTouchClient.DefaultPort,
                 RssiDbm = old.RssiDbm,
             };
         }
@@ -367,13 +367,13 @@ namespace CalmeFen.HidDevice
             var instance = NormalizeInstance(GetString(props, InstanceNameProperty));
             if (string.IsNullOrWhiteSpace(instance) && string.IsNullOrWhiteSpace(host))
                 return null;
-            var port = ReadPort(props) ?? 27015;
+            var port = ReadPort(props) ?? WifiFdTouchClient.DefaultPort;
             return new WifiMdnsEndpoint
             {
                 InstanceName = instance,
                 Alias = ReadAlias(props),
                 Host = host ?? string.Empty,
-                Port = port > 0 ? port : 27015,
+                Port = port > 0 ? port : WifiFdTouchClient.DefaultPort,
             };
         }
 
@@ -386,13 +386,13 @@ namespace CalmeFen.HidDevice
             var instance = NormalizeInstance(GetString(props, InstanceNameProperty) ?? info.Name);
             if (string.IsNullOrWhiteSpace(instance) && string.IsNullOrWhiteSpace(host))
                 return null;
-            var port = ReadPort(props) ?? 27015;
+            var port = ReadPort(props) ?? WifiFdTouchClient.DefaultPort;
             return new WifiMdnsEndpoint
             {
                 InstanceName = instance,
                 Alias = ReadAlias(props),
                 Host = host ?? string.Empty,
-                Port = port > 0 ? port : 27015,
+                Port = port > 0 ? port : WifiFdTouchClient.DefaultPort,
             };
         }
 
