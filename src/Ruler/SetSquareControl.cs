@@ -821,7 +821,6 @@ public sealed class SetSquareControl : Canvas
         _measureLabel.Measure(new System.Windows.Size(double.PositiveInfinity, double.PositiveInfinity));
         var marginLocalX = 12 * s;
         var marginLocalY = 12 * s;
-        var width = _measureLabel.DesiredSize.Width;
         var height = _measureLabel.DesiredSize.Height;
         Canvas.SetLeft(_measureLabel, anchor.X + marginLocalX + _originOffsetX);
         Canvas.SetTop(_measureLabel, anchor.Y - height - marginLocalY + _originOffsetY);
