@@ -85,16 +85,16 @@ public sealed class HidFdTouchFrameParser
     /// <summary>Reads an eraser hull packet (FD A9 21 id pressed n, n × (x, y) u16).</summary>
     public static HidEraserHullFrame? TryParseEraserHull(byte[] packet)
     {
-        if (packet == null || packet.Length < 6 || packet[0] != HidFdCommandProtocol.ReportId
+        if (packet == null || packet.Length < HeaderBytes || packet[0] != HidFdCommandProtocol.ReportId
             || packet[1] != HidFdCommandProtocol.OpBoard || packet[2] != HidFdCommandProtocol.SubEraserHull)
             return null;
         int n = packet[5];
-        if (6 + n * 4 > packet.Length)
+        if (HeaderBytes + n * 4 > packet.Length)
             return null;
         var vertices = new HidTouchPoint[n];
         for (int i = 0; i < n; i++)
         {
-            var v = packet.AsSpan(6 + i * 4);
+            var v = packet.AsSpan(HeaderBytes + i * 4);
             vertices[i] = new HidTouchPoint(packet[3], true,
                 BinaryPrimitives.ReadUInt16LittleEndian(v) / CoordinateMax,
                 BinaryPrimitives.ReadUInt16LittleEndian(v[2..]) / CoordinateMax, 0, 0, 0);

@@ -2696,7 +2696,7 @@ namespace CalmeFen.Selection
         // A lasso with fewer than 3 points, or a closed length under 20 px, counts as a tap at its
         // first point. Example: (0,0),(4,0),(8,0) measures 4+4+8=16, so it is a tap. A tap selects
         // only the topmost text or image, never strokes.
-        if (_lassoPoints.Count < 3 || GetPolylineLength(_lassoPoints) < MinLassoPathLengthPx)
+        if (_lassoPoints.Count < MinLassoVertexCount || GetPolylineLength(_lassoPoints) < MinLassoPathLengthPx)
         {
             bool hadTap = _lassoPoints.Count > 0;
             Point tapAt = hadTap ? _lassoPoints[0] : default;
