@@ -1156,11 +1156,11 @@ public partial class BoardInBoardPanel : UserControl
     private void TryAddPage()
     {
         // At most 50 pages per session; the prompt shows the same number.
-        if (_session.Pages.Count >= 50)
+        if (_session.Pages.Count >= BoardInBoardSession.MaxPages)
         {
             CalmeFen.Prompt.AppPrompt.Show(Window.GetWindow(this), string.Format(
                 Localizer.GetString("message.max_pages_reached"),
-                50),
+                BoardInBoardSession.MaxPages),
                 Localizer.GetString("app.name"),
                 MessageBoxButton.OK, MessageBoxImage.Information,
                 CalmeFen.Prompt.PromptVisualTone.Standard);

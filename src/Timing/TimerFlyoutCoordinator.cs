@@ -64,7 +64,7 @@ internal sealed class TimerFlyoutCoordinator : ITimerFlyoutHost
         {
             var pos = GetCanvasPosition();
             var digitBandTopCanvas = pos.Y + digitBandTopInRoot;
-            _root.Width = 580;
+            _root.Width = TimerFlyoutPanel.FullWidth;
             _root.Height = compactHeight;
             SetCanvasPosition(pos.X, digitBandTopCanvas - ((ITimerFlyoutHost)this).OuterMargin);
             // Recorded as a user position, so later opens and resizes do not recenter the panel.
@@ -86,8 +86,8 @@ internal sealed class TimerFlyoutCoordinator : ITimerFlyoutHost
         {
             var cur = GetCanvasPosition();
             var digitBandCanvas = cur.Y + compactDigitBandTopInRoot;
-            _root.Width = 580;
-            _root.Height = 400;
+            _root.Width = TimerFlyoutPanel.FullWidth;
+            _root.Height = TimerFlyoutPanel.FullHeight;
             SetCanvasPosition(cur.X, digitBandCanvas - fullDigitBandTopInRoot);
             CapturePositionAsUser();
             ApplyUserPositionClamped();
