@@ -231,8 +231,7 @@ public sealed class WifiFdTouchClient : IDisposable
     }
 
     /// <summary>
-    /// Only one command is in flight at a time, because there is a single response waiter. A
-    /// disposed gate makes entry fail instead of throwing.
+    /// Only one command is in flight at a time, because there is a single response waiter.
     /// </summary>
     private bool TryEnterSendGate(CancellationToken cancellationToken)
     {
@@ -270,7 +269,6 @@ public sealed class WifiFdTouchClient : IDisposable
 
     private void ReleaseSendGate()
     {
-        // Release can run after Dispose has already disposed the gate.
         try { _sendGate.Release(); }
         catch (ObjectDisposedException) { }
     }
