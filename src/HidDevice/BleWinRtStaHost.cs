@@ -164,8 +164,9 @@ internal sealed class BleWinRtStaHost : IDisposable
     {
         if (_disposed)
             return;
-        _disposed = true;
+        // Shutdown does nothing once the host is disposed, so it runs before the flag is set.
         Shutdown();
+        _disposed = true;
         _ready.Dispose();
     }
 }
