@@ -331,7 +331,13 @@ namespace CalmeFen
                     if (AppUpdateService.Current.Phase == AppUpdatePhase.ReadyToInstall)
                         OnUpdateInstallReady();
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    CrashLogger.LogException("App: show MainWindow after splash", ex);
+                    // A main window that never showed leaves nothing to close, so the app ends here.
+                    if (!_mainWindow.IsVisible)
+                        Shutdown();
+                }
             };
 
             splash.BeginAnimation(UIElement.OpacityProperty, fadeOut);
