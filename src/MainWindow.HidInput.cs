@@ -159,8 +159,10 @@ namespace CalmeFen
             // _hidWetLive.
             foreach (int cid in new List<int>(_hidWetLive.Keys))
             {
+                // Each contact is aborted under its own board's index; deviceIndex is the fallback
+                // when the entry is already gone.
                 if (cid != exceptContactId)
-                    AbortHidWetContact(deviceIndex, cid);
+                    AbortHidWetContact(_hidWetLive.TryGetValue(cid, out var w) ? w.DeviceIndex : deviceIndex, cid);
             }
         }
 
