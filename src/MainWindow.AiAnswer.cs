@@ -44,16 +44,18 @@ namespace CalmeFen
                 win.PreloadWebViewHidden();
 
             // The owner is assigned now only when the main window is loaded, not minimized and not
-            // parked off screen for a meeting. Otherwise assignment waits for Loaded.
+            // parked off screen for a meeting. Otherwise the handler below assigns it: on Loaded, or
+            // at once when the window is already loaded, and after the meeting while it is parked.
             if (IsLoaded && WindowState != WindowState.Minimized && !IsOffScreenParkedForMeeting())
             {
                 win.Owner = this;
                 return;
             }
 
-            // 主窗尚未显示（或已最小化、会控停放）时，等主窗加载后再挂 Owner。
+            // 主窗尚未显示（或已最小化、会控停放）时，由下方处理器挂 Owner：未加载则等主窗加载后再挂。
             RoutedEventHandler assignOwner = null!;
-            // The handler unsubscribes itself first, so it runs on one Loaded event only.
+            // The handler unsubscribes itself first, so it runs on one Loaded event only. A window
+            // already loaded raises no Loaded again, so it runs at once instead.
             assignOwner = (_, _) =>
             {
                 Loaded -= assignOwner;
@@ -86,7 +88,10 @@ namespace CalmeFen
                 }
                 catch { }
             };
-            Loaded += assignOwner;
+            if (IsLoaded)
+                assignOwner(this, new RoutedEventArgs());
+            else
+                Loaded += assignOwner;
         }
 
         private void MainWindow_Loaded_PreloadAiAnswer(object sender, RoutedEventArgs e)
