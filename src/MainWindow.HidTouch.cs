@@ -413,6 +413,11 @@ namespace CalmeFen
             // walking it.
             foreach (var id in _hidContacts.Where(i => i != exceptContactId).ToList())
             {
+                // The contact's own board is read before HidTouchRemoveActivity drops its record;
+                // deviceIndex is the fallback when none was recorded.
+                int deviceSource = _hidContactActivity.TryGetValue(id, out var activity)
+                    ? activity.DeviceIndex
+                    : deviceIndex;
                 _hidContacts.Remove(id);
                 HidTouchRemoveActivity(id);
                 // Each abandoned contact is ended according to what it was: an eraser, a wet pen,
@@ -434,7 +439,7 @@ namespace CalmeFen
                 {
                     // A wet stroke is closed with an Up at its last known position and zero
                     // pressure, so it is finished rather than left open.
-                    TryFeedHidPenToWetInk(deviceIndex, id, removedWet.X, removedWet.Y, XsWetInkStylusPlugIn.ExternalPhase.Up, 0);
+                    TryFeedHidPenToWetInk(removedWet.DeviceIndex, id, removedWet.X, removedWet.Y, XsWetInkStylusPlugIn.ExternalPhase.Up, 0);
                     continue;
                 }
 
@@ -448,14 +453,14 @@ namespace CalmeFen
                         // The adapter completes the stroke at its live tip when it has one,
                         // otherwise at the stroke's last stylus point; with an adapter, the ghost
                         // itself is never pushed to undo here.
-                        if (abandonAdapter.TryGetDryInkLiveTip(deviceIndex, id, out var liveAx, out var liveAy))
+                        if (abandonAdapter.TryGetDryInkLiveTip(deviceSource, id, out var liveAx, out var liveAy))
                         {
-                            abandonAdapter.ProcessDryInkSample(deviceIndex, id, liveAx, liveAy, true, null);
+                            abandonAdapter.ProcessDryInkSample(deviceSource, id, liveAx, liveAy, true, null);
                         }
                         else if (ghost.StylusPoints.Count > 0)
                         {
                             var lastPt = ghost.StylusPoints[ghost.StylusPoints.Count - 1];
-                            abandonAdapter.ProcessDryInkSample(deviceIndex, id, lastPt.X, lastPt.Y, true, null);
+                            abandonAdapter.ProcessDryInkSample(deviceSource, id, lastPt.X, lastPt.Y, true, null);
                         }
 
                         continue;
